@@ -1,0 +1,13 @@
+using Game.Machine;
+using UnityEngine;
+
+namespace Game.Building
+{
+    /// <summary>
+    /// Marker component with no behaviour of its own.
+    /// </summary>
+    public class IgnoreCollisionDetection : MonoBehaviour
+    {
+        
+    }
+}
