@@ -7,7 +7,6 @@ using Game.Settings;
 using Game.TimeManagement;
 
 
-using DG.Tweening;
 using Game.EntityFramework;
 using Game.Utilities;
 

@@ -38,7 +38,7 @@ namespace Game.Audio
         /// </summary>
         /// <param name = "normalizedVolume" > The target volume, between 0 and 1.</param>
         /// <param name = "fadeTime" > The amount of time it takes at a speed of 100% to reach the target volume.</param>
-        public void SetVolume(float normalizedVolume, float fadeTime)
+        public void SetVolume(float normalizedVolume, float fadeTime = 1f)
         {
             // lastLerpTarget starts at 0, so a first call asking for silence does nothing.
             if (normalizedVolume == lastLerpTarget || normalizedVolume * fullVolume == audioSource.volume)

@@ -760,7 +760,7 @@ namespace Game.BotFramework
 
             if (PhotonNetwork.IsMasterClient)
             {
-                StorageUnitManager.Instance.CreateStorageUnit("Components/SmallRobotChassis/SmallRobotChassis", 0, transform.position, transform.rotation, rb.velocity, Vector3.zero, Vector3.zero);
+                StorageUnitManager.Instance.CreateStorageUnit("Components/SmallRobotChassis/SmallRobotChassis", 0, transform.position, transform.rotation, rb.velocity, Vector3.zero, Vector3.zero, Vector3.zero, true);
 
                 AudioManager.Instance.PlayEffectSound(transform.position, destroySounds[Random.Range(0, destroySounds.Length)].name, 0.1f, Random.Range(1.0f, 1.4f), 4f, 100.0f);
                 AudioManager.Instance.PlayEffectSound(transform.position, shutdownSounds[Random.Range(0, shutdownSounds.Length)].name, 0.1f, Random.Range(1.0f, 1.4f), 4f, 100.0f);
@@ -778,18 +778,18 @@ namespace Game.BotFramework
                 int dropLoot = Random.Range(1, 3);
 
                 StorageUnitManager.Instance.CreateStorageUnit("Components/CopperWire/CopperWire", 0, transform.position + new Vector3(0f, Random.Range(-0.5f, 0.5f), 0f),
-                    Quaternion.identity, rb.velocity, Vector3.zero, throwForce2);
+                    Quaternion.identity, rb.velocity, Vector3.zero, throwForce2, Vector3.zero, true);
 
                 if (dropLoot == 1)
                 {
                     StorageUnitManager.Instance.CreateStorageUnit("Components/CircuitBoard/CircuitBoard", 0, transform.position + new Vector3(0f, Random.Range(-0.5f, 0.5f), 0f),
-                        Quaternion.identity, rb.velocity, throwForce2, Vector3.zero);
+                        Quaternion.identity, rb.velocity, throwForce2, Vector3.zero, Vector3.zero, true);
                 }
 
                 if (dropLoot == 2)
                 {
                     StorageUnitManager.Instance.CreateStorageUnit("Components/Battery/Battery", 0, transform.position + new Vector3(0f, Random.Range(-0.5f, 0.5f), 0f),
-                              Quaternion.identity, rb.velocity, Vector3.zero, throwForce2);
+                              Quaternion.identity, rb.velocity, Vector3.zero, throwForce2, Vector3.zero, true);
                 }
             }
 
@@ -1068,7 +1068,7 @@ namespace Game.BotFramework
 
         public override void Save()
         {
-            string savePath = Path.Combine(SaveManager.Instance.dortatecSavePath, "Drone_" + GUID.ToString().Substring(0, 6) + SaveManager.Instance.pSaveFileExtension);
+            string savePath = Path.Combine(SaveManager.Instance.droneSavePath, "Drone_" + GUID.ToString().Substring(0, 6) + SaveManager.Instance.pSaveFileExtension);
 
             SaveManager.Instance.validPaths.Add(savePath);
             if (saveString == originalSaveString)

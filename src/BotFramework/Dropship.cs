@@ -473,7 +473,7 @@ namespace Game.BotFramework
 				//Spawn Frank
 				else if (cargoType == 1)
 				{
-					Robot_Frank temp = Singleton<RobotsManager>.Instance.CreateFrank
+					Frank_Behaviour temp = Singleton<RobotsManager>.Instance.CreateFrank
 						(frank.position, frank.rotation, ownerFactory, 100f, 100f);
 					temp.EnableDropMode();
 				}

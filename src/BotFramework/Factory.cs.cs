@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Game.Networking;
-using Game.Pickups;
 using Game.Saving;
 using Game.TimeManagement;
 using Game.Utilities;

@@ -7,7 +7,6 @@ using Game.Networking;
 using Game.Utilities;
 using Game.Player;
 using Game.Settings;
-using Game.Offline;
 using Game.EntityFramework;
 using Game.Effects;
 using Game.UI;

@@ -116,7 +116,7 @@ namespace Game.BotFramework
         [PunRPC]
         protected void PushBotDataToPlayer(int plrIndex)
         {
-            Player plr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
+            Photon.Realtime.Player plr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
             if (plr == null)
             {
                 return;
@@ -371,7 +371,7 @@ namespace Game.BotFramework
                 Vector3 spawnPos = dropPos + new Vector3(Random.Range(-0.5f, 0.5f), 0, Random.Range(-0.5f, 0.5f));
                 Vector3 dir = spawnPos - dropPos;
 
-                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/AdvancedCircuitBoard/AdvancedCircuitBoard", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero);
+                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/AdvancedCircuitBoard/AdvancedCircuitBoard", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero, true);
             }
 
             // Drop oil
@@ -381,7 +381,7 @@ namespace Game.BotFramework
                 Vector3 spawnPos = dropPos + new Vector3(Random.Range(-0.5f, 0.5f), 0, Random.Range(-0.5f, 0.5f));
                 Vector3 dir = spawnPos - dropPos;
 
-                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/Oil/Oil", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero);
+                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/Oil/Oil", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero, true);
             }
 
             // Drop steel rods
@@ -391,7 +391,7 @@ namespace Game.BotFramework
                 Vector3 spawnPos = dropPos + new Vector3(Random.Range(-0.5f, 0.5f), 0, Random.Range(-0.5f, 0.5f));
                 Vector3 dir = spawnPos - dropPos;
 
-                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/SteelRod/SteelRod", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero);
+                Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/SteelRod/SteelRod", 0f, spawnPos, Quaternion.identity, botRB.velocity, Vector3.zero, dir * 5f, Vector3.zero, true);
             }
         }
 
@@ -504,7 +504,7 @@ namespace Game.BotFramework
             }
 
             // Restart up noises and effects 
-            Singleton<AudioManager>.Instance.PlayEffectSound(transform.position, startupSound.name, 0.1f);
+            Singleton<AudioManager>.Instance.PlayEffectSound(transform.position, startupSound.name, 0.1f, 1f);
 
             // Make eyes red again
             FX.MakeEyesRed();
@@ -815,7 +815,7 @@ namespace Game.BotFramework
 
         public override void Save()
         {
-            string savePath = Path.Combine(Singleton<SaveManager>.Instance.dortatecSavePath, "Drone_" + GUID.ToString().Substring(0, 6) + Singleton<SaveManager>.Instance.pSaveFileExtension);
+            string savePath = Path.Combine(Singleton<SaveManager>.Instance.frankSavePath, "Drone_" + GUID.ToString().Substring(0, 6) + Singleton<SaveManager>.Instance.pSaveFileExtension);
             Singleton<SaveManager>.Instance.validPaths.Add(savePath);
 
             // Don't overwrite file if the save file is the same as last save cycle

@@ -579,12 +579,12 @@ namespace Game.BotFramework
             {
                 if (bots[i] is Robot)
                 {
-                    if (((Robot)bots[i]).currentBehaviour == Robot.Behaviour.Scout)
+                    if (((Robot)bots[i]).currentBehaviour == Robot.Behaviour.Scouting)
                         count++;
                 }
                 else if (bots[i] is Drone)
                 {
-                    if (((Drone)bots[i]).currentBehaviour == Drone.Behaviour.Scout)
+                    if (((Drone)bots[i]).currentBehaviour == Drone.Behaviour.Scouting)
                         count++;
                 }
             }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 using Game.Player;
-using Game.GUI;
 using Game.Research;
 using Game.Utilities;
 

@@ -1,6 +1,5 @@
 using Game.Audio;
 using Game.EntityFramework;
-using Game.GameWorld;
 using Game.Networking;
 using UnityEngine;
 

@@ -2,9 +2,7 @@ using Game.Audio;
 using Game.CreationFramework;
 using Game.EntityFramework;
 using Game.GUIDSystem;
-using Game.Interactions;
 using Game.InventoryFramework;
-using Game.Machines;
 using Game.Manufacturing;
 using Game.Power;
 using Game.Programming;
@@ -329,7 +327,7 @@ namespace Game.Building {
                             Inventory.Instance.RemoveAmountOfObject(creationData.sortedUniqueConstituentObjects[i], creationData.constituentObjectsAmount[creationData.sortedUniqueConstituentObjects[i]]);
                         }
 
-                        if (templateObjectClass.pPlaceSound != SoundList.NONE) AudioManager.Instance.PlayPlaceSound(templateObjectClass.pPlaceSound, templateObjectClass.pPlaceSoundVolume, templateObjectClass.transform.position);
+                        if (templateObjectClass.pPlaceSound != PlaceableObject.PlaceSoundType.None) AudioManager.Instance.PlayPlaceSound(templateObjectClass.pPlaceSound, templateObjectClass.pPlaceSoundVolume, templateObjectClass.transform.position);
                         if (onCreationBuilt != null) onCreationBuilt.Invoke(creationData.creationName);
 
                         return;
@@ -517,7 +515,7 @@ namespace Game.Building {
                             skipNextFrameSmoothing = true;
                             TransformTemplate();
 
-                            if (templateObjectClass.pPlaceSound != SoundList.NONE) AudioManager.Instance.PlayPlaceSound(templateObjectClass.pPlaceSound, templateObjectClass.pPlaceSoundVolume, templateObjectClass.transform.position);
+                            if (templateObjectClass.pPlaceSound != PlaceableObject.PlaceSoundType.None) AudioManager.Instance.PlayPlaceSound(templateObjectClass.pPlaceSound, templateObjectClass.pPlaceSoundVolume, templateObjectClass.transform.position);
                             Inventory.Instance.equippedItem.ChangeAmount(-1);
                         }
                     }

@@ -28,13 +28,11 @@ namespace Game.Building {
             float maxSlope = 15f;
             if (Input.GetMouseButtonDown(0) && !Inventory.Instance.isOpen && !PauseMenu.Instance.pIsPaused) {
                 if (!conveyorStarted) {
-                    conveyorStarted = true;
                     RaycastHit hit;
-                    // The raycast result is not checked; a miss leaves hit.collider null, so
-                    // conveyorStarted is set but no preview spline is created until the next
-                    // click.
+                    // A miss leaves hit.collider null and nothing is started.
                     Physics.Raycast(playerCam.position, playerCam.TransformDirection(Vector3.forward), out hit, buildDistance, (int)buildLayerMask, QueryTriggerInteraction.Ignore);
                     if (hit.collider != null) {
+                        conveyorStarted = true;
                         // Only a free end counts as a snap target: an output that already has a
                         // linkedInput, or an input that already has a linkedOutput, is ignored and
                         // the belt starts from the hit point.
@@ -595,8 +593,7 @@ namespace Game.Building {
                     if (conveyorMat != buildingMaterial) {
                         conveyorMat = buildingMaterial;
 
-                        // tempGenerator must exist while conveyorStarted is true; after a click
-                        // that hit nothing it can still be null here.
+                        // tempGenerator exists while conveyorStarted is true.
                         foreach (BuildVolumeMesh mesh in tempGenerator.GetComponentsInChildren<BuildVolumeMesh>()) {
                             mesh.SetMaterial(0, buildingMaterial);
                         }

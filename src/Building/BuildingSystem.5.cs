@@ -10,13 +10,9 @@ using Game.InventoryFramework;
 using Game.Manufacturing;
 using Game.ObjectScripts;
 using Game.Welding;
-using Game.PlayerScripts;
 using Game.Audio;
 using Game.UI;
 using Game.Utilities;
-using Game.InteractionSystem;
-using Bitgem.VFX.StylisedWater;
-using Game.LevelStructures;
 
 namespace Game.Building {
     public partial class BuildingSystem : Singleton<BuildingSystem> {
@@ -405,7 +401,7 @@ namespace Game.Building {
             #endregion
 
             #region PLACE SOUND
-            if (placedObject.pPlaceSound != AudioManager.PlaySoundEvents.NONE) {
+            if (placedObject.pPlaceSound != PlaceableObject.PlaceSoundType.None) {
                 AudioManager.Instance.PlayPlaceSound(placedObject.pPlaceSound, placedObject.pPlaceSoundVolume, placedObject.transform.position);
             }
             #endregion
@@ -460,7 +456,7 @@ namespace Game.Building {
             #endregion
 
             #region PLACE SOUND
-            if (ret.pPlaceSound != AudioManager.PlaySoundEvents.NONE) {
+            if (ret.pPlaceSound != PlaceableObject.PlaceSoundType.None) {
                 AudioManager.Instance.PlayPlaceSound(ret.pPlaceSound, ret.pPlaceSoundVolume, ret.transform.position);
             }
             #endregion

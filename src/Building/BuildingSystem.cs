@@ -9,12 +9,10 @@ using Game.CreationFramework;
 using Game.InventoryFramework;
 using Game.Saving;
 using System.Linq;
-using Game.Terrain;
 using Steamworks;
 using Game.UI;
 using FluffyUnderware.Curvy;
 using Game.Manufacturing;
-using FluffyUnderware.Curvy.Components;
 using FluffyUnderware.Curvy.Generator;
 using Photon.Pun;
 
@@ -273,7 +271,6 @@ namespace Game.Building
 
         private bool skipNextFrameSmoothing;
 
-        public delegate void ObjectBuilt(PlaceableObject placeableObject);
         public ObjectBuilt onObjectBuilt;
         public ObjectBuilt onCreationBuilt;
 

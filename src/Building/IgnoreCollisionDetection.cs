@@ -1,4 +1,3 @@
-using Game.Machine;
 using UnityEngine;
 
 namespace Game.Building

@@ -2,7 +2,6 @@ using Game.Audio;
 using Game.BotFramework;
 using Game.Effects;
 using Game.EntityFramework;
-using Game.LightingControls;
 using Game.Networking;
 using Game.ObjectScripts;
 using Game.Player;
@@ -148,7 +147,7 @@ namespace Game.Combat
 
                 // Check if bomb
                 if (col.collider.gameObject.GetComponentInParent<EMPBomb>() != null)
-                    col.collider.gameObject.GetComponentInParent<EMPBomb>().Detonate();
+                    col.collider.gameObject.GetComponentInParent<EMPBomb>().Detonate(true);
             }
 
             // Remove physics

@@ -172,7 +172,7 @@ namespace Game.Combat
 
                     // Check if bomb
                     if (col.collider.gameObject.GetComponentInParent<EMPBomb>() != null)
-                        col.collider.gameObject.GetComponentInParent<EMPBomb>().Detonate();
+                        col.collider.gameObject.GetComponentInParent<EMPBomb>().Detonate(true);
                 }
             }
             else if (!thrownByPlayer && PhotonNetwork.IsMasterClient)

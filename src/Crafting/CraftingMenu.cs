@@ -8,7 +8,6 @@ using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Audio;
 using Game.Settings;
-using Game.Restrictions;
 using Game.UI;
 using UnityEngine.EventSystems;
 using Photon.Pun;

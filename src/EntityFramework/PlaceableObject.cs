@@ -1200,10 +1200,10 @@ namespace Game.EntityFramework
 		{
 			base.Load(loadedString, pathToObjectFolder);
 
-			PlaceableObject_Save loadedData = null;
+			PlaceableObject_Save objectData = null;
 			try
 			{
-				loadedData = JsonUtility.FromJson<PlaceableObject_Save>(loadedString);
+				objectData = JsonUtility.FromJson<PlaceableObject_Save>(loadedString);
 			}
 			catch (System.ArgumentException)
 			{
@@ -1214,19 +1214,19 @@ namespace Game.EntityFramework
 			this.pathToSaveFolder = pathToObjectFolder;
 			this.originalSaveString = loadedString;
 
-			this.transform.position = loadedData.position;
-			this.transform.rotation = loadedData.rotation;
-			this.prefabAssetPath = loadedData.objectPrefabAssetPath;
+			this.transform.position = objectData.position;
+			this.transform.rotation = objectData.rotation;
+			this.prefabAssetPath = objectData.objectPrefabAssetPath;
 
 			if (GetComponent<Rigidbody>() && !loadedAsCreation)
 			{
-				GetComponent<Rigidbody>().velocity = loadedData.velocity;
-				GetComponent<Rigidbody>().angularVelocity = loadedData.angularVelocity;
+				GetComponent<Rigidbody>().velocity = objectData.velocity;
+				GetComponent<Rigidbody>().angularVelocity = objectData.angularVelocity;
 			}
 
 			if(!loadedAsCreation)
             {
-				currentHealth = Mathf.Clamp((loadedData.currentHealth / 100f) * this.maxHealth, 0, this.maxHealth);
+				currentHealth = Mathf.Clamp((objectData.currentHealth / 100f) * this.maxHealth, 0, this.maxHealth);
 			}
 
 			// load object inventory data

@@ -12,6 +12,8 @@ using Game.InventoryFramework;
 using Game.Building;
 using Game.Player;
 using Photon.Pun;
+using Game.Settings;
+using Tree = Game.NaturalResources.Tree;
 
 namespace Game.Equipping
 {

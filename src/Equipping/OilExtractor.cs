@@ -410,7 +410,7 @@ namespace Game.Equipping
 			if (Inventory.Instance.GetAmountOfObject("Components/EmptyBarrel/EmptyBarrel") > 0 && productAssetPath != string.Empty)
 			{
 				Inventory.Instance.RemoveAmountOfObject("Components/EmptyBarrel/EmptyBarrel", 1);
-				Inventory.Instance.AddItemToInventory(productAssetPath, 1);
+				Inventory.Instance.AddItemToInventory(productAssetPath, 1, false);
 			}
 
 			extractionProgress = 0;

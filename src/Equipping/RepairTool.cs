@@ -10,14 +10,12 @@ using Game.Utilities;
 using Game.InventoryFramework;
 using Game.Settings;
 using Game.UI;
-using Game.NetworkFramework;
 using Game.Audio;
 
 using Photon.Pun;
 
 using EPOOutline;
 using Game.Effects;
-using Game.EnvironmentFramework.AdvancedDestruction;
 
 namespace Game.Equipping
 {

@@ -7,10 +7,9 @@ using Game.InventoryFramework;
 using Game.Player;
 using Game.Settings;
 using Game.UI;
-using Game.IO;
 using Game.Building;
-using Game.NetworkFramework;
 
+using Game.Utilities;
 using Photon.Pun;
 using Game.Audio;
 

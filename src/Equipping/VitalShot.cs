@@ -1,7 +1,6 @@
 using UnityEngine;
 using Photon.Pun;
 using Game.AnimationFramework;
-using Game.Environment;
 using Game.InventoryFramework;
 using Game.Building;
 using Game.Utilities;

@@ -363,7 +363,7 @@ namespace Game.Interaction
             //Handle auto interact start interact
             if (hoveredInteractableObject != null && hoveredInteractableObject.autoInteractStart == true && hoveredInteractableObject.currentlyInteracted == false && isDestroying == false) //Auto start interact on hover
             {
-                if (hoveredInteractableObject.pInteractionType == InteractionType.Tap || hoveredInteractableObject.pInteractionType == InteractionType.Hold)
+                if (hoveredInteractableObject.pInteractionType == InteractionType.Press || hoveredInteractableObject.pInteractionType == InteractionType.Hold)
                 {
                     if (Input.GetKey(SettingsManager.Instance.pKey_Interact) == true)
                     {
@@ -581,7 +581,7 @@ namespace Game.Interaction
                 }
                 else
                 {
-                    if (hoveredInteractableObject.pInteractionType == InteractionType.Tap)
+                    if (hoveredInteractableObject.pInteractionType == InteractionType.Press)
                     {
                         // The prompt names the configured interact key, so it follows key
                         // rebinding.
@@ -820,7 +820,7 @@ namespace Game.Interaction
                             if (local_hold_amount >= destroyHoldTime)
                             {
                                 PlaceableObject destroyedPlaceableObj = WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject);
-                                if (destroyedPlaceableObj.pRemoveSound != PlaceableObject.RemoveSoundType.NONE)
+                                if (destroyedPlaceableObj.pRemoveSound != PlaceableObject.RemoveSoundType.None)
                                 {
                                     AudioManager.Instance.PlayRemoveSound(destroyedPlaceableObj.pRemoveSound, destroyedPlaceableObj.pRemoveSoundVolume, destroyedPlaceableObj.transform.position);
                                 }

@@ -45,8 +45,8 @@ namespace Game.InventoryFramework
 		[SerializeField] protected RectTransform equipIndicator;
 		[SerializeField] protected ScrollRect scrollRect;
 		[SerializeField] protected Text equippedItemText;
-		[SerializeField] protected Button inventoryButton;
-		[SerializeField] protected Button craftingButton;
+		[SerializeField] protected UnityEngine.UI.Button inventoryButton;
+		[SerializeField] protected UnityEngine.UI.Button craftingButton;
 		[SerializeField] protected GameObject seperator;
 		[SerializeField] protected GameObject exitButton;
 		[SerializeField] protected ScrollRect storageScrollRect;

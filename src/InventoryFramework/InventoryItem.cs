@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Game.Entities;
 using Game.Utilities;
 using UnityEngine.UI;
 using Game.EntityFramework;

@@ -4,7 +4,6 @@ using Game.GUIDSystem;
 using Game.Utilities;
 using Game.Player;
 using Game.Saving;
-using Game.Entities;
 using UnityEngine.UI;
 using Photon.Pun;
 using Game.Interaction;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Game.UI;
 using Game.Utilities;
-using Game.Buildables;
 
 namespace Game.InventoryFramework
 {

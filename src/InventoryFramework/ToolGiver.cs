@@ -1,7 +1,6 @@
 using UnityEngine;
 using Game.Player;
 using Game.Utilities;
-using Game.Entities;
 using Game.Interaction;
 using Game.EntityFramework;
 

@@ -1,18 +1,10 @@
 using Game.Building;
-using Game.AudioSystem;
 using System.Collections;
-using Game.InventoryFramework.Modules;
 using UnityEngine;
 using UnityEngine.UI;
 using Game.Utilities;
 using Game.Settings;
-using Game.Achievements;
-using Game.GridSystem;
 using Game.Crafting;
-using Game.InventoryFramework.Objects.Containers;
-using Game.Statistics;
-using Game.InventoryFramework.UI;
-using Game.InventoryFramework.Objects.Equipment.Tools;
 
 namespace Game.InventoryFramework
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Game.Utilities;
 using Game.Interaction;
-using Game.Events;
 using Game.InventoryFramework;
 using Game.EntityFramework;
 using Game.Audio;

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using Game.Utilities;
 using Game.Interaction;
-using Game.Events;
 using Game.InventoryFramework;
 using Game.EntityFramework;
 using Game.Audio;

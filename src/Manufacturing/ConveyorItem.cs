@@ -1,5 +1,4 @@
 using UnityEngine;
-using Game.PoolingFramework;
 using Game.Utilities;
 using Game.Saving;
 using Game.StorageUnitFramework;

@@ -1,13 +1,10 @@
 using UnityEngine;
-using BzKovSoft.ObjectSlicerSamples;
 using Game.Utilities;
 using Game.ObjectScripts;
 using Game.Saving;
 using Game.Audio;
 using Game.CreationFramework;
 using Game.GUIDSystem;
-using Game.Headers;
-using ObjectSlicer;
 using Photon.Pun;
 
 namespace Game.Manufacturing

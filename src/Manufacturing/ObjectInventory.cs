@@ -14,6 +14,9 @@ namespace Game.Manufacturing
 {
     public class ObjectInventory : MonoBehaviour
     {
+        // Saved as its int in ObjectInventorySlot_Save.slotType: 0 input, 1 fuel, 2 output
+        public enum ObjectInfoSlotType { Input, Fuel, Output }
+
         // Reference
         public List<string> outputOptionAssetPaths = new List<string>(); // Base Scene
 
@@ -118,7 +121,7 @@ namespace Game.Manufacturing
         [PunRPC]
         protected void ReplicateInventoryDataToPlayer(int plrIndex)
         {
-            Player targetPlr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
+            Photon.Realtime.Player targetPlr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
             for (int i = 0; i < inputSlots.Count; i++)
             {
                 if (inputSlots[i].storedItem != null)

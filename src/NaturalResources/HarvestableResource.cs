@@ -6,7 +6,6 @@ using Game.Saving;
 using Game.InventoryFramework;
 using Game.Audio;
 using Game.TimeManagement;
-using Game.PlayerFramework;
 using Game.Utilities;
 
 namespace Game.NaturalResources

@@ -78,7 +78,7 @@ namespace Game.NaturalResources
             {
                 hitProgress = 0f;
                 ChangeAmount(-1);
-                StorageUnitManager.Instance.CreateStorageUnit(resourceToDrop.pPrefabAssetPath, 0f, hitPosition, UnityEngine.Random.rotation, Vector3.zero, Vector3.zero, Vector3.up * 350f, new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), Random.Range(-1f, 1f)) * Random.Range(0f, 4f));
+                StorageUnitManager.Instance.CreateStorageUnit(resourceToDrop.pPrefabAssetPath, 0f, hitPosition, UnityEngine.Random.rotation, Vector3.zero, Vector3.zero, Vector3.up * 350f, new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), Random.Range(-1f, 1f)) * Random.Range(0f, 4f), false);
                 UpdateVisualPosition();
             }
 

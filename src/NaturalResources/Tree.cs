@@ -3,7 +3,6 @@ using System.IO;
 using UnityEngine;
 using Game;
 using Game.Utilities;
-using Game.AI;
 using Game.Audio;
 using Game.EntityFramework;
 using Game.NaturalResources;

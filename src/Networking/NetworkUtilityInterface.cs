@@ -4,7 +4,6 @@ using Game.GUIDSystem;
 using System;
 using Game.Utilities;
 using Game.Combat;
-using Game.Inventory;
 using Photon.Pun;
 using Game.Player;
 using Game.EntityFramework;
@@ -135,9 +134,9 @@ namespace Game.Networking
             p.transform.position = pos;
             p.transform.forward = forwardDir;
 
-            p.GetComponent<ThrowingKnife>().initialDir = forwardDir;
-            p.GetComponent<ThrowingKnife>().thrownByPlayer = true;
-            p.GetComponent<ThrowingKnife>().SetOwnerID(ownerID);
+            p.GetComponent<Combat.ThrowingKnife>().initialDir = forwardDir;
+            p.GetComponent<Combat.ThrowingKnife>().thrownByPlayer = true;
+            p.GetComponent<Combat.ThrowingKnife>().SetOwnerID(ownerID);
         }
 
         public void CreateNailProjectile(Vector3 pos, Vector3 forwardDir, int ownerID)

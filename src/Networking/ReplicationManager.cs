@@ -11,7 +11,6 @@ using Game.Player;
 using Game.Utilities;
 using Game.Welding;
 using Game.Power;
-using Game.StorageFramework;
 using Game.Programming;
 using Game.UI;
 

@@ -297,7 +297,7 @@ namespace Game.ObjectScripts
             if (other.gameObject.GetComponentInParent<BotEntity>() && PhotonNetwork.IsMasterClient)
             {
                 var bot = other.gameObject.GetComponentInParent<BotEntity>();
-                bot.ChangeAggression(100f);
+                bot.ChangeAggression(100f, false);
                 bot.Damage(250f * GameManager.Instance.defenseDamageAgainstRobots_Multiplier);
             }
                 //If the object colliding has a player health component the player is hit by the trap

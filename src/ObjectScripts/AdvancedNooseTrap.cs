@@ -6,7 +6,6 @@ using UnityEngine.Events;
 using Photon.Realtime;
 
 using Game.GUIDSystem;
-using Game.DevToolsFramework;
 using Game.EntityFramework;
 using Game.BotFramework;
 using Game.Interaction;

@@ -159,7 +159,7 @@ namespace Game.ObjectScripts
                 // giving a sideways push of up to 150 on each axis.
                 Vector3 randomOffset = new Vector3(Random.Range(-1, 2), 0.0f, Random.Range(-1, 2));
                 Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/SteelIngot/SteelIngot", 0.0f,
-                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f);
+                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f, false);
                 Singleton<AudioManager>.Instance.PlayEffectSound(this.transform.position, this.smeltSounds[Random.Range(0, this.smeltSounds.Length)].name, 0.03f,
                     Random.Range(0.7f, 0.9f), 1.0f, 50.0f);
                 return;
@@ -170,7 +170,7 @@ namespace Game.ObjectScripts
                 copperOres[0].Destroy();
                 Vector3 randomOffset = new Vector3(Random.Range(-1, 2), 0.0f, Random.Range(-1, 2));
                 Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/CopperIngot/CopperIngot", 0.0f,
-                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f);
+                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f, false);
                 Singleton<AudioManager>.Instance.PlayEffectSound(this.transform.position, this.smeltSounds[Random.Range(0, this.smeltSounds.Length)].name, 0.03f,
                     Random.Range(0.7f, 0.9f), 1.0f, 50.0f);
                 return;
@@ -181,7 +181,7 @@ namespace Game.ObjectScripts
                 lithiumOres[0].Destroy();
                 Vector3 randomOffset = new Vector3(Random.Range(-1, 2), 0.0f, Random.Range(-1, 2));
                 Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/LithiumIngot/LithiumIngot", 0.0f,
-                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f);
+                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f, false);
                 Singleton<AudioManager>.Instance.PlayEffectSound(this.transform.position, this.smeltSounds[Random.Range(0, this.smeltSounds.Length)].name, 0.03f,
                     Random.Range(0.7f, 0.9f), 1.0f, 50.0f);
                 return;
@@ -192,7 +192,7 @@ namespace Game.ObjectScripts
                 sandUnits[0].Destroy();
                 Vector3 randomOffset = new Vector3(Random.Range(-1, 2), 0.0f, Random.Range(-1, 2));
                 Singleton<StorageUnitManager>.Instance.CreateStorageUnit("Components/Glass/Glass", 0.0f,
-                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f);
+                    this.dropPoint.position, this.dropPoint.rotation, Vector3.zero, Vector3.zero, this.transform.up * 400, randomOffset * 150.0f, false);
                 Singleton<AudioManager>.Instance.PlayEffectSound(this.transform.position, this.smeltSounds[Random.Range(0, this.smeltSounds.Length)].name, 0.03f,
                     Random.Range(0.7f, 0.9f), 1.0f, 50.0f);
                 return;

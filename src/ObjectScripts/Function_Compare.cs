@@ -18,17 +18,17 @@ public class Function_Compare : VirtualObject{
 		base.SetupFunctionality(f);
 
 		val1 = new MVariable_Dynamic();
-		val1.SetupVariable("First value", "The first value to be compared.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val1.SetupVariable("First value", "The first value to be compared.", this, null, true, false, true);
 		val1.specifiedTypeChanged += PushVal1Type;
 		entityOrder.Add(val1, 0);
 		
 		val2 = new MVariable_Dynamic();
-		val2.SetupVariable("Second value", "The second value to be compared.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val2.SetupVariable("Second value", "The second value to be compared.", this, null, true, false, true);
 		val2.specifiedTypeChanged += PushVal2Type;
 		entityOrder.Add(val2, 1);
 
 		equal = new MVariable_Conditional();
-		equal.SetupVariable("Are equal?", "True if the two given values are equal, otherwise false.", this, false, interactable: false, dependent: true, editable: true);
+		equal.SetupVariable("Are equal?", "True if the two given values are equal, otherwise false.", this, false, false, true, true);
 		entityOrder.Add(equal, 2);
 	}
 
@@ -47,7 +47,7 @@ public class Function_Compare : VirtualObject{
 	protected virtual void Update(){
 		// object.Equals handles null inputs and compares boxed values by value, so two equal
 		// numbers give true.
-		equal.SetValue(object.Equals(val1.GetValue(), val2.GetValue()), saveChanges: false);
+		equal.SetValue(object.Equals(val1.GetValue(), val2.GetValue()), false);
 	}
 
 }

@@ -23,21 +23,21 @@ public class Function_ConditionalValueBranch : VirtualObject{
 		base.SetupFunctionality(functional);
 		
 		val1 = new MVariable_Dynamic();
-		val1.SetupVariable("Output value if true", "The resultant output if the given condition is true.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val1.SetupVariable("Output value if true", "The resultant output if the given condition is true.", this, null, true, false, true);
 		val1.specifiedTypeChanged += PushVal1Type;
 		entityOrder.Add(val1, 0);
 		
 		val2 = new MVariable_Dynamic();
-		val2.SetupVariable("Output value if false", "The resultant output if the given condition is false.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val2.SetupVariable("Output value if false", "The resultant output if the given condition is false.", this, null, true, false, true);
 		val2.specifiedTypeChanged += PushVal2Type;
 		entityOrder.Add(val2, 1);
 		
 		condition = new MVariable_Conditional();
-		condition.SetupVariable("Condition", "This condition is used to determine which of the two values above are outputted.", this, true, interactable: true, dependent: true, editable: true);
+		condition.SetupVariable("Condition", "This condition is used to determine which of the two values above are outputted.", this, true, true, false, true);
 		entityOrder.Add(condition, 2);
 
 		resultVal = new MVariable_Dynamic();
-		resultVal.SetupVariable("Output value", "This will be equal to input value 1 or 2 depending on which 'select value' function was executed last.", this, null, dependent: false, initiallyOn: true, editable: true);
+		resultVal.SetupVariable("Output value", "This will be equal to input value 1 or 2 depending on which 'select value' function was executed last.", this, null, false, true, true);
 		resultVal.specifiedTypeChanged += PushResultType;
 		entityOrder.Add(resultVal, 3);
 	}
@@ -69,9 +69,9 @@ public class Function_ConditionalValueBranch : VirtualObject{
 	/// </summary>
 	protected virtual void LateUpdate(){
 		if(condition.pValue){
-			resultVal.SetValue(val1.GetValue(), saveChanges: false);
+			resultVal.SetValue(val1.GetValue(), false);
 		}else{
-			resultVal.SetValue(val2.GetValue(), saveChanges: false);
+			resultVal.SetValue(val2.GetValue(), false);
 		}
 	}
 

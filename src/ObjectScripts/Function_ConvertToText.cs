@@ -21,11 +21,11 @@ public class Function_ConvertToText : VirtualObject{
 		base.SetupFunctionality(f);
 
 		val = new MVariable_Dynamic();
-		val.SetupVariable("Value", "The value to be converted to text.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val.SetupVariable("Value", "The value to be converted to text.", this, null, true, false, true);
 		entityOrder.Add(val, 0);
 
 		text = new MVariable_Text();
-		text.SetupVariable("Text", "The given value converted to text.", this, string.Empty, dependent: false, initiallyOn: true, editable: true);
+		text.SetupVariable("Text", "The given value converted to text.", this, string.Empty, false, true, true);
 		entityOrder.Add(text, 1);
 
 	}
@@ -33,7 +33,7 @@ public class Function_ConvertToText : VirtualObject{
 	protected virtual void Update(){
 		// Uses the friendly form rather than the raw value, so the text matches what the player
 		// sees.
-		text.SetValue(val.GetFriendlyValue(), saveChanges: false);
+		text.SetValue(val.GetFriendlyValue(), false);
 	}
 
 

@@ -22,15 +22,15 @@ public class Function_Divide : VirtualObject{
 		base.SetupFunctionality(f);
 
 		num = new MVariable_Number();
-		num.SetupVariable("Numerator", "The number to be divided.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num.SetupVariable("Numerator", "The number to be divided.", this, 0, true, false, true);
 		entityOrder.Add(num, 0);
 		
 		dem = new MVariable_Number();
-		dem.SetupVariable("Denominator", "The amount to divide the numerator by.", this, 1, dependent: true, initiallyOn: false, editable: true);
+		dem.SetupVariable("Denominator", "The amount to divide the numerator by.", this, 1, true, false, true);
 		entityOrder.Add(dem, 1);
 		
 		result = new MVariable_Number();
-		result.SetupVariable("Result", "The first number multiplied by the second number.", this, 0, dependent: false, initiallyOn: true, editable: true);
+		result.SetupVariable("Result", "The first number multiplied by the second number.", this, 0, false, true, true);
 		entityOrder.Add(result, 2);
 	}
 
@@ -38,10 +38,10 @@ public class Function_Divide : VirtualObject{
 		// A zero denominator raises an error on that input and forces the result to 0 instead of
 		// dividing.
 		if(dem.GetValue() != 0){
-			result.SetValue(num.GetValue() / dem.GetValue(), saveChanges: false);
+			result.SetValue(num.GetValue() / dem.GetValue(), false);
 		}else{
 			dem.CreateErrorMessage("Can't divide by zero");
-			result.SetValue(0, saveChanges: false);
+			result.SetValue(0, false);
 			
 		}
 	}

@@ -27,7 +27,7 @@ public class Function_ExecutionBranch : VirtualObject{
 		entityOrder.Add(check, 0);
 		
 		cond = new MVariable_Conditional();
-		cond.SetupVariable("Condition", "This will determine which event to execute when 'check condition' is executed.", this, false, interactable: true, dependent: false, editable: true);
+		cond.SetupVariable("Condition", "This will determine which event to execute when 'check condition' is executed.", this, false, true, false, true);
 		entityOrder.Add(cond, 1);
 
 		
@@ -58,9 +58,9 @@ public class Check : MFunction{
 		base.Execute_Internal();
 
 		if(owner_Func.cond.GetValue() == true){
-			owner_Func.ifTrue.InvokeEvent(saveChanges: false);
+			owner_Func.ifTrue.InvokeEvent(false);
 		}else{
-			owner_Func.ifFalse.InvokeEvent(saveChanges: false);
+			owner_Func.ifFalse.InvokeEvent(false);
 		}
 
 		// Completion is signalled only after the chosen branch event has been invoked.

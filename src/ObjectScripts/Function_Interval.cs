@@ -27,7 +27,7 @@ public class Function_Interval : VirtualObject{
 		base.SetupFunctionality(f);
 		
 		timeToWait = new MVariable_Number();
-		timeToWait.SetupVariable("Interval length (s)", "The amount of time (in seconds) between executions.", this, 1, dependent: true, initiallyOn: false, editable: true);
+		timeToWait.SetupVariable("Interval length (s)", "The amount of time (in seconds) between executions.", this, 1, true, false, true);
 		entityOrder.Add(timeToWait, 0);
 
 		done = new DoneEvent();
@@ -83,7 +83,7 @@ public class Function_Interval : VirtualObject{
 				
 				// Reset before invoking so a save made during the event records a fresh interval.
 				waitedTime = 0;
-				done.InvokeEvent(saveChanges: false);
+				done.InvokeEvent(false);
 			}else{
 				timeToWait.CreateErrorMessage("Interval can't be less than 0.02");
 			}

@@ -23,20 +23,20 @@ public class Function_LessThanEqual : VirtualObject{
 		base.SetupFunctionality(f);
 
 		num1 = new MVariable_Number();
-		num1.SetupVariable("A", "The number on the left hand side of the comparison sign.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num1.SetupVariable("A", "The number on the left hand side of the comparison sign.", this, 0, true, false, true);
 		entityOrder.Add(num1, 0);
 		
 		num2 = new MVariable_Number();
-		num2.SetupVariable("B", "The number on the right hand side of the comparison sign.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num2.SetupVariable("B", "The number on the right hand side of the comparison sign.", this, 0, true, false, true);
 		entityOrder.Add(num2, 1);
 		
 		result = new MVariable_Conditional();
-		result.SetupVariable("Result", "Is A less than or equal to B?", this, false, interactable: false, dependent: true, editable: true);
+		result.SetupVariable("Result", "Is A less than or equal to B?", this, false, false, true, true);
 		entityOrder.Add(result, 2);
 	}
 
 	protected virtual void Update(){
-		result.SetValue((num1.GetValue() <= num2.GetValue()), saveChanges: false);
+		result.SetValue((num1.GetValue() <= num2.GetValue()), false);
 	}
 
 }

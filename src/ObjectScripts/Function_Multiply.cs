@@ -22,20 +22,20 @@ public class Function_Multiply : VirtualObject{
 		base.SetupFunctionality(f);
 
 		num1 = new MVariable_Number();
-		num1.SetupVariable("First number", "The first number to be multiplied.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num1.SetupVariable("First number", "The first number to be multiplied.", this, 0, true, false, true);
 		entityOrder.Add(num1, 0);
 		
 		num2 = new MVariable_Number();
-		num2.SetupVariable("Second number", "The second number to be multiplied", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num2.SetupVariable("Second number", "The second number to be multiplied", this, 0, true, false, true);
 		entityOrder.Add(num2, 1);
 		
 		result = new MVariable_Number();
-		result.SetupVariable("Result", "The first number multiplied by the second number.", this, 0, dependent: false, initiallyOn: true, editable: true);
+		result.SetupVariable("Result", "The first number multiplied by the second number.", this, 0, false, true, true);
 		entityOrder.Add(result, 2);
 	}
 
 	protected virtual void Update(){
-		result.SetValue(num1.GetValue() * num2.GetValue(), saveChanges: false);
+		result.SetValue(num1.GetValue() * num2.GetValue(), false);
 	}
 
 

@@ -21,18 +21,18 @@ public class Function_Not : VirtualObject{
 		base.SetupFunctionality(functional);
 
 		condition1 = new MVariable_Conditional();
-		condition1.SetupVariable("Condition", "The condition to check.", this, false, interactable: true,dependent: true, editable: true);
+		condition1.SetupVariable("Condition", "The condition to check.", this, false, true, false, true);
 		entityOrder.Add(condition1, 0);
 		
 		condition2 = new MVariable_Conditional();
 		// Starts at true, matching the inverse of the input's initial false.
-		condition2.SetupVariable("Inverted Condition", "The opposite of the given condition.", this, true, interactable: false, dependent: false, editable: true);
+		condition2.SetupVariable("Inverted Condition", "The opposite of the given condition.", this, true, false, true, true);
 		entityOrder.Add(condition2, 1);
 
 	}
 
 	protected virtual void Update(){
-		condition2.SetValue(!condition1.pValue, saveChanges: false);
+		condition2.SetValue(!condition1.pValue, false);
 	}
 
 }

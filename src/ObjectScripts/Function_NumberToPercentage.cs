@@ -20,11 +20,11 @@ public class Function_NumberToPercentage : VirtualObject{
 		base.SetupFunctionality(f);
 
 		num = new MVariable_Number();
-		num.SetupVariable("Number", "The number to convert. Must be between 0 and 100.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		num.SetupVariable("Number", "The number to convert. Must be between 0 and 100.", this, 0, true, false, true);
 		entityOrder.Add(num, 0);
 		
 		perc = new MVariable_Percentage();
-		perc.SetupVariable("Percentage", "The given number converted to a percentage between 0 and 100.", this, dependent: false, initiallyOn: true, editable: true);
+		perc.SetupVariable("Percentage", "The given number converted to a percentage between 0 and 100.", this, 0, false, true, true);
 		entityOrder.Add(perc, 1);
 
 	}
@@ -34,17 +34,17 @@ public class Function_NumberToPercentage : VirtualObject{
 		// range.
 		if(num.GetValue() > 100){
 			num.CreateErrorMessage("Can't be greater than 100");
-			perc.SetValue(100, saveChanges: false);
+			perc.SetValue(100, false);
 		}
 
 		if(num.GetValue() < 0){
 			num.CreateErrorMessage("Can't be less than 0");
-			perc.SetValue(0, saveChanges: false);
+			perc.SetValue(0, false);
 		}
 		
 		// This final assignment runs in every case, so the value written last is the unclamped
 		// number.
-		perc.SetValue((float)num.GetValue(), saveChanges: false);
+		perc.SetValue((float)num.GetValue(), false);
 	}
 
 

@@ -16,7 +16,7 @@ public class Function_OnValueChanged : VirtualObject{
 		// Changes caused by restoring a save are ignored so loading does not trigger events.
 		if(SaveManager.Instance.isLoading == true)
 			return;
-		valChange.InvokeEvent(saveChanges: false);
+		valChange.InvokeEvent(false);
 	}
 
 	protected override void Awake(){
@@ -28,7 +28,7 @@ public class Function_OnValueChanged : VirtualObject{
 		base.SetupFunctionality(f);
 
 		val1 = new MVariable_Dynamic();
-		val1.SetupVariable("Value", "Any changes to this value will cause 'Value Changed' to execute.", this, null, dependent: true, initiallyOn: false, editable: true);
+		val1.SetupVariable("Value", "Any changes to this value will cause 'Value Changed' to execute.", this, null, true, false, true);
 		val1.onValueChanged += Val1Changed;
 		val1.specifiedTypeChanged += Val1Changed;
 		entityOrder.Add(val1, 0);

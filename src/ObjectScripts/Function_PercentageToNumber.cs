@@ -20,17 +20,17 @@ public class Function_PercentageToNumber : VirtualObject{
 		base.SetupFunctionality(f);
 
 		perc = new MVariable_Percentage();
-		perc.SetupVariable("Percentage", "The percentage to convert.", this, 0, dependent: true, initiallyOn: false, editable: true);
+		perc.SetupVariable("Percentage", "The percentage to convert.", this, 0, true, false, true);
 		entityOrder.Add(perc, 0);
 		
 		num = new MVariable_Number();
-		num.SetupVariable("Number", "The given percentage converted to a number.", this, 0, dependent: false, initiallyOn: true, editable: true);
+		num.SetupVariable("Number", "The given percentage converted to a number.", this, 0, false, true, true);
 		entityOrder.Add(num, 1);
 	}
 
 	protected virtual void Update(){
 		// The cast widens to double, the number type the output stores.
-		num.SetValue((double)perc.GetValue(), saveChanges: false);
+		num.SetValue((double)perc.GetValue(), false);
 	}
 
 

@@ -30,11 +30,11 @@ public class Function_Repeat : VirtualObject{
 		entityOrder.Add(start, 0);
 
 		repetitions = new MVariable_Number();
-		repetitions.SetupVariable("Repetitions", "How many times to repeat?", this, 2, dependent: true, initiallyOn: false, editable: true);
+		repetitions.SetupVariable("Repetitions", "How many times to repeat?", this, 2, true, false, true);
 		entityOrder.Add(repetitions, 1);
 		
 		timeToWait = new MVariable_Number();
-		timeToWait.SetupVariable("Time between repetitions (s)", "The amount of time (in seconds) between each repetition.", this, 1, dependent: true, initiallyOn: false, editable: true);
+		timeToWait.SetupVariable("Time between repetitions (s)", "The amount of time (in seconds) between each repetition.", this, 1, true, false, true);
 		entityOrder.Add(timeToWait, 2);
 		
 		done = new DoneEvent();
@@ -110,7 +110,7 @@ public class Function_Repeat : VirtualObject{
 				}
 				tracker.currentRepeats += 1;
 				tracker.currentTime = 0;
-			done.InvokeEvent(saveChanges: false);
+			done.InvokeEvent(false);
 			yield return new WaitForEndOfFrame();
 		}
 		

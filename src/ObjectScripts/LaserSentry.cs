@@ -6,7 +6,6 @@ using Photon.Pun;
 using Game.Utilities;
 using Game.BotFramework;
 using Game.Effects;
-using Game.CameraRelated;
 
 namespace Game.ObjectScripts
 {

@@ -707,7 +707,7 @@ namespace Game.ObjectScripts
 			
 			// Base call + de-serializing
 			base.Save(parentPath);
-			PlaceableObject_Save baseSave = new PlaceableObject_Save();
+			PlaceableObject_Save baseSave = null;
 			try
 			{
 				// If saveString cannot be parsed, the method returns and keeps the base save.
@@ -751,7 +751,7 @@ namespace Game.ObjectScripts
 			}
 
 			// Grab additional save data
-			NewAutocrafter_Save autocrafterSave = new NewAutocrafter_Save();
+			NewAutocrafter_Save autocrafterSave = null;
 			
 			try
 			{

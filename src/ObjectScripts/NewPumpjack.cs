@@ -9,7 +9,6 @@ using Game.StorageUnitFramework;
 using System.Linq;
 using Game.Power;
 using FluffyUnderware.Curvy;
-using Game.BuildingSystem;
 using Game.Utilities;
 using Game.Programming;
 using Game.Manufacturing;

@@ -7,7 +7,6 @@ using Game.Audio;
 using Game.StorageUnitFramework;
 using Game.Player;
 using FluffyUnderware.Curvy;
-using Game.BuildingSystem;
 using Game.Utilities;
 using Game.Programming;
 using Game.TimeManagement;

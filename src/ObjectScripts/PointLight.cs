@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using Photon.Pun;
 using Game.Utilities;
-using Game.Robberies;
-using Game.Persistence;
 using Game.Player;
 using Game.EntityFramework;
 using Game.Networking;

@@ -3,10 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Game.EntityFramework;
-using Game.Robot;
 using Game.Utilities;
 using Game.Interaction;
-using Game.CameraNamespace;
 using Game.Saving;
 
 using Photon.Pun;
@@ -62,7 +60,7 @@ namespace Game.ObjectScripts
 		{
 			// playerID is an ActorNumber sent by the requester, so the reply goes only to the
 			// client that asked.
-			Player playerObj = PhotonNetwork.CurrentRoom.GetPlayer(playerID);
+			Photon.Realtime.Player playerObj = PhotonNetwork.CurrentRoom.GetPlayer(playerID);
 			
 			pView.RPC("SetObjectData", playerObj, isArmed);
 		}

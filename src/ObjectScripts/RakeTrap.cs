@@ -2,14 +2,11 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Game.EntityFramework;
-using Game.Robot;
 using Game.Utilities;
 using Game.Interaction;
-using Game.CameraNamespace;
 using Photon.Pun;
 
 using Game.Saving;
-using Game.Items;
 using Game.Programming;
 using Game.Settings;
 

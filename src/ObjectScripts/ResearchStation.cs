@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Game.Creation;
 using Game.Effects;
 using Game.EntityFramework;
 using Game.Interaction;

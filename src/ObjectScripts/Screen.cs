@@ -2,10 +2,7 @@ using UnityEngine;
 using Game.Utilities;
 using Game.ColorTools;
 using Game.EntityFramework;
-using Game.AssetManagement;
 using Game.Programming;
-using Game.Localisation;
-using Game.Identifiers;
 using UnityEngine.UI;
 
 namespace Game.ObjectScripts

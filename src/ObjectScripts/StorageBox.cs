@@ -282,7 +282,7 @@ namespace Game.ObjectScripts
 
                         if (!foundAnExistingSlot)
                         {
-                            InventoryItem newInvItem = new InventoryItem(SU.storedObjectAssetPath, 1, false, SU.storedObjectDurability);
+                            InventoryItem newInvItem = new InventoryItem(SU.storedObjectAssetPath, 1, false, SU.storedObjectDurability, null);
 
                             //  else insert it into a new slot
                             for (int i = 0; i < storedItems.Length; i++)
@@ -304,7 +304,7 @@ namespace Game.ObjectScripts
                     }
                     else
                     {
-                        InventoryItem newInvItem = new InventoryItem(SU.storedObjectAssetPath, 1, false, SU.storedObjectDurability);
+                        InventoryItem newInvItem = new InventoryItem(SU.storedObjectAssetPath, 1, false, SU.storedObjectDurability, null);
 
                         //  else insert it into a new slot
                         for (int i = 0; i < storedItems.Length; i++)
@@ -354,7 +354,7 @@ namespace Game.ObjectScripts
 
                     if (!foundAnExistingSlot)
                     {
-                        InventoryItem newInvItem = new InventoryItem(assetPath, 1, false, durability);
+                        InventoryItem newInvItem = new InventoryItem(assetPath, 1, false, durability, null);
 
                         //  else insert it into a new slot
                         for (int i = 0; i < storedItems.Length; i++)
@@ -376,7 +376,7 @@ namespace Game.ObjectScripts
                 }
                 else
                 {
-                    InventoryItem newInvItem = new InventoryItem(assetPath, 1, false, durability);
+                    InventoryItem newInvItem = new InventoryItem(assetPath, 1, false, durability, null);
 
                     //  else insert it into a new slot
                     for (int i = 0; i < storedItems.Length; i++)
@@ -492,7 +492,7 @@ namespace Game.ObjectScripts
             }
             else
             {
-                Player plrToReplicateToRef = PhotonNetwork.CurrentRoom.GetPlayer(plrToReplicateTo);
+                Photon.Realtime.Player plrToReplicateToRef = PhotonNetwork.CurrentRoom.GetPlayer(plrToReplicateTo);
 
                 if (plrToReplicateToRef != null)
                 {
@@ -507,7 +507,7 @@ namespace Game.ObjectScripts
         [PunRPC]
         protected void PushStorageBoxData(int plrIndex)
         {
-            Player plr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
+            Photon.Realtime.Player plr = PhotonNetwork.CurrentRoom.GetPlayer(plrIndex);
 
             if (plr != null)
             {

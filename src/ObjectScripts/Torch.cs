@@ -4,18 +4,13 @@ using Photon.Pun;
 using Photon.Realtime;
 using Game.Utilities;
 using Game.Combat;
-using Game.Map;
 using Game.Networking;
 using Game.Settings;
 using Game.Player;
-using Game.Environment;
-using Game.Pickups;
 using Game.Saving;
 using Game.ObjectScripts;
 using Game.Interaction;
-using Game.CraftingFramework;
 using Game.Programming;
-using Game.GridFramework;
 using Game.EntityFramework;
 
 namespace Game.ObjectScripts

@@ -29,6 +29,8 @@ namespace Game.Player
 {
     public class PlayerControl : Singleton<PlayerControl>
     {
+        public enum ePlayerState { Idle, Walking, Sprinting, Jumping }
+
         [Header("References")]
 
         [SerializeField] protected PlayerCamera playerCamera;

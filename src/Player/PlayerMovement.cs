@@ -1,10 +1,8 @@
 using PlayerState = Game.Player.PlayerControl.ePlayerState;
 using System.Collections;
-using Game.Environment;
 using UnityEngine;
 using Game.Settings;
 using Game.Saving;
-using Game.Networking.Utils;
 using ExitGames.Client.Photon;
 using Game.Networking;
 using Photon.Pun;

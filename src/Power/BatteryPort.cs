@@ -5,7 +5,6 @@ using Game.StorageUnitFramework;
 using Game.Utilities;
 using Game.Audio;
 using Game.InventoryFramework;
-using Game.PlayerDataFramework;
 using Photon.Pun;
 using System.Collections.Generic;
 using UnityEngine;
@@ -254,7 +253,7 @@ namespace Game.Power
             if (slotCharge[slot] == FULL_CHARGE)
             {
                 // Take battery out
-                Singleton<Inventory>.Instance.AddItemToInventory("Components/Battery/Battery");
+                Singleton<Inventory>.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
                 RemoveBattery(slot);
                 Singleton<AudioManager>.Instance.PlayEffectSound(batteries[slot].transform.position, insertSound.name, 0.05f, Random.Range(1.3f, 1.4f), 1f, 25f, RpcTarget.All);
 

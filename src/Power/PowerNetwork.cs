@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Game.GroundSurface;
 using Photon.Pun;
 
 namespace Game.Power

@@ -7,7 +7,6 @@ using Game;
 using Game.Audio;
 using Game.EntityFramework;
 using Game.Interaction;
-using Game.Inputs;
 
 namespace Game.Power
 {

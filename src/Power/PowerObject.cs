@@ -8,7 +8,6 @@ using Game.Saving;
 using Game.InventoryFramework;
 using Game.Interaction;
 using Game.EntityFramework;
-using Game.Environment;
 
 namespace Game.Power
 {

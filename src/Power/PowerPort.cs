@@ -9,7 +9,6 @@ using Game.Audio;
 using Game.Saving;
 using Game.InventoryFramework;
 using Game.StorageUnitFramework;
-using Game.Police;
 using Game.Interaction;
 using Game.Utilities;
 using Game.EntityFramework;

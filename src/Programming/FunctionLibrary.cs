@@ -4,11 +4,8 @@ using TMPro;
 using Game.Player;
 using EPOOutline;
 using Game.Interaction;
-using Game.StaticObjects;
 using Game.GUIDSystem;
 using Game.Utilities;
-using Game.SaveSystem;
-using UIComputer;
 
 namespace Game.Programming
 {

@@ -3,8 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 using Game;
-using Game.Entities;
-using Game.Inventory;
 using Game.Saving;
 using Game.Interaction;
 using Game.EntityFramework;

@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using Game;
-using Game.Entities;
-using Game.Inventory;
 using Game.Saving;
 using Game.EntityFramework;
 using Game.Interaction;

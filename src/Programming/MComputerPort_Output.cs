@@ -1,4 +1,3 @@
-using Boxophobic.StyledGUI;
 using Game.EntityFramework;
 using Game.Interaction;
 using System;

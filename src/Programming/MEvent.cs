@@ -237,7 +237,7 @@ namespace Game.Programming
 			outputPoint.ioType = IOType.Execute;
 			outputPoint.owner_event = this;
 
-			intObj.outlineColor = ProgrammingVisuals.Instance.GetTypeColor(IOType.Execute);
+			intObj.outlineColor = ProgrammingVisuals.Instance.GetTypeColor(IOType.Execute, null);
 			intObj.onHovered.AddListener(delegate ()
 			{
 				Hovered();
@@ -291,7 +291,7 @@ namespace Game.Programming
 				outputPoint.ioType = IOType.Execute;
 
 				intObj = model.transform.Find("MiniPort").GetComponent<InteractableObject>();
-				intObj.outlineColor = ProgrammingVisuals.Instance.GetTypeColor(IOType.Execute);
+				intObj.outlineColor = ProgrammingVisuals.Instance.GetTypeColor(IOType.Execute, null);
 				intObj.onHovered.AddListener(delegate ()
 				{
 					Hovered();

@@ -7,11 +7,9 @@ using TMPro;
 using System.IO;
 using System;
 using Game.Utilities;
-using Game.Maps;
 using Game.UI;
 using UnityEngine.EventSystems;
 using Game;
-using Game.Utilities.SmartInput.BaseValues;
 
 namespace Game.Programming
 {

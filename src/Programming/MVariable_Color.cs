@@ -1,8 +1,6 @@
 using Game.EntityFramework;
 using Game.Saving;
-using Game.Types;
 using Game.Utilities;
-using Game.Utilities.SmartInput.BaseValues;
 using UnityEngine;
 
 namespace Game.Programming

@@ -4,14 +4,11 @@ using UnityEngine.UI;
 using Game;
 
 using Game.Utilities;
-using Game.Utilities.Extensions;
 
 using TMPro;
 
 using Game.Saving;
 
-using Game.BI;
-using Game.CustomEvents;
 
 using Photon.Pun;
 
@@ -36,7 +33,7 @@ namespace Game.Programming
         /// onValueChanged fires only when the stored value actually changes, but replication still
         /// runs whenever replicate is true, even if the value was unchanged.
         /// </summary>
-        public override void SetValue(bool newValue, bool replicate)
+        public override void SetValue(bool newValue, bool replicate = false)
         {
             bool _oldVal = value;
             value = newValue;

@@ -5,14 +5,11 @@ using UnityEngine.UI;
 using Game;
 
 using Game.Utilities;
-using Game.Utilities.Extensions;
 
 using TMPro;
 
 using Game.Saving;
 
-using Game.BI;
-using Game.CustomEvents;
 
 using Photon.Pun;
 

@@ -4,14 +4,11 @@ using UnityEngine.UI;
 using Game;
 
 using Game.Utilities;
-using Game.Utilities.Extensions;
 
 using TMPro;
 
 using Game.Saving;
 
-using Game.BI;
-using Game.CustomEvents;
 
 using Photon.Pun;
 
@@ -36,7 +33,7 @@ namespace Game.Programming
         /// onValueChanged fires only when the value differs. NaN never equals itself, so setting
         /// NaN fires every time.
         /// </summary>
-        public override void SetValue(double newValue, bool replicate)
+        public override void SetValue(double newValue, bool replicate = false)
         {
             double _oldVal = value;
             value = newValue;

@@ -4,14 +4,11 @@ using UnityEngine.UI;
 using Game;
 
 using Game.Utilities;
-using Game.Utilities.Extensions;
 
 using TMPro;
 
 using Game.Saving;
 
-using Game.BI;
-using Game.CustomEvents;
 
 using Photon.Pun;
 
@@ -30,7 +27,7 @@ namespace Game.Programming
             return value;
         }
 
-        public override void SetValue(float newValue, bool replicate)
+        public override void SetValue(float newValue, bool replicate = false)
         {
             // Clamp comes before the change check, e.g. setting 150 while at 100 stores 100 and
             // fires no change event.

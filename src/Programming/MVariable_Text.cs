@@ -18,7 +18,7 @@ namespace Game.Programming
         /// onValueChanged fires only when the string actually differs, but replication happens
         /// whenever replicate is true, even for an unchanged value.
         /// </summary>
-        public override void SetValue(string newValue, bool replicate)
+        public override void SetValue(string newValue, bool replicate = false)
         {
             string oldValue = value;
             value = newValue;

@@ -355,9 +355,9 @@ namespace Game.Programming
             shownInfo_ComputerPort = null;
             headerText.text = "Variable Info";
             nameText.text = var.pVariableName;
-            // parameterText is only switched off here. For a non-static variable it keeps whatever
+            // parameterText is only switched off here. For a parameter variable it keeps whatever
             // enabled state it already had.
-            if (var.mVariableType == VariableType.Static)
+            if (var.mVariableType == MVariableType.Independent)
             {
                 parameterText.enabled = false;
             }

@@ -15,6 +15,7 @@ using Game.ObjectScripts;
 using Game.Settings;
 using Game.Interaction;
 using Game.CreationFramework;
+using Screen = UnityEngine.Screen;
 
 namespace Game.Programming
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Game.UI;
-using StateMachineSystem;
 using Game.EntityFramework;
 using Game.Utilities;
 using Game.StorageUnitFramework;

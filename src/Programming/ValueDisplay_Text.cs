@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Game.UI;
 using System;
-using StateMachineSystem;
 using Game.EntityFramework;
 using Game.Utilities;
 using Game.StorageUnitFramework;

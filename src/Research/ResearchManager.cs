@@ -97,7 +97,7 @@ namespace Game.Research
         [PunRPC]
         protected void SendResearchDataToClient(int clientNumber)
         {
-            Player client = PhotonNetwork.CurrentRoom.GetPlayer(clientNumber);
+            Photon.Realtime.Player client = PhotonNetwork.CurrentRoom.GetPlayer(clientNumber);
 
             //Get a compatible state from self
             string activeResearchName = string.Empty;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Game.BotFramework;
 using Game.EntityFramework;
-using Game.GeneralUI;
 using Game.GUIDSystem;
 using Game.InventoryFramework;
 using Game.NaturalResources;

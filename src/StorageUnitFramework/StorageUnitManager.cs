@@ -455,7 +455,7 @@ namespace Game.StorageUnitFramework
 
         public void CreateStorageUnit_Targeted(string assetPath, float durability, Vector3 pos, Quaternion rot, Vector3 velocity, Vector3 angularVelocity, bool enableDespawning, string GUID, int playerNumber)
         {
-            Player player = PhotonNetwork.CurrentRoom.GetPlayer(playerNumber);
+            Photon.Realtime.Player player = PhotonNetwork.CurrentRoom.GetPlayer(playerNumber);
 
             if(player != null)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Steamworks;
-using UnityEngine.Networking;
 using Game.Networking;
 using Game.Settings;
 using Game.Saving;

@@ -439,7 +439,7 @@ namespace Game.UI
 
                 // The ghost icon is created whenever the fuel slot holds an item record, even with
                 // zero amount.
-                inventory.pFuelSlot.storedItem.CreateGhostUI(fuelSlot);
+                ((MachineInventoryItem)inventory.pFuelSlot.storedItem).CreateGhostUI(fuelSlot);
             }
         }
 

@@ -227,7 +227,7 @@ namespace Game.Welding
         [PunRPC]
         protected void PushWeldGroupData(int playerActorNumber)
         {
-            Player player = PhotonNetwork.CurrentRoom.GetPlayer(playerActorNumber);
+            Photon.Realtime.Player player = PhotonNetwork.CurrentRoom.GetPlayer(playerActorNumber);
             if (player != null)
             {
                 pView.RPC("SetWeldGroupData", player, rb.mass, rb.centerOfMass, rb.isKinematic);

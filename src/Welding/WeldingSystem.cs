@@ -386,7 +386,7 @@ namespace Game.Welding
         protected IEnumerator ReplicateWeldsToPlayer_Process(int playerID)
         {
             //send all client-created and game-created objects (placeable structures)
-            Player plr = PhotonNetwork.CurrentRoom.GetPlayer(playerID);
+            Photon.Realtime.Player plr = PhotonNetwork.CurrentRoom.GetPlayer(playerID);
             int repsThisFrame = 0;
             if (plr != null)
             {
