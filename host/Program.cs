@@ -1,5 +1,11 @@
-// The start: plays Unity's part (scene builders, player loop, input) for the game's scripts.
+// The start: plays Unity's part for the game's scripts. It builds the scenes the code loads, runs the player loop
+// and feeds one frame's input a line (from standard input or --input FILE), printing the game's log.
+using System;
+using System.IO;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -7,8 +13,88 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            EngineLoop.Initialize(args.Length > 0 ? args[0] : System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamedata"));
-            return 0;
+            string dataPath = args.Length > 0 && !args[0].StartsWith("-") ? args[0] : Path.Combine(Path.GetTempPath(), "gamedata");
+            int inputAt = Array.IndexOf(args, "--input");
+            TextReader input = inputAt >= 0 && inputAt + 1 < args.Length ? new StreamReader(args[inputAt + 1]) : Console.In;
+            EngineLoop.Initialize(dataPath);
+            Scenes.Register();
+            SceneManager.LoadScene("Menu");
+            string line;
+            while (!EngineLoop.QuitRequested && (line = input.ReadLine()) != null)
+            {
+                Apply(line);
+            }
+            return EngineLoop.Exceptions.Count == 0 ? 0 : 1;
+        }
+
+        // One line: `key E`, `hold W 30`, `mouse 0`, `look 15 -5`, `click Name`, `type Name text`, `wait 120`.
+        public static void Apply(string line)
+        {
+            string[] p = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (p.Length == 0 || p[0].StartsWith("#"))
+            {
+                return;
+            }
+            switch (p[0])
+            {
+                case "key":
+                case "hold":
+                    KeyCode key = Enum.Parse<KeyCode>(p[1], true);
+                    Input.SetKey(key, true);
+                    Frames(p.Length > 2 ? int.Parse(p[2]) : 1);
+                    Input.SetKey(key, false);
+                    break;
+                case "mouse":
+                    Input.SetMouseButton(int.Parse(p[1]), true);
+                    Frames(1);
+                    Input.SetMouseButton(int.Parse(p[1]), false);
+                    break;
+                case "look":
+                    Input.SetAxis("Mouse X", float.Parse(p[1]));
+                    Input.SetAxis("Mouse Y", float.Parse(p[2]));
+                    break;
+                case "click":
+                    Find(p[1])?.GetComponent<Button>()?.onClick.Invoke();
+                    break;
+                case "type":
+                    GameObject field = Find(p[1]);
+                    string text = p.Length > 2 ? p[2] : "";
+                    if (field?.GetComponent<InputField>() != null)
+                    {
+                        field.GetComponent<InputField>().text = text;
+                    }
+                    else if (field?.GetComponent<TMPro.TMP_InputField>() != null)
+                    {
+                        field.GetComponent<TMPro.TMP_InputField>().text = text;
+                    }
+                    break;
+                case "wait":
+                    Frames(int.Parse(p[1]));
+                    return;
+                default:
+                    Debug.LogWarning("Unknown input: " + line);
+                    return;
+            }
+            Frames(1);
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count && !EngineLoop.QuitRequested; i++)
+            {
+                EngineLoop.RunFrame();
+                Steamworks.SteamAPI.RunCallbacks();
+            }
+        }
+
+        private static GameObject Find(string name)
+        {
+            GameObject go = GameObject.Find(name);
+            if (go == null)
+            {
+                Debug.LogWarning("No object named " + name);
+            }
+            return go;
         }
     }
 }
