@@ -34,8 +34,13 @@ using UnityEngine.UI;
 
 namespace Host
 {
-    public static class Scenes
+    public static partial class Scenes
     {
+        // World objects, one builder a part of the world, each in its own file beside this one.
+        static partial void AddNature(List<GameObject> roots);
+        static partial void AddRobots(List<GameObject> roots);
+        static partial void AddMachines(List<GameObject> roots);
+
         public static void Register()
         {
             SceneManager.RegisterSceneBuilder("Menu", BuildMenu);
@@ -108,6 +113,9 @@ namespace Host
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
             roots.Add(ground);
+            AddNature(roots);
+            AddRobots(roots);
+            AddMachines(roots);
             Wiring.Fill(roots);
         }
 
