@@ -27,7 +27,8 @@ namespace Host
             return EngineLoop.Exceptions.Count == 0 ? 0 : 1;
         }
 
-        // One line: `key E`, `hold W 30`, `mouse 0`, `look 15 -5`, `click Name`, `type Name text`, `wait 120`.
+        // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5`, `click Name`, `type Name text`, `set Name 2.5` (a slider's
+        // value or a toggle's true/false), `wait 120`. A name may be a path from a root object (`NewGameMenu/speedSlider`).
         public static void Apply(string line)
         {
             string[] p = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -39,10 +40,10 @@ namespace Host
             {
                 case "key":
                 case "hold":
-                    KeyCode key = Enum.Parse<KeyCode>(p[1], true);
-                    Input.SetKey(key, true);
+                    KeyCode[] keys = Array.ConvertAll(p[1].Split('+'), k => Enum.Parse<KeyCode>(k, true));
+                    Array.ForEach(keys, k => Input.SetKey(k, true));
                     Frames(p.Length > 2 ? int.Parse(p[2]) : 1);
-                    Input.SetKey(key, false);
+                    Array.ForEach(keys, k => Input.SetKey(k, false));
                     break;
                 case "mouse":
                     Input.SetMouseButton(int.Parse(p[1]), true);
@@ -66,6 +67,17 @@ namespace Host
                     else if (field?.GetComponent<TMPro.TMP_InputField>() != null)
                     {
                         field.GetComponent<TMPro.TMP_InputField>().text = text;
+                    }
+                    break;
+                case "set":
+                    GameObject control = Find(p[1]);
+                    if (control?.GetComponent<Slider>() != null)
+                    {
+                        control.GetComponent<Slider>().value = float.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture);
+                    }
+                    else if (control?.GetComponent<Toggle>() != null)
+                    {
+                        control.GetComponent<Toggle>().isOn = bool.Parse(p[2]);
                     }
                     break;
                 case "wait":

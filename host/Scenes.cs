@@ -1,6 +1,8 @@
 // The start's scene builders: what Unity's scene files would hold, made in code from the game's own classes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Game;
 using Game.Audio;
 using Game.BotFramework;
@@ -28,6 +30,7 @@ using Game.Welding;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -65,9 +68,31 @@ namespace Host
             };
         }
 
+        // The clips the audio managers hold (blank placeholders named as the code asks for them).
+        private static void AudioData(List<GameObject> roots)
+        {
+            Func<string, AudioClip> clip = name => Resources.Load<AudioClip>("Audio/" + name);
+            AudioManager audio = roots.Find(r => r.name == "AudioManager").GetComponent<AudioManager>();
+            List<AudioClip> library = new List<AudioClip>();
+            foreach (string name in new[] { "Bayonet_Stab_09", "Golf_Swing_Whoosh_04", "Gun_Bullet_Silencer_Single_01", "Handgun_With_Silencer_Single_Shot_02",
+                "Metal_Pipe_05", "diglift", "digstart", "glossy_click_10", "tree_fall", "tree_impact", "wood_snap_large_01",
+                "metal_heavy_1", "metal_heavy_2", "metal_heavy_3", "metal_light_1", "metal_light_2", "metal_light_3",
+                "wood_heavy_1", "wood_heavy_2", "wood_light_1", "wood_light_2", "wood_light_3",
+                "PunchWhoosh", "MetalImpact", "WoodImpact", "OreImpact", "GlassImpact" })
+            {
+                library.Add(clip(name));
+            }
+            Wiring.Set(audio, "effectsLibrary", library);
+            foreach (string kind in new[] { "metal", "wood", "concrete" })
+            {
+                Wiring.Set(audio, kind + "Impacts", new[] { clip(kind + "_impact_1"), clip(kind + "_impact_2"), clip(kind + "_impact_3") });
+            }
+        }
+
         public static void BuildMenu()
         {
             List<GameObject> roots = Common();
+            AudioData(roots);
             GameObject menu = Wiring.Make("MainMenu", null, typeof(MainMenu));
             roots.Add(menu);
             roots.Add(Wiring.Make("NewGameMenu", null, typeof(NewGameMenu), typeof(DifficultySettingsScreen)));
@@ -77,11 +102,114 @@ namespace Host
             roots.Add(Wiring.Make("PlayerColorSelector", null, typeof(PlayerColorSelector)));
             roots.Add(Wiring.Make("MainMenuFadeIn", null, typeof(MainMenuFadeIn)));
             MainMenu main = menu.GetComponent<MainMenu>();
-            Button("NewGameButton", menu.transform, main.NewGameClicked);
-            Button("LoadGameButton", menu.transform, main.LoadGameClicked);
-            Button("OptionsButton", menu.transform, main.OptionsClicked);
-            Button("QuitButton", menu.transform, main.QuitClicked);
+            MenuEntry(main, "newGameRect", "NewGameButton");
+            MenuEntry(main, "loadGameRect", "LoadGameButton");
+            MenuEntry(main, "optionsRect", "OptionsButton");
+            MenuEntry(main, "quitRect", "QuitButton");
+            GameObject cam = Wiring.Make("MenuCamera", menu.transform, typeof(Camera), typeof(PostProcessLayer));
+            cam.tag = "MainCamera";
+            Wiring.Set(main, "cam", cam.transform);
+            Lobby lobby = roots.Find(r => r.name == "Lobby").GetComponent<Lobby>();
+            List<RectTransform> slots = new List<RectTransform>();
+            for (int i = 0; i < Lobby.maxPlayers; i++)
+            {
+                GameObject slot = Wiring.Ui(lobby.transform, "PlayerSlot" + i);
+                Wiring.Ui(slot.transform, "Content/Icon", typeof(Image), typeof(TooltipElement));
+                Wiring.Ui(slot.transform, "Content/Icon/Image", typeof(RawImage));
+                Wiring.Ui(slot.transform, "Content/RemoveButton", typeof(Button));
+                slot.SetActive(false);
+                slots.Add(slot.GetComponent<RectTransform>());
+            }
+            Wiring.Set(lobby, "playerSlots", slots);
+            LoadGameMenu load = roots.Find(r => r.name == "LoadGameMenu").GetComponent<LoadGameMenu>();
+            GameObject confirm = Wiring.Ui(load.transform, "deleteConfirmDisplay");
+            Wiring.Ui(confirm.transform, "Background/Subtitle", typeof(Text));
+            Wiring.Set(load, "deleteConfirmDisplay", confirm.GetComponent<RectTransform>());
             Wiring.Fill(roots);
+            foreach (DifficultySettingsScreen screen in new[] { roots.Find(r => r.name == "NewGameMenu"), roots.Find(r => r.name == "LoadGameMenu") }.Select(r => r.GetComponent<DifficultySettingsScreen>()))
+            {
+                DifficultyRanges(screen);
+            }
+        }
+
+        // The difficulty sliders' ranges, as the menu's sliders are set up (the craft cost slider counts half steps).
+        private static void DifficultyRanges(DifficultySettingsScreen screen)
+        {
+            foreach (FieldInfo f in typeof(DifficultySettingsScreen).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(Slider)))
+            {
+                Slider slider = (Slider)f.GetValue(screen);
+                bool steps = f.Name == "maxWanderingEnemiesSlider" || f.Name == "craftCostSlider" || f.Name == "enemyWaveFrequencySlider";
+                Wiring.Set(slider, "m_MinValue", f.Name == "speedSlider" ? 0.5f : 0f);
+                Wiring.Set(slider, "m_MaxValue", f.Name == "maxWanderingEnemiesSlider" ? 64f : steps ? 4f : 5f);
+                Wiring.Set(slider, "m_WholeNumbers", steps);
+            }
+        }
+
+        // The in-game UI structure that the managers look up by child name (what the scene's canvases hold).
+        private static void WorldUi(List<GameObject> roots)
+        {
+            Func<string, Component> manager = name => roots.Find(r => r.name == name).GetComponents<Component>()[1];
+            HUDSystem hud = (HUDSystem)manager("HUDSystem");
+            foreach (string vital in new[] { "health", "coolant", "power", "stamina" })
+            {
+                GameObject container = Wiring.Ui(hud.transform, "Vitals/" + vital + "Container");
+                Wiring.Ui(container.transform, "Slider/Background", typeof(Image));
+                Wiring.Ui(container.transform, "Slider/Fill Area/Fill", typeof(Image));
+                Wiring.Ui(container.transform, "Icon", typeof(Image));
+                Wiring.Ui(container.transform, "Name", typeof(Text));
+                Wiring.Ui(container.transform, "Critical", typeof(Image)).SetActive(false);
+                Wiring.Set(hud, vital + "Container", container.transform);
+                Wiring.Set(hud, vital + "Slider", Wiring.Ui(container.transform, "Slider", typeof(Slider)).GetComponent<Slider>());
+            }
+            Wiring.Set(hud, "vitalsContainer", hud.transform.Find("Vitals").GetComponent<RectTransform>());
+            Component crafting = manager("CraftingMenu");
+            List<RectTransform> slots = new List<RectTransform>();
+            for (int i = 0; i < 8; i++)
+            {
+                GameObject slot = Wiring.Ui(crafting.transform, "detailPanel_RequirementsContainer/Requirement" + i);
+                Wiring.Ui(slot.transform, "Icon", typeof(Image));
+                Wiring.Ui(slot.transform, "Text", typeof(Text));
+                slots.Add(slot.GetComponent<RectTransform>());
+            }
+            Wiring.Set(crafting, "requirementSlots", slots);
+            Wiring.Set(crafting, "detailPanel_RequirementsContainer", crafting.transform.Find("detailPanel_RequirementsContainer").GetComponent<RectTransform>());
+            for (int i = 0; i < 6; i++)
+            {
+                GameObject row = Wiring.Ui(crafting.transform, "detailPanel_AttributesContainer/Attribute" + i);
+                Wiring.Ui(row.transform, "Icon", typeof(Image));
+                Wiring.Ui(row.transform, "Text", typeof(TMPro.TextMeshProUGUI));
+            }
+            Wiring.Set(manager("MusicManager"), "tracks", new List<AudioClip> { Resources.Load<AudioClip>("Audio/Music/Track1"), Resources.Load<AudioClip>("Audio/Music/Track2"), Resources.Load<AudioClip>("Audio/Music/Track3") });
+            Component effects = manager("EffectsManager");
+            foreach (string effect in new[] { "sparksPrefab", "ironImpactEffects", "copperImpactEffects", "lithiumImpactEffects", "woodImpactEffects", "sandImpactEffects",
+                "coalImpactEffects", "robotZapEffect", "fireTrailEffect", "largeImpactEffect", "levelUpEffect" })
+            {
+                // The effect prefabs: particle systems that play where they are made.
+                Wiring.Set(effects, effect, Wiring.Make(effect, effects.transform, typeof(ParticleSystem)));
+            }
+            Wiring.Set(crafting, "detailPanel_AttributesContainer", crafting.transform.Find("detailPanel_AttributesContainer").GetComponent<RectTransform>());
+        }
+
+        // A part of the world that fails to build is reported and left out; the rest of the scene still loads.
+        private static void Part(Action add)
+        {
+            try
+            {
+                add();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // A main menu entry: a button the menu slides and fills on hover (Text/Fill).
+        private static void MenuEntry(MainMenu main, string field, string name)
+        {
+            GameObject go = Wiring.Ui(main.transform, name, typeof(Button), typeof(EventTrigger));
+            Wiring.Ui(go.transform, "Text", typeof(Text));
+            Wiring.Ui(go.transform, "Text/Fill", typeof(Image));
+            Wiring.Set(main, field, go.GetComponent<RectTransform>());
         }
 
         public static void BuildWorld()
@@ -95,35 +223,40 @@ namespace Host
                 typeof(OptionsMenu), typeof(Inventory), typeof(StorageScreen), typeof(ObjectManager), typeof(GUIDManager),
                 typeof(RobotsManager), typeof(NaturalResourceManager), typeof(StorageUnitManager), typeof(PowerManager),
                 typeof(WeldingSystem), typeof(LinkManager), typeof(BuildingSystem), typeof(ProgrammingManager),
-                typeof(ProgrammingVisuals), typeof(ProgrammingInfoDisplay), typeof(InteractionManager), typeof(EffectsManager),
+                typeof(ProgrammingVisuals), typeof(ProgrammingInfoDisplay), typeof(EffectsManager),
                 typeof(MusicManager), typeof(TutorialSystem), typeof(FunctionLibrary), typeof(TooltipsManager),
                 typeof(ObjectHealthDisplay), typeof(ColorManager), typeof(ProgrammingScreenEffects), typeof(DetailMenu),
             };
             foreach (Type t in managers)
             {
-                roots.Add(Wiring.Make(t.Name, null, t, typeof(PhotonView)));
+                roots.Add(Wiring.Make(t.Name, null, typeof(RectTransform), t, typeof(PhotonView)));
             }
             roots.Add(new GameObject("PlayerContainer"));
             roots.Add(new GameObject("_Dynamic"));
             GameObject spawns = new GameObject("SpawnPointContainer");
-            Wiring.Make("SpawnPoint", spawns.transform).transform.position = new Vector3(0f, 1f, 0f);
+            for (int i = 0; i < 10; i++)
+            {
+                // A new save picks one of ten spawn locations at random.
+                Wiring.Make("SpawnPoint" + i, spawns.transform).transform.position = new Vector3(i * 20f - 90f, 1f, 0f);
+            }
             roots.Add(spawns);
             GameObject ground = new GameObject("Ground");
-            ground.layer = LayerMask.NameToLayer("Ground");
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
             roots.Add(ground);
-            AddNature(roots);
-            AddRobots(roots);
-            AddMachines(roots);
+            AudioData(roots);
+            WorldUi(roots);
+            Part(() => AddNature(roots));
+            Part(() => AddRobots(roots));
+            Part(() => AddMachines(roots));
+            Part(() => AddInventory(roots));
             Wiring.Fill(roots);
+            PauseMenu pause = roots.Find(r => r.name == "PauseMenu").GetComponent<PauseMenu>();
+            Wiring.OnClick((Button)Wiring.Get(pause, "saveAndQuitButton"), pause, "QuitButtonClicked");
+            Wiring.OnClick(Wiring.Ui(((RectTransform)Wiring.Get(pause, "menu")).transform, "ResumeButton", typeof(Button)).GetComponent<Button>(), pause, "ResumeButtonClicked");
+            DeathScreen death = roots.Find(r => r.name == "DeathScreen").GetComponent<DeathScreen>();
+            Wiring.OnClick((Button)Wiring.Get(death, "deathButton"), death, "RespawnButtonClicked");
         }
 
-        private static void Button(string name, Transform parent, UnityAction action)
-        {
-            GameObject go = Wiring.Make(name, parent);
-            go.AddComponent<RectTransform>();
-            go.AddComponent<Button>().onClick.AddListener(action);
-        }
     }
 }

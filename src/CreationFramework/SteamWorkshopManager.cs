@@ -128,7 +128,7 @@ namespace Game.CreationFramework
             }
 
             // If the item is a Creation...
-            if (File.Exists(Path.Combine(filePath, "info" + Singleton<SaveManager>.Instance.pSaveFileExtension))
+            if (File.Exists(Path.Combine(filePath, "creationinfo" + Singleton<SaveManager>.Instance.pSaveFileExtension))
                 && steamCreationFilePaths.Contains(filePath) == false)
             {
                 steamCreationFilePaths.Add(filePath);

@@ -731,9 +731,8 @@ namespace Game.Equipping {
             for (int i = 0; i < weldsToMaintain.Count; i++) {
                 if (weldsToMaintain[i].joint == null) { continue; }
                 // Kept joints get infinite break limits while parts are repositioned one at a
-                // time, since the intermediate poses would strain them. This assumes the
-                // dictionaries contain every kept weld. A kept weld whose joint is null is skipped
-                // here but read again below.
+                // time, since the intermediate poses would strain them. A kept weld whose joint is
+                // null is skipped here and when the limits are restored.
                 if (weldsToMaintain[i].joint.gameObject.GetComponent<OnJointBreakHandler>()) { weldsToMaintain[i].joint.gameObject.GetComponent<OnJointBreakHandler>().enabled = false; }
                 currentForces.Add(weldsToMaintain[i], weldsToMaintain[i].joint.breakForce);
                 currentTorques.Add(weldsToMaintain[i], weldsToMaintain[i].joint.breakTorque);
@@ -753,6 +752,7 @@ namespace Game.Equipping {
             }
 
             for (int i = 0; i < weldsToMaintain.Count; i++) {
+                if (weldsToMaintain[i].joint == null) { continue; }
                 weldsToMaintain[i].joint.breakForce = currentForces[weldsToMaintain[i]];
                 weldsToMaintain[i].joint.breakTorque = currentTorques[weldsToMaintain[i]];
             }

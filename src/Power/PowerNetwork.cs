@@ -333,16 +333,16 @@ namespace Game.Power
                 }
             }
 
-            for (int i = 0; i < staticConsumersLowPriority.Count; i++)
+            for (int i = 0; i < dynamicConsumersLowPriority.Count; i++)
             {
                 if (powerSupply <= 0f)
-                    staticConsumersLowPriority[i].SetProvidedPower(0f);
+                    dynamicConsumersLowPriority[i].SetProvidedPower(0f);
 
                 else
                 {
-                    float powerUsed = Mathf.Min(powerSupply, staticConsumersLowPriority[i].pConsumption);
+                    float powerUsed = Mathf.Min(powerSupply, dynamicConsumersLowPriority[i].pConsumption);
 
-                    staticConsumersLowPriority[i].SetProvidedPower(powerUsed);
+                    dynamicConsumersLowPriority[i].SetProvidedPower(powerUsed);
 
                     powerSupply -= powerUsed;
                 }

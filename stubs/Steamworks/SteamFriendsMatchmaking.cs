@@ -25,8 +25,10 @@ namespace Steamworks
 
         public static int GetMediumFriendAvatar(CSteamID steamIDFriend) => steamIDFriend == SteamUser.LocalId ? localAvatar : 0;
 
+        // The overlay is Steam's own window; here it is a line in the log.
         public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby)
         {
+            UnityEngine.Debug.Log("Steam overlay: invite dialog for lobby " + steamIDLobby.m_SteamID);
         }
 
         public static void ActivateGameOverlayToWebPage(string pchURL, EActivateGameOverlayToWebPageMode eMode = EActivateGameOverlayToWebPageMode.k_EActivateGameOverlayToWebPageMode_Default)

@@ -219,6 +219,10 @@ namespace UnityEngine
                 list.CopyTo(arr, 0);
                 return arr;
             }
+            if (t == typeof(LayerMask) && n is JsonValue)
+            {
+                return (LayerMask)Element(n).GetInt32();
+            }
             if (n is JsonArray numbers && t.IsValueType)
             {
                 if (t == typeof(Quaternion) && numbers.Count == 3)

@@ -146,6 +146,7 @@ namespace UnityEngine
             SceneManager.Reset();
             Input.Reset();
             Time.Reset();
+            FrameDelta = 1f / 60f;
             PlayerPrefs.Reset();
             Application.ClearQuitting();
             Cursor.visible = true;

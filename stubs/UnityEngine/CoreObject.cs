@@ -211,7 +211,15 @@ namespace UnityEngine
         public int layer
         {
             get { return layerIndex; }
-            set { layerIndex = value; }
+            set
+            {
+                if (value < 0 || value > 31)
+                {
+                    Debug.LogError("A game object can only be in one layer. The layer needs to be in the range [0...31]");
+                    return;
+                }
+                layerIndex = value;
+            }
         }
 
         public string tag

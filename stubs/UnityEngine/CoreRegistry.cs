@@ -262,7 +262,8 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
-                if (!mb.started && mb.enableCalled && !mb.destroyed)
+                // An object already marked for destruction (e.g. a duplicate singleton removed in Awake) never starts.
+                if (!mb.started && mb.enableCalled && !mb.destroyed && !pendingDestroy.Contains(mb) && !pendingDestroy.Contains(mb.gameObject))
                 {
                     mb.started = true;
                     Life.Start(mb);

@@ -7,7 +7,7 @@
 //     "components": [ { "type": "Full.Type.Name", "enabled": true, "fields": { "fieldName": value, ... } } ],
 //     "children": [ { ...same as above... } ] }
 // All keys are optional. "fields" also sets public properties of stand-in types (e.g. "text", "size", "anchoredPosition").
-// Field values: numbers, strings, bools, enums (by name or number), vectors/colours as arrays
+// Field values: numbers (a LayerMask too), strings, bools, enums (by name or number), vectors/colours as arrays
 // ([x,y,z], [r,g,b,a]) or objects ({"x":..}), lists/arrays as JSON arrays, nested [Serializable] objects as JSON objects.
 // UnityEngine.Object fields: {"ref": "Child/Sub"} (relative path from the prefab root, "" = root; the field's type picks
 // the GameObject, Transform or component; "type": "Full.Type.Name" picks a specific component), {"asset": "Objects/Foo"}

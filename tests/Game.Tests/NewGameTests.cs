@@ -1,17 +1,46 @@
 using System.IO;
+using Game.Saving;
 using Xunit;
 
 namespace Game.Tests
 {
+    // Job 1: a new game from the main menu, with difficulty settings chosen on the new game screen.
     public class NewGameTests : GameRun
     {
+        private string Saves => Path.Combine(dataPath, "GameSaves");
+
         [Fact]
-        public void NewGameWritesSaveAndSpawnsPlayer()
+        public void NewGameWithChosenDifficultyLoadsWorldWithThatDifficulty()
         {
-            StartNewGame("My World");
-            string folder = Path.Combine(dataPath, "GameSaves", "My World");
-            Assert.True(File.Exists(Path.Combine(folder, "saveinfo.txt")));
-            Assert.True(File.Exists(Path.Combine(folder, "gamesettings.txt")));
+            LoadMenu();
+            Input("click NewGameButton", "wait 60", "set NewGameMenu/vitalsDrainSlider 2.5", "set NewGameMenu/craftCostSlider 1",
+                "type saveNameInputField My World", "click createGameButton");
+            WaitFor(() => Player.PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded);
+
+            Assert.True(File.Exists(Path.Combine(Saves, "My World", "saveinfo.txt")));
+            GameDifficultySave written = UnityEngine.JsonUtility.FromJson<GameDifficultySave>(File.ReadAllText(Path.Combine(Saves, "My World", "gamesettings.txt")));
+            Assert.Equal(2.5f, written.vitalsDrainRate);
+            Assert.Equal(2.5f, GameManager.Instance.playerVitalityDrainRate_Multiplier);
+            Assert.Equal(0.5f, GameManager.Instance.itemCraftCost_Multiplier);
+        }
+
+        [Fact]
+        public void EmptySaveNameIsSavedAsNewSave()
+        {
+            LoadMenu();
+            Input("click NewGameButton", "wait 60", "type saveNameInputField ", "click createGameButton");
+            Assert.True(File.Exists(Path.Combine(Saves, "New Save", "saveinfo.txt")));
+        }
+
+        [Fact]
+        public void TakenSaveNameGetsNumberedFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(Saves, "Base"));
+            Directory.CreateDirectory(Path.Combine(Saves, "Base_1"));
+            LoadMenu();
+            Input("click NewGameButton", "wait 60", "type saveNameInputField Base", "click createGameButton");
+            Assert.True(File.Exists(Path.Combine(Saves, "Base_2", "saveinfo.txt")));
+            Assert.False(File.Exists(Path.Combine(Saves, "Base", "saveinfo.txt")));
         }
     }
 }

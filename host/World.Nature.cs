@@ -1,0 +1,75 @@
+// The world's natural resources (a tree, an ore patch, a crystal, a bush, a potato plant, sandy ground) in the natural
+// resource manager's containers, and the research screen's group boxes (what the scene file holds for them).
+using System.Collections.Generic;
+using Game.NaturalResources;
+using Game.UI;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public static partial class Scenes
+    {
+        private static readonly string[] ResearchGroupNames =
+        {
+            "Intermediate Weapons", "Advanced Weapons", "Intermediate Machines", "Power Control", "Solar Power",
+            "Advanced Electronics", "Item Movers", "Chemical Machines", "Petrol-Powered Machines I", "Petrol-Powered Machines II",
+            "Electric Machines I", "Electric Machines II", "Special Sensors", "Special Lights", "Intermediate Defenses",
+            "Advanced Defenses", "Epic Defenses", "Electricity Defenses", "Steel Building Materials", "Special Doors",
+            "Steel Beams", "Multi-level Building",
+        };
+
+        static partial void AddNature(List<GameObject> roots)
+        {
+            NaturalResourceManager manager = roots.Find(r => r.GetComponent<NaturalResourceManager>() != null).GetComponent<NaturalResourceManager>();
+            GameObject nature = new GameObject("NaturalResources");
+            roots.Add(nature);
+            Transform ores = Wiring.Make("Ores", nature.transform).transform;
+            Transform crops = Wiring.Make("Crops", nature.transform).transform;
+            Transform harvestables = Wiring.Make("Harvestables", nature.transform).transform;
+            Wiring.Set(manager, "naturalResourceContainer", ores);
+            Wiring.Set(manager, "agriculturalNaturalResourceContainer", crops);
+            Wiring.Set(manager, "harvestableResourceContainer", harvestables);
+
+            // One of each along a row north of the spawn points, each 1.5 units north of a standing point (x, 1, 30).
+            Place("World/Tree", "Tree_01", ores, new Vector3(10f, 0f, 31.5f)).transform.localScale = Vector3.one * 0.5f;
+            NaturalResource ore = Place("World/IronOre", "IronOre_01", ores, new Vector3(20f, 0f, 31.5f)).GetComponent<NaturalResource>();
+            ore.replicateNeighbours = true;
+            ore.neighbourResources.Add(Place("World/IronOre", "IronOre_02", ores, new Vector3(20f, 0f, 33f)).GetComponent<NaturalResource>());
+            Place("World/Crystal", "Crystal_01", ores, new Vector3(30f, 0f, 31.5f));
+            Place("World/Bush", "Bush_01", harvestables, new Vector3(40f, 0f, 31.5f));
+            Place("World/Potato", "Potato_01", crops, new Vector3(50f, 0f, 31.5f));
+            GameObject sand = Wiring.Make("SandyGround", nature.transform, typeof(TerrainCollider));
+            sand.transform.position = new Vector3(55f, 0.01f, 25f);
+            Wiring.Set(sand.GetComponent<TerrainCollider>(), "m_Size", new Vector3(10f, 0f, 10f));
+
+            // The research screen: its canvas with a raycaster, its panels and a box for each research group.
+            ResearchInterface research = roots.Find(r => r.GetComponent<ResearchInterface>() != null).GetComponent<ResearchInterface>();
+            GameObject canvas = Wiring.Make("canvas", research.transform, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+            canvas.GetComponent<Canvas>().enabled = false;
+            Wiring.Set(research, "canvas", canvas.GetComponent<Canvas>());
+            foreach (string panel in new[] { "detailMenu", "detailMenu_UnlocksContainer", "detailMenu_ClickToBegin", "detailMenu_Unlocked", "detailMenu_MissingPrereqs", "detailMenu_Researching", "researchIndicatorContainer", "researchIndicatorSpinner" })
+            {
+                Wiring.Set(research, panel, Wiring.Ui(canvas.transform, panel).GetComponent<RectTransform>());
+            }
+            List<RectTransform> boxes = (List<RectTransform>)Wiring.Get(research, "researchGroupBoxes");
+            foreach (string groupName in ResearchGroupNames)
+            {
+                GameObject box = Wiring.Make("Research_" + groupName.Replace(" ", "").Replace("-", ""), canvas.transform, typeof(RectTransform), typeof(Image), typeof(Button), typeof(ResearchGroupUIDesignator));
+                ResearchGroupUIDesignator designator = box.GetComponent<ResearchGroupUIDesignator>();
+                designator.linkedResearchGroupName = groupName;
+                box.GetComponent<Button>().onClick.AddListener(designator.Clicked);
+                Wiring.Make("Image", box.transform, typeof(RectTransform), typeof(Image));
+                Wiring.Make("Blocker", box.transform, typeof(RectTransform));
+                boxes.Add(box.GetComponent<RectTransform>());
+            }
+        }
+
+        private static GameObject Place(string prefab, string name, Transform container, Vector3 position)
+        {
+            GameObject go = Object.Instantiate(Resources.Load<GameObject>(prefab), position, Quaternion.identity, container);
+            go.name = name;
+            return go;
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using Game.Manufacturing;
+using Game.NaturalResources;
+using Game.ObjectScripts;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class ExtractorTests : MachineRun
+    {
+        private const string Autominer = "Objects/Coal/Autominer/CoalAutominer";
+
+        private NaturalResource Ore(string name)
+        {
+            return GameObject.Find("NaturalResources/Ores/" + name).GetComponent<NaturalResource>();
+        }
+
+        [Fact]
+        public void AutominerDrillsOreFromThePatchBeneathIt()
+        {
+            StartFastWorld();
+            NaturalResource patch = Ore("IronOre_01");
+            NaturalResource neighbour = patch.neighbourResources[0];
+            int full = patch.amount;
+            NewAutominer miner = Place<NewAutominer>(Autominer, patch.transform.position);
+            ObjectInventory inv = miner.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            Interact(miner, "UCP/Switch");
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 300);
+            Assert.Equal("Components/IronOre/IronOre", inv.pOutputSlots[0].storedItem.objectAssetPath);
+            // Each cycle takes from the fullest of the patch and its neighbours.
+            Assert.Equal(full - 1, patch.amount);
+            Assert.Equal(full - 1, neighbour.amount);
+            NoExceptions();
+        }
+    
+        // Away from any deposit a cycle still burns its fuel but yields nothing and says so on the screen.
+        [Fact]
+        public void AutominerAwayFromOreReportsNoResource()
+        {
+            StartFastWorld();
+            NewAutominer miner = Place<NewAutominer>(Autominer, new Vector3(-10f, 0f, -10f));
+            ObjectInventory inv = miner.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            Interact(miner, "UCP/Switch");
+            Frames(140);
+            Assert.Equal(0, Amount(inv.pOutputSlots[0]));
+            Assert.Equal(0, inv.GetFuelItemCount());
+            Text error = miner.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            Assert.True(error.enabled);
+            Assert.Equal("NO MINEABLE RESOURCE DETECTED", error.text);
+            NoExceptions();
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using System.Linq;
+using Game.Audio;
+using Game.Effects;
+using Game.InventoryFramework;
+using Game.Player;
+using Game.Settings;
+using Game.TimeManagement;
+using Game.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    // Jobs 28 (sound, music, effects) and 29 (HUD, tooltips, pop-ups, loading screen, tutorial).
+    public class HudTests : GameRun
+    {
+        private static AudioSource[] Playing(string clipName)
+        {
+            return Object.FindObjectsOfType<AudioSource>().Where(s => s.clip != null && s.clip.name == clipName && s.isPlaying).ToArray();
+        }
+
+        private void StartBooted()
+        {
+            StartNewGame();
+            PlayerControl.Instance.transform.position = new Vector3(0f, 1f, -600f);
+            EngineLoop.FrameDelta = 0.1f;
+            WaitFor(() => !LoadingScreen.Instance.loadingScreenShown && LoadingScreen.Instance.timeSinceLoadingDone > 3f && !DeathScreen.Instance.bootScreenActive, 200);
+            EngineLoop.FrameDelta = 1f / 60f;
+        }
+
+        [Fact]
+        public void SoundsMusicAndEffectsAreAskedForAtTheirMoments()
+        {
+            StartBooted();
+            Input("key Space");
+            Assert.True(PlayerControl.Instance.transform.Find("Audio/Jump").GetComponent<AudioSource>().isPlaying);
+
+            PlayerHealth.Instance.ChangeHealth(-80f);
+            Assert.Single(Playing("SystemCritical"));
+
+            EffectsManager.Instance.CreateSparks(Vector3.zero, Vector3.up);
+            Assert.NotNull(GameObject.Find("sparksPrefab(Clone)"));
+
+            Host.Wiring.Set(MusicManager.Instance, "playChance", 1f);
+            TimeManager.Instance.SetTime(759);
+            EngineLoop.FrameDelta = 0.1f;
+            Frames(16);
+            Assert.True(MusicManager.Instance.isPlaying);
+        }
+
+        [Fact]
+        public void MusicStartsOnlyAtEightOrEighteenAndNeverOverATrack()
+        {
+            StartNewGame();
+            Host.Wiring.Set(MusicManager.Instance, "playChance", 1f);
+            TimeManager.Instance.SetTime(859);
+            MusicManager.Instance.HourPassed();
+            TimeManager.Instance.SetTime(900);
+            MusicManager.Instance.HourPassed();
+            Assert.False(MusicManager.Instance.isPlaying);
+            TimeManager.Instance.SetTime(1800);
+            MusicManager.Instance.HourPassed();
+            Assert.True(MusicManager.Instance.isPlaying);
+            AudioSource music = Object.FindObjectsOfType<AudioSource>().Single(s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("Track"));
+            AudioClip first = music.clip;
+            MusicManager.Instance.HourPassed();
+            Assert.Same(first, music.clip);
+            MusicManager.Instance.StopTrack();
+            Assert.False(MusicManager.Instance.isPlaying);
+        }
+
+        [Fact]
+        public void ImpactSoundsFollowTheEffectsVolumeAndUnknownKindsPlayNothing()
+        {
+            StartNewGame();
+            AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Metal, 0.4f, 1f);
+            AudioSource metal = GameObject.Find("Metal").GetComponent<AudioSource>();
+            Assert.True(metal.isPlaying);
+            Assert.Equal(0.4f * SettingsManager.Instance.effectsVolume / 100f, metal.volume, 4);
+            AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Concrete, 0.4f, 1f);
+            Assert.Null(GameObject.Find("Concrete")?.GetComponent<AudioSource>()?.clip);
+        }
+
+        [Fact]
+        public void NewGameShowsLoadingScreenThenHudAndTutorialStages()
+        {
+            LoadMenu();
+            Input("click NewGameButton", "wait 60", "type saveNameInputField Hud", "click createGameButton");
+            Assert.True(LoadingScreen.Instance.loadingScreenShown);
+            WaitFor(() => PlayerControl.InstanceExists && Saving.SaveManager.Instance.gameLoaded);
+            WaitFor(() => !LoadingScreen.Instance.loadingScreenShown);
+
+            Assert.Equal(1f, HUDSystem.Instance.healthSlider.value);
+            Assert.Equal(0, TutorialSystem.Instance.pCurrentStage);
+            Text tutorial = GameObject.Find("TutorialSystem/mainText").GetComponent<Text>();
+            Assert.StartsWith("Welcome", tutorial.text);
+            EngineLoop.FrameDelta = 0.5f;
+            Frames(42);
+            Assert.Equal(1, TutorialSystem.Instance.pCurrentStage);
+            Assert.Contains("keys to move", tutorial.text);
+            Frames(17);
+            Assert.Equal(2, TutorialSystem.Instance.pCurrentStage);
+            Assert.Contains("tree", tutorial.text);
+
+            InfoPopup.Instance.Show("Saved");
+            Assert.Equal("Saved", GameObject.Find("InfoPopup/mainText").GetComponent<Text>().text);
+            Assert.True(GameObject.Find("InfoPopup/container").activeSelf);
+        }
+
+        [Fact]
+        public void CriticalMarkersShowWhenAVitalRunsOut()
+        {
+            StartBooted();
+            Transform vitals = HUDSystem.Instance.vitalsContainer;
+            Assert.False(vitals.Find("healthContainer/Critical").gameObject.activeSelf);
+            PlayerHealth.Instance.ChangeHealth(-75f);
+            Frames(1);
+            Assert.True(vitals.Find("healthContainer/Critical").gameObject.activeSelf);
+            Assert.Equal(0.25f, HUDSystem.Instance.healthSlider.value, 3);
+            PlayerHealth.Instance.ChangePower(-100f);
+            Frames(1);
+            Assert.True(vitals.Find("powerContainer/Critical").gameObject.activeSelf);
+            Assert.False(vitals.Find("coolantContainer/Critical").gameObject.activeSelf);
+        }
+    }
+}

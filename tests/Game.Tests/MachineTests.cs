@@ -1,0 +1,121 @@
+using System.Linq;
+using Game.EntityFramework;
+using Game.Interaction;
+using Game.Manufacturing;
+using Game.ObjectScripts;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    // Helpers of the machine, extractor and programming tests: a settled world at four times speed, placing and using machines.
+    public abstract class MachineRun : GameRun
+    {
+        // Places a machine as the building system does (ObjectManager.CreateNonFunctionalObject) and lets it start.
+        internal static T Place<T>(string path, Vector3 position) where T : PlaceableObject
+        {
+            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(path);
+            placed.transform.position = position;
+            Frames(2);
+            return (T)placed;
+        }
+
+        internal static void Interact(Component owner, string child)
+        {
+            owner.transform.Find(child).GetComponent<InteractableObject>().StartInteract();
+            Frames(1);
+        }
+
+        internal static int Amount(ObjectInventoryItemSlot slot)
+        {
+            return slot.storedItem == null ? 0 : slot.storedItem.amount;
+        }
+
+        // A new world, settled (the load's last steps reset the time scale), running at four times speed.
+        protected void StartFastWorld()
+        {
+            StartNewGame();
+            Frames(60);
+            EngineLoop.Exceptions.Clear();
+            Time.timeScale = 4f;
+        }
+
+        internal static void NoExceptions()
+        {
+            Assert.True(EngineLoop.Exceptions.Count == 0, string.Join("\n", EngineLoop.Exceptions.Select(e => e.ToString())));
+        }
+    }
+
+    public class MachineTests : MachineRun
+    {
+        private const string Furnace = "Objects/Coal/Furnace/CoalFurnace";
+        private const string IronOre = "Components/IronOre/IronOre";
+        private const string SteelIngot = "Components/SteelIngot/SteelIngot";
+
+        [Fact]
+        public void FurnaceSmeltsOreIntoIngotsBurningCoal()
+        {
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            inv.InsertItem(IronOre, 2);
+            inv.InsertFuel(1);
+            Interact(furnace, "UCP/Switch");
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
+            Assert.Equal(SteelIngot, inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(0, Amount(inv.pInputSlots[0]));
+            Assert.Equal(0, inv.GetFuelItemCount());
+            Assert.Equal(50f, inv.activeFuelRemaining);
+            NoExceptions();
+        }
+
+        // One coal burns for four smelts (25 fuel each); then the furnace reports no fuel and leaves the rest.
+        [Fact]
+        public void FurnaceStopsWhenItsCoalIsBurntAndShowsNoCoal()
+        {
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            Interact(furnace, "UCP/Switch");
+            inv.InsertItem(IronOre, 6);
+            Frames(30);
+            Assert.Equal(6, Amount(inv.pInputSlots[0]));
+            inv.InsertFuel(1);
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 4, 400);
+            Frames(120);
+            Assert.Equal(4, Amount(inv.pOutputSlots[0]));
+            Assert.Equal(2, Amount(inv.pInputSlots[0]));
+            Assert.True(furnace.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
+            Assert.Equal(UniversalLight.Color.Red, furnace.GetComponentInChildren<UniversalLight>().color);
+            NoExceptions();
+        }
+
+        // An item with no smelted product is refused on the screen and kept; so is one whose product can't go out.
+        [Fact]
+        public void FurnaceRefusesUnsmeltableItemsAndAFullOutput()
+        {
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            Text error = furnace.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            inv.InsertFuel(2);
+            Interact(furnace, "UCP/Switch");
+            inv.InsertItem("Components/Wood/Wood", 1);
+            Frames(30);
+            Assert.Equal("ITEM IS NOT SMELTABLE", error.text);
+            Assert.True(error.enabled);
+            Assert.Equal(1, Amount(inv.pInputSlots[0]));
+
+            inv.RemoveAmountOfItem("Components/Wood/Wood", 1);
+            inv.InsertItem(IronOre, 1);
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            inv.InsertItem("Components/Sand/Sand", 1);
+            Frames(30);
+            Assert.Equal("OUTPUT FULL", error.text);
+            Assert.Equal(1, Amount(inv.pInputSlots[0]));
+            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+            NoExceptions();
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Text;
+using Game.Networking;
+using Game.UI;
+using Photon.Pun;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class MultiplayerTests : GameRun
+    {
+        private static readonly CSteamID Me = SteamUser.GetSteamID();
+
+        // Runs the actions with the game's log kept, and returns the log.
+        private static string Log(Action run)
+        {
+            TextWriter was = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Console.SetOut(was);
+            }
+            return log.ToString();
+        }
+
+        private static string LobbyMessage(ulong lobby, int index)
+        {
+            byte[] bytes = new byte[128];
+            int size = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), index, out CSteamID _, bytes, bytes.Length, out EChatEntryType _);
+            return Encoding.ASCII.GetString(bytes, 0, size);
+        }
+
+        private static void Send(ulong lobby, string message)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(message);
+            SteamMatchmaking.SendLobbyChatMsg(new CSteamID(lobby), bytes, bytes.Length);
+        }
+
+        private static ulong InviteFromMenu()
+        {
+            Lobby.Instance.InviteButtonPressed();
+            Frames(5);
+            return Lobby.Instance.pCurrent_lobbyID;
+        }
+
+        [Fact]
+        public void HostInvitesFromMenuAndTakesLobbyIntoItsNewGameRoom()
+        {
+            LoadMenu();
+            ulong lobby = 0;
+            string log = Log(() => lobby = InviteFromMenu());
+            Assert.NotEqual(0UL, lobby);
+            Assert.Equal(Me.ToString(), SteamMatchmaking.GetLobbyData(new CSteamID(lobby), "owner"));
+            Assert.Contains("Steam overlay: invite dialog for lobby " + lobby, log);
+            Assert.True(PhotonNetwork.IsConnectedAndReady);
+
+            Input("click NewGameButton", "wait 60", "type saveNameInputField Hosted", "click createGameButton");
+            WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded);
+            Frames(90);
+            Assert.True(PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode);
+            Assert.Equal("showloadscreen", LobbyMessage(lobby, 0));
+            Assert.Equal("joinroom:" + PhotonNetwork.CloudRegion + ":" + PhotonNetwork.CurrentRoom.Name, LobbyMessage(lobby, 1));
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
+        }
+
+        [Fact]
+        public void OwnersJoinRoomMessageSendsMemberToThatRegionAndRoom()
+        {
+            LoadMenu();
+            ulong lobby = InviteFromMenu();
+            Send(lobby, "joinroom:eu:HostRoom");
+            Frames(10);
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
+            Assert.Equal("eu", PhotonNetwork.CloudRegion);
+            // One player alone: no host serves that room, so the join fails and says why.
+            Assert.Contains("Game does not exist", InfoPopup.Instance.GetComponentInChildren<UnityEngine.UI.Text>().text);
+        }
+
+        [Fact]
+        public void KickFromOwnerRemovesOnlyTheNamedMember()
+        {
+            LoadMenu();
+            ulong lobby = InviteFromMenu();
+            Send(lobby, "kickplayer:" + (Me.m_SteamID + 1));
+            Frames(5);
+            Assert.Equal(lobby, Lobby.Instance.pCurrent_lobbyID);
+
+            Lobby.Instance.KickButtonPressed(GameObject.Find("PlayerSlot0").GetComponent<RectTransform>());
+            Frames(5);
+            Assert.Equal(0UL, Lobby.Instance.pCurrent_lobbyID);
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
+            Assert.False(PhotonNetwork.IsConnected);
+        }
+    }
+}

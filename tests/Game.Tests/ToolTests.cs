@@ -1,0 +1,154 @@
+using Game.BotFramework;
+using Game.Equipping;
+using Game.EntityFramework;
+using Game.InventoryFramework;
+using Game.Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    // A new world with the player standing in it, and the game's own ways of putting things before him.
+    public abstract class CombatRun : GameRun
+    {
+        protected CombatRun()
+        {
+            StartNewGame("Combat");
+            Frames(5);
+        }
+
+        protected static Vector3 Ahead(float distance, float drop = 0f)
+        {
+            Transform cam = PlayerCamera.Instance.transform;
+            return cam.position + cam.forward * distance - Vector3.up * drop;
+        }
+
+        // As the building system places an object: a room object from its prefab, then moved into place.
+        protected static T Place<T>(string assetPath, Vector3 position) where T : PlaceableObject
+        {
+            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(assetPath);
+            placed.transform.position = position;
+            Frames(2);
+            return (T)placed;
+        }
+
+        // As a factory sends one out: the robots manager makes it with the world's factory as its owner.
+        protected static Robot SpawnRobot(Vector3 position)
+        {
+            Factory factory = Object.FindObjectOfType<Factory>();
+            Robot robot = RobotsManager.Instance.CreateRobot(position, Quaternion.identity, factory, 0f, 0f, Robot.Behaviour.Investigating);
+            Frames(2);
+            return robot;
+        }
+
+        // Puts the item in the first hotbar slot and equips it with the slot's key, then waits out the equip animation.
+        protected static void Equip(string assetPath, int amount = 1, float durability = 100f)
+        {
+            Inventory.Instance.AddItemToInventory(assetPath, amount, false, true, durability);
+            Input("key Alpha1", "wait 60");
+            Assert.Equal(assetPath, Inventory.Instance.equippedItem.objectAssetPath);
+        }
+
+        protected static void Click(int times)
+        {
+            for (int i = 0; i < times; i++)
+            {
+                Input("mouse 0");
+            }
+        }
+    }
+
+    public class ToolTests : CombatRun
+    {
+        [Fact]
+        public void RepairToolHealsTheObjectInSight()
+        {
+            PlaceableObject bomb = Place<PlaceableObject>("Objects/EMPBomb/EMPBomb", Ahead(1.5f, 0.3f));
+            bomb.ChangeHealth(-30f);
+            Equip("Tools/RepairTool/RepairTool");
+
+            // Twenty frames with the button held, at 50 health a second.
+            Click(20);
+
+            Assert.Equal(20f + 20f * 50f / 60f, bomb.currentHealth, 2);
+            Assert.Equal("EMP Bomb", GameObject.Find("ObjectName").GetComponent<UnityEngine.UI.Text>().text);
+        }
+
+        [Fact]
+        public void BatSwingsHurtARobotAndAHeavySwingCostsStamina()
+        {
+            Robot robot = SpawnRobot(Ahead(1.5f));
+            Equip("Tools/BaseballBat/BaseballBat");
+
+            Click(1);
+            Frames(30);
+            Assert.Equal(100f - 12.5f, robot.pCurrentHealth);
+            Assert.Equal(95f, robot.aggressionDelta);
+
+            PlayerHealth.Instance.currentStamina = 100f;
+            Input("mouse 1", "wait 40");
+            Assert.Equal(100f - 12.5f - 25f, robot.pCurrentHealth);
+            Assert.True(PlayerHealth.Instance.currentStamina < 81f);
+
+            // Too little stamina: the heavy swing does not start at all.
+            PlayerHealth.Instance.currentStamina = 10f;
+            Input("mouse 1", "wait 40");
+            Assert.Equal(100f - 12.5f - 25f, robot.pCurrentHealth);
+        }
+
+        [Fact]
+        public void DrinkingRestoresCoolantAndUsesOneBottle()
+        {
+            PlayerHealth.Instance.ChangeCoolant(-50f);
+            float before = PlayerHealth.Instance.pCurrentCoolant;
+            Equip("Sustenance/WaterBottle/WaterBottle", 2);
+
+            Click(1);
+            Frames(100);
+
+            Assert.InRange(PlayerHealth.Instance.pCurrentCoolant, before + 29f, before + 30f);
+            Assert.Equal(1, Inventory.Instance.equippedItem.amount);
+        }
+
+        [Fact]
+        public void NailGunShotHitsARobotAndAnEmptyGunReloadsWithScrews()
+        {
+            Robot robot = SpawnRobot(Ahead(0.9f));
+            Equip("Tools/NailGun/NailGun", 1, 20f);
+
+            Click(1);
+            Frames(5);
+            Assert.Equal(90f, robot.pCurrentHealth);
+            Assert.Equal(10f, Inventory.Instance.equippedItem.durability);
+
+            Frames(20);
+            Click(1);
+            Frames(20);
+            Assert.Equal(0f, Inventory.Instance.equippedItem.durability);
+            // Empty: a click only pulls the trigger.
+            Click(1);
+            Frames(20);
+            Assert.Equal(80f, robot.pCurrentHealth);
+
+            Inventory.Instance.AddItemToInventory("Components/Screws/Screws", 2, false);
+            Input("key R");
+            Frames(160);
+            Assert.Equal(100f, Inventory.Instance.equippedItem.durability);
+            Assert.Equal(1, Inventory.Instance.GetAmountOfObject("Components/Screws/Screws"));
+        }
+
+        [Fact]
+        public void ThrownKnifeHitsARobotAndLeavesTheRestOfTheStackEquipped()
+        {
+            Robot robot = SpawnRobot(Ahead(0.9f));
+            Equip("Tools/ThrowingKnife/ThrowingKnife", 3);
+
+            Click(1);
+            Frames(40);
+
+            Assert.Equal(50f, robot.pCurrentHealth);
+            Assert.Equal(2, Inventory.Instance.equippedItem.amount);
+            Assert.NotNull(PlayerControl.Instance.pWristContainer.GetComponentInChildren<ThrowingKnife>());
+        }
+    }
+}

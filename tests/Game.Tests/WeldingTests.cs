@@ -1,0 +1,55 @@
+using Game.Building;
+using Game.EntityFramework;
+using Game.InventoryFramework;
+using Game.Welding;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class WeldingTests : GameRun
+    {
+        private const string Foundation = "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood";
+        private const string Wall = "Objects/NewBaseObjects/Wood/Wall/Wall_Wood";
+
+        // The master's placement calls, as a build click ends in: a wall anchored to the ground.
+        private static PlaceableObject PlaceWall(Vector3 groundPoint)
+        {
+            return BuildingSystem.Instance.PlaceObject_SurfaceAlignment(false, Wall, groundPoint + new Vector3(0f, 1.5f, 0f), Quaternion.identity, string.Empty, true, 0, string.Empty,
+                Vector3.up, groundPoint, 0, string.Empty, new Vector3(0f, -1.5f, 0f));
+        }
+
+        [Fact]
+        public void WeldToolMovesAWallOntoAFoundationWeldsItAndUnweldsIt()
+        {
+            StartNewGame();
+            PlaceableObject wall = PlaceWall(Aiming.Ground(4f, -2f));
+            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(5f, 3f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
+            Frames(2);
+            PlaceableObject floor = Assert.Single(Aiming.Placed(Foundation));
+            Assert.Contains(wall.welds, w => w is AnchorWeld);
+
+            Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2");
+            Aiming.At(wall.transform.position - new Vector3(0f, 0.5f, 0.15f));
+            Input("wait 2", "mouse 0", "wait 2");
+            Vector3 onFloor = floor.transform.position + new Vector3(0.5f, 0.2f, 0f);
+            Aiming.At(onFloor);
+            Input("wait 10", "mouse 0", "wait 2");
+
+            ObjectWeld weld = Assert.IsType<ObjectWeld>(Assert.Single(wall.welds));
+            Assert.Same(floor, weld.GetOtherObject(wall));
+            Assert.NotNull(wall.pCurrentWeldGroup);
+            Assert.Same(wall.pCurrentWeldGroup, floor.pCurrentWeldGroup);
+            Assert.True(Vector3.Distance(weld.object1WeldWorldPos, onFloor) < 0.05f, "weld at " + weld.object1WeldWorldPos);
+
+            // Holding right click on the weld's indicator breaks the weld and the group.
+            Aiming.At(weld.object1WeldWorldPos);
+            Input("hold Mouse1 40", "wait 2");
+            Assert.Empty(wall.welds);
+            Assert.True(weld.isDestroyed);
+            Assert.Null(wall.pCurrentWeldGroup);
+            Assert.Null(floor.pCurrentWeldGroup);
+        }
+    }
+}
