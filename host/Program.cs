@@ -27,8 +27,9 @@ namespace Host
             return EngineLoop.Exceptions.Count == 0 ? 0 : 1;
         }
 
-        // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5`, `click Name`, `type Name text`, `set Name 2.5` (a slider's
-        // value or a toggle's true/false), `wait 120`. A name may be a path from a root object (`NewGameMenu/speedSlider`).
+        // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5`, `click Name`,
+        // `type Name text`, `point Name` (the mouse onto a UI object), `set Name 2.5` (a slider's value or a toggle's
+        // true/false), `wait 120`. A name may be a path from a root object (`NewGameMenu/speedSlider`).
         public static void Apply(string line)
         {
             string[] p = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -67,6 +68,13 @@ namespace Host
                     else if (field?.GetComponent<TMPro.TMP_InputField>() != null)
                     {
                         field.GetComponent<TMPro.TMP_InputField>().text = text;
+                    }
+                    break;
+                case "point":
+                    GameObject target = Find(p[1]);
+                    if (target != null)
+                    {
+                        Input.SetMousePosition(target.transform.position);
                     }
                     break;
                 case "set":

@@ -98,7 +98,8 @@ namespace Host
             roots.Add(Wiring.Make("NewGameMenu", null, typeof(NewGameMenu), typeof(DifficultySettingsScreen)));
             roots.Add(Wiring.Make("LoadGameMenu", null, typeof(LoadGameMenu), typeof(DifficultySettingsScreen)));
             roots.Add(Wiring.Make("OptionsMenu", null, typeof(OptionsMenu)));
-            roots.Add(Wiring.Make("Lobby", null, typeof(Lobby), typeof(Launcher)));
+            roots.Add(Wiring.Make("Lobby", null, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(Lobby), typeof(Launcher)));
+            roots.Add(Wiring.Make("TooltipsManager", null, typeof(TooltipsManager)));
             roots.Add(Wiring.Make("PlayerColorSelector", null, typeof(PlayerColorSelector)));
             roots.Add(Wiring.Make("MainMenuFadeIn", null, typeof(MainMenuFadeIn)));
             MainMenu main = menu.GetComponent<MainMenu>();
@@ -114,13 +115,20 @@ namespace Host
             for (int i = 0; i < Lobby.maxPlayers; i++)
             {
                 GameObject slot = Wiring.Ui(lobby.transform, "PlayerSlot" + i);
-                Wiring.Ui(slot.transform, "Content/Icon", typeof(Image), typeof(TooltipElement));
-                Wiring.Ui(slot.transform, "Content/Icon/Image", typeof(RawImage));
+                slot.GetComponent<RectTransform>().anchoredPosition = new Vector2(i * 60f - 210f, -300f);
+                slot.GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
+                Wiring.Ui(slot.transform, "Content").GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
+                Wiring.Ui(slot.transform, "Content/Icon", typeof(Image), typeof(TooltipElement)).GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
+                Wiring.Ui(slot.transform, "Content/Icon/Image", typeof(RawImage)).GetComponent<RawImage>().raycastTarget = false;
                 Wiring.Ui(slot.transform, "Content/RemoveButton", typeof(Button));
                 slot.SetActive(false);
                 slots.Add(slot.GetComponent<RectTransform>());
             }
             Wiring.Set(lobby, "playerSlots", slots);
+            // The tooltips read the hover over the lobby's canvas (its player icons).
+            TooltipsManager tooltips = roots.Find(r => r.name == "TooltipsManager").GetComponent<TooltipsManager>();
+            Wiring.Set(tooltips, "raycaster", lobby.GetComponent<GraphicRaycaster>());
+            Wiring.Set(tooltips, "canvas", lobby.GetComponent<Canvas>());
             LoadGameMenu load = roots.Find(r => r.name == "LoadGameMenu").GetComponent<LoadGameMenu>();
             GameObject confirm = Wiring.Ui(load.transform, "deleteConfirmDisplay");
             Wiring.Ui(confirm.transform, "Background/Subtitle", typeof(Text));

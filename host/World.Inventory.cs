@@ -1,6 +1,7 @@
 // The world's inventory setup: the inventory and storage screen canvas, the hotbar, and the prefabs and sounds the
 // inventory and storage unit managers use (what the scene file holds for them).
 using System.Collections.Generic;
+using Game.Crafting;
 using Game.InventoryFramework;
 using Game.StorageUnitFramework;
 using UnityEngine;
@@ -53,6 +54,9 @@ namespace Host
             Wiring.Set(inventory, "equippedItemText", Wiring.Ui(hotbar.transform, "EquippedItemText", typeof(Text)).GetComponent<Text>());
             InvField(inventory, canvas, "DraggedItemBackground", "draggedItemBackground", 100f, 100f);
             InvField(inventory, canvas, "DraggedStorageItemBackground", "draggedStorageItemBackground", 100f, 100f);
+
+            // The crafting menu is the inventory window's other page, on the same canvas (its boxes are hovered there).
+            roots.Find(r => r.GetComponent<CraftingMenu>() != null).transform.SetParent(canvas, false);
 
             Wiring.Set(inventory, "pickupSounds", new[] { Resources.Load<AudioClip>("Audio/UI/Pickup") });
             Wiring.Set(inventory, "dropSounds", new[] { Resources.Load<AudioClip>("Audio/UI/Drop") });

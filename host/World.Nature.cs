@@ -43,7 +43,7 @@ namespace Host
             sand.transform.position = new Vector3(55f, 0.01f, 25f);
             Wiring.Set(sand.GetComponent<TerrainCollider>(), "m_Size", new Vector3(10f, 0f, 10f));
 
-            // The research screen: its canvas with a raycaster, its panels and a box for each research group.
+            // The research screen: its canvas with a raycaster, its panels and a box for each research group (in rows of six).
             ResearchInterface research = roots.Find(r => r.GetComponent<ResearchInterface>() != null).GetComponent<ResearchInterface>();
             GameObject canvas = Wiring.Make("canvas", research.transform, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
             canvas.GetComponent<Canvas>().enabled = false;
@@ -52,16 +52,25 @@ namespace Host
             {
                 Wiring.Set(research, panel, Wiring.Ui(canvas.transform, panel).GetComponent<RectTransform>());
             }
+            GameObject confirmation = Wiring.Ui(canvas.transform, "cancelConfirmationScreen");
+            Wiring.OnClick(Wiring.Ui(confirmation.transform, "ResearchNevermindButton", typeof(Button)).GetComponent<Button>(), research, "NevermindClicked");
+            Wiring.OnClick(Wiring.Ui(confirmation.transform, "ResearchConfirmButton", typeof(Button)).GetComponent<Button>(), research, "ConfirmClicked");
+            confirmation.SetActive(false);
+            Wiring.Set(research, "cancelConfirmationScreen", confirmation);
             List<RectTransform> boxes = (List<RectTransform>)Wiring.Get(research, "researchGroupBoxes");
-            foreach (string groupName in ResearchGroupNames)
+            for (int i = 0; i < ResearchGroupNames.Length; i++)
             {
+                string groupName = ResearchGroupNames[i];
                 GameObject box = Wiring.Make("Research_" + groupName.Replace(" ", "").Replace("-", ""), canvas.transform, typeof(RectTransform), typeof(Image), typeof(Button), typeof(ResearchGroupUIDesignator));
+                RectTransform rect = box.GetComponent<RectTransform>();
+                rect.sizeDelta = new Vector2(80f, 80f);
+                rect.anchoredPosition = new Vector2(150f + i % 6 * 100f, 150f + i / 6 * 100f);
                 ResearchGroupUIDesignator designator = box.GetComponent<ResearchGroupUIDesignator>();
                 designator.linkedResearchGroupName = groupName;
                 box.GetComponent<Button>().onClick.AddListener(designator.Clicked);
                 Wiring.Make("Image", box.transform, typeof(RectTransform), typeof(Image));
                 Wiring.Make("Blocker", box.transform, typeof(RectTransform));
-                boxes.Add(box.GetComponent<RectTransform>());
+                boxes.Add(rect);
             }
         }
 

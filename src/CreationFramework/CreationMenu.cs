@@ -1250,13 +1250,13 @@ namespace Game.CreationFramework
             List<string> constituentPrefabPaths = new List<string>();
 
             // Load functional objects
-            string functionalObjectsFolder = Path.Combine(creationPath, "FunctionalObjects");
+            string functionalObjectsFolder = Path.Combine(creationPath, "Objects");
             if (Directory.Exists(functionalObjectsFolder))
             {
                 string[] objectDirs = Directory.GetDirectories(functionalObjectsFolder);
                 for (int i = 0; i < objectDirs.Length; i++)
                 {
-                    string objectFilePath = Path.Combine(objectDirs[i], "objectdata" + Saving.SaveManager.Instance.pSaveFileExtension);
+                    string objectFilePath = Path.Combine(objectDirs[i], "objectinfo" + Saving.SaveManager.Instance.pSaveFileExtension);
                     if (!File.Exists(objectFilePath))
                     {
                         Debug.LogWarning("PlaceableObject save file not found.");

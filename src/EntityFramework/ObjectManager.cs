@@ -174,7 +174,7 @@ namespace Game.EntityFramework {
             //Save each object
             for (int i = 0; i < objsToSave.Count; i++) {
                 objsToSave[i].Save(SaveManager.Instance.objectsSavePath);
-                yield return new WaitForSeconds(1f / savesPerSecond);
+                yield return new WaitForSecondsRealtime(1f / savesPerSecond);
             }
 
             Debug.Log("Objects saved");

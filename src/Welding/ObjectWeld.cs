@@ -132,7 +132,7 @@ namespace Game.Welding
 
         public override void Save(string savePath)
         {
-            string filePath = Path.Combine(Singleton<SaveManager>.Instance.anchorWeldsSavePath, "ObjectWeld_" + GUID.ToString().Substring(0, 6) + Singleton<SaveManager>.Instance.pSaveFileExtension);
+            string filePath = Path.Combine(Singleton<SaveManager>.Instance.objectWeldsSavePath, "ObjectWeld_" + GUID.ToString().Substring(0, 6) + Singleton<SaveManager>.Instance.pSaveFileExtension);
             Singleton<SaveManager>.Instance.validPaths.Add(filePath);
 
             if (saveString == originalSaveString)

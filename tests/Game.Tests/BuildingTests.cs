@@ -48,16 +48,6 @@ namespace Game.Tests
     {
         private const string Foundation = "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood";
 
-        static void Dbg()
-        {
-            var bs = BuildingSystem.Instance;
-            var t = typeof(BuildingSystem);
-            var fl = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            var ct = (CollisionTracker)t.GetField("colTracker", fl).GetValue(bs);
-            var act = (System.Collections.IList)t.GetField("activeObjectSnapPoints", fl).GetValue(bs);
-            System.Console.WriteLine("DBG template " + bs.pTemplateObject.transform.position + " rot " + bs.pTemplateObject.transform.eulerAngles + " cols " + string.Join(",", ct.activeCollisions.ConvertAll(x => x.name)) + " snaps " + act.Count + " grounded " + bs.IsFoundationGrounded() + " cam " + PlayerCamera.Instance.pCameraTransform.position + " clone " + bs.pColDetectionObject.position + " " + bs.pColDetectionObject.localScale + " trig " + bs.pColDetectionObject.GetComponent<Collider>().isTrigger);
-        }
-
         [Fact]
         public void FoundationsArePlacedFromTheHotbarAnchoredSnappedAndDeconstructed()
         {
@@ -77,9 +67,7 @@ namespace Game.Tests
 
             // Aimed a little past the first one's east edge, the second snaps flush beside it.
             Aiming.At(first.transform.position + new Vector3(3.2f, -0.2f, 0.1f));
-            Input("wait 2");
-            Dbg();
-            Input("mouse 0", "wait 2");
+            Input("wait 2", "mouse 0", "wait 2");
             List<PlaceableObject> both = Aiming.Placed(Foundation);
             Assert.Equal(2, both.Count);
             PlaceableObject second = both.Find(o => o != first);
@@ -89,14 +77,7 @@ namespace Game.Tests
 
             // Holding right click on a placed object takes it down and gives it back.
             Aiming.At(first.transform.position + new Vector3(0f, 0.2f, 0f));
-            Input("wait 1");
-            Transform c = PlayerCamera.Instance.transform;
-            RaycastHit h; bool ok = Physics.Raycast(c.position, c.forward, out h, 4f, -1);
-            System.Console.WriteLine("DBG2 " + ok + " " + (ok ? h.collider.name + " " + h.collider.gameObject.layer + " " + h.distance : "") + " equipped " + (Inventory.Instance.equippedItem != null) + " " + c.position + " " + second.transform.position);
             Input("hold Mouse1 40", "wait 2");
-            var im = Game.Interaction.InteractionManager.Instance; var fl = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            typeof(Game.Interaction.InteractionManager).GetMethod("UpdateHover", fl).Invoke(im, null);
-            System.Console.WriteLine("DBG3 mask " + ((LayerMask)typeof(Game.Interaction.InteractionManager).GetField("objectDetectionLayerMask", fl).GetValue(im)).value + (im != null) + " " + (im != null ? im.enabled + " hold " + typeof(Game.Interaction.InteractionManager).GetField("holdTime", fl).GetValue(im) + " hov " + typeof(Game.Interaction.InteractionManager).GetField("hoveredPlaceableObj", fl).GetValue(im) : "") + " paused " + Game.UI.PauseMenu.Instance.pIsPaused + " inv " + Inventory.Instance.isOpen + " res " + Game.UI.ResearchInterface.Instance.isOpen + " oid " + Game.UI.ObjectInventoryDisplay.Instance.isOpen + " cm " + Game.CreationFramework.CreationMenu.Instance.isOpen + " vd " + Game.UI.VariableDisplay.Instance.isOpen + " veh " + PlayerControl.Instance.isInVehicle + " prog " + Game.Programming.ProgrammingManager.Instance.programmingMode + " " + Game.Programming.ProgrammingManager.Instance.editingComputer);
             Assert.Same(second, Assert.Single(Aiming.Placed(Foundation)));
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject(Foundation));
         }

@@ -1,6 +1,9 @@
 using Game.Audio;
 using Game.BotFramework;
 using Game.Player;
+using Game.NaturalResources;
+using Game.Research;
+using Game.StorageUnitFramework;
 using Game.TimeManagement;
 using Game.UI;
 using UnityEngine;
@@ -26,7 +29,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ChatLineIsShownAndHostKillsBotsFromTheChat()
+        public void ChatLineIsShownAndHostKillsBotsThenClearsTheirDroppedParts()
         {
             StartNewGame();
             Robot robot = RobotsManager.Instance.CreateRobot(new Vector3(190f, 1f, 0f), Quaternion.identity, RobotsManager.Instance.pFactories[0], 0f, 0f, Robot.Behaviour.Scouting);
@@ -39,6 +42,27 @@ namespace Game.Tests
             Assert.True(robot.isDead);
             Assert.Empty(RobotsManager.Instance.pBots);
             Assert.Equal("[SYSTEM] Success - all enemy bots have been destroyed", LastEntry());
+            Assert.NotEmpty(StorageUnitManager.Instance.pStorageUnitContainer.GetComponentsInChildren<StorageUnit>());
+
+            Chat("/clearitems");
+            Assert.Empty(StorageUnitManager.Instance.pStorageUnitContainer.GetComponentsInChildren<StorageUnit>());
+            Assert.Equal("[SYSTEM] Success - all items have been removed", LastEntry());
+        }
+
+        [Fact]
+        public void HostReplenishesResourcesAndUnlocksResearchByName()
+        {
+            StartNewGame();
+            NaturalResource ore = Object.FindObjectOfType<NaturalResource>();
+            ore.ChangeAmount(-ore.pMaxAmount);
+            Frames(1);
+            Assert.Equal(0, ore.amount);
+            Chat("/replenishresources");
+            Assert.Equal(ore.pMaxAmount, ore.amount);
+
+            Chat("/unlock solar POWER");
+            Assert.True(ResearchManager.Instance.GetResearchGroup("Solar Power").isUnlocked);
+            Assert.Equal("[SYSTEM] Success - 'Solar Power' is now unlocked", LastEntry());
         }
 
         [Fact]

@@ -39,6 +39,8 @@ namespace Game.Tests
         public void BeltLaidFromAMergerToASplitterCarriesAnItemIntoTheSplitter()
         {
             StartNewGame();
+            Aiming.TempUi();
+            Frames(10);
             ItemMerger merger = (ItemMerger)PlaceMachine("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -2f));
             ItemSplitter splitter = (ItemSplitter)PlaceMachine("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 2f));
             Inventory.Instance.AddItemToInventory(Belt, 1, false, true);

@@ -2,15 +2,114 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Game.CreationFramework;
+using Game.Building;
+using Game.EntityFramework;
+using Game.InventoryFramework;
+using Game.Player;
 using Game.Saving;
 using Host;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
 {
     public class CreationTests : GameRun
     {
+        private const string Foundation = "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood";
+
+        public CreationTests()
+        {
+            SceneManager.RegisterSceneBuilder("Desert", WorldWithCreationMenuData);
+            UnityEngine.Random.InitState(5);
+        }
+
+        // The world plus what the scene file holds for the creation menu: its detection layers (objects on
+        // Default, build point indicators on layer 20 as in UI/pointerPrefab), the object list's viewport and its three
+        // mode buttons.
+        private static void WorldWithCreationMenuData()
+        {
+            Scenes.BuildWorld();
+            CreationMenu menu = GameObject.Find("CreationMenu").GetComponent<CreationMenu>();
+            Wiring.Set(menu, "objectDetectionMask", (LayerMask)1);
+            Wiring.Set(menu, "buildPointDetectionMask", (LayerMask)(1 << 20));
+            Wiring.Set(menu, "objectEntryContainer", Wiring.Ui(menu.transform, "ObjectEntriesViewport/ObjectEntries").GetComponent<RectTransform>());
+            foreach (string action in new[] { "AddObjects", "SetBuildPoint", "CaptureThumbnail" })
+            {
+                Wiring.OnClick(Wiring.Ui(menu.transform, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
+            }
+        }
+
+        // Turns the player (yaw) and its camera (pitch) so the view ray passes through the target.
+        private static void AimAt(Vector3 target)
+        {
+            Transform cam = PlayerCamera.Instance.pCameraTransform;
+            Vector3 d = target - cam.position;
+            PlayerControl.Instance.transform.rotation = Quaternion.Euler(0f, MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0f);
+            cam.localRotation = Quaternion.Euler(-MathF.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            Frames(2);
+        }
+
+        private static List<PlaceableObject> Placed() => ObjectManager.Instance.objects.FindAll(o => o != null && o.pPrefabAssetPath == Foundation);
+
+        // Jobs 25-27 with the creation tool: select a placed foundation, pick its build point, take a thumbnail and
+        // create "Hut"; deploy it from its entry and place a copy, which takes a foundation from the inventory; upload it,
+        // receive it back as a subscribed creation and remove both.
+        [Fact]
+        public void CreationIsMadeFromPlacedObjectPlacedAgainAndUploaded()
+        {
+            StartNewGame("Builder");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            Vector3 at = PlayerControl.Instance.transform.position + new Vector3(0f, -1f, 4f);
+            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, at + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
+            Frames(2);
+            PlaceableObject floor = Assert.Single(Placed());
+            Inventory.Instance.AddItemToInventory("Tools/CreationTool/CreationTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2", "key E");
+            Assert.True(CreationMenu.Instance.isOpen);
+
+            Input("click AddObjectsButton");
+            AimAt(floor.transform.position);
+            Input("mouse 0", "key E", "click SetBuildPointButton");
+            AimAt(floor.buildPoints[0].transform.position);
+            Input("mouse 0", "click CaptureThumbnailButton", "wait 2", "mouse 0", "type creationNameField Hut", "click createButton");
+            string folder = Path.Combine(SaveManager.Instance.localCreationsSavePath, "Hut");
+            Assert.True(File.Exists(Path.Combine(folder, "creationinfo.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "thumbnail.png")));
+            Assert.Single(Directory.GetDirectories(Path.Combine(folder, "Objects")));
+
+            CreationData hut = Assert.Single(CreationMenu.Instance.localCreationDatas);
+            Assert.Equal(1, hut.constituentObjectsAmount[Foundation]);
+            Inventory.Instance.AddItemToInventory(Foundation, 1, false, false);
+            hut.creationEntry.Find("Outline/Deploy").GetComponent<Button>().onClick.Invoke();
+            Assert.True(BuildingSystem.Instance.isBuildingCreation);
+            AimAt(new Vector3(at.x + 3f, 0f, at.z));
+            // The first click is the one that chose the creation in the menu (the building system ignores it).
+            Input("wait 5", "mouse 0", "wait 5", "mouse 0", "wait 5");
+            Assert.Equal(2, Placed().Count);
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Foundation));
+
+            Input("key E");
+            hut.creationEntry.Find("Upload").GetComponent<Button>().onClick.Invoke();
+            Input("type uploadDisplay_DescInput A small hut", "click uploadButton", "wait 5");
+            Assert.Equal("Uploaded", hut.creationEntry.Find("Upload/Text").GetComponent<Text>().text);
+            Assert.True(JsonUtility.FromJson<Creation_Save>(File.ReadAllText(Path.Combine(folder, "creationinfo.txt"))).hasBeenUploaded);
+            string item = Assert.Single(Directory.GetDirectories(WorkshopRoot));
+            Assert.True(File.Exists(Path.Combine(item, "creationinfo.txt")));
+
+            // The uploaded item comes back as a subscribed creation on the Steam tab; both are removed from their entries.
+            CreationMenu.Instance.RefreshSteamCreations();
+            CreationData subscribed = Assert.Single(CreationMenu.Instance.steamCreationDatas);
+            Assert.Equal("Hut", subscribed.creationName);
+            subscribed.creationEntry.Find("Outline/Remove").GetComponent<Button>().onClick.Invoke();
+            hut.creationEntry.Find("Outline/Remove").GetComponent<Button>().onClick.Invoke();
+            Assert.Empty(CreationMenu.Instance.steamCreationDatas);
+            Assert.Empty(CreationMenu.Instance.localCreationDatas);
+            Assert.False(Directory.Exists(item));
+            Assert.False(Directory.Exists(folder));
+        }
+
         private string WorkshopRoot => Path.Combine(dataPath, "SteamWorkshopStandIn");
 
         // A creation folder as CreationMenu.CreateButtonClicked writes it: creationinfo, thumbnail, Objects.
@@ -58,24 +157,6 @@ namespace Game.Tests
             string folder = WriteCreation("NoThumb");
             File.Delete(Path.Combine(folder, "thumbnail.png"));
             Assert.Equal(new[] { "fail k_EResultFileNotFound" }, Upload(folder, "NoThumb", "x"));
-        }
-
-        [Fact]
-        public void SubscribedCreationIsReceivedOnNextRunAndRemoved()
-        {
-            LoadMenu();
-            Upload(WriteCreation("Bridge"), "Bridge", "A bridge");
-            // Next run of the game: the stored Workshop item is a subscribed one.
-            EngineLoop.Reset();
-            Scenes.Register();
-            LoadMenu();
-            List<string> received = SteamWorkshopManager.Instance.steamCreationFilePaths;
-            Assert.Single(received);
-            Assert.True(File.Exists(Path.Combine(received[0], "creationinfo.txt")));
-            string path = received[0];
-            SteamWorkshopManager.Instance.UnsubscribeFromCreation(path);
-            Assert.Empty(received);
-            Assert.False(Directory.Exists(path));
         }
     }
 }

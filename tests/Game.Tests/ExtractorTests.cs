@@ -52,5 +52,36 @@ namespace Game.Tests
             Assert.Equal("NO MINEABLE RESOURCE DETECTED", error.text);
             NoExceptions();
         }
+
+        // An oil deposit is a collider tagged OilSource in the ground; the pumpjack fills one barrel a pump, then waits
+        // for another empty barrel.
+        [Fact]
+        public void PumpjackFillsEmptyBarrelsFromAnOilDeposit()
+        {
+            StartFastWorld();
+            Time.timeScale = 16f;
+            GameObject deposit = new GameObject("OilDeposit");
+            deposit.tag = "OilSource";
+            deposit.AddComponent<BoxCollider>().isTrigger = true;
+            deposit.transform.position = new Vector3(6f, -0.5f, 6f);
+            NewPumpjack pump = Place<NewPumpjack>("Objects/Coal/Pumpjack/CoalPumpjack", new Vector3(6f, 0f, 6f));
+            ObjectInventory inv = pump.GetComponent<ObjectInventory>();
+            Text error = pump.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            inv.InsertFuel(2);
+            inv.InsertItem("Components/EmptyBarrel/EmptyBarrel", 1);
+            Interact(pump, "UCP/Switch");
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            Assert.Equal("Components/Oil/Oil", inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(0, inv.GetItemAmountInInputs("Components/EmptyBarrel/EmptyBarrel"));
+            WaitFor(() => error.enabled, 200);
+            Assert.Equal("INSERT EMPTY BARREL", error.text);
+            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+
+            deposit.SetActive(false);
+            Frames(10);
+            Assert.True(error.enabled);
+            Assert.Equal("NO OIL DETECTED", error.text);
+            NoExceptions();
+        }
     }
 }

@@ -2,9 +2,11 @@ using System.Linq;
 using Game.InventoryFramework;
 using Game.NaturalResources;
 using Game.Player;
+using Game.Saving;
 using Game.StorageUnitFramework;
 using Game.TimeManagement;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Tree = Game.NaturalResources.Tree;
 
@@ -12,24 +14,25 @@ namespace Game.Tests
 {
     public class HarvestTests : GameRun
     {
-        private readonly Xunit.Abstractions.ITestOutputHelper output;
-        public HarvestTests(Xunit.Abstractions.ITestOutputHelper o) { output = o; }
-
-        // A new game with the player standing at (x, 1, 0) facing north, holding the given tool if any.
-        private void StandAt(float x, string tool = null)
+        // The player standing at (x, 1, 30) facing north, 1.5 units from the resource there, holding the given tool if any.
+        private static void StandAt(float x, string tool = null)
         {
-            StartNewGame();
-            WaitFor(() => Time.timeScale > 0f);
-            ((Canvas)Host.Wiring.Get(Game.UI.VariableDisplay.Instance, "canvas")).enabled = false;
-            Host.Wiring.Set(PlayerControl.Instance, "punchLayerMask", (LayerMask)(-1797));
-            Host.Wiring.Set(Game.Interaction.InteractionManager.Instance, "objectDetectionLayerMask", (LayerMask)(-1797));
             PlayerControl.Instance.transform.position = new Vector3(x, 1f, 30f);
             PlayerControl.Instance.transform.rotation = Quaternion.identity;
             if (tool != null)
             {
                 Inventory.Instance.AddItemToInventory(tool, 1, false, true);
-                Frames(40);
             }
+            Frames(40);
+        }
+
+        // A new game at noon whose vitals do not drain (a difficulty setting), so the player outlives the days these tests pass.
+        private void NewGame()
+        {
+            StartNewGame();
+            WaitFor(() => Time.timeScale > 0f);
+            GameManager.Instance.playerVitalityDrainRate_Multiplier = 0f;
+            TimeManager.Instance.SetTime(1200);
         }
 
         private static int Dropped(string assetPath)
@@ -37,26 +40,184 @@ namespace Game.Tests
             return Object.FindObjectsOfType<StorageUnit>().Count(u => u.storedObjectAssetPath == assetPath);
         }
 
-        [Fact]
-        public void ChoppedTreeDropsWoodAndRegrowsHoursLater()
+        // Holds the left button for the given number of frames.
+        private static void Swing(int frames)
         {
-            StandAt(10f);
+            UnityEngine.Input.SetMouseButton(0, true);
+            Frames(frames);
+            UnityEngine.Input.SetMouseButton(0, false);
+        }
+
+        // Lets in-game hours pass, one a frame.
+        private static void PassHours(int hours)
+        {
+            EngineLoop.FrameDelta = GameManager.Instance.ingameDayLength * 2.5f;
+            Frames(hours);
+            EngineLoop.FrameDelta = 1f / 60f;
+        }
+
+        [Fact]
+        public void AnAxeFellsATreeForWoodAndItRegrowsHoursLater()
+        {
+            NewGame();
+            StandAt(10f, "Tools/Axe/Axe");
             Tree tree = GameObject.Find("Tree_01").GetComponent<Tree>();
-            bool h = Physics.Raycast(PlayerCamera.Instance.transform.position, PlayerCamera.Instance.transform.forward, out RaycastHit hit, 2f, -1);
-            output.WriteLine("ray " + h + " " + (h ? hit.collider.name + " " + hit.point : ""));
-            var fi = typeof(PlayerControl).GetField("isPunching", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            Input("mouse 0"); output.WriteLine("punching " + fi.GetValue(PlayerControl.Instance) + " inv " + Inventory.Instance.isOpen + " eq " + (Inventory.Instance.equippedItem == null) + " paused " + Game.UI.PauseMenu.Instance.pIsPaused + " hov " + Game.Interaction.InteractionManager.Instance.pHoveredInteractableObject + " dead " + PlayerHealth.Instance.isDead + " veh " + PlayerControl.Instance.isInVehicle);
-            output.WriteLine("ri " + Game.UI.ResearchInterface.Instance.isOpen + " cm " + Game.CreationFramework.CreationMenu.Instance.isOpen + " oid " + Game.UI.ObjectInventoryDisplay.Instance.isOpen + " vd " + Game.UI.VariableDisplay.Instance.isOpen + " link " + Game.Programming.LinkManager.Instance.isLinking + " pm " + Game.Power.PowerManager.Instance.creatingPowerLine + Game.Power.PowerManager.Instance.justCreatedPowerLine + " prog " + Game.Programming.ProgrammingManager.Instance.programmingMode + " rad " + Game.UI.RadialMenu.Instance.isOpen);
-            for (int i = 0; i < 12 && tree.pTimeDead_Hours == 0; i++) Input("mouse 0", "wait 30");
-            LayerMask pm = (LayerMask)Host.Wiring.Get(PlayerControl.Instance, "punchLayerMask"); float pr = (float)Host.Wiring.Get(PlayerControl.Instance, "punchRange");
-            Transform pc = PlayerControl.Instance.pPlayerCamera.transform;
-            bool h2 = Physics.Raycast(pc.position, pc.forward, out RaycastHit hit2, pr, pm);
-            output.WriteLine("punchray " + pm.value + " " + pr + " " + pc.name + pc.position + " " + h2 + " " + (h2 ? hit2.collider.name + " " + hit2.collider.gameObject.layer : ""));
-            output.WriteLine("direct " + tree.hitProgress + " view " + NaturalResourceManager.Instance.pPhotonView.ViewID + " " + NaturalResourceManager.Instance.pPhotonView.gameObject.name);
-            output.WriteLine("dead " + tree.pTimeDead_Hours + " progress " + tree.hitProgress + " eq " + Inventory.Instance.equippedItem?.objectAssetPath + " pos " + PlayerCamera.Instance.transform.position + " fwd " + PlayerCamera.Instance.transform.forward);
-            Frames(320);
-            output.WriteLine("wood " + Dropped("Components/Wood/Wood") + " model " + tree.transform.Find("Model").gameObject.activeSelf);
-            foreach (System.Exception e in EngineLoop.Exceptions.Take(10)) output.WriteLine(string.Join("\n", e.ToString().Split('\n').Take(6)));
+            GameObject model = tree.transform.Find("Model").gameObject;
+
+            // A half-size tree takes five axe hits; the felled trunk turns into two wood pieces.
+            Swing(4 * 44);
+            Assert.Equal((0, 0.8f), (tree.pTimeDead_Hours, Mathf.Round(tree.hitProgress * 10f) / 10f));
+            Swing(44);
+            Assert.Equal(1, tree.pTimeDead_Hours);
+            WaitFor(() => !model.activeSelf, 400);
+            Assert.Equal(2, Dropped("Components/Wood/Wood"));
+
+            // It may regrow once dead for 36 hours scaled by its height and the game's regrowth rate, each hour by chance.
+            int earliest = (int)(36f * 0.5f / GameManager.Instance.treeRegenRate_Percentage);
+            PassHours(earliest - 1 - tree.pTimeDead_Hours);
+            Assert.Equal((earliest - 1, false), (tree.pTimeDead_Hours, model.activeSelf));
+            PassHours(40);
+            Assert.True(model.activeSelf);
+            Assert.Equal((0, 0f), (tree.pTimeDead_Hours, tree.hitProgress));
+        }
+
+        [Fact]
+        public void APickaxeMinesAnOrePatchPieceByPieceAndTheFullestFirst()
+        {
+            NewGame();
+            StandAt(20f, "Tools/Pickaxe/Pickaxe");
+            NaturalResource near = GameObject.Find("IronOre_01").GetComponent<NaturalResource>();
+            NaturalResource far = GameObject.Find("IronOre_02").GetComponent<NaturalResource>();
+
+            // Four hits of 25 give one piece of ore from the hit piece; then the fuller neighbour takes the hits.
+            Swing(4 * 43);
+            Assert.Equal(1, Dropped("Components/IronOre/IronOre"));
+            Assert.Equal((99, 100), (near.amount, far.amount));
+            Swing(43);
+            Assert.Equal((0f, 25f), (near.hitProgress, far.hitProgress));
+
+            // The patch sinks as it empties: 0.15 at most, here by one two-hundredth of that.
+            Assert.Equal(-0.15f / 200f, near.transform.position.y, 5);
+        }
+
+        [Fact]
+        public void AnEmptiedOrePatchTakesNoHitsAndRefillsEachDay()
+        {
+            NewGame();
+            StandAt(20f, "Tools/Pickaxe/Pickaxe");
+            NaturalResource near = GameObject.Find("IronOre_01").GetComponent<NaturalResource>();
+            NaturalResource far = GameObject.Find("IronOre_02").GetComponent<NaturalResource>();
+            near.ChangeAmount(-100);
+            far.ChangeAmount(-100);
+            Swing(43);
+            Assert.Equal((0f, 0), (near.hitProgress, Dropped("Components/IronOre/IronOre")));
+
+            // A day adds 5% of the maximum to each piece.
+            TimeManager.Instance.SetTime(2359);
+            PassHours(1);
+            Assert.Equal((5, 5), (near.amount, far.amount));
+        }
+
+        [Fact]
+        public void APickaxeBreaksACrystalForResearchCrystalsForGood()
+        {
+            NewGame();
+            StandAt(30f, "Tools/Pickaxe/Pickaxe");
+            CrystalSource crystal = GameObject.Find("Crystal_01").GetComponent<CrystalSource>();
+            GameObject model = crystal.transform.Find("Model").gameObject;
+
+            // Twelve hits break it into two to five crystals.
+            Swing(11 * 43);
+            Assert.True(model.activeSelf);
+            Swing(43);
+            Assert.False(model.activeSelf);
+            Assert.InRange(Dropped("Components/ResearchCrystal/ResearchCrystal"), 2, 5);
+            PassHours(48);
+            Assert.False(model.activeSelf);
+        }
+
+        [Fact]
+        public void ABushGivesPlantThreadsOnceAndRegrowsInOneToTwoDays()
+        {
+            NewGame();
+            StandAt(40f);
+            HarvestableResource bush = GameObject.Find("Bush_01").GetComponent<HarvestableResource>();
+            Input("key E", "key E");
+            Assert.True(bush.pIsHarvested);
+            Assert.InRange(Inventory.Instance.GetAmountOfObject("Components/PlantThreads/PlantThreads"), 1, 3);
+            int threads = Inventory.Instance.GetAmountOfObject("Components/PlantThreads/PlantThreads");
+
+            PassHours(23);
+            Assert.True(bush.pIsHarvested);
+            PassHours(25);
+            Assert.False(bush.pIsHarvested);
+            Input("key E");
+            Assert.True(bush.pIsHarvested);
+            Assert.True(Inventory.Instance.GetAmountOfObject("Components/PlantThreads/PlantThreads") > threads);
+        }
+
+        [Fact]
+        public void APotatoPlantIsDugUpOnce()
+        {
+            NewGame();
+            StandAt(50f);
+            Input("key E", "key E");
+            Assert.Null(GameObject.Find("Potato_01"));
+            Assert.Equal(2, Inventory.Instance.GetAmountOfObject("Sustenance/RawPotato/RawPotato"));
+            PassHours(48);
+            Assert.Null(GameObject.Find("Potato_01"));
+        }
+
+        [Fact]
+        public void AShovelDigsSandOnlyFromSandyGround()
+        {
+            NewGame();
+            StandAt(45f, "Tools/Shovel/Shovel");
+            Swing(130);
+            Assert.Equal(0, Dropped("Components/Sand/Sand"));
+            StandAt(60f);
+            Swing(130);
+            Assert.Equal(1, Dropped("Components/Sand/Sand"));
+        }
+
+        [Fact]
+        public void APunchDoesHalfAnAxeHitToATreeAndMinesOre()
+        {
+            NewGame();
+            StandAt(10f);
+            Input("mouse 0", "wait 40");
+            Assert.Equal(0.1f, GameObject.Find("Tree_01").GetComponent<Tree>().hitProgress, 4);
+            StandAt(20f);
+            Input("mouse 0", "wait 40");
+            Assert.Equal(12.5f, GameObject.Find("IronOre_01").GetComponent<NaturalResource>().hitProgress);
+        }
+
+        [Fact]
+        public void HarvestedAndMinedResourcesKeepTheirStateThroughSaveAndLoad()
+        {
+            NewGame();
+            StandAt(20f, "Tools/Pickaxe/Pickaxe");
+            Swing(5 * 43);
+            Input("key Alpha2");
+            StandAt(40f);
+            Input("key E");
+            Input("key Escape", "wait 2", "click saveAndQuitButton");
+            WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
+            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            WaitFor(() => Time.timeScale > 0f);
+
+            NaturalResource near = GameObject.Find("IronOre_01").GetComponent<NaturalResource>();
+            NaturalResource far = GameObject.Find("IronOre_02").GetComponent<NaturalResource>();
+            HarvestableResource bush = GameObject.Find("Bush_01").GetComponent<HarvestableResource>();
+            Assert.Equal((99, 100, 25f), (near.amount, far.amount, far.hitProgress));
+            Assert.True(bush.pIsHarvested);
+            Assert.False(bush.transform.Find("Model").gameObject.activeSelf);
+
+            // Its regrowth goes on counting after the load.
+            GameManager.Instance.playerVitalityDrainRate_Multiplier = 0f;
+            PassHours(48);
+            Assert.False(bush.pIsHarvested);
         }
     }
 }

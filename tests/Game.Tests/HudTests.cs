@@ -109,6 +109,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TooltipShowsAfterTheHoverTimeAndHidesWhenThePointerLeaves()
+        {
+            LoadMenu();
+            Text tip = GameObject.Find("TooltipsManager/toolTipText").GetComponent<Text>();
+            Input("point Lobby/PlayerSlot0/Content/Icon", "wait 5");
+            Assert.False(GameObject.Find("TooltipsManager/toolTipRect")?.activeSelf ?? false);
+            Input("wait 15");
+            Assert.Equal("You", tip.text);
+            Assert.True(GameObject.Find("TooltipsManager/toolTipRect").activeSelf);
+            Input("point NewGameButton", "wait 2");
+            Assert.Null(GameObject.Find("TooltipsManager/toolTipRect"));
+        }
+
+        [Fact]
         public void CriticalMarkersShowWhenAVitalRunsOut()
         {
             StartBooted();

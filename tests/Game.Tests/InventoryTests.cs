@@ -1,77 +1,222 @@
-using System;
+using System.Collections.Generic;
 using System.Linq;
+using Game.Interaction;
 using Game.InventoryFramework;
 using Game.Player;
+using Game.Saving;
 using Game.StorageUnitFramework;
+using Game.UI;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
-    public class InventoryTests : GameRun
+    // A game run with the item helpers the inventory, storage and crafting tests share.
+    public abstract class ItemRun : GameRun
     {
-        private const string Wood = "Components/Wood/Wood";
-        private readonly ITestOutputHelper output;
-        public InventoryTests(ITestOutputHelper o) { output = o; }
+        internal const string Wood = "Components/Wood/Wood";
+        internal const string Steel = "Components/SteelIngot/SteelIngot";
+        internal const string Knife = "Tools/ThrowingKnife/ThrowingKnife";
 
-        private static Inventory Inv => Inventory.Instance;
+        internal static Inventory Inv => Inventory.Instance;
 
-        private static StorageUnit[] Units() => UnityEngine.Object.FindObjectsOfType<StorageUnit>();
+        // A new game with the player standing at its spawn point; emptied of the starting items if asked.
+        internal void StartInWorld(string name, bool empty = false)
+        {
+            StartNewGame(name);
+            Frames(20);
+            foreach (InventoryItem item in empty ? Inv.itemRectToClass.Values.ToList() : new List<InventoryItem>())
+            {
+                item.DestroyItem();
+            }
+        }
 
-        private static Vector3 Ahead(float distance)
+        // The inventory (not hotbar) item of that asset path that comes first.
+        internal static InventoryItem Item(string path)
+        {
+            return Inv.itemRectToClass.Values.Where(i => !(i is HotbarItem) && i.objectAssetPath == path).OrderBy(Inv.GetInventoryItemIndex).FirstOrDefault();
+        }
+
+        internal static StorageUnit[] Units()
+        {
+            return Object.FindObjectsOfType<StorageUnit>();
+        }
+
+        internal static Vector3 Ahead(float distance)
         {
             Transform cam = PlayerCamera.Instance.transform;
             return cam.position + cam.forward * distance;
         }
 
-        // Points the mouse at an inventory element (slot or item) on the inventory canvas.
-        private static void Point(RectTransform rect)
+        // Moves the mouse onto an inventory slot or item.
+        internal static void Point(RectTransform rect)
         {
             UnityEngine.Input.SetMousePosition(rect.position);
         }
 
-        private static InventoryItem InSlot(int index)
+        internal static void CtrlClick(RectTransform rect)
         {
-            return Inv.itemRectToClass.Values.FirstOrDefault(i => Inv.GetInventoryItemIndex(i) == index);
+            Point(rect);
+            UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
+            Play("mouse 0");
+            UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
+        }
+
+        internal static void Play(params string[] lines)
+        {
+            Input(lines);
+        }
+
+        internal static InventoryItem InSlot(int index)
+        {
+            return Inv.itemRectToClass.Values.FirstOrDefault(i => !(i is HotbarItem) && Inv.GetInventoryItemIndex(i) == index);
+        }
+
+        internal static RectTransform Slot(string container, int index)
+        {
+            return (RectTransform)Inv.transform.Find("Canvas/" + container + "/Slot_" + index);
+        }
+
+        // Drags with the given mouse button from one inventory element to another.
+        internal static void Drag(int button, RectTransform from, RectTransform to)
+        {
+            Point(from);
+            UnityEngine.Input.SetMouseButton(button, true);
+            Frames(1);
+            Point(to);
+            Frames(1);
+            UnityEngine.Input.SetMouseButton(button, false);
+            Frames(2);
+        }
+
+    }
+
+    // Inventory and hotbar (job 7): items picked up from the world, moved, stacked, sorted, equipped, dropped, death bag.
+    public class InventoryTests : ItemRun
+    {
+        [Fact]
+        public void ItemsArePickedUpStackedEquippedDroppedAndPickedUpAgain()
+        {
+            StartInWorld("Pickup");
+            for (int i = 0; i < 2; i++)
+            {
+                StorageUnitManager.Instance.CreateStorageUnit(Wood, 100f, Ahead(1.5f), Quaternion.identity);
+                Play("wait 2", "key E");
+            }
+            Assert.Empty(Units());
+            Assert.Equal(2, Item(Wood).amount);
+
+            // Ctrl-click moves the stack into the hotbar; the first slot is the equipped one.
+            Play("key Tab");
+            CtrlClick(Item(Wood).pItemRect);
+            Assert.Null(Item(Wood));
+            Play("key Tab", "key Alpha2");
+            Assert.Null(Inv.equippedItem);
+            Play("key Alpha1");
+            Assert.Equal("Wood", Inv.equippedItem.objectName);
+            Assert.Equal(2, Inv.equippedItem.amount);
+
+            // Dropped at the player's feet, then picked up again from a step back, looking down at it.
+            Play("key G");
+            Assert.Equal(1, Inv.GetAmountOfObject(Wood));
+            StorageUnit dropped = Assert.Single(Units());
+            Assert.Equal("Wood", dropped.name);
+            Play("hold S 20", "look 0 -4", "look 0 0");
+            Assert.Equal(dropped.GetComponent<InteractableObject>(), InteractionManager.Instance.pHoveredInteractableObject);
+            Play("key E", "wait 2");
+            Assert.Empty(Units());
+            Assert.Equal(2, Inv.equippedItem.amount);
         }
 
         [Fact]
-        public void ItemIsPickedUpEquippedDroppedAndPickedUpAgain()
+        public void StacksFillToTheirLimitAndWhatDoesNotFitIsDropped()
         {
-            StartNewGame("Pickup");
-            Frames(20);
-            EngineLoop.Exceptions.Clear();
-            StorageUnitManager.Instance.CreateStorageUnit(Wood, 100f, Ahead(1.5f), Quaternion.identity);
-            output.WriteLine("at0 " + Units()[0].transform.position + " parent " + Units()[0].transform.parent?.name + " " + Units()[0].transform.parent?.position + " rb " + Units()[0].GetComponent<Rigidbody>().velocity + " kin " + Units()[0].GetComponent<Rigidbody>().isKinematic);
-            Frames(1);
-            output.WriteLine("at1 " + Units()[0].transform.position+ " rb " + Units()[0].GetComponent<Rigidbody>().velocity);
-            Frames(1);
-            output.WriteLine("units " + Units().Length + " cam " + PlayerCamera.Instance.transform.position + " fwd " + PlayerCamera.Instance.transform.forward);
-            StorageUnit u0 = Units()[0];
-            output.WriteLine("unit at " + u0.transform.position + " layer " + u0.gameObject.layer + " en " + u0.GetComponent<Collider>().enabled + " active " + u0.gameObject.activeInHierarchy + " name " + u0.name);
-            output.WriteLine("hover " + Game.Interaction.InteractionManager.Instance.pHoveredInteractableObject + " hit " + Physics.Raycast(PlayerCamera.Instance.transform.position, PlayerCamera.Instance.transform.forward, out RaycastHit h, 4f) + " " + h.collider);
-            foreach (Exception e in EngineLoop.Exceptions.Take(10)) output.WriteLine(e.ToString().Split('\n').Take(4).Aggregate((a, b) => a + "\n" + b));
-            output.WriteLine($"paused {Game.UI.PauseMenu.Instance.pIsPaused} inv {Inv.isOpen} st {Inv.storageScreenOpen} dead {PlayerHealth.Instance.isDead} cm {Game.CreationFramework.CreationMenu.Instance.isOpen} {Game.CreationFramework.CreationMenu.Instance.selectingObjects} vd {Game.UI.VariableDisplay.Instance.isOpen} rm {Game.UI.RadialMenu.Instance.isOpen} veh {PlayerControl.Instance.isInVehicle} chat {Game.UI.ChatSystem.Instance.pIsTyping} build {Game.Building.BuildingSystem.Instance.isBuilding} im {Game.Interaction.InteractionManager.Instance.isActiveAndEnabled}");
-            Input("key E");
-            foreach (string e in EngineLoop.Exceptions.Select(e => e.ToString().Split('\n').Take(4).Aggregate((a, b) => a + "\n" + b)).Distinct().Take(5)) output.WriteLine(e);
-            output.WriteLine("wood " + Inv.GetAmountOfObject(Wood) + " units " + Units().Length);
-            Input("key Tab");
-            output.WriteLine("open " + Inv.isOpen + " item " + InSlot(0)?.objectName + " rect " + InSlot(0)?.pItemRect?.position);
-            Point(InSlot(0).pItemRect);
-            UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
-            Input("mouse 0");
-            UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
-            output.WriteLine("equipped " + Inv.equippedItem?.objectName + " slot0 " + InSlot(0)?.objectName);
-            Input("key Tab", "key G");
-            output.WriteLine("after drop wood " + Inv.GetAmountOfObject(Wood) + " units " + Units().Length + " at " + Units().FirstOrDefault()?.transform.position);
-            Input("hold S 20");
-            output.WriteLine("player " + PlayerMovement.Instance.transform.position + " cam " + PlayerCamera.Instance.transform.position);
-            Input("look 0 -90", "look 0 0");
-            output.WriteLine("cam fwd " + PlayerCamera.Instance.transform.forward + " hover " + Game.Interaction.InteractionManager.Instance.pHoveredInteractableObject);
-            Input("key E");
-            output.WriteLine("wood " + Inv.GetAmountOfObject(Wood) + " units " + Units().Length);
-            foreach (string e in EngineLoop.Exceptions.Select(e => e.ToString().Split('\n').Take(4).Aggregate((a, b) => a + "\n" + b)).Distinct().Take(5)) output.WriteLine(e);
+            StartInWorld("Stacks", true);
+            Inv.AddItemToInventory(Wood, 60, false);
+            Assert.Equal(50, InSlot(0).amount);
+            Assert.Equal(10, InSlot(1).amount);
+
+            // 60 inventory and 9 hotbar slots of 50: the last 2 do not fit and fall into the world.
+            Inv.AddItemToInventory(Wood, 69 * 50 - 60 + 2, false);
+            Frames(2);
+            Assert.Equal(69 * 50, Inv.GetAmountOfObject(Wood));
+            Assert.False(Inv.CanItemBeAddedToInventory(Wood, true));
+            Assert.Equal(2, Units().Count(u => u.storedObjectAssetPath == Wood));
+
+            Inv.RemoveAmountOfObject(Wood, 75);
+            Assert.Equal(69 * 50 - 75, Inv.GetAmountOfObject(Wood));
+            Assert.True(Inv.CanItemBeAddedToInventory(Wood, true));
+            Assert.True(Inv.CanItemBeAddedToInventory(Steel, true));
+        }
+
+        [Fact]
+        public void DraggingSplitsMergesAndSwapsStacks()
+        {
+            StartInWorld("Drag", true);
+            Inv.Load(new List<HotbarItem_Save>(), new List<InventoryItem_Save>
+            {
+                new InventoryItem_Save(Wood, 30, false, 0, 100f), new InventoryItem_Save(Wood, 40, false, 1, 100f), new InventoryItem_Save(Steel, 5, false, 2, 100f),
+            });
+            Play("key Tab");
+
+            // Right drag takes half (rounded up) into an empty slot.
+            Drag(1, InSlot(0).pItemRect, Slot("InventoryWindow/Viewport/Content/Slots", 5));
+            Assert.Equal(15, InSlot(0).amount);
+            Assert.Equal(15, InSlot(5).amount);
+
+            // Dropped on the same item, the stack fills to 50 and the rest goes back where it came from.
+            Drag(0, InSlot(1).pItemRect, InSlot(5).pItemRect);
+            Assert.Equal(50, InSlot(5).amount);
+            Assert.Equal(5, InSlot(1).amount);
+
+            // Dropped on another item, the two swap places.
+            Drag(0, InSlot(2).pItemRect, InSlot(5).pItemRect);
+            Assert.Equal(Steel, InSlot(5).objectAssetPath);
+            Assert.Equal(Wood, InSlot(2).objectAssetPath);
+            Assert.Equal(50, InSlot(2).amount);
+            Assert.Equal(70 + 5, Inv.GetAmountOfObject(Wood) + Inv.GetAmountOfObject(Steel));
+            Assert.Empty(Units());
+        }
+
+        [Fact]
+        public void SortingOrdersByTypeAndMergesPartStacks()
+        {
+            StartInWorld("Sort", true);
+            Inv.Load(new List<HotbarItem_Save>(), new List<InventoryItem_Save>
+            {
+                new InventoryItem_Save(Wood, 30, false, 3, 100f), new InventoryItem_Save(Steel, 4, false, 5, 100f),
+                new InventoryItem_Save(Wood, 30, false, 7, 100f), new InventoryItem_Save(Knife, 2, false, 9, 100f),
+            });
+            Inv.AutoSortButtonPressed();
+            Assert.Equal(Knife, InSlot(0).objectAssetPath);
+            Assert.Equal(Wood, InSlot(1).objectAssetPath);
+            Assert.Equal(50, InSlot(1).amount);
+            Assert.Equal(10, InSlot(2).amount);
+            Assert.Equal(Steel, InSlot(3).objectAssetPath);
+            Assert.Null(InSlot(4));
+        }
+
+        [Fact]
+        public void DeathLeavesABagThatGivesItsOwnerTheItemsBack()
+        {
+            StartInWorld("Death", true);
+            WaitFor(() => LoadingScreen.Instance.timeSinceLoadingDone >= 3f, 300);
+            Inv.AddItemToInventory(Wood, 12, false);
+            Inv.AddItemToInventory(Steel, 3, false, true);
+            PlayerHealth.Instance.ChangeHealth(-1000f);
+            Frames(2);
+            Assert.Equal(0, Inv.GetAmountOfObject(Wood) + Inv.GetAmountOfObject(Steel));
+            InventoryStorageUnit bag = Object.FindObjectOfType<InventoryStorageUnit>();
+            Assert.NotNull(bag);
+            Assert.True(bag.GetComponent<InteractableObject>().interactable);
+
+            Play("click deathButton");
+            WaitFor(() => !PlayerHealth.Instance.isDead);
+            bag.GetComponent<InteractableObject>().StartInteract();
+            Frames(2);
+            Assert.Equal(12, Inv.GetAmountOfObject(Wood));
+            Assert.Equal(3, Inv.GetAmountOfObject(Steel));
+            Assert.Null(Object.FindObjectOfType<InventoryStorageUnit>());
         }
     }
 }

@@ -81,9 +81,10 @@ namespace Game.Tests
             inv.InsertItem(IronOre, 6);
             Frames(30);
             Assert.Equal(6, Amount(inv.pInputSlots[0]));
+            Time.timeScale = 8f;
             inv.InsertFuel(1);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 4, 400);
-            Frames(120);
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 4, 200);
+            Frames(60);
             Assert.Equal(4, Amount(inv.pOutputSlots[0]));
             Assert.Equal(2, Amount(inv.pInputSlots[0]));
             Assert.True(furnace.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
@@ -115,6 +116,85 @@ namespace Game.Tests
             Assert.Equal("OUTPUT FULL", error.text);
             Assert.Equal(1, Amount(inv.pInputSlots[0]));
             Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+            NoExceptions();
+        }
+
+        // A recipe counts each listed input (crystal, crystal, ingot = 2 + 1); with no recipe chosen the screen says so,
+        // and when the inputs run short the crafter waits showing "no materials".
+        [Fact]
+        public void AutocrafterCraftsTheChosenRecipeFromCountedInputs()
+        {
+            const string Crystal = "Components/ResearchCrystal/ResearchCrystal";
+            const string Token = "Components/ScienceToken/ScienceToken_Orange";
+            StartFastWorld();
+            NewAutocrafter crafter = Place<NewAutocrafter>("Objects/Coal/Autocrafter/CoalAutocrafter", new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = crafter.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            Interact(crafter, "UCP/Switch");
+            Frames(5);
+            Text error = crafter.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            Assert.True(error.enabled);
+            Assert.Equal("NO RECIPE SELECTED", error.text);
+
+            inv.InsertItem(Crystal, 3);
+            inv.InsertItem(SteelIngot, 1);
+            inv.pOutputSlots[0].SetSelectedRecipeAssetPath(Token, true);
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            Frames(60);
+            Assert.Equal(Token, inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+            Assert.Equal(1, inv.GetItemAmountInInputs(Crystal));
+            Assert.Equal(0, inv.GetItemAmountInInputs(SteelIngot));
+            Assert.False(error.enabled);
+            Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
+            NoExceptions();
+        }
+
+        // A smelt under way when the world is saved is picked up again after loading at its saved progress and
+        // finishes, its ore already taken.
+        [Fact]
+        public void FurnaceResumesAnUnfinishedSmeltAfterSaveAndLoad()
+        {
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            inv.InsertItem(IronOre, 3);
+            inv.InsertFuel(1);
+            Interact(furnace, "UCP/Switch");
+            WaitFor(() => inv.progress > 10f, 100);
+            Time.timeScale = 1f;
+            Game.Saving.SaveManager.Instance.SaveAndExit();
+            WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
+            Frames(30);
+            Game.Saving.SaveManager.Instance.LoadSave(System.IO.Path.Combine(dataPath, "GameSaves", "Test World"), true, 0);
+            WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            Frames(2);
+
+            ObjectInventory loaded = Assert.Single(Object.FindObjectsOfType<NewFurnace>()).GetComponent<ObjectInventory>();
+            Assert.Equal(2, Amount(loaded.pInputSlots[0]));
+            Assert.Equal(0, Amount(loaded.pOutputSlots[0]));
+            Assert.InRange(loaded.progress, 15f, 90f);
+            WaitFor(() => Amount(loaded.pOutputSlots[0]) == 1, 240);
+            Assert.Equal(SteelIngot, loaded.pOutputSlots[0].storedItem.objectAssetPath);
+            NoExceptions();
+        }
+
+        // The incinerator burns one item every four seconds from petrol in its fuel tank, 0.2 L an item.
+        [Fact]
+        public void IncineratorBurnsItemsOnPetrolFromItsFuelTank()
+        {
+            StartFastWorld();
+            NewIncinerator incinerator = Place<NewIncinerator>("Objects/NewIncinerator/NewIncinerator", new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = incinerator.GetComponent<ObjectInventory>();
+            inv.InsertItem("Components/Wood/Wood", 2);
+            Interact(incinerator, "UCP/Switch");
+            Frames(10);
+            Assert.Equal(2, Amount(inv.pInputSlots[0]));
+            Assert.True(incinerator.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
+
+            inv.pFuelTank.ChangeAmount(10f);
+            WaitFor(() => Amount(inv.pInputSlots[0]) == 0, 200);
+            Assert.InRange(inv.pFuelTank.pCurrentFill, 9.59f, 9.61f);
             NoExceptions();
         }
     }

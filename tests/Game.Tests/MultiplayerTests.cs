@@ -1,8 +1,14 @@
 using System;
 using System.IO;
 using System.Text;
+using Game.EntityFramework;
 using Game.Networking;
+using Game.NaturalResources;
+using Game.Power;
+using Game.Programming;
+using Game.StorageUnitFramework;
 using Game.UI;
+using Game.Welding;
 using Photon.Pun;
 using Steamworks;
 using UnityEngine;
@@ -98,6 +104,34 @@ namespace Game.Tests
             Assert.Equal(0UL, Lobby.Instance.pCurrent_lobbyID);
             Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
             Assert.False(PhotonNetwork.IsConnected);
+        }
+
+        // What a late joiner's managers ask of the host (as ReplicationManager's process and their own Awake/Start do),
+        // answered by the host a few items a frame until each part reports back to that player.
+        [Fact]
+        public void HostAnswersALateJoinersRequestsUntilTheWorldIsReplicated()
+        {
+            StartNewGame();
+            ReplicationManager replication = ReplicationManager.Instance;
+            Assert.True(replication.fullyReplicated);
+            for (int i = 0; i < 12; i++)
+            {
+                StorageUnitManager.Instance.CreateStorageUnit("Components/SteelIngot/SteelIngot", 0f, new Vector3(i, 1f, 5f), Quaternion.identity);
+            }
+            Frames(1);
+            int joiner = PhotonNetwork.LocalPlayer.ActorNumber;
+            StorageUnitManager.Instance.GetComponent<PhotonView>().RPC("ReplicateStorageUnitsToPlayer", RpcTarget.MasterClient, joiner);
+            NaturalResourceManager.Instance.GetComponent<PhotonView>().RPC("PushNaturalResourceDataToPlayer", RpcTarget.MasterClient, joiner);
+            ObjectManager.Instance.StartObjectDataReplication();
+            PowerManager.Instance.StartPowerLineReplication();
+            WeldingSystem.Instance.StartWeldsReplication();
+            LinkManager.Instance.StartLinkReplication();
+
+            // Five storage units a frame: twelve take three frames.
+            Frames(1);
+            Assert.False(replication.storageUnitsReplicated);
+            WaitFor(() => replication.storageUnitsReplicated && replication.naturalResourcesReplicated && replication.objectsReplicated
+                && replication.powerLinesReplicated && replication.weldsReplicated && replication.linksReplicated, 10);
         }
     }
 }

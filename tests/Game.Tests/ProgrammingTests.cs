@@ -35,23 +35,19 @@ namespace Game.Tests
             return placed;
         }
 
-        [Fact]
-        public void ButtonPressRunsAValueControllerThatSwitchesOnALight()
+        // Places a computer, a button and a light and programs: button press → computer input 1 → value controller's
+        // push, a Not block's output (true) → controller input, controller output → computer output 1 → light "Is on?".
+        private static (Button, PointLight) BuildButtonLightProgram()
         {
-            StartFastWorld();
             Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
             Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
             PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
-            MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
             Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
-            NoExceptions();
-            Assert.True(ProgrammingManager.Instance.programmingMode, SettingsManager.Instance.pKey_ToggleProgramming + " inv " + Game.InventoryFramework.Inventory.Instance.isOpen + " pause " + Game.UI.PauseMenu.Instance.pIsPaused + " res " + Game.UI.ResearchInterface.Instance.isOpen + " var " + Game.UI.VariableDisplay.Instance.isOpen + " typ " + Game.Player.PlayerControl.Instance.pIsTypingInputField + " cre " + Game.CreationFramework.CreationMenu.Instance.isOpen);
+            Assert.True(ProgrammingManager.Instance.programmingMode);
 
-            // Outside: the button's press event into the computer, the computer out to the light.
             Link(button.events[0].outputPoint, computer.computerport_inputs[0].inputPoint);
-            Link(computer.computerport_outputs[0].outputPoint, lightOn.inputPoint);
+            Link(computer.computerport_outputs[0].outputPoint, light.variables[0].inputPoint);
 
-            // Inside: the press pushes a Not block's output (true) through a value controller to the output port.
             Interact(computer, "Interact");
             Assert.True(ProgrammingManager.Instance.editingComputer);
             Function_ValueController controller = (Function_ValueController)AddBlock(computer, "Function_ValueController", new Vector2(0f, 29f));
@@ -59,26 +55,124 @@ namespace Game.Tests
             Link(computer.computerport_inputs[0].outputPoint, controller.functions[0].inputPoint);
             Link(not.variables[1].outputPoint, controller.input.inputPoint);
             Link(controller.output.outputPoint, computer.computerport_outputs[0].inputPoint);
-            Input("key Escape");
+            Input("key " + SettingsManager.Instance.pKey_Interact);
             Assert.False(ProgrammingManager.Instance.editingComputer);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
             Assert.Equal(5, LinkManager.Instance.linkCount);
+            return (button, light);
+        }
 
-            Frames(10);
-            Assert.False(lightOn.GetValue());
+        private static void Press(Button button)
+        {
             InteractableObject push = button.GetComponent<InteractableObject>();
             push.StartInteract();
             Frames(2);
             push.EndInteract();
-            Frames(30);
-            Assert.True(lightOn.GetValue(), "held " + ((MVariable_Conditional)button.variables[0]).GetValue() + " not " + ((MVariable_Conditional)not.variables[1]).GetValue()
-                + " in " + controller.input.GetValue() + " out " + controller.output.GetValue() + " outtype " + controller.output.specifiedVariableType
-                + " port " + computer.computerport_outputs[0].ioType + "/" + computer.computerport_outputs[0].variableType + " in0 " + computer.computerport_inputs[0].ioType
-                + " click " + button.transform.Find("ClickStart").GetComponent<AudioSource>().isPlaying + " links " + button.events[0].outputPoint.connectedLinks.Count + "/" + computer.computerport_inputs[0].inputPoint.connectedLinks.Count + "/" + computer.computerport_inputs[0].outputPoint.connectedLinks.Count + "/" + controller.functions[0].inputPoint.connectedLinks.Count
-                + " same " + (computer.computerport_inputs[0].outputPoint.connectedLinks[0].pDownstream == controller.functions[0].inputPoint) + " " + (button.events[0].outputPoint.connectedLinks[0].pDownstream == computer.computerport_inputs[0].inputPoint)
-                + "\n" + string.Join("\n", EngineLoop.Exceptions));
+        }
+
+        [Fact]
+        public void ButtonPressRunsAValueControllerThatSwitchesOnALight()
+        {
+            StartFastWorld();
+            (Button button, PointLight light) = BuildButtonLightProgram();
+            MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
+            Frames(10);
+            Assert.False(lightOn.GetValue());
+            Press(button);
             WaitFor(() => lightOn.GetValue(), 60);
             Frames(2);
             Assert.True(light.transform.Find("Light").GetComponent<Light>().enabled);
+            NoExceptions();
+        }
+
+        // The computer's blocks and every link are saved with the world and work again after loading.
+        [Fact]
+        public void ProgramIsSavedWithTheWorldAndRunsAfterLoading()
+        {
+            StartFastWorld();
+            BuildButtonLightProgram();
+            Time.timeScale = 1f;
+            Game.Saving.SaveManager.Instance.SaveAndExit();
+            WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
+            Frames(30);
+            Game.Saving.SaveManager.Instance.LoadSave(System.IO.Path.Combine(dataPath, "GameSaves", "Test World"), true, 0);
+            WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            Frames(10);
+
+            Computer computer = Assert.Single(UnityEngine.Object.FindObjectsOfType<Computer>());
+            Assert.Equal(2, computer.virtualObjects.Count);
+            Assert.Equal(5, LinkManager.Instance.linkCount);
+            PointLight light = Assert.Single(UnityEngine.Object.FindObjectsOfType<PointLight>());
+            MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
+            Assert.False(lightOn.GetValue());
+            Press(Assert.Single(UnityEngine.Object.FindObjectsOfType<Button>()));
+            WaitFor(() => lightOn.GetValue(), 60);
+            NoExceptions();
+        }
+
+        // Starts a link from a device's combined variable port: the radial menu opens, the mouse moves right to
+        // "Get Value" and is released.
+        private static void GetValue(MVariableBase variable)
+        {
+            UnityEngine.Input.SetMouseButton(0, true);
+            Click(variable.outputPoint);
+            Assert.True(Game.UI.RadialMenu.Instance.isOpen);
+            UnityEngine.Input.SetMousePosition(new Vector3(UnityEngine.Screen.width / 2f + 50f, UnityEngine.Screen.height / 2f, 0f));
+            Frames(1);
+            UnityEngine.Input.SetMouseButton(0, false);
+            Frames(1);
+            Assert.True(LinkManager.Instance.isLinking);
+        }
+
+        // A button's held state linked straight to a light: the light follows the button while it is held.
+        [Fact]
+        public void HeldButtonValueDrivesALightThroughAVariableLink()
+        {
+            StartFastWorld();
+            Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
+            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
+            MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            GetValue(button.variables[0]);
+            Click(lightOn.inputPoint);
+            Assert.Equal(1, LinkManager.Instance.linkCount);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+
+            InteractableObject push = button.GetComponent<InteractableObject>();
+            push.StartInteract();
+            Frames(5);
+            Assert.True(lightOn.GetValue());
+            push.EndInteract();
+            Frames(5);
+            Assert.False(lightOn.GetValue());
+            Assert.False(light.transform.Find("Light").GetComponent<Light>().enabled);
+            NoExceptions();
+        }
+
+        // Links only join matching kinds and types, never into a read-only value, and a value input takes one link.
+        [Fact]
+        public void LinksAreRefusedBetweenMismatchedOrReadOnlyPoints()
+        {
+            StartFastWorld();
+            Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
+            Button other = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 4f));
+            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
+            MVariableBase held = button.variables[0];
+            MVariableBase lightOn = light.variables[0];
+            MVariableBase lightColor = light.variables[1];
+            LinkManager links = LinkManager.Instance;
+
+            Assert.False(links.IsLinkValid(button.events[0].outputPoint, lightOn.inputPoint));
+            Assert.False(links.IsLinkValid(held.outputPoint, lightColor.inputPoint));
+            Assert.False(links.IsLinkValid(lightOn.outputPoint, other.variables[0].inputPoint));
+            Assert.True(links.IsLinkValid(held.outputPoint, lightOn.inputPoint));
+
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            GetValue(held);
+            Click(lightOn.inputPoint);
+            Assert.Equal(1, links.linkCount);
+            Assert.False(links.IsLinkValid(held.outputPoint, lightOn.inputPoint));
+            Assert.False(links.IsLinkValid(other.variables[0].outputPoint, lightOn.inputPoint));
             NoExceptions();
         }
     }

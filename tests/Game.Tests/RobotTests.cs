@@ -6,6 +6,7 @@ using Game.Networking;
 using Game.Player;
 using Game.Saving;
 using Game.TimeManagement;
+using Game.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -17,7 +18,11 @@ namespace Game.Tests
         private static RobotsManager Bots => RobotsManager.Instance;
         private static Factory Factory => RobotsManager.Instance.pFactories[0];
 
+        private static readonly Vector2 Landing = new Vector2(0f, 120f);
+
         private static List<T> All<T>() where T : BotEntity => Bots.pBots.OfType<T>().ToList();
+
+        private static Vector2 Flat(Component c) => new Vector2(c.transform.position.x, c.transform.position.z);
 
         // The engine stand-in keeps what a body is given and moves nothing; for the robots' own hover and pull forces
         // to show, each fixed step here moves their bodies by gravity, drag and velocity as Unity's solver would.
@@ -51,13 +56,13 @@ namespace Game.Tests
             NetworkedPlayer me = PlayerControl.Instance.pNetworkedPlayer;
             PassHour(1800);
             Dropship ship = Assert.Single(Bots.dropships);
-            Assert.Equal(200f, ship.transform.position.x, 1);
+            Assert.InRange(Vector2.Distance(Flat(ship), Flat(Factory)), 0f, 2f);
 
             EngineLoop.FrameDelta = 0.1f;
             WaitFor(() => All<Robot>().Count >= 2 && Bots.dropships.Count == 0, 1500);
             foreach (Robot robot in All<Robot>())
             {
-                Assert.InRange(robot.transform.position.x, 70f, 130f);
+                Assert.InRange(Vector2.Distance(Flat(robot), Landing), 0f, 31f);
                 Assert.Equal(Robot.Behaviour.Attacking, robot.currentBehaviour);
                 Assert.Same(me, robot.pTargetPlayer);
                 Assert.True(robot.sawDrawn);
@@ -79,26 +84,34 @@ namespace Game.Tests
             Frank_Behaviour frank = All<Frank_Behaviour>()[0];
             Assert.Same(PlayerControl.Instance.pNetworkedPlayer, frank.pTargetPlayer);
             Assert.True(frank.dropMode);
-            Assert.InRange(frank.transform.position.x, 70f, 130f);
+            Assert.InRange(Vector2.Distance(Flat(frank), Landing), 0f, 31f);
         }
 
         [Fact]
-        public void AttackingRobotsSawHurtsThePlayerInItsReach()
+        public void AttackingRobotSawsThePlayerDownThenHeadsHomeLeavingAScoutPoint()
         {
             StartNewGame();
+            // Damage is ignored until the player's boot screen, shown after loading, is over.
+            EngineLoop.FrameDelta = 0.1f;
+            WaitFor(() => DeathScreen.Instance.bootScreenActive, 100);
+            WaitFor(() => !DeathScreen.Instance.bootScreenActive, 200);
+            EngineLoop.FrameDelta = 1f / 60f;
             Vector3 me = PlayerMovement.Instance.transform.position;
             float health = PlayerHealth.Instance.currentHealth;
             Robot robot = Bots.CreateRobot(me + new Vector3(0f, 0f, 0.9f), Quaternion.identity, Factory, 100f, 100f, Robot.Behaviour.Attacking);
             Frames(60);
-            var f = typeof(Robot).GetField("playersBeingDamaged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            var m = typeof(Robot).GetMethod("HasSawLoS", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            System.Console.WriteLine("DBG damaged " + ((System.Collections.IList)f.GetValue(robot)).Count + " los " + m.Invoke(robot, new object[] { me }) + " sawcol " + robot.transform.Find("Body/ArmContainer/ArmContainer_Secondary/Arm/Saw").GetComponent<BoxCollider>().enabled + " " + robot.transform.Find("Body/ArmContainer/ArmContainer_Secondary/Arm/Saw").position);
-            Transform head = robot.transform.Find("Head");
-            if (Physics.Raycast(head.position, me - head.position, out RaycastHit hit, 100f, -167365)) System.Console.WriteLine("DBG hit " + hit.collider.name + " layer " + hit.collider.gameObject.layer);
-            System.Console.WriteLine("DBG ground " + GameObject.Find("Ground").transform.position + " hitpt " + hit.point + " dist " + hit.distance + " player " + PlayerControl.Instance.pNetworkedPlayer.transform.position + " name " + PlayerMovement.Instance.name + " count " + Object.FindObjectsOfType<PlayerMovement>().Length + " same " + (PlayerMovement.Instance.gameObject == PlayerControl.Instance.pNetworkedPlayer.gameObject) + " pc " + PlayerControl.Instance.transform.position);
-            System.Console.WriteLine("DBG health " + health + " -> " + PlayerHealth.Instance.currentHealth + " saw " + robot.sawDrawn + " rot " + robot.transform.eulerAngles + " pos " + robot.transform.position + " me " + me);
             Assert.True(robot.sawDrawn);
+            // 20 health a second, at the difficulty's robot damage.
             Assert.InRange(PlayerHealth.Instance.currentHealth, health - 25f * GameManager.Instance.robotDamage_Multiplier, health - 15f * GameManager.Instance.robotDamage_Multiplier);
+
+            EngineLoop.FrameDelta = 0.1f;
+            WaitFor(() => PlayerHealth.Instance.isDead, 100);
+            Frames(2);
+            Assert.Equal(Robot.Behaviour.ReturnToFactory, robot.currentBehaviour);
+            Assert.Null(robot.pTargetPlayer);
+            Assert.Equal(75f, robot.aggressionDelta);
+            Assert.Equal(0.5f, Factory.mercyChance);
+            Assert.Contains(Bots.customScoutPoints, p => Vector3.Distance(p.transform.position, robot.transform.position) < 0.5f);
         }
 
         [Fact]
@@ -150,10 +163,13 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RobotsAreSavedWithTheWorldAndLoadedBack()
+        public void RobotsDronesFrankAndDropshipsAreSavedWithTheWorldAndLoadedBack()
         {
             StartNewGame("Bots");
             Robot robot = Bots.CreateRobot(new Vector3(150f, 1f, 20f), Quaternion.identity, Factory, 30f, 40f, Robot.Behaviour.Scouting);
+            Bots.CreateDrone(new Vector3(140f, 3f, 20f), Factory, 10f, 20f);
+            Bots.CreateFrank(new Vector3(130f, 2f, 20f), Quaternion.identity, Factory, 0f, 0f);
+            Bots.CreateDropship(new Vector3(120f, 30f, 20f), Factory, 0, 4).SetTargetPosition(Landing);
             Frames(2);
             robot.Damage(25f);
             string guid = robot.GUID.ToString();
@@ -173,6 +189,11 @@ namespace Game.Tests
             Assert.Equal(75f, loaded.pCurrentHealth);
             Assert.Equal((30f, 40f), (loaded.aggressionDelta, loaded.awarenessDelta));
             Assert.Equal(Robot.Behaviour.Scouting, loaded.currentBehaviour);
+            Assert.Equal((10f, 20f), (Assert.Single(All<Drone>()).aggressionDelta, All<Drone>()[0].awarenessDelta));
+            Assert.Single(All<Frank_Behaviour>());
+            // The dropship still carries its four robots.
+            Transform joes = Assert.Single(Bots.dropships).transform.Find("JoeModule");
+            Assert.Equal(4, Enumerable.Range(0, joes.childCount).Count(k => joes.GetChild(k).gameObject.activeSelf));
         }
     }
 }

@@ -18,21 +18,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // What the scene files hold for the save jobs beyond the host's build (move to host/Scenes.cs when it wires
-    // them): the pause menu's Save button and the load menu's settings Submit button.
+    // What the Menu scene file holds for the save jobs beyond the host's build (move to host/Scenes.cs when it
+    // wires it): the load menu's settings Submit button.
     internal static class SaveScenes
     {
         internal static void Register()
         {
-            SceneManager.RegisterSceneBuilder("Desert", World);
             SceneManager.RegisterSceneBuilder("Menu", Menu);
-        }
-
-        private static void World()
-        {
-            Scenes.BuildWorld();
-            PauseMenu pause = GameObject.Find("PauseMenu").GetComponent<PauseMenu>();
-            Wiring.OnClick((Button)Wiring.Get(pause, "saveButton"), pause, "SaveButtonClicked");
         }
 
         private static void Menu()
@@ -49,6 +41,7 @@ namespace Game.Tests
         public SaveTests()
         {
             SaveScenes.Register();
+            UnityEngine.Random.InitState(5);
         }
 
         private string SaveFolder(string name) => Path.Combine(dataPath, "GameSaves", name);
@@ -59,6 +52,12 @@ namespace Game.Tests
             WaitFor(() => !SaveManager.Instance.isLoading && LoadingScreen.Instance.operation == null);
             Input("key Escape", "wait 2");
             Assert.True(PauseMenu.Instance.pIsPaused);
+        }
+
+        private static void SaveFromPauseMenu()
+        {
+            Input("click saveButton", "wait 5");
+            WaitFor(() => SaveManager.Instance.saveCompleted && !SaveManager.Instance.isSaving, 300);
         }
 
         // Pause menu (already open) → Save & Quit, until the main menu is back.
@@ -186,7 +185,6 @@ namespace Game.Tests
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 WorkingDirectory = AppContext.BaseDirectory,
             };
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), dataPath, "-loadgame", "'Far", "World'", "--input", input })
@@ -194,8 +192,7 @@ namespace Game.Tests
                 start.ArgumentList.Add(arg);
             }
             using System.Diagnostics.Process host = System.Diagnostics.Process.Start(start);
-            System.Threading.Tasks.Task<string> error = host.StandardError.ReadToEndAsync();
-            string log = host.StandardOutput.ReadToEnd() + error.Result;
+            string log = host.StandardOutput.ReadToEnd();
             Assert.True(host.WaitForExit(60000));
             Assert.Contains("Objects loaded", log);
             Assert.Contains("Links loaded", log);
@@ -223,8 +220,7 @@ namespace Game.Tests
             Vector3 logAt = UnityEngine.Object.FindObjectOfType<StorageUnit>().transform.position;
             Vector3 wallAt = ObjectManager.Instance.objects.Find(o => o.pPrefabAssetPath == wall).transform.position;
             Pause();
-            Input("click saveButton");
-            WaitFor(() => SaveManager.Instance.saveCompleted, 300);
+            SaveFromPauseMenu();
             Assert.Single(Directory.GetFiles(Path.Combine(SaveFolder("Weld World"), "Welding", "ObjectWelds")));
             SaveAndQuit();
 
@@ -238,6 +234,39 @@ namespace Game.Tests
             StorageUnit log = Assert.Single(UnityEngine.Object.FindObjectsOfType<StorageUnit>());
             Assert.Equal("Components/Wood/Wood", log.storedObjectAssetPath);
             Assert.True(Vector3.Distance(logAt, log.transform.position) < 0.01f);
+        }
+
+        // A later save drops the files of an object that was removed since the last one.
+        [Fact]
+        public void SaveRemovesFilesOfObjectRemovedSinceLastSave()
+        {
+            StartNewGame("Tidy World");
+            BuildingSystem.Instance.PlaceObject_Foundation(false, "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood", PlayerControl.Instance.transform.position + new Vector3(0f, -0.8f, 5f), Quaternion.identity, string.Empty, 0, string.Empty);
+            string objects = Path.Combine(SaveFolder("Tidy World"), "Objects");
+            Pause();
+            SaveFromPauseMenu();
+            Assert.Single(Directory.GetDirectories(objects));
+            Input("key Escape", "wait 2");
+            ObjectManager.Instance.objects[0].DestroyObject();
+            Pause();
+            SaveFromPauseMenu();
+            Assert.Empty(Directory.GetDirectories(objects));
+        }
+
+        // Sleeping saves the world when "save on sleep" is on, and not when it is off.
+        [Fact]
+        public void SleepingSavesOnlyWithSaveOnSleep()
+        {
+            StartNewGame("Sleepy World");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            string playerSave = Path.Combine(SaveFolder("Sleepy World"), "Players", "Player", "PlayerSave.txt");
+            Game.Settings.SettingsManager.Instance.SetAndApplySaveOnSleep(false);
+            PlayerControl.Instance.StartCoroutine(PlayerControl.Instance.Sleep());
+            Frames(200);
+            Assert.False(File.Exists(playerSave));
+            Game.Settings.SettingsManager.Instance.SetAndApplySaveOnSleep(true);
+            PlayerControl.Instance.StartCoroutine(PlayerControl.Instance.Sleep());
+            WaitFor(() => File.Exists(playerSave) && SaveManager.Instance.saveCompleted, 300);
         }
     }
 }

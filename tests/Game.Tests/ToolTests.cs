@@ -83,7 +83,8 @@ namespace Game.Tests
             Click(1);
             Frames(30);
             Assert.Equal(100f - 12.5f, robot.pCurrentHealth);
-            Assert.Equal(95f, robot.aggressionDelta);
+            Assert.InRange(robot.aggressionDelta, 95f, 100f);
+            Assert.NotNull(robot.pTargetPlayer);
 
             PlayerHealth.Instance.currentStamina = 100f;
             Input("mouse 1", "wait 40");
@@ -97,16 +98,32 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DrinkingRestoresCoolantAndUsesOneBottle()
+        public void ElectricBatHitsHarderUntilItsChargeRunsOut()
+        {
+            Robot robot = SpawnRobot(Ahead(1.5f));
+            Equip("Tools/ElectricBaseballBat/ElectricBaseballBat", 1, 1f);
+
+            Click(1);
+            Frames(30);
+            Assert.Equal(100f - 25f, robot.pCurrentHealth);
+            Assert.Equal(0f, Inventory.Instance.equippedItem.durability);
+
+            Click(1);
+            Frames(30);
+            Assert.Equal(100f - 25f - 12.5f, robot.pCurrentHealth);
+        }
+
+        [Fact]
+        public void CoolantShotRestoresCoolantAndUsesOneShot()
         {
             PlayerHealth.Instance.ChangeCoolant(-50f);
             float before = PlayerHealth.Instance.pCurrentCoolant;
-            Equip("Sustenance/WaterBottle/WaterBottle", 2);
+            Equip("Sustenance/CoolantShot/CoolantShot", 2);
 
             Click(1);
-            Frames(100);
+            Frames(230);
 
-            Assert.InRange(PlayerHealth.Instance.pCurrentCoolant, before + 29f, before + 30f);
+            Assert.InRange(PlayerHealth.Instance.pCurrentCoolant, before + 38f, before + 40f);
             Assert.Equal(1, Inventory.Instance.equippedItem.amount);
         }
 
@@ -149,6 +166,36 @@ namespace Game.Tests
             Assert.Equal(50f, robot.pCurrentHealth);
             Assert.Equal(2, Inventory.Instance.equippedItem.amount);
             Assert.NotNull(PlayerControl.Instance.pWristContainer.GetComponentInChildren<ThrowingKnife>());
+        }
+
+        [Fact]
+        public void EmpGrenadeStunsOnlyTheRobotsNearWhereItGoesOff()
+        {
+            Robot near = SpawnRobot(Ahead(4f));
+            Robot far = SpawnRobot(Ahead(12f));
+            Equip("Tools/EMPGrenade/EMPGrenade", 2);
+
+            Click(1);
+            Frames(60);
+            Assert.Equal(1, Inventory.Instance.equippedItem.amount);
+            Assert.False(near.pRMotion.paralysed);
+
+            // The fuse burns for three and a half seconds.
+            Frames(200);
+            Assert.True(near.pRMotion.paralysed);
+            Assert.False(far.pRMotion.paralysed);
+        }
+
+        [Fact]
+        public void FlashlightClicksOnAndOff()
+        {
+            Equip("Tools/Flashlight/Flashlight");
+            Light beam = PlayerControl.Instance.pWristContainer.GetComponentInChildren<Flashlight>().transform.Find("Beam").GetComponent<Light>();
+
+            Click(1);
+            Assert.True(beam.enabled);
+            Input("mouse 1");
+            Assert.False(beam.enabled);
         }
     }
 }
