@@ -11,6 +11,8 @@ namespace Host
 {
     public static partial class Scenes
     {
+        // The inventory must be made before NetworkedGameManager (as the scene's script order has it): its Start
+        // subscribes to onLocalPlayerLoaded, which NetworkedGameManager.Start raises; else no slots or hotbar are made.
         private static void AddInventory(List<GameObject> roots)
         {
             Inventory inventory = roots.Find(r => r.GetComponent<Inventory>() != null).GetComponent<Inventory>();

@@ -1458,6 +1458,17 @@ namespace Game.Crafting
             if (!hasCriticalReqs)
                 return;
 
+            // A full inventory refuses the craft and blinks its message, so nothing is taken.
+            if (!Inventory.Instance.CanItemBeAddedToInventory(highlightedObjectAssetPath, craftableObjectComponent.pCanStackInInventory))
+            {
+                invFullText.enabled = true;
+                AudioManager.Instance.PlayUISound(invFullAudioClip, 1f, 0.05f);
+                if (textFadeCoroutine != null)
+                    StopCoroutine(textFadeCoroutine);
+                textFadeCoroutine = StartCoroutine(FadeInvFullText());
+                return;
+            }
+
             // Remove required objects
             for (int i = 0; i < uniqueReqsList.Count; i++)
             {

@@ -350,7 +350,7 @@ namespace Game.Equipping {
             RaycastHit hit;
 
             if (Physics.Raycast(PlayerCamera.Instance.transform.position, PlayerCamera.Instance.transform.TransformDirection(Vector3.forward), out hit, objectDetectionRange, objectDetectionLayerMask)) {
-                if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject) != null) {
+                if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject) != null) {
                     if (!isDisplayingExceededLimit) { screenText.text = "<b>Left click</b> to begin weld"; }
 
                     // finishedWeldLastMouseDown stops the click that just finished a weld from
@@ -367,11 +367,11 @@ namespace Game.Equipping {
         /// relative to it.
         /// </summary>
         protected void BeginWeld(RaycastHit hit) {
-            targetObject = WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject);
+            targetObject = WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject);
             objectRelativePosition.Clear();
             objectRelativeRotation.Clear();
             weldHitOffset = targetObject.transform.InverseTransformPoint(hit.point);
-            List<PlaceableObject> connectedObjects = WeldingSystem.Instance.GatherConnectedObjects(WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject), new List<PlaceableObject>());
+            List<PlaceableObject> connectedObjects = WeldingSystem.Instance.GatherConnectedObjects(WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject), new List<PlaceableObject>());
 
             // Groups larger than maxConnections are refused with a flashing message. Any running
             // flash is restarted instead of being stacked.
@@ -657,10 +657,10 @@ namespace Game.Equipping {
         protected bool IsCurrentPositionValid(RaycastHit hit) {
             if (hit.transform == null) { return false; }
             if (targetObject == null) { return false; }
-            if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject) != null) {
+            if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject) != null) {
                 List<PlaceableObject> connectedObjects = WeldingSystem.Instance.GatherConnectedObjects(targetObject, new List<PlaceableObject>());
                 for (int i = 0; i < connectedObjects.Count; i++) {
-                    if (hit.transform.IsChildOf(connectedObjects[i].transform)) { return false; }
+                    if (hit.collider.transform.IsChildOf(connectedObjects[i].transform)) { return false; }
                 }
             }
 
@@ -761,11 +761,11 @@ namespace Game.Equipping {
             GameObject subTarget = this.targetSubObject;
             // A weld is created only when the surface belongs to a placeable object. Other
             // weldable surfaces get no weld here.
-            if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject) != null) {
+            if (WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject) != null) {
                 WeldingSystem.Instance.CreateObjectWeld(
                     this.targetObject,
                     subTarget,
-                    WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.transform.gameObject),
+                    WeldingSystem.Instance.GetPlaceableObjectAncestor(hit.collider.gameObject),
                     WeldingSystem.Instance.GetRigidbodyAncestor(hit.transform.gameObject).gameObject,
                     subTarget.transform.InverseTransformPoint(hit.point),
                     WeldingSystem.Instance.GetRigidbodyAncestor(hit.transform.gameObject).transform.InverseTransformPoint(hit.point),

@@ -28,16 +28,6 @@ namespace Game.Tests
             return new Vector3(p.x + side, 0f, p.z + ahead);
         }
 
-        public static void TempUi() // TEMP until the inventory's item prefabs exist
-        {
-            GameObject item = Resources.Load<GameObject>("Tmp/Item");
-            foreach (string f in new[] { "hotBarItemPrefab", "itemPrefab" })
-            {
-                System.Reflection.FieldInfo fi = typeof(Inventory).GetField(f, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-                if (fi != null) fi.SetValue(Inventory.Instance, item);
-            }
-        }
-
         public static List<PlaceableObject> Placed(string assetPath)
         {
             return ObjectManager.Instance.objects.FindAll(o => o != null && o.pPrefabAssetPath == assetPath);
@@ -52,7 +42,6 @@ namespace Game.Tests
         public void FoundationsArePlacedFromTheHotbarAnchoredSnappedAndDeconstructed()
         {
             StartNewGame();
-            Aiming.TempUi();
             Inventory.Instance.AddItemToInventory(Foundation, 2, false, true);
             Input("key Alpha2", "key Alpha1");
             WaitFor(() => BuildingSystem.Instance.isBuilding);
@@ -80,6 +69,32 @@ namespace Game.Tests
             Input("hold Mouse1 40", "wait 2");
             Assert.Same(second, Assert.Single(Aiming.Placed(Foundation)));
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject(Foundation));
+        }
+
+        [Fact]
+        public void FoundationIsRefusedWhereItOverlapsOrHangsInTheAir()
+        {
+            StartNewGame();
+            Inventory.Instance.AddItemToInventory(Foundation, 3, false, true);
+            Input("key Alpha2", "key Alpha1");
+            WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Vector3 spot = Aiming.Ground(3.5f);
+            Aiming.At(spot);
+            Input("wait 2", "mouse 0", "wait 2");
+            PlaceableObject first = Assert.Single(Aiming.Placed(Foundation));
+
+            // With snapping held off (left control), a second one aimed on the ground beside the first overlaps it.
+            UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
+            Aiming.At(spot + new Vector3(2f, 0f, -1.6f));
+            Input("wait 3", "mouse 0", "wait 2");
+            UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
+            Assert.Same(first, Assert.Single(Aiming.Placed(Foundation)));
+
+            // Aimed at the sky it is held in front of the view, with no ground under it.
+            Aiming.At(PlayerCamera.Instance.pCameraTransform.position + new Vector3(0f, 5f, 2f));
+            Input("wait 3", "mouse 0", "wait 2");
+            Assert.Single(Aiming.Placed(Foundation));
+            Assert.Equal(2, Inventory.Instance.GetAmountOfObject(Foundation));
         }
     }
 }

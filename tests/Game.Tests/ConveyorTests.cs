@@ -39,7 +39,6 @@ namespace Game.Tests
         public void BeltLaidFromAMergerToASplitterCarriesAnItemIntoTheSplitter()
         {
             StartNewGame();
-            Aiming.TempUi();
             Frames(10);
             ItemMerger merger = (ItemMerger)PlaceMachine("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -2f));
             ItemSplitter splitter = (ItemSplitter)PlaceMachine("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 2f));
@@ -67,6 +66,34 @@ namespace Game.Tests
             Assert.Empty(DroppedNear(drop));
             WaitFor(() => DroppedNear(drop).Count == 1, (int)(length / belt.pItemSpeed * 60f) + 30);
             Assert.Empty(belt.GetComponentsInChildren<ConveyorItem>());
+        }
+
+        [Fact]
+        public void SplitterTakesTurnsBetweenItsOutputsAndMergerPassesItemsOn()
+        {
+            StartNewGame();
+            Frames(10);
+            ItemMerger merger = (ItemMerger)PlaceMachine("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -3f));
+            ItemSplitter splitter = (ItemSplitter)PlaceMachine("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 3f));
+            Frames(20);
+            Vector3 mergerDrop = merger.machOuts[0].transform.position + new Vector3(0.4f, 0f, 0f);
+            Vector3 rightDrop = splitter.machOuts[1].transform.position + new Vector3(0f, 0f, -0.4f);
+            Vector3 leftDrop = splitter.machOuts[0].transform.position + new Vector3(0f, 0f, 0.4f);
+
+            // Either merger input hands the item to its one output, which drops it when nothing is linked.
+            Assert.True(merger.machIns[1].CanAcceptItems(Wood));
+            merger.machIns[1].AddItem(Wood);
+            Frames(2);
+            Assert.Single(DroppedNear(mergerDrop));
+            Assert.False(merger.machIns[0].CanAcceptItems(Wood));
+
+            // The splitter starts on its right output, then alternates.
+            splitter.machIns[0].AddItem(Wood);
+            Frames(20);
+            splitter.machIns[0].AddItem(Wood);
+            Frames(2);
+            Assert.Single(DroppedNear(rightDrop));
+            Assert.Single(DroppedNear(leftDrop));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Game.Tests
         // Opens the inventory's crafting page on the given tab.
         private static void OpenCrafting(string tab)
         {
-            Play("key Tab", "click CraftingButton");
+            Input("key Tab", "click CraftingButton");
             CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find(tab));
             Frames(1);
         }
@@ -44,18 +44,23 @@ namespace Game.Tests
         public void ClickingABoxCraftsTheItemFromItsIngredients()
         {
             StartInWorld("Craft", true);
-            Inv.AddItemToInventory(Steel, 5, false);
+            Inv.AddItemToInventory(Steel, 8, false);
             OpenCrafting("tab_Components");
             Assert.True(CraftingMenu.Instance.isOpen);
             Assert.NotNull(FindBox("tab_Components", "Gear"));
 
-            Play("mouse 0");
-            Assert.Equal(1, Inv.GetAmountOfObject(Gear));
+            // A left click crafts into the inventory, a right click into the hotbar.
+            Input("mouse 0");
+            Assert.Equal(1, Item(Gear).amount);
+            Assert.Equal(5, Inv.GetAmountOfObject(Steel));
+            Input("mouse 1");
+            Assert.Equal("Gear", Inv.equippedItem.objectName);
+            Assert.Equal(2, Inv.GetAmountOfObject(Gear));
             Assert.Equal(2, Inv.GetAmountOfObject(Steel));
 
             // Two left are not enough for another: nothing is taken.
-            Play("mouse 0", "key Return");
-            Assert.Equal(1, Inv.GetAmountOfObject(Gear));
+            Input("mouse 0", "key Return");
+            Assert.Equal(2, Inv.GetAmountOfObject(Gear));
             Assert.Equal(2, Inv.GetAmountOfObject(Steel));
         }
 
@@ -75,28 +80,37 @@ namespace Game.Tests
             Inv.AddItemToInventory(Steel, 6, false);
             OpenCrafting("tab_Components");
             FindBox("tab_Components", "Gear");
-            Play("key Return");
+            Input("key Return");
             Assert.Equal(1, Inv.GetAmountOfObject(Gear));
             Assert.Equal(6 - steelUsed, Inv.GetAmountOfObject(Steel));
 
             // Smelted items are made in the inventory only when crafting is free.
             FindBox("tab_Components", "Steel Ingot");
-            Play("key Return");
+            Input("key Return");
             Assert.Equal(6 - steelUsed + (craftCostStep == 0 ? 1 : 0), Inv.GetAmountOfObject(Steel));
         }
 
         [Fact]
-        public void ItemsLockedByResearchAreNotCrafted()
+        public void LockedItemsAndCraftsIntoAFullInventoryAreRefused()
         {
             StartInWorld("Locked", true);
             Inv.AddItemToInventory(Steel, 5, false);
             OpenCrafting("tab_Tools");
             Assert.NotNull(FindBox("tab_Tools", "Throwing Knife"));
             Assert.StartsWith("<color=#E65050>[LOCKED]</color>", DetailName);
-
-            Play("mouse 0", "key Return");
+            Input("mouse 0", "key Return");
             Assert.Equal(0, Inv.GetAmountOfObject(Knife));
             Assert.Equal(5, Inv.GetAmountOfObject(Steel));
+
+            // Every other slot full of wood: the gear has nowhere to go, so the steel stays and the message shows.
+            Inv.AddItemToInventory(Wood, 68 * 50, false);
+            CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find("tab_Components"));
+            FindBox("tab_Components", "Gear");
+            Input("key Return");
+            Assert.True(Menu.Find("invFullText").GetComponent<Text>().enabled);
+            Assert.Equal(5, Inv.GetAmountOfObject(Steel));
+            Assert.Equal(0, Inv.GetAmountOfObject(Gear));
+            Assert.Empty(Units());
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Game.Tests
             Assert.Equal(full - 1, neighbour.amount);
             NoExceptions();
         }
-    
+
         // Away from any deposit a cycle still burns its fuel but yields nothing and says so on the screen.
         [Fact]
         public void AutominerAwayFromOreReportsNoResource()
@@ -81,6 +81,33 @@ namespace Game.Tests
             Frames(10);
             Assert.True(error.enabled);
             Assert.Equal("NO OIL DETECTED", error.text);
+            NoExceptions();
+        }
+
+        // The autodigger digs only where its wheel meets the sandy ground's terrain (its corner at the position), one sand per 30 s dig; on a
+        // built floor it reports an error instead.
+        [Fact]
+        public void AutodiggerDigsSandFromSandyGroundOnly()
+        {
+            StartFastWorld();
+            Time.timeScale = 16f;
+            NewAutodigger digger = Place<NewAutodigger>("Objects/Coal/Autodigger/CoalAutodigger", GameObject.Find("NaturalResources/SandyGround").transform.position + new Vector3(5f, 0f, 5f));
+            ObjectInventory inv = digger.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            Interact(digger, "UCP/Switch");
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            Assert.Equal("Components/Sand/Sand", inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
+
+            NewAutodigger onFloor = Place<NewAutodigger>("Objects/Coal/Autodigger/CoalAutodigger", new Vector3(-20f, 0f, -20f));
+            ObjectInventory floorInv = onFloor.GetComponent<ObjectInventory>();
+            floorInv.InsertFuel(1);
+            Interact(onFloor, "UCP/Switch");
+            Frames(20);
+            Assert.Equal(0f, floorInv.progress);
+            Text error = onFloor.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            Assert.True(error.enabled);
+            Assert.Equal("NO SAND DETECTED", error.text);
             NoExceptions();
         }
     }

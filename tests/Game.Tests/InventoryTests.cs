@@ -58,13 +58,8 @@ namespace Game.Tests
         {
             Point(rect);
             UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
-            Play("mouse 0");
+            Input("mouse 0");
             UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
-        }
-
-        internal static void Play(params string[] lines)
-        {
-            Input(lines);
         }
 
         internal static InventoryItem InSlot(int index)
@@ -88,7 +83,6 @@ namespace Game.Tests
             UnityEngine.Input.SetMouseButton(button, false);
             Frames(2);
         }
-
     }
 
     // Inventory and hotbar (job 7): items picked up from the world, moved, stacked, sorted, equipped, dropped, death bag.
@@ -101,29 +95,29 @@ namespace Game.Tests
             for (int i = 0; i < 2; i++)
             {
                 StorageUnitManager.Instance.CreateStorageUnit(Wood, 100f, Ahead(1.5f), Quaternion.identity);
-                Play("wait 2", "key E");
+                Input("wait 2", "key E");
             }
             Assert.Empty(Units());
             Assert.Equal(2, Item(Wood).amount);
 
             // Ctrl-click moves the stack into the hotbar; the first slot is the equipped one.
-            Play("key Tab");
+            Input("key Tab");
             CtrlClick(Item(Wood).pItemRect);
             Assert.Null(Item(Wood));
-            Play("key Tab", "key Alpha2");
+            Input("key Tab", "key Alpha2");
             Assert.Null(Inv.equippedItem);
-            Play("key Alpha1");
+            Input("key Alpha1");
             Assert.Equal("Wood", Inv.equippedItem.objectName);
             Assert.Equal(2, Inv.equippedItem.amount);
 
             // Dropped at the player's feet, then picked up again from a step back, looking down at it.
-            Play("key G");
+            Input("key G");
             Assert.Equal(1, Inv.GetAmountOfObject(Wood));
             StorageUnit dropped = Assert.Single(Units());
             Assert.Equal("Wood", dropped.name);
-            Play("hold S 20", "look 0 -4", "look 0 0");
+            Input("hold S 20", "look 0 -4", "look 0 0");
             Assert.Equal(dropped.GetComponent<InteractableObject>(), InteractionManager.Instance.pHoveredInteractableObject);
-            Play("key E", "wait 2");
+            Input("key E", "wait 2");
             Assert.Empty(Units());
             Assert.Equal(2, Inv.equippedItem.amount);
         }
@@ -157,7 +151,7 @@ namespace Game.Tests
             {
                 new InventoryItem_Save(Wood, 30, false, 0, 100f), new InventoryItem_Save(Wood, 40, false, 1, 100f), new InventoryItem_Save(Steel, 5, false, 2, 100f),
             });
-            Play("key Tab");
+            Input("key Tab");
 
             // Right drag takes half (rounded up) into an empty slot.
             Drag(1, InSlot(0).pItemRect, Slot("InventoryWindow/Viewport/Content/Slots", 5));
@@ -210,7 +204,7 @@ namespace Game.Tests
             Assert.NotNull(bag);
             Assert.True(bag.GetComponent<InteractableObject>().interactable);
 
-            Play("click deathButton");
+            Input("click deathButton");
             WaitFor(() => !PlayerHealth.Instance.isDead);
             bag.GetComponent<InteractableObject>().StartInteract();
             Frames(2);

@@ -44,6 +44,7 @@ namespace Game.Tests
             return Encoding.ASCII.GetString(bytes, 0, size);
         }
 
+        // A lobby message posted by the lobby's owner (the one local user is owner and member).
         private static void Send(ulong lobby, string message)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(message);

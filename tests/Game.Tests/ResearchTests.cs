@@ -7,6 +7,7 @@ using Game.Saving;
 using Game.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -50,12 +51,13 @@ namespace Game.Tests
         [Fact]
         public void ScienceAtAStationResearchesATechnology()
         {
-            Station();
+            Text title = Station().transform.Find("ScreenUI/Title").GetComponent<Text>();
             Input("key E");
             Assert.True(ResearchInterface.Instance.isOpen);
             Input("click Research_IntermediateMachines", "key Escape");
             Assert.False(ResearchInterface.Instance.isOpen);
             Assert.Equal("Intermediate Machines", Manager.pActiveResearchGroup.groupName);
+            Assert.Equal("Researching intermediate machines...", title.text);
 
             Inventory.Instance.AddItemToInventory(Blue, 10, false);
             Face(-0.6f);
@@ -71,6 +73,7 @@ namespace Game.Tests
             EngineLoop.FrameDelta = 1f;
             WaitFor(() => Manager.pActiveResearchGroup == null, 170);
             Assert.True(Manager.GetResearchGroup("Intermediate Machines").isUnlocked);
+            Assert.Equal("No active research", title.text);
         }
 
         [Fact]

@@ -5,11 +5,11 @@ using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Player;
 using Game.StorageUnitFramework;
-using Game.Welding;
-using Photon.Pun;
 using Game.Saving;
 using Game.TimeManagement;
 using Game.UI;
+using Game.Welding;
+using Photon.Pun;
 using Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -18,30 +18,22 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // What the Menu scene file holds for the save jobs beyond the host's build (move to host/Scenes.cs when it
-    // wires it): the load menu's settings Submit button.
-    internal static class SaveScenes
+    public class SaveTests : GameRun
     {
-        internal static void Register()
+        public SaveTests()
         {
-            SceneManager.RegisterSceneBuilder("Menu", Menu);
+            SceneManager.RegisterSceneBuilder("Menu", MenuWithSubmitButton);
+            UnityEngine.Random.InitState(5);
         }
 
-        private static void Menu()
+        // The Menu scene plus what its scene file holds beyond the host's build (move to host/Scenes.cs when it
+        // wires it): the load menu's settings Submit button.
+        private static void MenuWithSubmitButton()
         {
             Scenes.BuildMenu();
             LoadGameMenu load = GameObject.Find("LoadGameMenu").GetComponent<LoadGameMenu>();
             GameObject settings = (GameObject)Wiring.Get(load, "settingsContainer");
             Wiring.OnClick(Wiring.Ui(settings.transform, "SubmitSettingsButton", typeof(Button)).GetComponent<Button>(), load, "SubmitSettingsChange");
-        }
-    }
-
-    public class SaveTests : GameRun
-    {
-        public SaveTests()
-        {
-            SaveScenes.Register();
-            UnityEngine.Random.InitState(5);
         }
 
         private string SaveFolder(string name) => Path.Combine(dataPath, "GameSaves", name);
@@ -72,26 +64,34 @@ namespace Game.Tests
         public void SaveAndQuitThenLoadFromListRestoresPlayerAndTime()
         {
             StartNewGame("Saved World");
+            TimeManager.Instance.SetTime(2359);
             Input("hold W 40", "wait 200");
             Pause();
+            Assert.Equal(1, TimeManager.Instance.elapsedDays);
             Vector3 position = PlayerControl.Instance.transform.position;
             int time = TimeManager.Instance.time;
             float sinceCreated = TimeManager.Instance.timeSinceSaveCreated;
             SaveAndQuit();
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Assert.Null(LoadingScreen.Instance.operation);
 
             GameSave info = JsonUtility.FromJson<GameSave>(File.ReadAllText(Path.Combine(SaveFolder("Saved World"), "saveinfo.txt")));
             Assert.Equal(time, info.timeOfDay);
             Assert.Equal(sinceCreated, info.timeSinceGameCreated, 2);
+            Assert.Equal(1, info.elapsedDays);
+            Assert.Equal(1, info.daysSurvived);
             Assert.True(File.Exists(Path.Combine(SaveFolder("Saved World"), "Players", "Player", "PlayerSave.txt")));
 
             Input("click LoadGameButton", "wait 30");
-            Assert.Equal("Saved World", GameObject.Find("SaveEntry(Clone)").transform.Find("SaveName").GetComponent<Text>().text);
+            Assert.Equal("Day 2", Entry("Saved World").Find("Day").GetComponent<Text>().text);
             Input("click SaveEntry(Clone)");
             WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
             Assert.Equal("Saved World", Path.GetFileName(SaveManager.Instance.pSavePath));
             Assert.True(Vector3.Distance(position, PlayerControl.Instance.transform.position) < 0.01f);
             Assert.InRange(TimeManager.Instance.time, time, time + 1);
             Assert.InRange(TimeManager.Instance.timeSinceSaveCreated, sinceCreated, sinceCreated + 5f);
+            Assert.Equal(1, TimeManager.Instance.elapsedDays);
+            Assert.Equal(1, TimeManager.Instance.daysSurvived);
         }
 
         private static Transform Entry(string saveName)
@@ -199,8 +199,8 @@ namespace Game.Tests
             Assert.DoesNotContain("No save info found", log);
         }
 
-        // A wall placed on a foundation is welded to it, a log is dropped from the inventory; both are written by the
-        // pause menu's save and are there again, welded and where they lay, when the save is loaded.
+        // A wall placed on a foundation is welded to it (the foundation is anchored to the ground) and a log is dropped
+        // from the inventory; the pause menu's save writes both welds and the log, and loading brings them back.
         [Fact]
         public void WeldAndDroppedItemAreSavedAndLoadedBack()
         {
@@ -222,6 +222,7 @@ namespace Game.Tests
             Pause();
             SaveFromPauseMenu();
             Assert.Single(Directory.GetFiles(Path.Combine(SaveFolder("Weld World"), "Welding", "ObjectWelds")));
+            Assert.Single(Directory.GetFiles(Path.Combine(SaveFolder("Weld World"), "Welding", "AnchorWelds")));
             SaveAndQuit();
 
             Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
@@ -231,6 +232,7 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(wallAt, loadedWall.transform.position) < 0.01f);
             ObjectWeld weld = Assert.IsType<ObjectWeld>(Assert.Single(loadedWall.welds));
             Assert.Same(loadedFloor, weld.GetOtherObject(loadedWall));
+            Assert.Contains(loadedFloor.welds, w => w is AnchorWeld);
             StorageUnit log = Assert.Single(UnityEngine.Object.FindObjectsOfType<StorageUnit>());
             Assert.Equal("Components/Wood/Wood", log.storedObjectAssetPath);
             Assert.True(Vector3.Distance(logAt, log.transform.position) < 0.01f);

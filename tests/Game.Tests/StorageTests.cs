@@ -30,10 +30,10 @@ namespace Game.Tests
             Inv.AddItemToInventory(Wood, 20, false);
             Inv.AddItemToInventory(Steel, 3, false);
             StorageBox box = PlaceBox();
-            Play("look 0 -10", "look 0 0");
+            Input("look 0 -10", "look 0 0");
             Assert.Equal(box.GetComponent<InteractableObject>(), InteractionManager.Instance.pHoveredInteractableObject);
 
-            Play("key E");
+            Input("key E");
             Assert.True(Inv.storageScreenOpen);
             Assert.Equal(box, Inv.pOpenedStorageBox);
 
@@ -50,7 +50,7 @@ namespace Game.Tests
             Assert.Equal(3, box.storedItems[3].storedItem.amount);
             Assert.Equal(0, Inv.GetAmountOfObject(Steel));
 
-            Play("key E");
+            Input("key E");
             Assert.False(Inv.storageScreenOpen);
             Assert.Equal(string.Empty, box.playerUser_ID);
             Assert.Equal(3, box.GetStoredItems());

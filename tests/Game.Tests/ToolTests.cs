@@ -41,11 +41,13 @@ namespace Game.Tests
             return robot;
         }
 
-        // Puts the item in the first hotbar slot and equips it with the slot's key, then waits out the equip animation.
+        // Puts the item in the first free hotbar slot and selects that slot with its key (the selected slot takes a
+        // new item in hand at once), then waits out the equip animation.
         protected static void Equip(string assetPath, int amount = 1, float durability = 100f)
         {
+            int slot = Inventory.Instance.GetFirstFreeHotbarIndex();
             Inventory.Instance.AddItemToInventory(assetPath, amount, false, true, durability);
-            Input("key Alpha1", "wait 60");
+            Input("key Alpha" + (slot + 1), "wait 60");
             Assert.Equal(assetPath, Inventory.Instance.equippedItem.objectAssetPath);
         }
 

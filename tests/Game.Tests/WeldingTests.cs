@@ -1,6 +1,7 @@
 using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
+using Game.Player;
 using Game.Welding;
 using UnityEngine;
 using Xunit;
@@ -19,21 +20,10 @@ namespace Game.Tests
                 Vector3.up, groundPoint, 0, string.Empty, new Vector3(0f, -1.5f, 0f));
         }
 
-        static void Dbg(string tag)
-        {
-            var wt = Object.FindObjectOfType<Game.Equipping.WeldTool>();
-            var fl = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            Transform c = Game.Player.PlayerCamera.Instance.transform;
-            string hits = "";
-            foreach (var hh in Physics.RaycastAll(c.position, c.forward, 8f, 1)) hits += hh.collider.name + "@" + hh.distance + " ";
-            System.Console.WriteLine("DBG " + tag + " tool " + (wt != null) + (wt != null ? " welding " + typeof(Game.Equipping.WeldTool).GetField("isWelding", fl).GetValue(wt) + " eq " + wt.pIsEquipped : "") + " hits " + hits + " X " + string.Join(" || ", EngineLoop.Exceptions.ConvertAll(e => e.GetType().Name + ":" + e.Message + " @ " + e.StackTrace?.Split((char)10)[0])));
-        }
-
         [Fact]
         public void WeldToolMovesAWallOntoAFoundationWeldsItAndUnweldsIt()
         {
             StartNewGame();
-            Aiming.TempUi();
             Frames(10);
             PlaceableObject wall = PlaceWall(Aiming.Ground(4f, -2f));
             BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(3.5f, 2f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
@@ -44,15 +34,10 @@ namespace Game.Tests
             Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
             Input("key Alpha2", "key Alpha1", "wait 2");
             Aiming.At(wall.transform.position - new Vector3(0f, 0.5f, 0.15f));
-            Input("wait 2");
-            Dbg("pre");
-            Input("mouse 0", "wait 2");
-            Dbg("post");
+            Input("wait 2", "mouse 0", "wait 2");
             Vector3 onFloor = floor.transform.position + new Vector3(0f, 0.2f, 0f);
             Aiming.At(onFloor);
-            Input("wait 10");
-            Dbg("pre2");
-            Input("mouse 0", "wait 2");
+            Input("wait 10", "mouse 0", "wait 2");
 
             ObjectWeld weld = Assert.IsType<ObjectWeld>(Assert.Single(wall.welds));
             Assert.Same(floor, weld.GetOtherObject(wall));
@@ -67,6 +52,36 @@ namespace Game.Tests
             Assert.True(weld.isDestroyed);
             Assert.Null(wall.pCurrentWeldGroup);
             Assert.Null(floor.pCurrentWeldGroup);
+        }
+
+        [Fact]
+        public void WeldToolCarriesAWeldedPairTogetherAndFreesItFromTheGround()
+        {
+            StartNewGame();
+            Frames(10);
+            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(4.5f, -1.5f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
+            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(4.5f, 1.5f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
+            Frames(2);
+            PlaceableObject left = Aiming.Placed(Foundation).Find(o => o.transform.position.x < PlayerCamera.Instance.transform.position.x);
+            PlaceableObject right = Aiming.Placed(Foundation).Find(o => o != left);
+            WeldingSystem.Instance.CreateObjectWeld(right, right.gameObject, left, left.gameObject, new Vector3(-1.5f, 0f, 0f), new Vector3(1.5f, 0f, 0f), new Vector3(-1f, 0f, 0f));
+            Assert.Same(left.pCurrentWeldGroup, right.pCurrentWeldGroup);
+
+            Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2");
+            Aiming.At(left.transform.position + new Vector3(0f, 0.2f, 0f));
+            Input("wait 2", "mouse 0", "wait 2");
+            Vector3 before = left.transform.position;
+            Aiming.At(Aiming.Ground(2f, -3f));
+            Input("wait 10", "mouse 0", "wait 2");
+
+            // Both moved as one: the anchors to the ground broke, the weld between them held.
+            Assert.True(Vector3.Distance(before, left.transform.position) > 1f, "left stayed at " + left.transform.position);
+            Assert.Equal(3f, Vector3.Distance(left.transform.position, right.transform.position), 2);
+            Assert.DoesNotContain(left.welds, w => w is AnchorWeld);
+            Assert.DoesNotContain(right.welds, w => w is AnchorWeld);
+            ObjectWeld kept = Assert.IsType<ObjectWeld>(Assert.Single(left.welds));
+            Assert.Same(right, kept.GetOtherObject(left));
         }
     }
 }
