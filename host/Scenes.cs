@@ -138,6 +138,73 @@ namespace Host
             {
                 DifficultyRanges(screen);
             }
+            OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
+            // The load menu's settings panel submits the changed difficulty; the colour selector steps both ways.
+            Wiring.OnClick(Wiring.Ui(((GameObject)Wiring.Get(load, "settingsContainer")).transform, "SubmitSettingsButton", typeof(Button)).GetComponent<Button>(), load, "SubmitSettingsChange");
+            PlayerColorSelector selector = roots.Find(r => r.name == "PlayerColorSelector").GetComponent<PlayerColorSelector>();
+            Wiring.OnClick(Wiring.Ui(selector.transform, "ColorBackButton", typeof(Button)).GetComponent<Button>(), selector, "Back");
+            Wiring.OnClick(Wiring.Ui(selector.transform, "ColorForwardButton", typeof(Button)).GetComponent<Button>(), selector, "Forward");
+        }
+
+        // The options menu's controls as its scene rows hold them: slider ranges, each control calling its
+        // value-changed method, and a key binding row (<Control>Keybind) for each control the rows read.
+        private static void OptionRows(OptionsMenu options)
+        {
+            Action<string, float, float, bool, string> slider = (field, min, max, whole, method) =>
+            {
+                Slider s = (Slider)Wiring.Get(options, field);
+                Wiring.Set(s, "m_MinValue", min);
+                Wiring.Set(s, "m_MaxValue", max);
+                Wiring.Set(s, "m_WholeNumbers", whole);
+                MethodInfo m = typeof(OptionsMenu).GetMethod(method);
+                s.onValueChanged.AddListener(v => m.Invoke(options, null));
+            };
+            slider("mouseSensitivitySlider", 1f, 100f, false, "MouseSensitivityValueChanged");
+            slider("masterVolumeSlider", 0f, 100f, false, "MasterVolumeValueChanged");
+            slider("effectsVolumeSlider", 0f, 100f, false, "EffectsVolumeValueChanged");
+            slider("ambienceVolumeSlider", 0f, 100f, false, "AmbienceVolumeValueChanged");
+            slider("UIVolumeSlider", 0f, 100f, false, "UIVolumeValueChanged");
+            slider("musicVolumeSlider", 0f, 100f, false, "MusicVolumeValueChanged");
+            slider("autoSaveSlider", 0f, 31f, true, "AutosaveSliderChanged");
+            slider("fovSlider", 60f, 110f, true, "FOVSliderChanged");
+            foreach (var toggle in new[] { ("invertMouseToggle", "InvertMouseValueChanged"), ("saveOnSleepToggle", "SaveOnSleepToggleChanged"), ("vsyncToggle", "VSyncValueChanged"), ("AOToggle", "AOValueChanged") })
+            {
+                MethodInfo m = typeof(OptionsMenu).GetMethod(toggle.Item2);
+                ((Toggle)Wiring.Get(options, toggle.Item1)).onValueChanged.AddListener(v => m.Invoke(options, null));
+            }
+            foreach (var dropdown in new[] { ("resDropdown", "ResolutionDropdownValueChanged"), ("fullscreenDropdown", "FullscreenValueChanged"), ("shadowQualityDropdown", "ShadowQualityDropdownChanged"),
+                ("shadowDistanceDropdown", "ShadowDistanceDropdownChanged"), ("textureQualityDropdown", "TextureQualityDropdownChanged"), ("levelOfDetailDropdown", "LODDropdownChanged"), ("AADropdown", "AntiAliasingDropdownChanged") })
+            {
+                MethodInfo m = typeof(OptionsMenu).GetMethod(dropdown.Item2);
+                ((Dropdown)Wiring.Get(options, dropdown.Item1)).onValueChanged.AddListener(v => m.Invoke(options, null));
+            }
+            RectTransform content = (RectTransform)Wiring.Get(options, "menuContent");
+            foreach (SettingsManager.ControlType control in Enum.GetValues(typeof(SettingsManager.ControlType)))
+            {
+                if (control == SettingsManager.ControlType.UseProgTool || control == SettingsManager.ControlType.UseBlueprintTool)
+                {
+                    continue;
+                }
+                GameObject row = Wiring.Ui(content, control + "Keybind");
+                Wiring.Ui(row.transform, "Cancel", typeof(Text));
+                Wiring.Ui(row.transform, "Button/Key", typeof(Text));
+                Wiring.Ui(row.transform, "Button", typeof(Button));
+                Wiring.Set(row.AddComponent<KeybindInput>(), "controlToBind", control);
+            }
+        }
+
+        // The creation menu's scene data: its detection layers (objects on Default, build point indicators on layer 20
+        // as in UI/pointerPrefab), the object list's viewport and its mode buttons.
+        private static void CreationMenuData(List<GameObject> roots)
+        {
+            CreationMenu menu = roots.Find(r => r.name == "CreationMenu").GetComponent<CreationMenu>();
+            Wiring.Set(menu, "objectDetectionMask", (LayerMask)1);
+            Wiring.Set(menu, "buildPointDetectionMask", (LayerMask)(1 << 20));
+            Wiring.Set(menu, "objectEntryContainer", Wiring.Ui(menu.transform, "ObjectEntriesViewport/ObjectEntries").GetComponent<RectTransform>());
+            foreach (string action in new[] { "AddObjects", "ClearObjects", "SetBuildPoint", "CaptureThumbnail" })
+            {
+                Wiring.OnClick(Wiring.Ui(menu.transform, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
+            }
         }
 
         // The difficulty sliders' ranges, as the menu's sliders are set up (the craft cost slider counts half steps).
@@ -225,12 +292,12 @@ namespace Host
             List<GameObject> roots = Common();
             Type[] managers =
             {
-                typeof(GameManager), typeof(NetworkedGameManager), typeof(ReplicationManager), typeof(TimeManager), typeof(PauseMenu),
+                typeof(GameManager), typeof(NetworkedGameManager), typeof(ReplicationManager), typeof(TimeManager), typeof(ProgrammingManager), typeof(PauseMenu),
                 typeof(HUDSystem), typeof(ChatSystem), typeof(DeathScreen), typeof(ResearchManager), typeof(ResearchInterface),
                 typeof(CraftingMenu), typeof(CreationMenu), typeof(ObjectInventoryDisplay), typeof(VariableDisplay), typeof(RadialMenu),
                 typeof(OptionsMenu), typeof(Inventory), typeof(StorageScreen), typeof(ObjectManager), typeof(GUIDManager),
                 typeof(RobotsManager), typeof(NaturalResourceManager), typeof(StorageUnitManager), typeof(PowerManager),
-                typeof(WeldingSystem), typeof(LinkManager), typeof(BuildingSystem), typeof(ProgrammingManager),
+                typeof(WeldingSystem), typeof(LinkManager), typeof(BuildingSystem),
                 typeof(ProgrammingVisuals), typeof(ProgrammingInfoDisplay), typeof(EffectsManager),
                 typeof(MusicManager), typeof(TutorialSystem), typeof(FunctionLibrary), typeof(TooltipsManager),
                 typeof(ObjectHealthDisplay), typeof(ColorManager), typeof(ProgrammingScreenEffects), typeof(DetailMenu),
@@ -258,7 +325,12 @@ namespace Host
             Part(() => AddRobots(roots));
             Part(() => AddMachines(roots));
             Part(() => AddInventory(roots));
+            CreationMenuData(roots);
+            // Health nodes fade from red (broken) to green (whole).
+            Wiring.Set(roots.Find(r => r.name == "ObjectHealthDisplay").GetComponent<ObjectHealthDisplay>(), "healthNodeColorGradient",
+                new Gradient { colorKeys = new[] { new GradientColorKey(Color.red, 0f), new GradientColorKey(Color.green, 1f) } });
             Wiring.Fill(roots);
+            OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
             PauseMenu pause = roots.Find(r => r.name == "PauseMenu").GetComponent<PauseMenu>();
             Wiring.OnClick((Button)Wiring.Get(pause, "saveAndQuitButton"), pause, "QuitButtonClicked");
             Wiring.OnClick(Wiring.Ui(((RectTransform)Wiring.Get(pause, "menu")).transform, "ResumeButton", typeof(Button)).GetComponent<Button>(), pause, "ResumeButtonClicked");

@@ -170,13 +170,11 @@ namespace Game.Power
                 int slotIndex = GetFirstFreeSlot();
                 AudioManager.Instance.PlayEffectSound(slots[slotIndex].transform.position, insertSound.name, 0.07f, UnityEngine.Random.Range(1, 1.2f), 1f, 25, RpcTarget.All);
 
-                // The battery goes into a slot locally only when no PlaceableObject parent is
-                // found. The battery is removed from the inventory in either case.
                 if (!GetComponentInParent<PlaceableObject>())
                 {
                     Debug.LogWarning("PowerPort does not have a parent PlaceableObject.");
-                    Interacted_Networked();      // Else just insert battery locally
                 }
+                Interacted_Networked();      // Insert the battery taken from the inventory
             }
         }
         public void Interacted_Networked()

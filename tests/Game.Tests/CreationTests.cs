@@ -21,24 +21,7 @@ namespace Game.Tests
 
         public CreationTests()
         {
-            SceneManager.RegisterSceneBuilder("Desert", WorldWithCreationMenuData);
             UnityEngine.Random.InitState(5);
-        }
-
-        // The world plus what the scene file holds for the creation menu: its detection layers (objects on
-        // Default, build point indicators on layer 20 as in UI/pointerPrefab), the object list's viewport and its three
-        // mode buttons.
-        private static void WorldWithCreationMenuData()
-        {
-            Scenes.BuildWorld();
-            CreationMenu menu = GameObject.Find("CreationMenu").GetComponent<CreationMenu>();
-            Wiring.Set(menu, "objectDetectionMask", (LayerMask)1);
-            Wiring.Set(menu, "buildPointDetectionMask", (LayerMask)(1 << 20));
-            Wiring.Set(menu, "objectEntryContainer", Wiring.Ui(menu.transform, "ObjectEntriesViewport/ObjectEntries").GetComponent<RectTransform>());
-            foreach (string action in new[] { "AddObjects", "SetBuildPoint", "CaptureThumbnail" })
-            {
-                Wiring.OnClick(Wiring.Ui(menu.transform, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
-            }
         }
 
         // Turns the player (yaw) and its camera (pitch) so the view ray passes through the target.

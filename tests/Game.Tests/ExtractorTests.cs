@@ -110,5 +110,63 @@ namespace Game.Tests
             Assert.Equal("NO SAND DETECTED", error.text);
             NoExceptions();
         }
+
+        // The water pump fills one empty barrel with water per pump from a WaterSource beneath it; off the water it says so.
+        [Fact]
+        public void WaterPumpFillsBarrelsFromAWaterSource()
+        {
+            StartFastWorld();
+            Time.timeScale = 16f;
+            GameObject pond = new GameObject("Pond");
+            pond.tag = "WaterSource";
+            pond.AddComponent<BoxCollider>().isTrigger = true;
+            pond.transform.position = new Vector3(6f, -0.5f, 6f);
+            NewWaterPump pump = Place<NewWaterPump>("Objects/Coal/WaterPump/CoalWaterPump", new Vector3(6f, 0f, 6f));
+            ObjectInventory inv = pump.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            inv.InsertItem("Components/EmptyBarrel/EmptyBarrel", 1);
+            Interact(pump, "UCP/Switch");
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            Assert.Equal("Components/Water/Water", inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(0, inv.GetItemAmountInInputs("Components/EmptyBarrel/EmptyBarrel"));
+            Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
+
+            pond.SetActive(false);
+            Frames(40);
+            Text error = pump.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            Assert.True(error.enabled);
+            Assert.Equal("NO WATER DETECTED", error.text);
+            NoExceptions();
+        }
+
+        // The switched-on, fuelled vacuum pulls dropped items in the cone ahead of its nozzle (not one behind it) and
+        // stores, durability kept, the one that reaches the nozzle.
+        [Fact]
+        public void VacuumPullsItemsAheadOfItsNozzleAndStoresThem()
+        {
+            const string Steel = "Components/SteelIngot/SteelIngot";
+            StartFastWorld();
+            NewVacuum vacuum = Place<NewVacuum>("Objects/Vacuum/Vacuum", new Vector3(10f, 0f, 10f));
+            ObjectInventory inv = vacuum.GetComponent<ObjectInventory>();
+            Game.StorageUnitFramework.StorageUnitManager units = Game.StorageUnitFramework.StorageUnitManager.Instance;
+            units.CreateStorageUnit(Steel, 80f, new Vector3(10f, 0.5f, 14f), Quaternion.identity);
+            units.CreateStorageUnit(Steel, 80f, new Vector3(10f, 0.5f, 7f), Quaternion.identity);
+            Game.StorageUnitFramework.StorageUnit[] dropped = Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>();
+            Rigidbody ahead = System.Array.Find(dropped, u => u.transform.position.z > 10f).GetComponent<Rigidbody>();
+            Rigidbody behind = System.Array.Find(dropped, u => u.transform.position.z < 10f).GetComponent<Rigidbody>();
+            Interact(vacuum, "UCP/Switch");
+            Frames(5);
+            Assert.Equal(0f, ahead.velocity.z);
+
+            inv.InsertFuel(1);
+            Frames(5);
+            Assert.True(ahead.velocity.z < -1f);
+            Assert.Equal(0f, behind.velocity.z);
+            ahead.transform.position = vacuum.transform.Find("Rotor/Sucker/CheckOrigin").position;
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 30);
+            Assert.Equal(80f, inv.pOutputSlots[0].storedItem.durability);
+            Assert.True(ahead == null);
+            NoExceptions();
+        }
     }
 }

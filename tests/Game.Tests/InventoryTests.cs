@@ -137,10 +137,17 @@ namespace Game.Tests
             Assert.False(Inv.CanItemBeAddedToInventory(Wood, true));
             Assert.Equal(2, Units().Count(u => u.storedObjectAssetPath == Wood));
 
+            // An item in the world is left lying while there is no room for it.
+            StorageUnitManager.Instance.CreateStorageUnit(Steel, 100f, Ahead(1.5f), Quaternion.identity);
+            Input("wait 2", "key E");
+            Assert.Equal(3, Units().Length);
+
             Inv.RemoveAmountOfObject(Wood, 75);
             Assert.Equal(69 * 50 - 75, Inv.GetAmountOfObject(Wood));
             Assert.True(Inv.CanItemBeAddedToInventory(Wood, true));
-            Assert.True(Inv.CanItemBeAddedToInventory(Steel, true));
+            Input("key E", "wait 2");
+            Assert.Equal(1, Inv.GetAmountOfObject(Steel));
+            Assert.Equal(2, Units().Length);
         }
 
         [Fact]

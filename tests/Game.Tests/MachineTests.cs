@@ -197,5 +197,61 @@ namespace Game.Tests
             Assert.InRange(inv.pFuelTank.pCurrentFill, 9.59f, 9.61f);
             NoExceptions();
         }
+
+        // Ore dropped into an unlit campfire waits; once lit (through its interactable) it becomes an ingot after the
+        // smelt time, wood beside it is ignored, and the fire shows its remaining life.
+        [Fact]
+        public void CampfireSmeltsOreDroppedIntoItOnlyWhileLit()
+        {
+            StartFastWorld();
+            Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", new Vector3(4f, 0f, 4f));
+            Vector3 pit = fire.transform.Find("Cook").position;
+            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, pit, Quaternion.identity);
+            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit("Components/Wood/Wood", 100f, pit, Quaternion.identity);
+            Frames(200);
+            Assert.Empty(Units(SteelIngot));
+
+            Interact(fire, "Light");
+            Assert.False(fire.transform.Find("Light").gameObject.activeSelf);
+            WaitFor(() => Units(SteelIngot).Length == 1, 200);
+            Assert.Empty(Units(IronOre));
+            Assert.Single(Units("Components/Wood/Wood"));
+            Game.Interaction.MessageDisplayer msg = fire.GetComponent<Game.Interaction.MessageDisplayer>();
+            Assert.True(msg.msgActive);
+            Assert.StartsWith("Remaining life: 29", msg.pMessage);
+            NoExceptions();
+        }
+
+        // The chemical crafter takes the whole recipe (oil + water → plastic) and its fuel for the item when a craft
+        // starts, and delivers the product after the craft time.
+        [Fact]
+        public void ChemicalCrafterTakesInputsAndFuelAtStartThenDeliversTheProduct()
+        {
+            const string Plastic = "Components/Plastic/Plastic";
+            StartFastWorld();
+            NewChemicalCrafter crafter = Place<NewChemicalCrafter>("Objects/Coal/ChemicalCrafter/CoalChemicalCrafter", new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = crafter.GetComponent<ObjectInventory>();
+            inv.InsertFuel(1);
+            inv.InsertItem("Components/Oil/Oil", 1);
+            inv.InsertItem("Components/Water/Water", 2);
+            inv.pOutputSlots[0].SetSelectedRecipeAssetPath(Plastic, true);
+            Interact(crafter, "UCP/Switch");
+            Frames(5);
+            Assert.Equal(0, inv.GetItemAmountInInputs("Components/Oil/Oil"));
+            Assert.Equal(1, inv.GetItemAmountInInputs("Components/Water/Water"));
+            Assert.Equal(80f, inv.activeFuelRemaining);
+            Assert.Equal(0, Amount(inv.pOutputSlots[0]));
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            Assert.Equal(Plastic, inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Frames(30);
+            Assert.Equal(80f, inv.activeFuelRemaining);
+            Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
+            NoExceptions();
+        }
+
+        private static Game.StorageUnitFramework.StorageUnit[] Units(string path)
+        {
+            return Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>().Where(u => !u.destroyed && u.storedObjectAssetPath == path).ToArray();
+        }
     }
 }

@@ -11,36 +11,11 @@ namespace Game.Tests
 {
     public class OptionsTests : GameRun
     {
-        public OptionsTests()
-        {
-            SceneManager.RegisterSceneBuilder("Menu", MenuWithOptionRows);
-        }
-
-        // The Menu scene plus what its scene file holds for these jobs: the master volume slider's range and
-        // value-changed call, a key binding row for Jump, and the colour selector's back button.
-        private static void MenuWithOptionRows()
-        {
-            Scenes.BuildMenu();
-            OptionsMenu options = GameObject.Find("OptionsMenu").GetComponent<OptionsMenu>();
-            Slider volume = (Slider)Wiring.Get(options, "masterVolumeSlider");
-            Wiring.Set(volume, "m_MaxValue", 100f);
-            volume.onValueChanged.AddListener(v => options.MasterVolumeValueChanged());
-            RectTransform content = (RectTransform)Wiring.Get(options, "menuContent");
-            GameObject row = Wiring.Ui(content, "JumpKeybind");
-            Wiring.Ui(row.transform, "Cancel", typeof(Text));
-            Wiring.Ui(row.transform, "Button/Key", typeof(Text));
-            Wiring.Ui(row.transform, "Button", typeof(Button));
-            Wiring.Set(row.AddComponent<KeybindInput>(), "controlToBind", SettingsManager.ControlType.Jump);
-            PlayerColorSelector selector = GameObject.Find("PlayerColorSelector").GetComponent<PlayerColorSelector>();
-            Wiring.Ui(selector.transform, "ColorBackButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(selector.Back);
-        }
-
         // A later run of the game on the same data folder.
         private void Restart()
         {
             EngineLoop.Reset();
             Scenes.Register();
-            SceneManager.RegisterSceneBuilder("Menu", MenuWithOptionRows);
             LoadMenu();
         }
 

@@ -113,5 +113,30 @@ namespace Game.Tests
             Frames(2);
             Assert.Equal(0f, store.pProvidedConsumption);
         }
+
+        [Fact]
+        public void PowerPortTakesABatteryFromTheInventoryAndEngagesItUntilDrained()
+        {
+            StartNewGame();
+            Frames(10);
+            PlaceableObject host = Place<PlaceableObject>("Objects/PowerPort/PowerPort", Aiming.Ground(2.5f));
+            PowerPort port = host.GetComponentInChildren<PowerPort>();
+            Inventory.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
+            Frames(2);
+
+            // Pressing E on the port moves the battery from the inventory into the first slot.
+            Aiming.At(port.transform.position);
+            Input("wait 2", "key E", "wait 2");
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject("Components/Battery/Battery"));
+            Assert.Equal(new[] { 0 }, port.occupiedSlots);
+
+            // Switched on it engages that battery at full charge; drained to nothing the slot is empty again.
+            port.SetIsOn(true, false);
+            Assert.Equal(0, port.pEngagedSlotIndex);
+            Assert.Equal(100f, port.pCurrentCharge);
+            port.Drain(100f);
+            Assert.Equal(-1, port.pEngagedSlotIndex);
+            Assert.Empty(port.occupiedSlots);
+        }
     }
 }

@@ -8,6 +8,7 @@ using Game.Settings;
 using UnityEngine;
 using Xunit;
 using Button = Game.ObjectScripts.Button;
+using Screen = Game.ObjectScripts.Screen;
 
 namespace Game.Tests
 {
@@ -173,6 +174,115 @@ namespace Game.Tests
             Assert.Equal(1, links.linkCount);
             Assert.False(links.IsLinkValid(held.outputPoint, lightOn.inputPoint));
             Assert.False(links.IsLinkValid(other.variables[0].outputPoint, lightOn.inputPoint));
+            NoExceptions();
+        }
+
+        // A switch's on-state linked to a door's "Is open?" swings the door open and shut with each flip; used by hand
+        // from its back, the door swings the other way and the next use closes it.
+        [Fact]
+        public void SwitchLinkedToADoorOpensAndClosesIt()
+        {
+            StartFastWorld();
+            Switch lever = Place<Switch>("Objects/Switch/Switch", new Vector3(1f, 0f, 3f));
+            Door door = Place<Door>("Objects/Door/Door", new Vector3(3f, 0f, 3f));
+            MVariable_Conditional isOpen = (MVariable_Conditional)door.variables[0];
+            HingeJoint hinge = door.GetComponent<HingeJoint>();
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            GetValue(lever.variables[0]);
+            Click(isOpen.inputPoint);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+
+            InteractableObject toggle = lever.GetComponent<InteractableObject>();
+            toggle.StartInteract();
+            Frames(5);
+            Assert.True(isOpen.GetValue());
+            Assert.Equal(90f, hinge.spring.targetPosition);
+            Assert.Equal("switch off", toggle.pActionTitle);
+            toggle.StartInteract();
+            Frames(5);
+            Assert.False(isOpen.GetValue());
+            Assert.Equal(0f, hinge.spring.targetPosition);
+
+            Door other = Place<Door>("Objects/Door/Door", new Vector3(5f, 0f, 3f));
+            Interact(other, "HandleBack");
+            Frames(2);
+            Assert.True(((MVariable_Conditional)other.variables[0]).GetValue());
+            Assert.Equal(-90f, other.GetComponent<HingeJoint>().spring.targetPosition);
+            Interact(other, "HandleFront");
+            Frames(2);
+            Assert.False(((MVariable_Conditional)other.variables[0]).GetValue());
+            Assert.Equal(0f, other.GetComponent<HingeJoint>().spring.targetPosition);
+            NoExceptions();
+        }
+
+        // A digital clock shows the time as HH-MM and gives it, and whether it is night, to programs on each in-game minute;
+        // its time passed through a computer's Convert To Text block appears on a screen.
+        [Fact]
+        public void DigitalClockTimeAppearsOnAScreenThroughAComputer()
+        {
+            StartFastWorld();
+            Game.TimeManagement.TimeManager.Instance.SetTime(1758);
+            DigitalClock clock = Place<DigitalClock>("Objects/DigitalClock/DigitalClock", new Vector3(1f, 0f, 3f));
+            Screen screen = Place<Screen>("Objects/Screen/Screen", new Vector3(2f, 0f, 3f));
+            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
+            UnityEngine.UI.Text face = clock.transform.Find("Canvas/Time").GetComponent<UnityEngine.UI.Text>();
+            Assert.Equal("17-58", face.text);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            GetValue(clock.variables[0]);
+            Click(computer.computerport_inputs[0].inputPoint);
+            Link(computer.computerport_outputs[0].outputPoint, screen.variables[0].inputPoint);
+            Interact(computer, "Interact");
+            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(0f, 29f));
+            Link(computer.computerport_inputs[0].outputPoint, convert.variables[0].inputPoint);
+            Link(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
+            Input("key " + SettingsManager.Instance.pKey_Interact);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Assert.Equal(4, LinkManager.Instance.linkCount);
+
+            MVariable_Conditional night = (MVariable_Conditional)clock.variables[1];
+            WaitFor(() => Game.TimeManagement.TimeManager.Instance.time == 1801, 2000);
+            Frames(5);
+            Assert.Equal("18-01", face.text);
+            Assert.True(night.GetValue());
+            Assert.Equal("1801", screen.transform.Find("Canvas/Text").GetComponent<UnityEngine.UI.Text>().text);
+            NoExceptions();
+        }
+
+        // A distance sensor gives the distance to the first thing ahead of it (straight up here) ten times a second, and
+        // 500 with an error message when nothing is within range.
+        [Fact]
+        public void DistanceSensorMeasuresToTheNearestThingAheadOrReportsOutOfRange()
+        {
+            StartFastWorld();
+            DistanceSensor sensor = Place<DistanceSensor>("Objects/DistanceSensor/DistanceSensor", new Vector3(20f, 0f, 20f));
+            MVariable_Number dist = (MVariable_Number)sensor.variables[0];
+            Frames(10);
+            Assert.Equal(500d, dist.GetValue());
+            Assert.Contains(dist.messages, m => m.messageText == "Maximum range exceeded");
+            GameObject slab = new GameObject("Slab");
+            slab.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 2f);
+            slab.transform.position = new Vector3(20f, 3.4f, 20f);
+            Frames(10);
+            Assert.Equal(3d, dist.GetValue(), 3);
+            NoExceptions();
+        }
+
+        // A tripwire's beam beeps (and fires "On tripped") for a dropped item passing through it, not for any other body.
+        [Fact]
+        public void TripwireTripsForDroppedItemsOnly()
+        {
+            StartFastWorld();
+            Tripwire wire = Place<Tripwire>("Objects/Tripwire/Tripwire", new Vector3(20f, 0f, 20f));
+            AudioSource beep = wire.transform.Find("Beep").GetComponent<AudioSource>();
+            GameObject crate = new GameObject("Crate");
+            crate.AddComponent<Rigidbody>().isKinematic = true;
+            crate.AddComponent<BoxCollider>();
+            crate.transform.position = new Vector3(20f, 0.5f, 23f);
+            Frames(5);
+            Assert.False(beep.isPlaying);
+            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit("Components/Wood/Wood", 100f, new Vector3(20f, 0.5f, 25f), Quaternion.identity);
+            Frames(5);
+            Assert.True(beep.isPlaying);
             NoExceptions();
         }
     }

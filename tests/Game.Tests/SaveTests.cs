@@ -22,18 +22,7 @@ namespace Game.Tests
     {
         public SaveTests()
         {
-            SceneManager.RegisterSceneBuilder("Menu", MenuWithSubmitButton);
             UnityEngine.Random.InitState(5);
-        }
-
-        // The Menu scene plus what its scene file holds beyond the host's build (move to host/Scenes.cs when it
-        // wires it): the load menu's settings Submit button.
-        private static void MenuWithSubmitButton()
-        {
-            Scenes.BuildMenu();
-            LoadGameMenu load = GameObject.Find("LoadGameMenu").GetComponent<LoadGameMenu>();
-            GameObject settings = (GameObject)Wiring.Get(load, "settingsContainer");
-            Wiring.OnClick(Wiring.Ui(settings.transform, "SubmitSettingsButton", typeof(Button)).GetComponent<Button>(), load, "SubmitSettingsChange");
         }
 
         private string SaveFolder(string name) => Path.Combine(dataPath, "GameSaves", name);

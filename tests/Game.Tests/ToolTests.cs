@@ -199,5 +199,44 @@ namespace Game.Tests
             Input("mouse 1");
             Assert.False(beam.enabled);
         }
+
+        [Fact]
+        public void JerryCanHeldOnAFuelTankFillsItAndLettingGoEarlyPoursNothing()
+        {
+            PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Vector3.Scale(Ahead(3f), new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.6f, 0f));
+            Game.Manufacturing.NewFuelTank tank = burner.GetComponentInChildren<Game.Manufacturing.NewFuelTank>();
+            Equip("Tools/JerryCan/JerryCan", 2);
+            Aiming.At(tank.transform.position);
+
+            // Let go of E half way through the pour: the tank stays empty and no can is used.
+            Input("wait 2", "hold E 40", "wait 20");
+            Assert.Equal(0f, tank.pCurrentFill);
+            Assert.Equal(2, Inventory.Instance.GetAmountOfObject("Tools/JerryCan/JerryCan"));
+
+            // Held through the whole pour, one can fills the tank.
+            Input("hold E 100", "wait 20");
+            Assert.Equal(Game.Manufacturing.NewFuelTank.maxFill, tank.pCurrentFill);
+            Assert.Equal(1, Inventory.Instance.GetAmountOfObject("Tools/JerryCan/JerryCan"));
+        }
+
+        [Fact]
+        public void LiquidExtractorHeldOnAnOilSourceFillsAnEmptyBarrelWithOil()
+        {
+            GameObject source = new GameObject("OilPool");
+            source.layer = LayerMask.NameToLayer("OilSource");
+            source.AddComponent<BoxCollider>();
+            source.transform.position = Ahead(2f);
+            Inventory.Instance.AddItemToInventory("Components/EmptyBarrel/EmptyBarrel", 1, false);
+            Equip("Tools/LiquidExtractor/LiquidExtractor");
+
+            // Let go before the pump is done: nothing is filled.
+            Input("hold Mouse0 60", "wait 5");
+            Assert.Equal(1, Inventory.Instance.GetAmountOfObject("Components/EmptyBarrel/EmptyBarrel"));
+
+            // Held through the 0.4 s start and 5 s pump, then released: the barrel is filled while the arms hand it over.
+            Input("hold Mouse0 340", "wait 160");
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject("Components/EmptyBarrel/EmptyBarrel"));
+            Assert.Equal(1, Inventory.Instance.GetAmountOfObject("Components/Oil/Oil"));
+        }
     }
 }
