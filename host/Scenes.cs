@@ -292,10 +292,10 @@ namespace Host
             List<GameObject> roots = Common();
             Type[] managers =
             {
-                typeof(GameManager), typeof(NetworkedGameManager), typeof(ReplicationManager), typeof(TimeManager), typeof(ProgrammingManager), typeof(PauseMenu),
+                typeof(GameManager), typeof(Inventory), typeof(NetworkedGameManager), typeof(ReplicationManager), typeof(TimeManager), typeof(ProgrammingManager), typeof(PauseMenu),
                 typeof(HUDSystem), typeof(ChatSystem), typeof(DeathScreen), typeof(ResearchManager), typeof(ResearchInterface),
                 typeof(CraftingMenu), typeof(CreationMenu), typeof(ObjectInventoryDisplay), typeof(VariableDisplay), typeof(RadialMenu),
-                typeof(OptionsMenu), typeof(Inventory), typeof(StorageScreen), typeof(ObjectManager), typeof(GUIDManager),
+                typeof(OptionsMenu), typeof(StorageScreen), typeof(ObjectManager), typeof(GUIDManager),
                 typeof(RobotsManager), typeof(NaturalResourceManager), typeof(StorageUnitManager), typeof(PowerManager),
                 typeof(WeldingSystem), typeof(LinkManager), typeof(BuildingSystem),
                 typeof(ProgrammingVisuals), typeof(ProgrammingInfoDisplay), typeof(EffectsManager),
