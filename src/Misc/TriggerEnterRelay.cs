@@ -4,8 +4,8 @@ using UnityEngine.Events;
 namespace Game.Misc
 {
     /// <summary>
-    /// Hands each collider entering this object's trigger to the methods wired in the prefab, such
-    /// as a trap's TriggerEnter or KillTriggerEnter on its root.
+    /// Hands each collider entering (or staying in) this object's trigger, and each collision with it, to the methods
+    /// wired in the prefab, such as a trap's TriggerEnter, KillTriggerEnter or ColEnter on its root.
     /// </summary>
     public class TriggerEnterRelay : MonoBehaviour
     {
@@ -15,10 +15,28 @@ namespace Game.Misc
         }
 
         public ColliderEvent onTriggerEnter = new ColliderEvent();
+        public ColliderEvent onTriggerStay = new ColliderEvent();
+
+        [System.Serializable]
+        public class CollisionEvent : UnityEvent<Collision>
+        {
+        }
+
+        public CollisionEvent onCollisionEnter = new CollisionEvent();
 
         protected virtual void OnTriggerEnter(Collider other)
         {
             onTriggerEnter.Invoke(other);
+        }
+
+        protected virtual void OnTriggerStay(Collider other)
+        {
+            onTriggerStay.Invoke(other);
+        }
+
+        protected virtual void OnCollisionEnter(Collision other)
+        {
+            onCollisionEnter.Invoke(other);
         }
     }
 }

@@ -96,7 +96,8 @@ namespace Game.ObjectScripts
         }
         protected virtual void LateUpdate()
         {
-            
+            robotsDamagedThisFrame.Clear();
+            playersDamagedThisFrame.Clear();
         }
         //--- Physics End ---
 
@@ -180,8 +181,8 @@ namespace Game.ObjectScripts
 
             if (PhotonNetwork.IsMasterClient)
             {
-                // Each player or bot is damaged at most once per entry in the lists, even if
-                // several of its colliders are inside the trigger.
+                // Each player or bot is damaged at most once a frame (LateUpdate clears the lists),
+                // even if several of its colliders are inside the trigger.
                 if (other.GetComponentInParent<NetworkedPlayer>() &&
                 !playersDamagedThisFrame.Contains(other.GetComponentInParent<NetworkedPlayer>()))
                 {

@@ -18,6 +18,7 @@ namespace Game.Tests
         protected GameRun()
         {
             EngineLoop.Initialize(dataPath);
+            UnityEngine.Random.InitState(1);
             Scenes.Register();
         }
 

@@ -253,5 +253,92 @@ namespace Game.Tests
         {
             return Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>().Where(u => !u.destroyed && u.storedObjectAssetPath == path).ToArray();
         }
+
+        // The furnace's coal hopper takes coal from the player's inventory: one on the press, one more every 0.2 s while
+        // held, until the player has none; its display shows the coal in the fuel slot.
+        [Fact]
+        public void CoalHopperFeedsThePlayersCoalIntoTheFurnaceWhileHeld()
+        {
+            const string Coal = "Components/Coal/Coal";
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            Game.InventoryFramework.Inventory.Instance.AddItemToInventory(Coal, 3, false);
+            InteractableObject hopper = furnace.transform.Find("Hopper").GetComponent<InteractableObject>();
+            hopper.StartInteract();
+            Frames(1);
+            Assert.Equal(1, inv.GetFuelItemCount());
+            Frames(30);
+            hopper.EndInteract();
+            Assert.Equal(3, inv.GetFuelItemCount());
+            Assert.Equal(0, Game.InventoryFramework.Inventory.Instance.GetAmountOfObject(Coal));
+            Assert.Equal("3/" + inv.pFuelSlot.stackLimit, furnace.transform.Find("Hopper/Amount").GetComponent<Text>().text);
+            hopper.onHovered.Invoke();
+            Assert.Equal("No coal in inventory", hopper.pActionTitle);
+            NoExceptions();
+        }
+
+        // A placed torch starts unlit; using it lights the fire and the light, using it again puts both out.
+        [Fact]
+        public void TorchIsLitAndPutOutByUsingIt()
+        {
+            StartFastWorld();
+            Torch torch = Place<Torch>("Objects/Torch/Torch", new Vector3(3f, 0f, 3f));
+            InteractableObject use = torch.GetComponent<InteractableObject>();
+            Light light = torch.transform.Find("Light").GetComponent<Light>();
+            ParticleSystem fire = torch.transform.Find("Fire").GetComponent<ParticleSystem>();
+            Assert.False(light.enabled);
+            use.StartInteract();
+            Frames(2);
+            Assert.True(light.enabled);
+            Assert.True(fire.isEmitting);
+            Assert.Equal("extinguish torch", use.pActionTitle);
+            use.StartInteract();
+            Frames(2);
+            Assert.False(light.enabled);
+            Assert.False(fire.isEmitting);
+            Assert.Equal("light torch", use.pActionTitle);
+            NoExceptions();
+        }
+
+        // An outdoor lamp switched on by its button stays dark without power; a battery put in its port lights it, and the
+        // button switches it off again.
+        [Fact]
+        public void OutdoorLampLightsOnlyWhenSwitchedOnAndPowered()
+        {
+            StartFastWorld();
+            OutdoorLamp lamp = Place<OutdoorLamp>("Objects/OutdoorLamp/OutdoorLamp", new Vector3(3f, 0f, 3f));
+            Light light = lamp.transform.Find("Light").GetComponent<Light>();
+            Game.Programming.MVariable_Conditional hasPower = (Game.Programming.MVariable_Conditional)lamp.variables[1];
+            Interact(lamp, "Button");
+            Frames(2);
+            Assert.True(((Game.Programming.MVariable_Conditional)lamp.variables[0]).GetValue());
+            Assert.False(hasPower.GetValue());
+            Assert.False(light.enabled);
+            Game.InventoryFramework.Inventory.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
+            Interact(lamp, "Port/Slot0");
+            Frames(5);
+            Assert.True(hasPower.GetValue());
+            Assert.True(light.enabled);
+            // Each in-game minute while on, the battery loses a sixtieth of the lamp's hourly use (60): one unit.
+            Game.Power.BatteryPort port = lamp.GetComponentInChildren<Game.Power.BatteryPort>();
+            Game.TimeManagement.TimeManager clock = Game.TimeManagement.TimeManager.Instance;
+            clock.SetTime(1000);
+            WaitFor(() => clock.time == 1001, 2000);
+            Frames(2);
+            float charge = port.pSlotCharge[0];
+            WaitFor(() => clock.time == 1004, 2000);
+            Frames(2);
+            Assert.Equal(charge - 3f, port.pSlotCharge[0], 3);
+            Interact(lamp, "Button");
+            Frames(2);
+            Assert.False(light.enabled);
+            charge = port.pSlotCharge[0];
+            int start = clock.time;
+            WaitFor(() => clock.time == start + 2, 2000);
+            Frames(2);
+            Assert.Equal(charge, port.pSlotCharge[0]);
+            NoExceptions();
+        }
     }
 }

@@ -285,5 +285,83 @@ namespace Game.Tests
             Assert.True(beep.isPlaying);
             NoExceptions();
         }
+
+        // A switch's state passed through a variable block (which takes the type it is given) to a garage door's "Is open?":
+        // the door rolls up (its depth shrinks to 0.04, the navmesh cut is lifted) and rolls down again.
+        [Fact]
+        public void SwitchThroughAVariableBlockRollsAGarageDoorUpAndDown()
+        {
+            StartFastWorld();
+            Switch lever = Place<Switch>("Objects/Switch/Switch", new Vector3(1f, 0f, 3f));
+            VariableBlockObject block = Place<VariableBlockObject>("Objects/VariableBlock/VariableBlock", new Vector3(2f, 0f, 3f));
+            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", new Vector3(5f, 0f, 3f));
+            MVariable_Conditional isOpen = (MVariable_Conditional)garage.variables[0];
+            Transform panel = garage.transform.Find("Door");
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            GetValue(lever.variables[0]);
+            Click(block.variables[0].inputPoint);
+            GetValue(block.variables[0]);
+            Click(isOpen.inputPoint);
+            Assert.Equal(2, LinkManager.Instance.linkCount);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+
+            InteractableObject toggle = lever.GetComponent<InteractableObject>();
+            toggle.StartInteract();
+            Frames(5);
+            Assert.True(isOpen.GetValue());
+            Assert.False(garage.GetComponent<Pathfinding.NavmeshCut>().enabled);
+            WaitFor(() => panel.localScale.z == 0.04f, 60);
+            toggle.StartInteract();
+            Frames(5);
+            Assert.False(isOpen.GetValue());
+            Assert.True(garage.GetComponent<Pathfinding.NavmeshCut>().enabled);
+            WaitFor(() => panel.localScale.z == 1f, 60);
+            NoExceptions();
+        }
+
+        // An open garage door is saved open: after loading it is open, without its navmesh cut, and stands rolled up.
+        [Fact]
+        public void OpenGarageDoorIsLoadedOpen()
+        {
+            StartFastWorld();
+            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", new Vector3(5f, 0f, 3f));
+            ((MVariable_Conditional)garage.variables[0]).SetValue(true);
+            Frames(30);
+            Time.timeScale = 1f;
+            Game.Saving.SaveManager.Instance.SaveAndExit();
+            WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
+            Frames(30);
+            Game.Saving.SaveManager.Instance.LoadSave(System.IO.Path.Combine(dataPath, "GameSaves", "Test World"), true, 0);
+            WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            Frames(2);
+            GarageDoor loaded = Assert.Single(UnityEngine.Object.FindObjectsOfType<GarageDoor>());
+            Assert.True(((MVariable_Conditional)loaded.variables[0]).GetValue());
+            Assert.False(loaded.GetComponent<Pathfinding.NavmeshCut>().enabled);
+            WaitFor(() => loaded.transform.Find("Door").localScale.z == 0.04f, 120);
+            NoExceptions();
+        }
+
+        // A spot light's brightness sets its range and intensity (at least 5 %, at most 100 % of its maxima).
+        [Fact]
+        public void SpotLightBrightnessSetsItsRangeWithinItsLimits()
+        {
+            StartFastWorld();
+            Game.ObjectScripts.SpotLight spot = Place<Game.ObjectScripts.SpotLight>("Objects/SpotLight/SpotLight", new Vector3(2f, 0f, 3f));
+            Light light = spot.transform.Find("Light").GetComponent<Light>();
+            ((MVariable_Conditional)spot.variables[0]).SetValue(true);
+            MVariable_Percentage brightness = (MVariable_Percentage)spot.variables[2];
+            brightness.SetValue(50f);
+            Frames(2);
+            Assert.True(light.enabled);
+            Assert.Equal(10f, light.range, 3);
+            brightness.SetValue(0f);
+            Frames(2);
+            Assert.Equal(1f, light.range, 3);
+            Assert.Equal(0.09f, light.intensity, 3);
+            brightness.SetValue(150f);
+            Frames(2);
+            Assert.Equal(20f, light.range, 3);
+            NoExceptions();
+        }
     }
 }
