@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Game.EntityFramework;
 using Game.Player;
 using Host;
 using UnityEngine;
@@ -43,6 +44,15 @@ namespace Game.Tests
                 Frames(1);
             }
             Assert.True(condition(), "condition not reached in " + limit + " frames");
+        }
+
+        // As the building system places an object: a room object from its prefab (ObjectManager), moved into place.
+        protected static T Place<T>(string assetPath, Vector3 position) where T : PlaceableObject
+        {
+            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(assetPath);
+            placed.transform.position = position;
+            Frames(2);
+            return (T)placed;
         }
 
         protected static void LoadMenu()

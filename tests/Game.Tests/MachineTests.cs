@@ -12,15 +12,6 @@ namespace Game.Tests
     // Helpers of the machine, extractor and programming tests: a settled world at four times speed, placing and using machines.
     public abstract class MachineRun : GameRun
     {
-        // Places a machine as the building system does (ObjectManager.CreateNonFunctionalObject) and lets it start.
-        internal static T Place<T>(string path, Vector3 position) where T : PlaceableObject
-        {
-            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(path);
-            placed.transform.position = position;
-            Frames(2);
-            return (T)placed;
-        }
-
         internal static void Interact(Component owner, string child)
         {
             owner.transform.Find(child).GetComponent<InteractableObject>().StartInteract();

@@ -23,15 +23,6 @@ namespace Game.Tests
             return cam.position + cam.forward * distance - Vector3.up * drop;
         }
 
-        // As the building system places an object: a room object from its prefab, then moved into place.
-        protected static T Place<T>(string assetPath, Vector3 position) where T : PlaceableObject
-        {
-            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(assetPath);
-            placed.transform.position = position;
-            Frames(2);
-            return (T)placed;
-        }
-
         // As a factory sends one out: the robots manager makes it with the world's factory as its owner.
         protected static Robot SpawnRobot(Vector3 position)
         {
