@@ -7,7 +7,7 @@ namespace Game.Building
     {
         Default,
         CenterOfScreen,
-        SurfaceAlignment,
+        SurfaceAlignment = CenterOfScreen,
         NoHitIfSnapped,
         Foundation,
         Door,

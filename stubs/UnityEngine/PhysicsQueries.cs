@@ -259,7 +259,8 @@ namespace UnityEngine
             queriesHitTriggers = true;
         }
 
-        // Called by the player loop once per fixed step: trigger and collision messages from overlapping bounds.
+        // Called by the player loop once per fixed step: trigger and collision messages from overlapping bounds (faces that
+        // only touch don't overlap).
         internal static void StepTriggers()
         {
             List<Entry> list = new List<Entry>();
@@ -274,10 +275,10 @@ namespace UnityEngine
             for (int i = 0; i < list.Count; i++)
             {
                 Entry a = list[i];
-                for (int j = i + 1; j < list.Count && list[j].min.x <= a.max.x; j++)
+                for (int j = i + 1; j < list.Count && list[j].min.x < a.max.x; j++)
                 {
                     Entry b = list[j];
-                    if (!(a.body || b.body) || b.min.y > a.max.y || b.max.y < a.min.y || b.min.z > a.max.z || b.max.z < a.min.z)
+                    if (!(a.body || b.body) || b.min.y >= a.max.y || b.max.y <= a.min.y || b.min.z >= a.max.z || b.max.z <= a.min.z)
                     {
                         continue;
                     }
