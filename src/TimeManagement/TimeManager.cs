@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Game.BotFramework;
+using Game.Networking;
 using Game.Utilities;
 using Photon.Pun;
 using UnityEngine;
@@ -55,6 +56,18 @@ namespace Game.TimeManagement
 
             //Spread the per-minute callbacks over the minute
             RunStaggeredCallbacks(Mathf.CeilToInt(staggeredMinCallbacks.Count * (minuteProgress / minuteLength)));
+
+            //At night the master ends the night once every player in the room is ready to sleep
+            List<NetworkedPlayer> players = NetworkedGameManager.Instance.players;
+            if (PhotonNetwork.IsMasterClient && (time >= 1800 || time < 600) && players.Count > 0 && players.TrueForAll(p => p != null && p.pReadyToSleep))
+            {
+                foreach (NetworkedPlayer player in players)
+                {
+                    player.photonView.RPC("SLEEP", RpcTarget.All);
+                    player.SetReadyToSleep(false);
+                }
+                SetTime(600);
+            }
         }
 
         protected void PassMinute()

@@ -244,19 +244,21 @@ namespace Game.Tests
             Assert.Empty(Directory.GetDirectories(objects));
         }
 
-        // Sleeping saves the world when "save on sleep" is on, and not when it is off.
+        // Sleeping in a bed saves the world when "save on sleep" is on, and not when it is off.
         [Fact]
         public void SleepingSavesOnlyWithSaveOnSleep()
         {
             StartNewGame("Sleepy World");
-            WaitFor(() => !SaveManager.Instance.isLoading);
             string playerSave = Path.Combine(SaveFolder("Sleepy World"), "Players", "Player", "PlayerSave.txt");
             Game.Settings.SettingsManager.Instance.SetAndApplySaveOnSleep(false);
-            PlayerControl.Instance.StartCoroutine(PlayerControl.Instance.Sleep());
+            BedTests.BedAhead(2300);
+            Input("hold E 80");
+            Assert.InRange(TimeManager.Instance.time, 600, 601);
             Frames(200);
             Assert.False(File.Exists(playerSave));
             Game.Settings.SettingsManager.Instance.SetAndApplySaveOnSleep(true);
-            PlayerControl.Instance.StartCoroutine(PlayerControl.Instance.Sleep());
+            TimeManager.Instance.SetTime(2300);
+            Input("hold E 80");
             WaitFor(() => File.Exists(playerSave) && SaveManager.Instance.saveCompleted, 300);
         }
     }
