@@ -569,10 +569,9 @@ namespace Game.ObjectScripts
 		#region Save and Load
 		public override void Save(string parentPath)
 		{
-			// base.Save fills saveString, which is read back and widened into the trap's own save
-			// record.
+			// saveString, filled by GenerateSaveFiles, is read back and widened into the trap's own
+			// save record, which base.Save then writes.
 			SaveManager.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
-			base.Save(parentPath);
 			PlaceableObject_Save baseSave = null;
 			try
 			{
@@ -581,6 +580,7 @@ namespace Game.ObjectScripts
 			catch (System.ArgumentException)
 			{
 				Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+				base.Save(parentPath);
 				return;
 			}
 			string cbGUID = string.Empty;
@@ -593,6 +593,7 @@ namespace Game.ObjectScripts
 				baseSave.position, baseSave.rotation, baseSave.velocity, baseSave.angularVelocity, baseSave.currentHealth,
 				isArmed.GetValue(), cbGUID);
 			saveString = JsonUtility.ToJson(returnObject, true);
+			base.Save(parentPath);
 		}
 
 		public override void Load(string loadedString, string pathToObjectFolder)

@@ -302,14 +302,12 @@ namespace Game.ObjectScripts {
 
         #region Saving and Loading.
         /// <summary>
-        /// base.Save fills saveString first. It is read back here and then overwritten with the
-        /// extended record, so base.Save must stay ahead of this step.
+        /// saveString, filled by GenerateSaveFiles, is read back here and overwritten with the
+        /// extended record, so base.Save must come after this step to write it.
         /// </summary>
         public override void Save(string parentPath) {
             // Create a GUID folder
             Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
-
-            base.Save(parentPath);
 
             // Load the save string into a PlaceableObject_Save variable. Used to save basic info about the object
             PlaceableObject_Save dataToSave = null;
@@ -317,6 +315,7 @@ namespace Game.ObjectScripts {
                 dataToSave = JsonUtility.FromJson<PlaceableObject_Save>(saveString);
             } catch (System.ArgumentException) {
                 Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+                base.Save(parentPath);
                 return;
             }
 
@@ -326,6 +325,7 @@ namespace Game.ObjectScripts {
 
             // Save the information to the saveString variable
             saveString = JsonUtility.ToJson(entityData, true);
+            base.Save(parentPath);
         }
 
         public override void Load(string loadedString, string pathToObjectFolder) {

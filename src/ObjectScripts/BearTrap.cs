@@ -602,14 +602,12 @@ namespace Game.ObjectScripts
         }
 
         /// <summary>
-        /// Re-reads the base save string and writes it back with the trapped bot GUID, a trapped
-        /// player flag and the armed state.
+        /// Re-reads the base save string and widens it with the trapped bot GUID, a trapped player
+        /// flag and the armed state before base.Save writes it.
         /// </summary>
         public override void Save(string parentPath)
         {
             Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
-
-            base.Save(parentPath);
 
             PlaceableObject_Save commonObjectData = null;
 
@@ -620,6 +618,7 @@ namespace Game.ObjectScripts
             catch (System.ArgumentException)
             {
                 Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+                base.Save(parentPath);
                 return;
             }
 
@@ -641,6 +640,7 @@ namespace Game.ObjectScripts
                 isArmed.GetValue());
 
             saveString = JsonUtility.ToJson(beartrap_Save, true);
+            base.Save(parentPath);
         }
 
         public override void Load(string loadedString, string pathToObjectFolder)

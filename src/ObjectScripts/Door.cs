@@ -92,10 +92,9 @@ namespace Game.ObjectScripts
         //--- Save and Load Functions Start ---
         public override void Save(string parentPath)
         {
-            // The returned name is not used; base.Save fills saveString, which is then re-read and
-            // rewritten with the door's own field.
+            // The returned name is not used; saveString, filled by GenerateSaveFiles, is re-read and
+            // rewritten with the door's own field before base.Save writes it.
             Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
-            base.Save(parentPath);
             PlaceableObject_Save baseData = null;
             try
             {
@@ -104,12 +103,14 @@ namespace Game.ObjectScripts
             catch (System.ArgumentException)
             {
                 Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+                base.Save(parentPath);
                 return;
             }
             // Only the swing direction is saved here; isOpen is set up as a saved variable and
             // restored through the base object.
             var saveData = new Door_Save(baseData.entityName, baseData.objectGUID, baseData.objectType, baseData.position, baseData.rotation, baseData.objectPrefabAssetPath, baseData.velocity, baseData.angularVelocity, baseData.currentHealth, openBackwards);
             saveString = JsonUtility.ToJson(saveData, true);
+            base.Save(parentPath);
         }
         public override void Load(string loadedString, string pathToObjectFolder)
         {

@@ -697,16 +697,15 @@ namespace Game.ObjectScripts
 
 
 		/// <summary>
-		/// Runs the base save, then rewrites saveString as the crafter save, which adds the item
-		/// being crafted.
+		/// Rewrites saveString as the crafter save, which adds the item being crafted, then runs
+		/// the base save that writes it.
 		/// </summary>
 		public override void Save(string parentPath)
 		{
 			// Generate a filesafe directory name
 			Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
 			
-			// Base call + de-serializing
-			base.Save(parentPath);
+			// De-serializing
 			PlaceableObject_Save baseSave = null;
 			try
 			{
@@ -717,6 +716,7 @@ namespace Game.ObjectScripts
 			{
 				// Error catching: if JSONutilty throws exception as saveString has been corrupted somewhere along the way
 				Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+				base.Save(parentPath);
 				return;
 			}
 
@@ -736,6 +736,7 @@ namespace Game.ObjectScripts
 				craftedItemAssetPath);
 
 			saveString = JsonUtility.ToJson(autocrafterSave, true);
+			base.Save(parentPath);
 		}
 
 

@@ -524,8 +524,6 @@ namespace Game.ObjectScripts
         {
             SaveManager.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
 
-            base.Save(parentPath);
-
             PlaceableObject_Save pSave = null;
 
             try
@@ -536,11 +534,13 @@ namespace Game.ObjectScripts
             {
                 Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
 
+                base.Save(parentPath);
                 return;
             }
 
             NewAutocrafter_Save save = new NewAutocrafter_Save(pSave.entityName, pSave.objectGUID, pSave.objectType, pSave.position, pSave.rotation, pSave.objectPrefabAssetPath, pSave.velocity, pSave.angularVelocity, pSave.currentHealth, craftedItemAssetPath);
             saveString = JsonUtility.ToJson(save, true);
+            base.Save(parentPath);
         }
 
         public override void Load(string loadedString, string pathToObjectFolder)

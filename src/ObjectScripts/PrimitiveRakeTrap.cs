@@ -297,24 +297,25 @@ namespace Game.ObjectScripts
 			// directoryName must be built with the same naming that base.Save uses, or objectdata
 			// would be written to a different folder.
 			string directoryName = Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName+" "+GUID.ToString().Substring(0,6), parentPath);
-			base.Save(parentPath);
 			string finalObjectPath = System.IO.Path.Combine(System.IO.Path.Combine(parentPath, directoryName), "objectdata"+Singleton<SaveManager>.Instance.pSaveFileExtension);
 
 			PlaceableObject_Save baseSave = null;
 			try
 			{
-				// saveString is filled in by base.Save above and then replaced with the extended
-				// record that adds isArmed.
+				// saveString is filled in by GenerateSaveFiles and then replaced with the extended
+				// record that adds isArmed, which base.Save below writes.
 				baseSave = JsonUtility.FromJson<PlaceableObject_Save>(saveString);
 			}
 			catch(System.ArgumentException)
 			{
 				Debug.LogWarning("PlaceableObject Load: Save file invalid. Object won't be loaded");
+				base.Save(parentPath);
 				return;
 			}
 			PrimitiveRakeTrap_Save save = new PrimitiveRakeTrap_Save(baseSave.entityName, baseSave.objectGUID, baseSave.objectType, baseSave.objectPrefabAssetPath, baseSave.position, baseSave.rotation, baseSave.velocity, baseSave.angularVelocity, baseSave.currentHealth, this.isArmed);
 
 			saveString = JsonUtility.ToJson(save, true);
+			base.Save(parentPath);
 		}
 
 		public override void Load(string loadedString, string pathToObjectFolder)

@@ -309,10 +309,9 @@ namespace Game.ObjectScripts
 
         public override void Save(string parentPath)
         {
-            // Runs before base.Save, whose saveString is read back below and rewritten with the
-            // rotor speed added.
+            // saveString, filled by GenerateSaveFiles, is read back below and rewritten with the
+            // rotor speed added before base.Save writes it.
             Singleton<SaveManager>.Instance.GenerateFilesafeDirectoryName(entityName, parentPath);
-            base.Save(parentPath);
 
             PlaceableObject_Save loadedObject = null;
             try
@@ -322,12 +321,14 @@ namespace Game.ObjectScripts
             catch (System.ArgumentException)
             {
                 Debug.LogWarning("FunctionalObject Load: Save file invalid. Object won't be loaded");
+                base.Save(parentPath);
                 return;
             }
 
             SpinningBladeTrap_Save newObject = new SpinningBladeTrap_Save(loadedObject.entityName, loadedObject.objectGUID, loadedObject.objectType, loadedObject.position, loadedObject.rotation, loadedObject.objectPrefabAssetPath,
                                                                           loadedObject.velocity, loadedObject.angularVelocity, loadedObject.currentHealth, rotorRB.angularVelocity);
             saveString = JsonUtility.ToJson(newObject, true);
+            base.Save(parentPath);
         }
 
         public override void Load(string loadedString, string pathToObjectFolder)

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using Game.BotFramework;
 using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
+using Game.Manufacturing;
 using Game.Player;
 using Game.StorageUnitFramework;
 using Game.Saving;
@@ -225,6 +227,46 @@ namespace Game.Tests
             StorageUnit log = Assert.Single(UnityEngine.Object.FindObjectsOfType<StorageUnit>());
             Assert.Equal("Components/Wood/Wood", log.storedObjectAssetPath);
             Assert.True(Vector3.Distance(logAt, log.transform.position) < 0.01f);
+        }
+
+        // Objects keep their own state through the pause menu's save and the Load Game list: a bear trap that caught a robot
+        // is shut and still holds it, and an autocrafter halfway through a craft (its inputs already taken) finishes it.
+        [Fact]
+        public void TrapAndAutocrafterKeepTheirOwnStateThroughSaveAndLoad()
+        {
+            const string Token = "Components/ScienceToken/ScienceToken_Orange";
+            StartNewGame("Trap World");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            Vector3 me = PlayerControl.Instance.transform.position;
+            Vector3 spot = new Vector3(me.x, 0f, me.z + 20f);
+            ObjectScripts.BearTrap trap = Place<ObjectScripts.BearTrap>("Objects/BearTrap/BearTrap", spot);
+            RobotsManager.Instance.CreateRobot(spot + new Vector3(0f, 0.5f, 0f), Quaternion.identity, RobotsManager.Instance.pFactories[0], 0f, 0f, Robot.Behaviour.Investigating);
+            ObjectScripts.NewAutocrafter crafter = Place<ObjectScripts.NewAutocrafter>("Objects/Coal/Autocrafter/CoalAutocrafter", new Vector3(me.x + 3f, 0f, me.z + 3f));
+            ObjectInventory inv = crafter.GetComponent<ObjectInventory>();
+            inv.InsertItem("Components/ResearchCrystal/ResearchCrystal", 2);
+            inv.InsertItem("Components/SteelIngot/SteelIngot", 1);
+            inv.InsertFuel(1);
+            MachineRun.Interact(crafter, "UCP/Switch");
+            inv.pOutputSlots[0].SetSelectedRecipeAssetPath(Token, true);
+            WaitFor(() => inv.progress > 10f, 300);
+            Assert.False(trap.isArmed.GetValue());
+            Pause();
+            SaveAndQuit();
+
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            Frames(2);
+            ObjectScripts.BearTrap loadedTrap = UnityEngine.Object.FindObjectOfType<ObjectScripts.BearTrap>();
+            Robot robot = Assert.IsType<Robot>(Assert.Single(RobotsManager.Instance.pBots));
+            Assert.False(loadedTrap.isArmed.GetValue());
+            ConfigurableJoint hold = loadedTrap.GetComponent<ConfigurableJoint>();
+            Assert.NotNull(hold);
+            Assert.Same(robot.botRB, hold.connectedBody);
+            Assert.True(robot.stopAgentPursueForce);
+            ObjectInventory loadedInv = UnityEngine.Object.FindObjectOfType<ObjectScripts.NewAutocrafter>().GetComponent<ObjectInventory>();
+            Assert.Equal(0, loadedInv.GetItemAmountInInputs("Components/SteelIngot/SteelIngot"));
+            WaitFor(() => MachineRun.Amount(loadedInv.pOutputSlots[0]) == 1, 600);
+            Assert.Equal(Token, loadedInv.pOutputSlots[0].storedItem.objectAssetPath);
         }
 
         // A later save drops the files of an object that was removed since the last one.
