@@ -235,7 +235,7 @@ namespace Game.BotFramework
 
                 if (Vector3.Distance(transform.position, currentScoutTarget.transform.position) < 5 && scoutingLocations.Count > 0)
                 {  //Check if close to target and pick a new one.
-                    currentScoutTarget = scoutingLocations[Random.Range(0, scoutingLocations.Count - 1)]; //picks random location to scout
+                    currentScoutTarget = scoutingLocations[Random.Range(0, scoutingLocations.Count)]; //picks random location to scout
                     SetDestination(currentScoutTarget.transform.position);
                 }
 

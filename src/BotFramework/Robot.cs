@@ -278,7 +278,7 @@ namespace Game.BotFramework
 
                 if (Vector3.Distance(transform.position, currentScoutingLocationTarget.transform.position) < 2.5f && scoutingLocations.Count > 0)
                 {
-                    currentScoutingLocationTarget = scoutingLocations[UnityEngine.Random.Range(0, (scoutingLocations.Count - 1))];
+                    currentScoutingLocationTarget = scoutingLocations[UnityEngine.Random.Range(0, scoutingLocations.Count)];
                     rMotion.SetDestination(currentScoutingLocationTarget.transform.position, false);
                 }
             }

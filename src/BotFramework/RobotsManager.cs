@@ -184,8 +184,9 @@ namespace Game.BotFramework
         }
 
         /// <summary>
-        /// Writes one file per factory, named after its GameObject; the array index is stored
-        /// inside the file so loading does not depend on the file name.
+        /// Writes one file per factory, named after its GameObject, and one per custom scout
+        /// point; the array index is stored inside the file so loading does not depend on the
+        /// file name.
         /// </summary>
         public void SaveFactories()
         {
@@ -200,6 +201,21 @@ namespace Game.BotFramework
                 try
                 {
                     File.WriteAllText(filePath, jsonFactory);
+                }
+                catch (IOException)
+                {
+                    Debug.LogWarning("Error saving text file: System.IO.IOException");
+                }
+            }
+
+            for (int i = 0; i < customScoutPoints.Count; i++)
+            {
+                CustomScoutPoint_Save scoutPointSave = new CustomScoutPoint_Save { position = customScoutPoints[i].transform.position, ownerFactoryIndex = customScoutPointOwnerIndex[customScoutPoints[i]] };
+                string filePath = Path.Combine(SaveManager.Instance.customScoutPointSavePath, "p" + i + ".json");
+                SaveManager.Instance.validPaths.Add(filePath);
+                try
+                {
+                    File.WriteAllText(filePath, JsonUtility.ToJson(scoutPointSave, true));
                 }
                 catch (IOException)
                 {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -160,6 +161,42 @@ namespace Game.Tests
             Assert.Empty(Bots.pBots);
             Assert.Single(Bots.dropships);
             Assert.Contains(Bots.pCustomScoutPointContainer.GetComponentsInChildren<ScoutingLocation>(), s => s.transform.position == Factory.pRobotSpawnPoints[0].position);
+        }
+
+        // The scout point an alarmed drone leaves is written with the world and made again on loading; it is the scouts'
+        // last location, and a robot or drone that reaches its target goes on to any location, that one too.
+        [Fact]
+        public void CustomScoutPointIsSavedLoadedAndScouted()
+        {
+            StartNewGame("Scouted");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            Drone alarmed = Bots.CreateDrone(new Vector3(150f, 3f, 150f), Factory, 0f, 0f);
+            Frames(2);
+            alarmed.ChangeAggression(95f, false);
+            Frames(2);
+            Vector3 point = Assert.Single(Bots.customScoutPoints).transform.position;
+            SaveManager.Instance.SaveAndExit();
+            WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
+            Frames(90);
+            Assert.True(File.Exists(Path.Combine(dataPath, "GameSaves", "Scouted", "Factories", "CustomScoutPoints", "p0.json")));
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            Assert.Equal(point, Assert.Single(Bots.customScoutPoints).transform.position);
+
+            BotEntity[] scouts = { Bots.CreateRobot(new Vector3(-150f, 1f, 150f), Quaternion.identity, Factory, 0f, 0f, Robot.Behaviour.Scouting), Bots.CreateDrone(new Vector3(-150f, 3f, 150f), Factory, 0f, 0f) };
+            Frames(2);
+            foreach (BotEntity scout in scouts)
+            {
+                Func<Vector3> target = () => scout is Robot r ? r.pRMotion.pCurrentDestination : ((Drone)scout).pCurrentDestination;
+                List<Vector3> next = new List<Vector3>();
+                for (int i = 0; i < 30; i++)
+                {
+                    scout.transform.position = target();
+                    Frames(1);
+                    next.Add(target());
+                }
+                Assert.Contains(point, next);
+            }
         }
 
         [Fact]
