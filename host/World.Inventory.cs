@@ -61,7 +61,7 @@ namespace Host
             roots.Find(r => r.GetComponent<CraftingMenu>() != null).transform.SetParent(canvas, false);
 
             Wiring.Set(inventory, "pickupSounds", new[] { Resources.Load<AudioClip>("Audio/UI/Pickup") });
-            Wiring.Set(inventory, "dropSounds", new[] { Resources.Load<AudioClip>("Audio/UI/Drop") });
+            Wiring.Set(inventory, "dropSounds", new[] { Resources.Load<AudioClip>("Audio/UI/Drop1"), Resources.Load<AudioClip>("Audio/UI/Drop2"), Resources.Load<AudioClip>("Audio/UI/Drop3") });
 
             // Items dropped into the world and the death bag.
             StorageUnitManager units = roots.Find(r => r.GetComponent<StorageUnitManager>() != null).GetComponent<StorageUnitManager>();

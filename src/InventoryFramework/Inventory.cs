@@ -637,7 +637,7 @@ namespace Game.InventoryFramework
 				DropObject(equippedItem.objectAssetPath, false, equippedItem.durability);
 				equippedItem.ChangeAmount(-1);
 
-				AudioManager.Instance.PlayUISound(dropSounds[Random.Range(0, pickupSounds.Length - 1)], Random.Range(0.7f, 0.9f), 0.03f);
+				AudioManager.Instance.PlayUISound(dropSounds[Random.Range(0, dropSounds.Length)], Random.Range(0.7f, 0.9f), 0.03f);
 
 				if(CraftingMenu.Instance.isOpen)
 				{
@@ -709,7 +709,7 @@ namespace Game.InventoryFramework
 							DropObject(hoveredItem.objectAssetPath, hoveredItem.isInfinite, hoveredItem.durability);
 							hoveredItem.ChangeAmount(-1);
 
-							AudioManager.Instance.PlayUISound(dropSounds[Random.Range(0, pickupSounds.Length - 1)], Random.Range(0.7f, 0.9f), 0.03f);
+							AudioManager.Instance.PlayUISound(dropSounds[Random.Range(0, dropSounds.Length)], Random.Range(0.7f, 0.9f), 0.03f);
 
 							if(CraftingMenu.Instance.isOpen)
 							{

@@ -316,6 +316,7 @@ namespace Game.UI
         /// </summary>
         protected IEnumerator FadeOutMusic()
         {
+            loading = true;
             float startVolume = music.volume;
             float endVolume = 0;
 

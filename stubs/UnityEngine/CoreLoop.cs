@@ -220,9 +220,11 @@ namespace UnityEngine.SceneManagement
             {
                 return;
             }
-            if (pendingOp != null && !pendingOp.allowSceneActivation)
+            // An async load runs in the background for some frames (its progress rising to 0.9) while the current scene
+            // plays on, and activates once allowed.
+            if (pendingOp != null && (pendingOp.progressValue < 0.9f || !pendingOp.allowSceneActivation))
             {
-                pendingOp.progressValue = 0.9f;
+                pendingOp.progressValue = Mathf.Min(0.9f, pendingOp.progressValue + 0.1f);
                 return;
             }
             string sceneName = pending;

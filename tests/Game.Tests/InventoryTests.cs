@@ -122,6 +122,23 @@ namespace Game.Tests
             Assert.Equal(2, Inv.equippedItem.amount);
         }
 
+        // Each drop from the hand plays one of the drop sounds, any of the whole list.
+        [Fact]
+        public void DropSoundsPlayFromTheWholeDropList()
+        {
+            StartInWorld("Drops", true);
+            int slot = Inv.GetFirstFreeHotbarIndex();
+            Inv.AddItemToInventory(Wood, 12, false, true);
+            Input("key Alpha" + (slot + 1));
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
+            for (int i = 0; i < 12; i++)
+            {
+                Input("key G");
+            }
+            Assert.Equal(0, Inv.GetAmountOfObject(Wood));
+            Assert.Equal(3, ear.clips.Count(c => c.Contains("Drop")));
+        }
+
         [Fact]
         public void StacksFillToTheirLimitAndWhatDoesNotFitIsDropped()
         {

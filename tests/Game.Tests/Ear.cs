@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Game.Tests
+{
+    // Listens as Unity's audio does, once a frame after the scripts' updates and before end-of-frame coroutines: the
+    // volume of one source, and the clips of every source playing.
+    internal class Ear : MonoBehaviour
+    {
+        internal AudioSource source;
+        internal readonly List<float> volumes = new List<float>();
+        internal readonly HashSet<string> clips = new HashSet<string>();
+
+        private void LateUpdate()
+        {
+            if (source != null)
+            {
+                volumes.Add(source.volume);
+            }
+            foreach (AudioSource playing in FindObjectsOfType<AudioSource>())
+            {
+                if (playing.isPlaying && playing.clip != null)
+                {
+                    clips.Add(playing.clip.name);
+                }
+            }
+        }
+    }
+}
