@@ -205,6 +205,14 @@ namespace Host
             {
                 Wiring.OnClick(Wiring.Ui(menu.transform, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
             }
+            // Each tab's list and the markers at the top and bottom of its scroll area; the Steam list starts below its
+            // Browse Workshop row.
+            foreach ((string field, float y) in new[] { ("localContainer_Top", 0f), ("localContainer_Bottom", -424f), ("steamCreationEntryContainer", -150f), ("steamContainer_Top", -150f), ("steamContainer_Bottom", -574f) })
+            {
+                RectTransform marker = Wiring.Ui(menu.transform, field).GetComponent<RectTransform>();
+                marker.anchoredPosition = new Vector2(0f, y);
+                Wiring.Set(menu, field, marker);
+            }
         }
 
         // The difficulty sliders' ranges, as the menu's sliders are set up (the craft cost slider counts half steps).

@@ -251,7 +251,9 @@ namespace Game.CreationFramework
         {
             // Hides the entry once it lies wholly outside the scroll area, with a 3-unit margin.
             // Height is scaled by canvasScale so it can be compared with world-space positions.
-            if(creationEntry.position.y - (creationEntry.sizeDelta.y * Settings.SettingsManager.Instance.canvasScale) > CreationMenu.Instance.steamContainer_Top.position.y + 3 || creationEntry.position.y < CreationMenu.Instance.steamContainer_Bottom.position.y - 3)
+            RectTransform top = downloadedCreation ? CreationMenu.Instance.steamContainer_Top : CreationMenu.Instance.localContainer_Top;
+            RectTransform bottom = downloadedCreation ? CreationMenu.Instance.steamContainer_Bottom : CreationMenu.Instance.localContainer_Bottom;
+            if(creationEntry.position.y - (creationEntry.sizeDelta.y * Settings.SettingsManager.Instance.canvasScale) > top.position.y + 3 || creationEntry.position.y < bottom.position.y - 3)
                 creationEntry.gameObject.SetActive(false);
             else
                 creationEntry.gameObject.SetActive(true);

@@ -12,6 +12,8 @@ namespace Game.CreationFramework
     {
         private CallResult<CreateItemResult_t> CreateItemResult;
         private CallResult<SubmitItemUpdateResult_t> SubmitItemResult;
+        private Callback<DownloadItemResult_t> ItemDownloadedCallback;
+        private Callback<RemoteStoragePublishedFileSubscribed_t> NewSubscriptionCallback;
         protected CreationData creationData;
 
         protected string creationName = string.Empty;
@@ -36,6 +38,8 @@ namespace Game.CreationFramework
         {
             CreateItemResult = CallResult<CreateItemResult_t>.Create(ItemCreated);
             SubmitItemResult = CallResult<SubmitItemUpdateResult_t>.Create(ItemSubmitted);
+            ItemDownloadedCallback = Callback<DownloadItemResult_t>.Create(_result => ItemDownloaded(_result, false));
+            NewSubscriptionCallback = Callback<RemoteStoragePublishedFileSubscribed_t>.Create(_subscription => NewSubscription(_subscription, false));
         }
 
         protected bool fetchedBPs;

@@ -46,11 +46,26 @@ namespace Steamworks
             return items;
         }
 
-        public static SteamAPICall_t CreateItem(AppId_t nConsumerAppId, EWorkshopFileType eFileType)
+        private static ulong NextItem()
         {
             List<ulong> stored = StoredItems();
             lastIssuedItem = Math.Max(lastIssuedItem, stored.Count > 0 ? stored[stored.Count - 1] : 0) + 1;
-            return SteamAPI.PostCall(new CreateItemResult_t { m_eResult = EResult.k_EResultOK, m_nPublishedFileId = new PublishedFileId_t(lastIssuedItem) });
+            return lastIssuedItem;
+        }
+
+        public static SteamAPICall_t CreateItem(AppId_t nConsumerAppId, EWorkshopFileType eFileType)
+        {
+            return SteamAPI.PostCall(new CreateItemResult_t { m_eResult = EResult.k_EResultOK, m_nPublishedFileId = new PublishedFileId_t(NextItem()) });
+        }
+
+        // Host-facing (stand-in only): the user subscribes to someone's item outside the game (overlay or store page). Its
+        // content is stored as a new item and, as Steam does, RemoteStoragePublishedFileSubscribed_t is posted.
+        public static PublishedFileId_t SubscribeOutsideGame(string _contentFolder)
+        {
+            PublishedFileId_t id = new PublishedFileId_t(NextItem());
+            CopyFolder(_contentFolder, ItemFolder(id.m_PublishedFileId));
+            SteamAPI.Post(new RemoteStoragePublishedFileSubscribed_t { m_nPublishedFileId = id });
+            return id;
         }
 
         public static UGCUpdateHandle_t StartItemUpdate(AppId_t nConsumerAppId, PublishedFileId_t nPublishedFileID)

@@ -96,13 +96,35 @@ namespace Game.Tests
         private string WorkshopRoot => Path.Combine(dataPath, "SteamWorkshopStandIn");
 
         // A creation folder as CreationMenu.CreateButtonClicked writes it: creationinfo, thumbnail, Objects.
-        private string WriteCreation(string name)
+        private string WriteCreation(string name, string parent = null)
         {
-            string folder = Path.Combine(SaveManager.Instance.localCreationsSavePath, name);
+            string folder = Path.Combine(parent ?? SaveManager.Instance.localCreationsSavePath, name);
             Directory.CreateDirectory(Path.Combine(folder, "Objects"));
             File.WriteAllText(Path.Combine(folder, "creationinfo.txt"), JsonUtility.ToJson(new Creation_Save(name, "", DateTime.Now.ToString("G"), Guid.NewGuid().ToString(), 0, false, 1240f), true));
             File.WriteAllBytes(Path.Combine(folder, "thumbnail.png"), new byte[] { 1, 2, 3 });
             return folder;
+        }
+
+        // A local creation's entry shows in the Local tab's list; an item the player subscribes to in Steam while playing
+        // is downloaded and shows in the Steam tab's list without a restart.
+        [Fact]
+        public void LocalAndNewlySubscribedCreationsShowInTheirLists()
+        {
+            LoadMenu();
+            WriteCreation("Tower");
+            string bridge = WriteCreation("Bridge", Path.Combine(dataPath, "Elsewhere"));
+            StartNewGame("Lists");
+            Inventory.Instance.AddItemToInventory("Tools/CreationTool/CreationTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2", "key E");
+            Assert.True(CreationMenu.Instance.isOpen);
+            Assert.True(Assert.Single(CreationMenu.Instance.localCreationDatas).creationEntry.gameObject.activeSelf);
+            Assert.Empty(CreationMenu.Instance.steamCreationDatas);
+
+            Steamworks.SteamUGC.SubscribeOutsideGame(bridge);
+            Frames(3);
+            CreationData subscribed = Assert.Single(CreationMenu.Instance.steamCreationDatas);
+            Assert.Equal("Bridge", subscribed.creationName);
+            Assert.True(subscribed.creationEntry.gameObject.activeSelf);
         }
 
         private static string[] Upload(string folder, string name, string desc)
