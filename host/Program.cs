@@ -1,11 +1,13 @@
 // The start: plays Unity's part for the game's scripts. It builds the scenes the code loads, runs the player loop
 // and feeds one frame's input a line (from standard input or --input FILE), printing the game's log.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Host
 {
@@ -13,7 +15,8 @@ namespace Host
     {
         public static int Main(string[] args)
         {
-            string dataPath = args.Length > 0 && !args[0].StartsWith("-") ? args[0] : Path.Combine(Path.GetTempPath(), "gamedata");
+            // Unity's data path is always absolute; a relative folder is taken from the working directory.
+            string dataPath = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("-") ? args[0] : Path.Combine(Path.GetTempPath(), "gamedata"));
             int inputAt = Array.IndexOf(args, "--input");
             TextReader input = inputAt >= 0 && inputAt + 1 < args.Length ? new StreamReader(args[inputAt + 1]) : Console.In;
             EngineLoop.Initialize(dataPath);
@@ -27,9 +30,12 @@ namespace Host
             return EngineLoop.Exceptions.Count == 0 ? 0 : 1;
         }
 
-        // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5`, `click Name`,
-        // `type Name text`, `point Name` (the mouse onto a UI object), `set Name 2.5` (a slider's value or a toggle's
-        // true/false), `wait 120`. A name may be a path from a root object (`NewGameMenu/speedSlider`).
+        // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5` (one frame's mouse
+        // movement), `click Name` (a player's click on an active, interactable button or toggle), `type Name text`,
+        // `point Name` (the mouse onto a UI object), `drag From To` (`drag From To 1` with the right button: press on one
+        // UI object, release on another), `set Name 2.5` (a slider's value or a toggle's true/false), `wait 120`. A name
+        // may be a path (`NewGameMenu/speedSlider`, `/Root/Child` from a root object only); `Name#2` is the second of
+        // them in hierarchy order.
         public static void Apply(string line)
         {
             string[] p = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -54,9 +60,26 @@ namespace Host
                 case "look":
                     Input.SetAxis("Mouse X", float.Parse(p[1]));
                     Input.SetAxis("Mouse Y", float.Parse(p[2]));
-                    break;
+                    Frames(1);
+                    Input.SetAxis("Mouse X", 0f);
+                    Input.SetAxis("Mouse Y", 0f);
+                    return;
                 case "click":
-                    Find(p[1])?.GetComponent<Button>()?.onClick.Invoke();
+                    Click(Find(p[1]));
+                    break;
+                case "drag":
+                    string[] ends = p.Length > 2 ? p[2].Split(' ') : new string[0];
+                    GameObject from = Find(p[1]), to = ends.Length > 0 ? Find(ends[0]) : null;
+                    if (from != null && to != null)
+                    {
+                        int button = ends.Length > 1 ? int.Parse(ends[1]) : 0;
+                        Input.SetMousePosition(from.transform.position);
+                        Input.SetMouseButton(button, true);
+                        Frames(1);
+                        Input.SetMousePosition(to.transform.position);
+                        Frames(1);
+                        Input.SetMouseButton(button, false);
+                    }
                     break;
                 case "type":
                     GameObject field = Find(p[1]);
@@ -107,14 +130,77 @@ namespace Host
             }
         }
 
+        // A player's click reaches only what is shown and can be used: an active, interactable button under no hidden
+        // canvas, through its own pointer-click handlers.
+        private static void Click(GameObject go)
+        {
+            Selectable selectable = go != null ? go.GetComponent<Selectable>() : null;
+            bool shown = selectable != null && selectable.isActiveAndEnabled && selectable.IsInteractable();
+            for (Transform t = go != null ? go.transform : null; t != null && shown; t = t.parent)
+            {
+                shown = t.GetComponent<Canvas>() == null || t.GetComponent<Canvas>().enabled;
+            }
+            if (!shown)
+            {
+                Debug.LogWarning("Can't click " + (go != null ? go.name : "nothing") + ": not a shown, interactable button");
+                return;
+            }
+            PointerEventData data = new PointerEventData(EventSystem.current) { position = go.transform.position };
+            foreach (IPointerClickHandler handler in go.GetComponents<IPointerClickHandler>())
+            {
+                if (((MonoBehaviour)handler).isActiveAndEnabled)
+                {
+                    handler.OnPointerClick(data);
+                }
+            }
+        }
+
+        // The active object of that name or root path in hierarchy order; `Name#n` picks the n-th of them.
         private static GameObject Find(string name)
         {
-            GameObject go = GameObject.Find(name);
-            if (go == null)
+            int hash = name.LastIndexOf('#'), n = 1;
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out n))
             {
-                Debug.LogWarning("No object named " + name);
+                name = name.Substring(0, hash);
             }
-            return go;
+            string[] path = name.TrimStart('/').Split('/');
+            List<GameObject> found = new List<GameObject>();
+            foreach (GameObject root in Object.FindObjectsOfType<GameObject>())
+            {
+                if (root.transform.parent == null)
+                {
+                    Walk(root.transform, path, name.StartsWith("/"), found);
+                }
+            }
+            if (found.Count < n || n < 1)
+            {
+                Debug.LogWarning("No object named " + name + (n > 1 ? " #" + n : ""));
+                return null;
+            }
+            return found[n - 1];
+        }
+
+        // A path's parts are the object's nearest ancestors (from a root object where the path starts with '/').
+        private static void Walk(Transform t, string[] path, bool rooted, List<GameObject> found)
+        {
+            if (!t.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            Transform at = t;
+            int i = path.Length - 1;
+            for (; i > 0 && at.name == path[i] && at.parent != null; i--)
+            {
+                at = at.parent;
+            }
+            if (i == 0 && at.name == path[0] && (!rooted || at.parent == null))
+            {
+                found.Add(t.gameObject);
+            }
+            for (int c = 0; c < t.childCount; c++)
+            {
+                Walk(t.GetChild(c), path, rooted, found);
+            }
         }
     }
 }

@@ -120,11 +120,14 @@ namespace Host
                 Wiring.Ui(slot.transform, "Content").GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
                 Wiring.Ui(slot.transform, "Content/Icon", typeof(Image), typeof(TooltipElement)).GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
                 Wiring.Ui(slot.transform, "Content/Icon/Image", typeof(RawImage)).GetComponent<RawImage>().raycastTarget = false;
-                Wiring.Ui(slot.transform, "Content/RemoveButton", typeof(Button));
+                RectTransform slotRect = slot.GetComponent<RectTransform>();
+                Wiring.ButtonTo(slot.transform, "Content/RemoveButton", () => lobby.KickButtonPressed(slotRect));
                 slot.SetActive(false);
-                slots.Add(slot.GetComponent<RectTransform>());
+                slots.Add(slotRect);
             }
             Wiring.Set(lobby, "playerSlots", slots);
+            Wiring.Set(lobby, "inviteButton", Wiring.ButtonTo(lobby.transform, "inviteButton", lobby.InviteButtonPressed).GetComponent<RectTransform>());
+            Wiring.Set(lobby, "leaveButton", Wiring.ButtonTo(lobby.transform, "leaveButton", lobby.LeaveLobby).GetComponent<RectTransform>());
             // The tooltips read the hover over the lobby's canvas (its player icons).
             TooltipsManager tooltips = roots.Find(r => r.name == "TooltipsManager").GetComponent<TooltipsManager>();
             Wiring.Set(tooltips, "raycaster", lobby.GetComponent<GraphicRaycaster>());
@@ -132,6 +135,9 @@ namespace Host
             LoadGameMenu load = roots.Find(r => r.name == "LoadGameMenu").GetComponent<LoadGameMenu>();
             GameObject confirm = Wiring.Ui(load.transform, "deleteConfirmDisplay");
             Wiring.Ui(confirm.transform, "Background/Subtitle", typeof(Text));
+            Wiring.ButtonTo(confirm.transform, "Background/ConfirmDeleteButton", load.ConfirmDelete);
+            Wiring.ButtonTo(confirm.transform, "Background/CancelDeleteButton", load.CancelDelete);
+            confirm.SetActive(false);
             Wiring.Set(load, "deleteConfirmDisplay", confirm.GetComponent<RectTransform>());
             Wiring.Fill(roots);
             foreach (DifficultySettingsScreen screen in new[] { roots.Find(r => r.name == "NewGameMenu"), roots.Find(r => r.name == "LoadGameMenu") }.Select(r => r.GetComponent<DifficultySettingsScreen>()))
@@ -139,8 +145,19 @@ namespace Host
                 DifficultyRanges(screen);
             }
             OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
-            // The load menu's settings panel submits the changed difficulty; the colour selector steps both ways.
-            Wiring.OnClick(Wiring.Ui(((GameObject)Wiring.Get(load, "settingsContainer")).transform, "SubmitSettingsButton", typeof(Button)).GetComponent<Button>(), load, "SubmitSettingsChange");
+            // The load menu's settings panel (hidden until a save's settings button opens it) submits or cancels the
+            // changed difficulty, or resets it to normal; the new game menu does the same and shows its advanced settings.
+            GameObject settings = (GameObject)Wiring.Get(load, "settingsContainer");
+            Wiring.ButtonTo(settings.transform, "SubmitSettingsButton", load.SubmitSettingsChange);
+            Wiring.ButtonTo(settings.transform, "CancelSettingsButton", load.CancelSettingsChange);
+            Wiring.ButtonTo(settings.transform, "NormalButton", load.GetComponent<DifficultySettingsScreen>().NormalButtonClicked);
+            settings.SetActive(false);
+            NewGameMenu newGame = roots.Find(r => r.name == "NewGameMenu").GetComponent<NewGameMenu>();
+            Wiring.ButtonTo(newGame.transform, "NormalButton", newGame.GetComponent<DifficultySettingsScreen>().NormalButtonClicked);
+            Wiring.ButtonTo(newGame.transform, "AdvancedSettingsButton", newGame.AdvancedSettingsClicked);
+            ((GameObject)Wiring.Get(newGame, "advancedDifficultyContainer")).SetActive(false);
+            ((InputField)Wiring.Get(newGame, "saveNameInputField")).onEndEdit.AddListener(text => newGame.SaveNameSubmitted());
+            // The colour selector steps both ways.
             PlayerColorSelector selector = roots.Find(r => r.name == "PlayerColorSelector").GetComponent<PlayerColorSelector>();
             Wiring.OnClick(Wiring.Ui(selector.transform, "ColorBackButton", typeof(Button)).GetComponent<Button>(), selector, "Back");
             Wiring.OnClick(Wiring.Ui(selector.transform, "ColorForwardButton", typeof(Button)).GetComponent<Button>(), selector, "Forward");
@@ -194,17 +211,43 @@ namespace Host
         }
 
         // The creation menu's scene data: its detection layers (objects on Default, build point indicators on layer 20
-        // as in UI/pointerPrefab), the object list's viewport and its mode buttons.
+        // as in UI/pointerPrefab) and its canvas (shown while the menu is open): a tab button and a tab for the local,
+        // Steam and create pages, each page's lists and buttons, and the upload panel (hidden until an upload is asked).
         private static void CreationMenuData(List<GameObject> roots)
         {
             CreationMenu menu = roots.Find(r => r.name == "CreationMenu").GetComponent<CreationMenu>();
             Wiring.Set(menu, "objectDetectionMask", (LayerMask)1);
             Wiring.Set(menu, "buildPointDetectionMask", (LayerMask)(1 << 20));
-            Wiring.Set(menu, "objectEntryContainer", Wiring.Ui(menu.transform, "ObjectEntriesViewport/ObjectEntries").GetComponent<RectTransform>());
+            GameObject canvas = Wiring.Ui(menu.transform, "canvas", typeof(Canvas), typeof(GraphicRaycaster));
+            canvas.GetComponent<Canvas>().enabled = false;
+            Wiring.Set(menu, "canvas", canvas.GetComponent<Canvas>());
+            Wiring.FillUnder(menu, canvas.transform, "content");
+            Transform content = ((GameObject)Wiring.Get(menu, "content")).transform;
+            Wiring.FillUnder(menu, content, "buttonContainer", "tab_Local", "tab_Steam", "tab_Create");
+            Wiring.FillUnder(menu, ((GameObject)Wiring.Get(menu, "buttonContainer")).transform, "button_Local", "button_Steam", "button_Create");
+            Func<string, Transform> tab = name => ((RectTransform)Wiring.Get(menu, name)).transform;
+            Wiring.FillUnder(menu, tab("tab_Local"), "creationEntryContainer", "localScrollRect", "noCreationText");
+            Wiring.FillUnder(menu, tab("tab_Steam"), "steamCreationEntryContainer", "steamScrollRect", "noSubbedCreationText", "browseWorkshopButton");
+            ((Button)Wiring.Get(menu, "browseWorkshopButton")).onClick.AddListener(menu.BrowseWorkshop);
+            Wiring.ButtonTo(tab("tab_Steam"), "RefreshSteamCreationsButton", menu.RefreshSteamCreations);
+            Transform create = tab("tab_Create");
+            Wiring.FillUnder(menu, create, "creationNameField", "buildPointText", "buildPointPlaceholderText", "objectsCount", "weldsCount", "linksCount", "powerLinesCount",
+                "includeWelds", "includeLinks", "objectEntriesScrollView", "thumbnailImg", "thumbnailCaptureText", "objReq", "buildPointReq", "thumbnailReq", "createButton", "createButtonText");
+            Wiring.Set(menu, "objectEntryContainer", Wiring.Ui(create, "ObjectEntriesViewport/ObjectEntries").GetComponent<RectTransform>());
+            ((InputField)Wiring.Get(menu, "creationNameField")).onEndEdit.AddListener(text => menu.CreationNameSubmitted());
             foreach (string action in new[] { "AddObjects", "ClearObjects", "SetBuildPoint", "CaptureThumbnail" })
             {
-                Wiring.OnClick(Wiring.Ui(menu.transform, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
+                Wiring.OnClick(Wiring.Ui(create, action + "Button", typeof(Button)).GetComponent<Button>(), menu, action + "Clicked");
             }
+            tab("tab_Steam").gameObject.SetActive(false);
+            create.gameObject.SetActive(false);
+            Wiring.FillUnder(menu, canvas.transform, "uploadDisplay");
+            GameObject upload = (GameObject)Wiring.Get(menu, "uploadDisplay");
+            Wiring.FillUnder(menu, upload.transform, "uploadDisplay_ThumbnailImg", "uploadDisplay_NameInput", "uploadDisplay_DescInput", "uploadDisplay_DescReq",
+                "uploadDisplay_DescCharCount", "uploadButton", "uploadButtonText");
+            ((InputField)Wiring.Get(menu, "uploadDisplay_NameInput")).onEndEdit.AddListener(text => menu.UploadNameSubmitted());
+            Wiring.ButtonTo(upload.transform, "CloseUploadDisplayButton", menu.CloseUploadDisplay);
+            upload.SetActive(false);
         }
 
         // The difficulty sliders' ranges, as the menu's sliders are set up (the craft cost slider counts half steps).
@@ -238,6 +281,23 @@ namespace Host
             }
             Wiring.Set(hud, "vitalsContainer", hud.transform.Find("Vitals").GetComponent<RectTransform>());
             Component crafting = manager("CraftingMenu");
+            // The crafting page's content (hidden until the page opens) holds the tab buttons, each opening its tab.
+            GameObject craftingContent = Wiring.Ui(crafting.transform, "content");
+            Wiring.Set(crafting, "content", craftingContent);
+            RectTransform tabButtons = Wiring.Ui(craftingContent.transform, "tabsContainer").GetComponent<RectTransform>();
+            Wiring.Set(crafting, "tabsContainer", tabButtons);
+            foreach (FieldInfo f in typeof(CraftingMenu).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            {
+                if (f.Name.StartsWith("tab_"))
+                {
+                    f.SetValue(crafting, Wiring.Tab(craftingContent.transform, f.Name));
+                }
+                else if (f.Name.StartsWith("button_"))
+                {
+                    f.SetValue(crafting, Wiring.TabButton(crafting, tabButtons, f.Name));
+                }
+            }
+            craftingContent.SetActive(false);
             List<RectTransform> slots = new List<RectTransform>();
             for (int i = 0; i < 8; i++)
             {
@@ -326,12 +386,16 @@ namespace Host
             Part(() => AddMachines(roots));
             Part(() => AddInventory(roots));
             CreationMenuData(roots);
+            // The pause menu's canvas (shown while paused) holds its menu panel and buttons.
+            PauseMenu pause = roots.Find(r => r.name == "PauseMenu").GetComponent<PauseMenu>();
+            Wiring.FillUnder(pause, pause.transform, "canvas");
+            Wiring.FillUnder(pause, ((Canvas)Wiring.Get(pause, "canvas")).transform, "menu");
+            Wiring.FillUnder(pause, ((RectTransform)Wiring.Get(pause, "menu")).transform, "saveText", "inviteButton", "optionsButton", "saveButton", "saveAndQuitButton");
             // Health nodes fade from red (broken) to green (whole).
             Wiring.Set(roots.Find(r => r.name == "ObjectHealthDisplay").GetComponent<ObjectHealthDisplay>(), "healthNodeColorGradient",
                 new Gradient { colorKeys = new[] { new GradientColorKey(Color.red, 0f), new GradientColorKey(Color.green, 1f) } });
             Wiring.Fill(roots);
             OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
-            PauseMenu pause = roots.Find(r => r.name == "PauseMenu").GetComponent<PauseMenu>();
             Wiring.OnClick((Button)Wiring.Get(pause, "saveAndQuitButton"), pause, "QuitButtonClicked");
             Wiring.OnClick(Wiring.Ui(((RectTransform)Wiring.Get(pause, "menu")).transform, "ResumeButton", typeof(Button)).GetComponent<Button>(), pause, "ResumeButtonClicked");
             DeathScreen death = roots.Find(r => r.name == "DeathScreen").GetComponent<DeathScreen>();

@@ -34,6 +34,7 @@ namespace Host
             GameObject exit = Wiring.Ui(window, "ExitButton", typeof(Button));
             Wiring.OnClick(exit.GetComponent<Button>(), inventory, "CloseInvButtonPushed");
             Wiring.Set(inventory, "exitButton", exit);
+            Wiring.ButtonTo(window, "AutoSortButton", inventory.AutoSortButtonPressed);
 
             // The storage box screen above the inventory window.
             RectTransform storage = InvPanel(inventory, canvas, "StorageWindow", "storageScreenRect", 1000f, 250f, Vector2.zero);

@@ -1,5 +1,6 @@
-// The world's natural resources (a tree, an ore patch, a crystal, a bush, a potato plant, sandy ground) in the natural
-// resource manager's containers, and the research screen's group boxes (what the scene file holds for them).
+// The world's natural resources (a tree, iron, copper, lithium and coal ore patches, a crystal, a bush, a potato plant,
+// sandy ground, an oil and a water source) in the natural resource manager's containers, and the research screen's
+// group boxes (what the scene file holds for them).
 using System.Collections.Generic;
 using Game.NaturalResources;
 using Game.UI;
@@ -37,6 +38,13 @@ namespace Host
             ore.replicateNeighbours = true;
             ore.neighbourResources.Add(Place("World/IronOre", "IronOre_02", ores, new Vector3(20f, 0f, 33f)).GetComponent<NaturalResource>());
             Place("World/Crystal", "Crystal_01", ores, new Vector3(30f, 0f, 31.5f));
+            Place("World/CopperOre", "CopperOre_01", ores, new Vector3(70f, 0f, 31.5f));
+            Place("World/LithiumOre", "LithiumOre_01", ores, new Vector3(80f, 0f, 31.5f));
+            Place("World/Coal", "Coal_01", ores, new Vector3(90f, 0f, 31.5f));
+            // The liquid sources: a pool of oil and one of water, their tops just above the ground (tag and layer as the
+            // pumpjack, water pump and liquid extractor look for them).
+            Place("World/OilSource", "OilSource", nature.transform, new Vector3(100f, 0.05f, 33f));
+            Place("World/WaterSource", "WaterSource", nature.transform, new Vector3(110f, 0.05f, 33f));
             Place("World/Bush", "Bush_01", harvestables, new Vector3(40f, 0f, 31.5f));
             Place("World/Potato", "Potato_01", crops, new Vector3(50f, 0f, 31.5f));
             GameObject sand = Wiring.Make("SandyGround", nature.transform, typeof(TerrainCollider));

@@ -16,18 +16,20 @@ namespace Game.Tests
 
         private static string DetailName => Menu.Find("detailPanel_Name").GetComponent<Text>().text;
 
-        // Opens the inventory's crafting page on the given tab.
+        // Opens the inventory's crafting page (on its Components tab) and then the given tab with its tab button.
         private static void OpenCrafting(string tab)
         {
             Input("key Tab", "click CraftingButton");
-            CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find(tab));
-            Frames(1);
+            if (tab != "tab_Components")
+            {
+                Input("click " + tab.Replace("tab_", "button_") + "/Button");
+            }
         }
 
         // Hovers the tab's boxes until the details show the item, as a player looks for it.
         private static RectTransform FindBox(string tab, string itemName)
         {
-            Transform boxes = Menu.Find(tab + "/Content");
+            Transform boxes = Menu.Find("content/" + tab + "/Content");
             for (int i = 0; i < boxes.childCount; i++)
             {
                 Point((RectTransform)boxes.GetChild(i));
@@ -104,7 +106,7 @@ namespace Game.Tests
 
             // Every other slot full of wood: the gear has nowhere to go, so the steel stays and the message shows.
             Inv.AddItemToInventory(Wood, 68 * 50, false);
-            CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find("tab_Components"));
+            Input("click button_Components/Button");
             FindBox("tab_Components", "Gear");
             Input("key Return");
             Assert.True(Menu.Find("invFullText").GetComponent<Text>().enabled);

@@ -52,7 +52,7 @@ namespace Game.Tests
             Input("key Alpha2", "key Alpha1", "wait 2", "key E");
             Assert.True(CreationMenu.Instance.isOpen);
 
-            Input("click AddObjectsButton");
+            Input("click button_Create/Button", "click AddObjectsButton");
             AimAt(floor.transform.position);
             Input("mouse 0", "key E", "click SetBuildPointButton");
             AimAt(floor.buildPoints[0].transform.position);
@@ -73,16 +73,16 @@ namespace Game.Tests
             Assert.Equal(2, Placed().Count);
             Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Foundation));
 
-            Input("key E");
-            hut.creationEntry.Find("Upload").GetComponent<Button>().onClick.Invoke();
-            Input("type uploadDisplay_DescInput A small hut", "click uploadButton", "wait 5");
+            // A right click ends the placing; the menu's Local tab (shown since the creation was made) holds its upload button.
+            Input("mouse 1", "key E", "click " + hut.creationEntry.name + "/Upload",
+                "type uploadDisplay_DescInput A small hut", "click uploadButton", "wait 5");
             Assert.Equal("Uploaded", hut.creationEntry.Find("Upload/Text").GetComponent<Text>().text);
             Assert.True(JsonUtility.FromJson<Creation_Save>(File.ReadAllText(Path.Combine(folder, "creationinfo.txt"))).hasBeenUploaded);
             string item = Assert.Single(Directory.GetDirectories(WorkshopRoot));
             Assert.True(File.Exists(Path.Combine(item, "creationinfo.txt")));
 
             // The uploaded item comes back as a subscribed creation on the Steam tab; both are removed from their entries.
-            CreationMenu.Instance.RefreshSteamCreations();
+            Input("click button_Steam/Button", "click RefreshSteamCreationsButton");
             CreationData subscribed = Assert.Single(CreationMenu.Instance.steamCreationDatas);
             Assert.Equal("Hut", subscribed.creationName);
             subscribed.creationEntry.Find("Outline/Remove").GetComponent<Button>().onClick.Invoke();
