@@ -134,15 +134,19 @@ namespace Host
         // canvas, through its own pointer-click handlers.
         private static void Click(GameObject go)
         {
-            Selectable selectable = go != null ? go.GetComponent<Selectable>() : null;
+            if (go == null)
+            {
+                return;
+            }
+            Selectable selectable = go.GetComponent<Selectable>();
             bool shown = selectable != null && selectable.isActiveAndEnabled && selectable.IsInteractable();
-            for (Transform t = go != null ? go.transform : null; t != null && shown; t = t.parent)
+            for (Transform t = go.transform; t != null && shown; t = t.parent)
             {
                 shown = t.GetComponent<Canvas>() == null || t.GetComponent<Canvas>().enabled;
             }
             if (!shown)
             {
-                Debug.LogWarning("Can't click " + (go != null ? go.name : "nothing") + ": not a shown, interactable button");
+                Debug.LogWarning("Can't click " + go.name + ": not a shown, interactable button");
                 return;
             }
             PointerEventData data = new PointerEventData(EventSystem.current) { position = go.transform.position };
@@ -155,13 +159,14 @@ namespace Host
             }
         }
 
-        // The active object of that name or root path in hierarchy order; `Name#n` picks the n-th of them.
+        // The first active object of that name or path in hierarchy order; `Name#n` picks the n-th of them.
         private static GameObject Find(string name)
         {
             int hash = name.LastIndexOf('#'), n = 1;
-            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out n))
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int nth))
             {
                 name = name.Substring(0, hash);
+                n = nth;
             }
             string[] path = name.TrimStart('/').Split('/');
             List<GameObject> found = new List<GameObject>();

@@ -398,6 +398,8 @@ namespace Host
             OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
             Wiring.OnClick((Button)Wiring.Get(pause, "saveAndQuitButton"), pause, "QuitButtonClicked");
             Wiring.OnClick(Wiring.Ui(((RectTransform)Wiring.Get(pause, "menu")).transform, "ResumeButton", typeof(Button)).GetComponent<Button>(), pause, "ResumeButtonClicked");
+            VariableDisplay variables = roots.Find(r => r.name == "VariableDisplay").GetComponent<VariableDisplay>();
+            ((Button)Wiring.Get(variables, "linkHasPriority_Button")).onClick.AddListener(variables.LinkPriorityClicked);
             DeathScreen death = roots.Find(r => r.name == "DeathScreen").GetComponent<DeathScreen>();
             Wiring.OnClick((Button)Wiring.Get(death, "deathButton"), death, "RespawnButtonClicked");
         }

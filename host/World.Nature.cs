@@ -43,8 +43,8 @@ namespace Host
             Place("World/Coal", "Coal_01", ores, new Vector3(90f, 0f, 31.5f));
             // The liquid sources: a pool of oil and one of water, their tops just above the ground (tag and layer as the
             // pumpjack, water pump and liquid extractor look for them).
-            Place("World/OilSource", "OilSource", nature.transform, new Vector3(100f, 0.05f, 33f));
-            Place("World/WaterSource", "WaterSource", nature.transform, new Vector3(110f, 0.05f, 33f));
+            Place("World/OilSource", "OilSource", nature.transform, new Vector3(100f, 0f, 33f));
+            Place("World/WaterSource", "WaterSource", nature.transform, new Vector3(110f, 0f, 33f));
             Place("World/Bush", "Bush_01", harvestables, new Vector3(40f, 0f, 31.5f));
             Place("World/Potato", "Potato_01", crops, new Vector3(50f, 0f, 31.5f));
             GameObject sand = Wiring.Make("SandyGround", nature.transform, typeof(TerrainCollider));

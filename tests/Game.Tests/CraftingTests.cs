@@ -66,6 +66,25 @@ namespace Game.Tests
             Assert.Equal(2, Inv.GetAmountOfObject(Steel));
         }
 
+        // The page's tab buttons open the other tabs: a storage box from the Storage tab, a pickaxe from the Tools tab.
+        [Fact]
+        public void StorageAndToolsTabsOpenFromTheirButtonsAndCraft()
+        {
+            StartInWorld("Tabs", true);
+            Inv.AddItemToInventory(Wood, 7, false);
+            Inv.AddItemToInventory("Components/Stick/Stick", 1, false);
+            Inv.AddItemToInventory(Steel, 1, false);
+            OpenCrafting("tab_Storage");
+            Assert.NotNull(FindBox("tab_Storage", "Storage Box"));
+            Input("mouse 0");
+            Assert.Equal(1, Inv.GetAmountOfObject("Objects/StorageBox/StorageBox"));
+            Input("click button_Tools/Button");
+            Assert.NotNull(FindBox("tab_Tools", "Pickaxe"));
+            Input("mouse 0");
+            Assert.Equal(1, Inv.GetAmountOfObject("Tools/Pickaxe/Pickaxe"));
+            Assert.Equal(0, Inv.GetAmountOfObject(Wood) + Inv.GetAmountOfObject(Steel));
+        }
+
         // The new game's craft cost slider steps by half: 0 is free, 1 halves (odd counts round up), 3 is 150% (rounded down).
         [Theory]
         [InlineData(0, 0)]

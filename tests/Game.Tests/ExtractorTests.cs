@@ -53,18 +53,14 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // An oil deposit is a collider tagged OilSource in the ground; the pumpjack fills one barrel a pump, then waits
-        // for another empty barrel.
+        // Placed on the world's oil source, the pumpjack fills one barrel a pump, then waits for another empty barrel.
         [Fact]
         public void PumpjackFillsEmptyBarrelsFromAnOilDeposit()
         {
             StartFastWorld();
             Time.timeScale = 16f;
-            GameObject deposit = new GameObject("OilDeposit");
-            deposit.tag = "OilSource";
-            deposit.AddComponent<BoxCollider>().isTrigger = true;
-            deposit.transform.position = new Vector3(6f, -0.5f, 6f);
-            NewPumpjack pump = Place<NewPumpjack>("Objects/Coal/Pumpjack/CoalPumpjack", new Vector3(6f, 0f, 6f));
+            GameObject deposit = GameObject.Find("NaturalResources/OilSource");
+            NewPumpjack pump = Place<NewPumpjack>("Objects/Coal/Pumpjack/CoalPumpjack", deposit.transform.position);
             ObjectInventory inv = pump.GetComponent<ObjectInventory>();
             Text error = pump.transform.Find("UCP/Screen/Error").GetComponent<Text>();
             inv.InsertFuel(2);
@@ -111,17 +107,14 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // The water pump fills one empty barrel with water per pump from a WaterSource beneath it; off the water it says so.
+        // On the world's water source the water pump fills one empty barrel with water per pump; off the water it says so.
         [Fact]
         public void WaterPumpFillsBarrelsFromAWaterSource()
         {
             StartFastWorld();
             Time.timeScale = 16f;
-            GameObject pond = new GameObject("Pond");
-            pond.tag = "WaterSource";
-            pond.AddComponent<BoxCollider>().isTrigger = true;
-            pond.transform.position = new Vector3(6f, -0.5f, 6f);
-            NewWaterPump pump = Place<NewWaterPump>("Objects/Coal/WaterPump/CoalWaterPump", new Vector3(6f, 0f, 6f));
+            GameObject pond = GameObject.Find("NaturalResources/WaterSource");
+            NewWaterPump pump = Place<NewWaterPump>("Objects/Coal/WaterPump/CoalWaterPump", pond.transform.position);
             ObjectInventory inv = pump.GetComponent<ObjectInventory>();
             inv.InsertFuel(1);
             inv.InsertItem("Components/EmptyBarrel/EmptyBarrel", 1);

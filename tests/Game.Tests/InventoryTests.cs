@@ -67,22 +67,10 @@ namespace Game.Tests
             return Inv.itemRectToClass.Values.FirstOrDefault(i => !(i is HotbarItem) && Inv.GetInventoryItemIndex(i) == index);
         }
 
-        internal static RectTransform Slot(string container, int index)
-        {
-            return (RectTransform)Inv.transform.Find("Canvas/" + container + "/Slot_" + index);
-        }
+        // The input line's name of an inventory slot and of a storage box slot (an item lies over its slot).
+        internal static string InvSlot(int index) => "InventoryWindow/Viewport/Content/Slots/Slot_" + index;
 
-        // Drags with the given mouse button from one inventory element to another.
-        internal static void Drag(int button, RectTransform from, RectTransform to)
-        {
-            Point(from);
-            UnityEngine.Input.SetMouseButton(button, true);
-            Frames(1);
-            Point(to);
-            Frames(1);
-            UnityEngine.Input.SetMouseButton(button, false);
-            Frames(2);
-        }
+        internal static string BoxSlot(int index) => "StorageWindow/Viewport/Content/Slots/Slot_" + index;
     }
 
     // Inventory and hotbar (job 7): items picked up from the world, moved, stacked, sorted, equipped, dropped, death bag.
@@ -161,17 +149,17 @@ namespace Game.Tests
             Input("key Tab");
 
             // Right drag takes half (rounded up) into an empty slot.
-            Drag(1, InSlot(0).pItemRect, Slot("InventoryWindow/Viewport/Content/Slots", 5));
+            Input("drag " + InvSlot(0) + " " + InvSlot(5) + " 1");
             Assert.Equal(15, InSlot(0).amount);
             Assert.Equal(15, InSlot(5).amount);
 
             // Dropped on the same item, the stack fills to 50 and the rest goes back where it came from.
-            Drag(0, InSlot(1).pItemRect, InSlot(5).pItemRect);
+            Input("drag " + InvSlot(1) + " " + InvSlot(5));
             Assert.Equal(50, InSlot(5).amount);
             Assert.Equal(5, InSlot(1).amount);
 
             // Dropped on another item, the two swap places.
-            Drag(0, InSlot(2).pItemRect, InSlot(5).pItemRect);
+            Input("drag " + InvSlot(2) + " " + InvSlot(5));
             Assert.Equal(Steel, InSlot(5).objectAssetPath);
             Assert.Equal(Wood, InSlot(2).objectAssetPath);
             Assert.Equal(50, InSlot(2).amount);
@@ -188,7 +176,7 @@ namespace Game.Tests
                 new InventoryItem_Save(Wood, 30, false, 3, 100f), new InventoryItem_Save(Steel, 4, false, 5, 100f),
                 new InventoryItem_Save(Wood, 30, false, 7, 100f), new InventoryItem_Save(Knife, 2, false, 9, 100f),
             });
-            Inv.AutoSortButtonPressed();
+            Input("key Tab", "click AutoSortButton");
             Assert.Equal(Knife, InSlot(0).objectAssetPath);
             Assert.Equal(Wood, InSlot(1).objectAssetPath);
             Assert.Equal(50, InSlot(1).amount);

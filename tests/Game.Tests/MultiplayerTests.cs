@@ -12,6 +12,7 @@ using Game.Welding;
 using Photon.Pun;
 using Steamworks;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -53,9 +54,13 @@ namespace Game.Tests
 
         private static ulong InviteFromMenu()
         {
-            Lobby.Instance.InviteButtonPressed();
-            Frames(5);
+            Input("click inviteButton", "wait 5");
             return Lobby.Instance.pCurrent_lobbyID;
+        }
+
+        private static Button RemoveButton(int slot)
+        {
+            return ((System.Collections.Generic.List<RectTransform>)Host.Wiring.Get(Lobby.Instance, "playerSlots"))[slot].Find("Content/RemoveButton").GetComponent<Button>();
         }
 
         [Fact]
@@ -100,11 +105,28 @@ namespace Game.Tests
             Frames(5);
             Assert.Equal(lobby, Lobby.Instance.pCurrent_lobbyID);
 
-            Lobby.Instance.KickButtonPressed(GameObject.Find("PlayerSlot0").GetComponent<RectTransform>());
+            // The one local player's own slot hides its remove button (a host can't kick itself), so its listener is
+            // raised here: it names that slot's member, who leaves.
+            Input("click PlayerSlot0/Content/RemoveButton");
+            Assert.Equal(lobby, Lobby.Instance.pCurrent_lobbyID);
+            RemoveButton(0).onClick.Invoke();
             Frames(5);
             Assert.Equal(0UL, Lobby.Instance.pCurrent_lobbyID);
             Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
             Assert.False(PhotonNetwork.IsConnected);
+        }
+
+        [Fact]
+        public void LeaveButtonLeavesTheLobbyAndGoesOffline()
+        {
+            LoadMenu();
+            ulong lobby = InviteFromMenu();
+            Assert.True(PhotonNetwork.IsConnected);
+            Input("click leaveButton", "wait 5");
+            Assert.Equal(0UL, Lobby.Instance.pCurrent_lobbyID);
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
+            Assert.False(PhotonNetwork.IsConnected);
+            Assert.False(GameObject.Find("Lobby").transform.Find("leaveButton").gameObject.activeSelf);
         }
 
         // What a late joiner's managers ask of the host (as ReplicationManager's process and their own Awake/Start do),

@@ -83,6 +83,57 @@ namespace Game.Tests
             Assert.Equal(1, TimeManager.Instance.daysSurvived);
         }
 
+        // Two saves, the older played a day before: the list shows the newer first, and the second entry loads the older.
+        [Fact]
+        public void SecondSaveInTheListLoadsFromItsEntry()
+        {
+            foreach (string name in new[] { "Older", "Newer" })
+            {
+                StartNewGame(name);
+                Pause();
+                SaveAndQuit();
+            }
+            string infoPath = Path.Combine(SaveFolder("Older"), "saveinfo.txt");
+            GameSave info = JsonUtility.FromJson<GameSave>(File.ReadAllText(infoPath));
+            info.lastPlayedDate = DateTime.Now.AddDays(-1).ToString("G");
+            File.WriteAllText(infoPath, JsonUtility.ToJson(info));
+            LoadMenu();
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)#2");
+            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            Assert.Equal("Older", Path.GetFileName(SaveManager.Instance.pSavePath));
+        }
+
+        // Started with a relative data folder (as `dotnet run --project host -- data` gives), the inventory is saved and
+        // loaded back whole.
+        [Fact]
+        public void RelativeDataFolderKeepsTheInventoryOverSaveAndLoad()
+        {
+            string input = Path.Combine(dataPath, "start.txt");
+            File.WriteAllText(input, "wait 2");
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(dataPath));
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { Path.GetFileName(dataPath), "--input", input }));
+                StartNewGame("Relative");
+                Frames(20);
+                Inventory.Instance.AddItemToInventory("Components/Wood/Wood", 7, false);
+                int items = Inventory.Instance.itemRectToClass.Count;
+                int wood = Inventory.Instance.GetAmountOfObject("Components/Wood/Wood");
+                Pause();
+                SaveAndQuit();
+                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+                Frames(10);
+                Assert.Equal(items, Inventory.Instance.itemRectToClass.Count);
+                Assert.Equal(wood, Inventory.Instance.GetAmountOfObject("Components/Wood/Wood"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
         private static Transform Entry(string saveName)
         {
             foreach (Text text in UnityEngine.Object.FindObjectsOfType<Text>())
@@ -234,6 +285,9 @@ namespace Game.Tests
             StartNewGame("Tidy World");
             BuildingSystem.Instance.PlaceObject_Foundation(false, "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood", PlayerControl.Instance.transform.position + new Vector3(0f, -0.8f, 5f), Quaternion.identity, string.Empty, 0, string.Empty);
             string objects = Path.Combine(SaveFolder("Tidy World"), "Objects");
+            // The pause menu's save button can't be clicked while the menu is hidden.
+            Input("click saveButton", "wait 5");
+            Assert.False(Directory.Exists(objects) && Directory.GetDirectories(objects).Length > 0);
             Pause();
             SaveFromPauseMenu();
             Assert.Single(Directory.GetDirectories(objects));

@@ -46,7 +46,7 @@ namespace Game.Tests
             Assert.Equal(0, box.GetStoredItems());
 
             // A stack dragged onto a box slot lands in that slot.
-            Drag(0, Item(Steel).pItemRect, Slot("StorageWindow/Viewport/Content/Slots", 3));
+            Input("drag " + InvSlot(Inv.GetInventoryItemIndex(Item(Steel))) + " " + BoxSlot(3));
             Assert.Equal(3, box.storedItems[3].storedItem.amount);
             Assert.Equal(0, Inv.GetAmountOfObject(Steel));
 
