@@ -36,9 +36,13 @@ namespace Game.Tests
             float walked = Player.position.z - start.z;
             Assert.InRange(walked, 3.5f, 5.1f);
 
-            Input("look 20 10", "look 0 0");
-            Assert.True(Player.eulerAngles.y > 1f);
+            // A mouse movement turns the view in the one frame it lasts.
+            Input("look 20 10");
+            float yaw = Player.eulerAngles.y;
+            Assert.True(yaw > 1f);
             Assert.InRange(PlayerCamera.Instance.pCameraTransform.localEulerAngles.x, 270f, 359f);
+            Input("wait 5");
+            Assert.Equal(yaw, Player.eulerAngles.y);
 
             Vector3 beforeSprint = Player.position;
             Input("hold LeftShift+W 60");

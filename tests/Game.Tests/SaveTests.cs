@@ -153,7 +153,7 @@ namespace Game.Tests
             Pause();
             SaveAndQuit();
             Input("click LoadGameButton", "wait 30");
-            Entry("Hard World").Find("SettingsButton").GetComponent<Button>().onClick.Invoke();
+            Input("click SaveEntry(Clone)/SettingsButton");
             Slider craftCost = (Slider)Wiring.Get(GameObject.Find("LoadGameMenu").GetComponent<DifficultySettingsScreen>(), "craftCostSlider");
             Assert.Equal(2f, craftCost.value);
             craftCost.value = 4f;
@@ -164,8 +164,7 @@ namespace Game.Tests
             Pause();
             SaveAndQuit();
             Input("click LoadGameButton", "wait 30");
-            Entry("Hard World").Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
-            Input("key Delete", "wait 2");
+            Input("click SaveEntry(Clone)/DeleteButton", "click ConfirmDeleteButton", "wait 2");
             Assert.False(Directory.Exists(SaveFolder("Hard World")));
             Assert.Null(Entry("Hard World"));
             Assert.True(((Text)Wiring.Get(LoadGameMenu.Instance, "noSaves")).enabled);
