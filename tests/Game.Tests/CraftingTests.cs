@@ -16,18 +16,20 @@ namespace Game.Tests
 
         private static string DetailName => Menu.Find("detailPanel_Name").GetComponent<Text>().text;
 
-        // Opens the inventory's crafting page on the given tab.
+        // Opens the inventory's crafting page (on its Components tab) and then the given tab with its tab button.
         private static void OpenCrafting(string tab)
         {
             Input("key Tab", "click CraftingButton");
-            CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find(tab));
-            Frames(1);
+            if (tab != "tab_Components")
+            {
+                Input("click " + tab.Replace("tab_", "button_") + "/Button");
+            }
         }
 
         // Hovers the tab's boxes until the details show the item, as a player looks for it.
         private static RectTransform FindBox(string tab, string itemName)
         {
-            Transform boxes = Menu.Find(tab + "/Content");
+            Transform boxes = Menu.Find("content/" + tab + "/Content");
             for (int i = 0; i < boxes.childCount; i++)
             {
                 Point((RectTransform)boxes.GetChild(i));
@@ -62,6 +64,25 @@ namespace Game.Tests
             Input("mouse 0", "key Return");
             Assert.Equal(2, Inv.GetAmountOfObject(Gear));
             Assert.Equal(2, Inv.GetAmountOfObject(Steel));
+        }
+
+        // The page's tab buttons open the other tabs: a storage box from the Storage tab, a pickaxe from the Tools tab.
+        [Fact]
+        public void StorageAndToolsTabsOpenFromTheirButtonsAndCraft()
+        {
+            StartInWorld("Tabs", true);
+            Inv.AddItemToInventory(Wood, 7, false);
+            Inv.AddItemToInventory("Components/Stick/Stick", 1, false);
+            Inv.AddItemToInventory(Steel, 1, false);
+            OpenCrafting("tab_Storage");
+            Assert.NotNull(FindBox("tab_Storage", "Storage Box"));
+            Input("mouse 0");
+            Assert.Equal(1, Inv.GetAmountOfObject("Objects/StorageBox/StorageBox"));
+            Input("click button_Tools/Button");
+            Assert.NotNull(FindBox("tab_Tools", "Pickaxe"));
+            Input("mouse 0");
+            Assert.Equal(1, Inv.GetAmountOfObject("Tools/Pickaxe/Pickaxe"));
+            Assert.Equal(0, Inv.GetAmountOfObject(Wood) + Inv.GetAmountOfObject(Steel));
         }
 
         // The new game's craft cost slider steps by half: 0 is free, 1 halves (odd counts round up), 3 is 150% (rounded down).
@@ -104,7 +125,7 @@ namespace Game.Tests
 
             // Every other slot full of wood: the gear has nowhere to go, so the steel stays and the message shows.
             Inv.AddItemToInventory(Wood, 68 * 50, false);
-            CraftingMenu.Instance.OpenTab((RectTransform)Menu.Find("tab_Components"));
+            Input("click button_Components/Button");
             FindBox("tab_Components", "Gear");
             Input("key Return");
             Assert.True(Menu.Find("invFullText").GetComponent<Text>().enabled);
