@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
+using Game.ObjectScripts;
 using Game.Player;
+using Game.Saving;
 using Game.Welding;
 using UnityEngine;
 using Xunit;
@@ -12,13 +14,33 @@ namespace Game.Tests
     // Aiming the player's view and finding what was placed, for the building, welding, conveyor and power tests.
     internal static class Aiming
     {
-        // Turns the player (yaw) and its camera (pitch) so the view ray passes through the target.
+        // Once the player can look, turns him (yaw) and his camera (pitch) by mouse movement until the view ray passes
+        // through the target.
         public static void At(Vector3 target)
         {
-            Transform cam = PlayerCamera.Instance.pCameraTransform;
-            Vector3 d = target - cam.position;
-            PlayerControl.Instance.transform.rotation = Quaternion.Euler(0f, System.MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0f);
-            cam.localRotation = Quaternion.Euler(-System.MathF.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            float unit = Mathf.Pow(Game.Settings.SettingsManager.Instance.mouseSensitivity, 1.15f) / 30f;
+            for (int i = 0; i < 1200 && !PlayerCamera.Instance.canLook; i++)
+            {
+                Host.Program.Apply("wait 1");
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                Transform cam = PlayerCamera.Instance.pCameraTransform;
+                Vector3 d = target - cam.position;
+                float yaw = Turn(PlayerControl.Instance.transform.eulerAngles.y, System.MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg);
+                float pitch = Turn(cam.localEulerAngles.x, -System.MathF.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
+                if (Mathf.Abs(yaw) < 0.01f && Mathf.Abs(pitch) < 0.01f)
+                {
+                    return;
+                }
+                Host.Program.Apply("look " + yaw / unit + " " + -pitch / unit);
+            }
+        }
+
+        // The shortest turn from one angle to another, in degrees (-180 to 180).
+        private static float Turn(float from, float to)
+        {
+            return ((to - from) % 360f + 540f) % 360f - 180f;
         }
 
         // A point on the ground this far in front of the player, sideways by the given offset.
@@ -69,6 +91,46 @@ namespace Game.Tests
             Input("hold Mouse1 40", "wait 2");
             Assert.Same(second, Assert.Single(Aiming.Placed(Foundation)));
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject(Foundation));
+        }
+
+        // Surface-aligned objects from the hotbar, each the item equipped with its key, aimed and clicked: a storage box and
+        // a solar panel on the ground, a wall and a furnace (welded to it) on a foundation. Each takes one item (the helper gives one, the
+        // two given before are left), no build mode goes unhandled, and the pause menu's save writes each of them.
+        [Fact]
+        public void SurfaceAlignedObjectsArePlacedFromTheHotbarOnGroundAndFoundationAndSaved()
+        {
+            string[] items = { "Objects/StorageBox/StorageBox", "Objects/SolarPanel/SolarPanel", "Objects/Coal/Furnace/CoalFurnace", "Objects/NewBaseObjects/Wood/Wall/Wall_Wood" };
+            StartNewGame();
+            foreach (string item in items)
+            {
+                Inventory.Instance.AddItemToInventory(item, 2, false, true);
+            }
+            System.IO.TextWriter console = System.Console.Out;
+            System.IO.StringWriter log = new System.IO.StringWriter();
+            System.Console.SetOut(log);
+            try
+            {
+                Place<StorageBox>(items[0], Aiming.Ground(4f, -3f));
+                Place<SolarPanel>(items[1], Aiming.Ground(4f, 3f));
+                PlaceableObject floor = Place<PlaceableObject>(Foundation, Aiming.Ground(8f));
+                Place<PlaceableObject>(items[3], floor.transform.position + new Vector3(0f, 0.2f, 1.2f));
+                Assert.Contains(Place<NewFurnace>(items[2], floor.transform.position + new Vector3(0f, 0.2f, -0.5f)).welds, w => w is ObjectWeld);
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+            Assert.DoesNotContain("not accounted for", log.ToString());
+
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            Input("key Escape", "wait 2", "click saveButton", "wait 5");
+            WaitFor(() => SaveManager.Instance.saveCompleted && !SaveManager.Instance.isSaving, 300);
+            string saved = string.Concat(System.Array.ConvertAll(System.IO.Directory.GetFiles(SaveManager.Instance.objectsSavePath, "objectinfo*", System.IO.SearchOption.AllDirectories), System.IO.File.ReadAllText));
+            foreach (string item in items)
+            {
+                Assert.Equal(2, Inventory.Instance.GetAmountOfObject(item));
+                Assert.Contains(item, saved);
+            }
         }
 
         [Fact]

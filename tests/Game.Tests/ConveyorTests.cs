@@ -15,13 +15,6 @@ namespace Game.Tests
         private const string Belt = "Objects/ConveyorBelt/ConveyorBelt";
         private const string Wood = "Components/Wood/Wood";
 
-        // A machine set on the ground as the master places it (pivot 0.6 above its base, anchored).
-        private static PlaceableObject PlaceMachine(string assetPath, Vector3 groundPoint)
-        {
-            return BuildingSystem.Instance.PlaceObject_SurfaceAlignment(false, assetPath, groundPoint + new Vector3(0f, 0.6f, 0f), Quaternion.identity, string.Empty, true, 0, string.Empty,
-                Vector3.up, groundPoint, 0, string.Empty, new Vector3(0f, -0.6f, 0f));
-        }
-
         private static List<StorageUnit> DroppedNear(Vector3 point)
         {
             List<StorageUnit> near = new List<StorageUnit>();
@@ -40,8 +33,8 @@ namespace Game.Tests
         {
             StartNewGame();
             Frames(10);
-            ItemMerger merger = (ItemMerger)PlaceMachine("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -2f));
-            ItemSplitter splitter = (ItemSplitter)PlaceMachine("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 2f));
+            ItemMerger merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -2f));
+            ItemSplitter splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 2f));
             Inventory.Instance.AddItemToInventory(Belt, 1, false, true);
             Input("key Alpha2", "key Alpha1");
             WaitFor(() => BuildingSystem.Instance.isBuilding);
@@ -73,8 +66,8 @@ namespace Game.Tests
         {
             StartNewGame();
             Frames(10);
-            ItemMerger merger = (ItemMerger)PlaceMachine("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -3f));
-            ItemSplitter splitter = (ItemSplitter)PlaceMachine("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 3f));
+            ItemMerger merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -3f));
+            ItemSplitter splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 3f));
             Frames(20);
             Vector3 mergerDrop = merger.machOuts[0].transform.position + new Vector3(0.4f, 0f, 0f);
             Vector3 rightDrop = splitter.machOuts[1].transform.position + new Vector3(0f, 0f, -0.4f);

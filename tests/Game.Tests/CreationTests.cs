@@ -24,13 +24,9 @@ namespace Game.Tests
             UnityEngine.Random.InitState(5);
         }
 
-        // Turns the player (yaw) and its camera (pitch) so the view ray passes through the target.
         private static void AimAt(Vector3 target)
         {
-            Transform cam = PlayerCamera.Instance.pCameraTransform;
-            Vector3 d = target - cam.position;
-            PlayerControl.Instance.transform.rotation = Quaternion.Euler(0f, MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0f);
-            cam.localRotation = Quaternion.Euler(-MathF.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            Aiming.At(target);
             Frames(2);
         }
 
@@ -45,9 +41,7 @@ namespace Game.Tests
             StartNewGame("Builder");
             WaitFor(() => !SaveManager.Instance.isLoading);
             Vector3 at = PlayerControl.Instance.transform.position + new Vector3(0f, -1f, 4f);
-            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, at + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
-            Frames(2);
-            PlaceableObject floor = Assert.Single(Placed());
+            PlaceableObject floor = Place<PlaceableObject>(Foundation, at);
             Inventory.Instance.AddItemToInventory("Tools/CreationTool/CreationTool", 1, false, true);
             Input("key Alpha2", "key Alpha1", "wait 2", "key E");
             Assert.True(CreationMenu.Instance.isOpen);

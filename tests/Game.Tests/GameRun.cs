@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Game.EntityFramework;
+using Game.InventoryFramework;
 using Game.Player;
 using Host;
 using UnityEngine;
@@ -46,13 +49,43 @@ namespace Game.Tests
             Assert.True(condition(), "condition not reached in " + limit + " frames");
         }
 
-        // As the building system places an object: a room object from its prefab (ObjectManager), moved into place.
-        protected static T Place<T>(string assetPath, Vector3 position) where T : PlaceableObject
+        // As a player places an object: the item given into a free hotbar slot (setup), the player teleported by the host's
+        // chat command to stand 3 units from the spot (towards where he stood), the slot's key pressed, the view turned
+        // onto the spot by mouse movement and a click; the building system places it. Then the player goes back, looks
+        // the way he did and selects his former slot again. The spot is the point of a surface the object is set on.
+        protected static T Place<T>(string assetPath, Vector3 spot) where T : PlaceableObject
         {
-            PlaceableObject placed = ObjectManager.Instance.CreateNonFunctionalObject(assetPath);
-            placed.transform.position = position;
-            Frames(2);
+            WaitFor(() => PlayerCamera.Instance.canLook);
+            Transform player = PlayerControl.Instance.transform;
+            Vector3 back = player.position;
+            Vector3 look = PlayerCamera.Instance.pCameraTransform.position + PlayerCamera.Instance.pCameraTransform.forward * 10f;
+            int slot = Inventory.Instance.equipIndex;
+            List<PlaceableObject> before = new List<PlaceableObject>(ObjectManager.Instance.objects);
+            Inventory.Instance.AddItemToInventory(assetPath, 1, false, true);
+            int held = Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == assetPath));
+
+            Vector3 away = Vector3.ProjectOnPlane(back - spot, Vector3.up);
+            Vector3 stand = spot + (away.sqrMagnitude > 0.01f ? away.normalized : new Vector3(0f, 0f, -1f)) * 3f;
+            Teleport(new Vector3(stand.x, back.y, stand.z));
+            Input("key Alpha" + (held + 1));
+            Aiming.At(spot);
+            Input("wait 2", "mouse 0", "wait 2");
+            PlaceableObject placed = ObjectManager.Instance.objects.Find(o => o != null && o.pPrefabAssetPath == assetPath && !before.Contains(o));
+            Assert.True(placed != null, assetPath + " not placed at " + spot);
+
+            Teleport(back);
+            Aiming.At(look);
+            if (slot != held)
+            {
+                Input("key Alpha" + (slot + 1));
+            }
             return (T)placed;
+        }
+
+        // The host's chat command, typed as the player does.
+        protected static void Teleport(Vector3 to)
+        {
+            Input("key Slash", "type inputField /teleport " + to.x + " " + to.y + " " + to.z, "key Return");
         }
 
         protected static void LoadMenu()

@@ -1,4 +1,3 @@
-using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.ObjectScripts;
@@ -11,13 +10,6 @@ namespace Game.Tests
     public class PowerTests : GameRun
     {
         private const string Wire = "Components/CopperWire/CopperWire";
-
-        // A power object set on the ground as the master places it (pivot 0.6 above its base, anchored).
-        private static T Place<T>(string assetPath, Vector3 groundPoint) where T : PlaceableObject
-        {
-            return (T)BuildingSystem.Instance.PlaceObject_SurfaceAlignment(false, assetPath, groundPoint + new Vector3(0f, 0.6f, 0f), Quaternion.identity, string.Empty, true, 0,
-                string.Empty, Vector3.up, groundPoint, 0, string.Empty, new Vector3(0f, -0.6f, 0f));
-        }
 
         [Fact]
         public void PowerLineFromASolarPanelChargesAPowerBankUntilItSnaps()

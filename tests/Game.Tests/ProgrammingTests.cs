@@ -223,10 +223,10 @@ namespace Game.Tests
             StartFastWorld();
             Game.TimeManagement.TimeManager.Instance.SetTime(1758);
             DigitalClock clock = Place<DigitalClock>("Objects/DigitalClock/DigitalClock", new Vector3(1f, 0f, 3f));
-            Screen screen = Place<Screen>("Objects/Screen/Screen", new Vector3(2f, 0f, 3f));
-            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
             UnityEngine.UI.Text face = clock.transform.Find("Canvas/Time").GetComponent<UnityEngine.UI.Text>();
             Assert.Equal("17-58", face.text);
+            Screen screen = Place<Screen>("Objects/Screen/Screen", new Vector3(2f, 0f, 3f));
+            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
             Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
             GetValue(clock.variables[0]);
             Click(computer.computerport_inputs[0].inputPoint);
@@ -261,7 +261,7 @@ namespace Game.Tests
             Assert.Contains(dist.messages, m => m.messageText == "Maximum range exceeded");
             GameObject slab = new GameObject("Slab");
             slab.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 2f);
-            slab.transform.position = new Vector3(20f, 3.4f, 20f);
+            slab.transform.position = new Vector3(20f, 3.5f, 20f);
             Frames(10);
             Assert.Equal(3d, dist.GetValue(), 3);
             NoExceptions();

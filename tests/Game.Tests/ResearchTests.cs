@@ -1,4 +1,3 @@
-using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.ObjectScripts;
 using Game.Player;
@@ -27,10 +26,9 @@ namespace Game.Tests
         {
             StartNewGame();
             WaitFor(() => Time.timeScale > 0f);
-            PlaceableObject station = ObjectManager.Instance.CreateNonFunctionalObject("Objects/ResearchStation/ResearchStation");
-            station.transform.position = new Vector3(70f, 0f, 61f);
+            ResearchStation station = Place<ResearchStation>("Objects/ResearchStation/ResearchStation", new Vector3(70f, 0f, 61f));
             Face(0f);
-            return (ResearchStation)station;
+            return station;
         }
 
         // Stands the player in front of the station, facing the screen (0) or a tube (blue -0.6, orange 0.6).

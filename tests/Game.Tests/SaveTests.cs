@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Player;
@@ -9,7 +8,6 @@ using Game.Saving;
 using Game.TimeManagement;
 using Game.UI;
 using Game.Welding;
-using Photon.Pun;
 using Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -198,12 +196,8 @@ namespace Game.Tests
             StartNewGame("Weld World");
             WaitFor(() => !SaveManager.Instance.isLoading);
             Vector3 at = PlayerControl.Instance.transform.position + new Vector3(0f, -1f, 5f);
-            BuildingSystem.Instance.PlaceObject_Foundation(false, foundation, at + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
-            Frames(2);
-            PlaceableObject floor = ObjectManager.Instance.objects.Find(o => o.pPrefabAssetPath == foundation);
-            Vector3 top = floor.transform.position + new Vector3(0f, 0.2f, 0f);
-            BuildingSystem.Instance.PlaceObject_SurfaceAlignment(false, wall, top + new Vector3(0f, 1.5f, 0f), Quaternion.identity, string.Empty, true, 0, string.Empty,
-                Vector3.up, top, floor.GetComponent<PhotonView>().ViewID, string.Empty, new Vector3(0f, -1.5f, 0f));
+            PlaceableObject floor = Place<PlaceableObject>(foundation, at);
+            Place<PlaceableObject>(wall, floor.transform.position + new Vector3(0f, 0.2f, 0f));
             Inventory.Instance.DropObject("Components/Wood/Wood", false, 100f);
             Frames(2);
             Vector3 logAt = UnityEngine.Object.FindObjectOfType<StorageUnit>().transform.position;
@@ -232,7 +226,7 @@ namespace Game.Tests
         public void SaveRemovesFilesOfObjectRemovedSinceLastSave()
         {
             StartNewGame("Tidy World");
-            BuildingSystem.Instance.PlaceObject_Foundation(false, "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood", PlayerControl.Instance.transform.position + new Vector3(0f, -0.8f, 5f), Quaternion.identity, string.Empty, 0, string.Empty);
+            Place<PlaceableObject>("Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood", Aiming.Ground(5f));
             string objects = Path.Combine(SaveFolder("Tidy World"), "Objects");
             Pause();
             SaveFromPauseMenu();

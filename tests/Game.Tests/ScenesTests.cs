@@ -33,7 +33,7 @@ namespace Game.Tests
         {
             StartFastWorld();
             Transform player = PlayerControl.Instance.transform;
-            PlaceableObject crusher = Place<PlaceableObject>("Objects/BasicCrusher/BasicCrusher", player.position + player.forward * 4f);
+            PlaceableObject crusher = Place<PlaceableObject>("Objects/BasicCrusher/BasicCrusher", Vector3.Scale(player.position + player.forward * 4f, new Vector3(1f, 0f, 1f)));
             crusher.ChangeHealth(-crusher.pMaxHealth / 2f);
             Frames(5);
             Slider slider = ObjectHealthDisplay.Instance.GetComponentsInChildren<Slider>().Single();

@@ -1,4 +1,3 @@
-using Game.EntityFramework;
 using Game.Interaction;
 using Game.ObjectScripts;
 using Game.StorageUnitFramework;
@@ -13,14 +12,11 @@ namespace Game.Tests
         private const string Box = "Objects/StorageBox/StorageBox";
         private const string Bat = "Tools/BaseballBat/BaseballBat";
 
-        // A box placed as the building system does, on the ground two steps ahead.
+        // A box placed from the hotbar on the ground two steps ahead.
         private static StorageBox PlaceBox()
         {
-            PlaceableObject box = ObjectManager.Instance.CreateNonFunctionalObject(Box);
             Vector3 at = Ahead(2f);
-            box.transform.position = new Vector3(at.x, 0f, at.z);
-            Frames(2);
-            return (StorageBox)box;
+            return Place<StorageBox>(Box, new Vector3(at.x, 0f, at.z));
         }
 
         [Fact]

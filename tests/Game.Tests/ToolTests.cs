@@ -56,8 +56,9 @@ namespace Game.Tests
         [Fact]
         public void RepairToolHealsTheObjectInSight()
         {
-            PlaceableObject bomb = Place<PlaceableObject>("Objects/EMPBomb/EMPBomb", Ahead(1.5f, 0.3f));
+            PlaceableObject bomb = Place<PlaceableObject>("Objects/EMPBomb/EMPBomb", Vector3.Scale(Ahead(1.5f), new Vector3(1f, 0f, 1f)));
             bomb.ChangeHealth(-30f);
+            Aiming.At(bomb.transform.position + new Vector3(0f, 0.3f, 0f));
             Equip("Tools/RepairTool/RepairTool");
 
             // Twenty frames with the button held, at 50 health a second.
@@ -194,7 +195,7 @@ namespace Game.Tests
         [Fact]
         public void JerryCanHeldOnAFuelTankFillsItAndLettingGoEarlyPoursNothing()
         {
-            PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Vector3.Scale(Ahead(3f), new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.6f, 0f));
+            PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Vector3.Scale(Ahead(3f), new Vector3(1f, 0f, 1f)));
             Game.Manufacturing.NewFuelTank tank = burner.GetComponentInChildren<Game.Manufacturing.NewFuelTank>();
             Equip("Tools/JerryCan/JerryCan", 2);
             Aiming.At(tank.transform.position);

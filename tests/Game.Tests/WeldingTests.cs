@@ -1,7 +1,6 @@
 using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
-using Game.Player;
 using Game.Welding;
 using UnityEngine;
 using Xunit;
@@ -13,22 +12,13 @@ namespace Game.Tests
         private const string Foundation = "Objects/NewBaseObjects/Wood/Foundation/Foundation_Wood";
         private const string Wall = "Objects/NewBaseObjects/Wood/Wall/Wall_Wood";
 
-        // The master's placement calls, as a build click ends in: a wall anchored to the ground.
-        private static PlaceableObject PlaceWall(Vector3 groundPoint)
-        {
-            return BuildingSystem.Instance.PlaceObject_SurfaceAlignment(false, Wall, groundPoint + new Vector3(0f, 1.5f, 0f), Quaternion.identity, string.Empty, true, 0, string.Empty,
-                Vector3.up, groundPoint, 0, string.Empty, new Vector3(0f, -1.5f, 0f));
-        }
-
         [Fact]
         public void WeldToolMovesAWallOntoAFoundationWeldsItAndUnweldsIt()
         {
             StartNewGame();
             Frames(10);
-            PlaceableObject wall = PlaceWall(Aiming.Ground(4f, -2f));
-            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(3.5f, 2f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
-            Frames(2);
-            PlaceableObject floor = Assert.Single(Aiming.Placed(Foundation));
+            PlaceableObject wall = Place<PlaceableObject>(Wall, Aiming.Ground(4f, -2f));
+            PlaceableObject floor = Place<PlaceableObject>(Foundation, Aiming.Ground(3.5f, 2f));
             Assert.Contains(wall.welds, w => w is AnchorWeld);
 
             Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
@@ -59,11 +49,8 @@ namespace Game.Tests
         {
             StartNewGame();
             Frames(10);
-            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(4.5f, -1.5f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
-            BuildingSystem.Instance.PlaceObject_Foundation(false, Foundation, Aiming.Ground(4.5f, 1.5f) + new Vector3(0f, 0.2f, 0f), Quaternion.identity, string.Empty, 0, string.Empty);
-            Frames(2);
-            PlaceableObject left = Aiming.Placed(Foundation).Find(o => o.transform.position.x < PlayerCamera.Instance.transform.position.x);
-            PlaceableObject right = Aiming.Placed(Foundation).Find(o => o != left);
+            PlaceableObject left = Place<PlaceableObject>(Foundation, Aiming.Ground(4.5f, -1.5f));
+            PlaceableObject right = Place<PlaceableObject>(Foundation, Aiming.Ground(4.5f, 1.5f));
             WeldingSystem.Instance.CreateObjectWeld(right, right.gameObject, left, left.gameObject, new Vector3(-1.5f, 0f, 0f), new Vector3(1.5f, 0f, 0f), new Vector3(-1f, 0f, 0f));
             Assert.Same(left.pCurrentWeldGroup, right.pCurrentWeldGroup);
 
