@@ -94,8 +94,8 @@ namespace Game.Tests
         }
 
         // Surface-aligned objects from the hotbar, each the item equipped with its key, aimed and clicked: a storage box and
-        // a solar panel on the ground, a wall and a furnace (welded to it) on a foundation. Each takes one item (the helper gives one, the
-        // two given before are left), no build mode goes unhandled, and the pause menu's save writes each of them.
+        // a solar panel on the ground, a wall and a furnace (welded to it) on a foundation. Each takes one item (the helper
+        // gives one, the two given before are left), no build mode goes unhandled, and the pause menu's save writes each.
         [Fact]
         public void SurfaceAlignedObjectsArePlacedFromTheHotbarOnGroundAndFoundationAndSaved()
         {

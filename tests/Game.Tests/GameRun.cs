@@ -49,7 +49,7 @@ namespace Game.Tests
             Assert.True(condition(), "condition not reached in " + limit + " frames");
         }
 
-        // As a player places an object: the item given into a free hotbar slot (setup), the player teleported by the host's
+        // As a player places an object: one of the item given into the hotbar (setup), the player teleported by the host's
         // chat command to stand 3 units from the spot (towards where he stood), the slot's key pressed, the view turned
         // onto the spot by mouse movement and a click; the building system places it. Then the player goes back, looks
         // the way he did and selects his former slot again. The spot is the point of a surface the object is set on.
