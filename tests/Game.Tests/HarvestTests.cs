@@ -187,9 +187,15 @@ namespace Game.Tests
             StandAt(10f);
             Input("mouse 0", "wait 40");
             Assert.Equal(0.1f, GameObject.Find("Tree_01").GetComponent<Tree>().hitProgress, 4);
+            // The hover shows the punch's progress: the radial indicator fills, an ore patch names its amount.
+            Game.UI.HUDSystem hud = Game.UI.HUDSystem.Instance;
+            Assert.True(hud.pRadialIndicator.enabled);
+            Assert.Equal(0.1f, hud.pRadialIndicator.fillAmount, 4);
             StandAt(20f);
             Input("mouse 0", "wait 40");
             Assert.Equal(12.5f, GameObject.Find("IronOre_01").GetComponent<NaturalResource>().hitProgress);
+            Assert.Equal("Iron Ore (200 / 200)", hud.pActionText.text);
+            Assert.Equal(0.125f, hud.pRadialIndicator.fillAmount, 4);
         }
 
         [Fact]
