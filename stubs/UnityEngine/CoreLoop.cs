@@ -96,9 +96,11 @@ namespace UnityEngine
                 inFixed = true;
                 try
                 {
+                    // As Unity: FixedUpdate, the physics step, its trigger and collision messages, then WaitForFixedUpdate.
                     Registry.Tick(1);
-                    Coroutines.Resume(2);
+                    Dynamics.Step(Time.fixedDeltaTime);
                     Physics.StepTriggers();
+                    Coroutines.Resume(2);
                 }
                 finally
                 {

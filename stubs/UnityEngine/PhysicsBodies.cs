@@ -1,5 +1,13 @@
-// Stand-in for UnityEngine's Rigidbody and joints (Unity engine, not rebuilt): they keep what they are given; no forces are simulated.
+// Stand-in for UnityEngine's Rigidbody and joints (Unity engine, not rebuilt): bodies move by their velocity each fixed step.
+// Each fixed step (Dynamics.Step, from the player loop) a non-kinematic body takes the forces added since the last step (by
+// ForceMode), gravity where useGravity, drag and angular drag; it turns by its angular velocity (not into a collider) and moves
+// by its velocity, stopping at the surface of any non-trigger collider of another body or object that it would enter: the
+// velocity into that surface is lost and the rest slowed by the friction of Unity's default material (0.6), with no bounce.
+// A body that starts inside such a collider is pushed out at up to 10 m/s (Unity's default). The pairs that met keep their
+// relative velocity for the collision messages (Physics.StepTriggers). There are no joint dynamics: a body with a joint, or
+// named by one as its connected body, is held where it is. No stacking solver: bodies move one after another.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -35,10 +43,16 @@ namespace UnityEngine
         [SerializeField] private bool m_IsKinematic;
         [SerializeField] private RigidbodyInterpolation m_Interpolate;
         [SerializeField] private CollisionDetectionMode m_CollisionDetection;
-        [NonSerialized] private Vector3 linear, angular;
+        [NonSerialized] internal static readonly List<Rigidbody> all = new List<Rigidbody>();
+        [NonSerialized] internal Vector3 linear, angular, addedLinear, addedAngular;
         [NonSerialized] private Vector3? com;
         [NonSerialized] private float maxAngular = 7f;
         [NonSerialized] private int iterations = Physics.defaultSolverIterations;
+
+        public Rigidbody()
+        {
+            all.Add(this);
+        }
 
         public Vector3 velocity
         {
@@ -152,7 +166,7 @@ namespace UnityEngine
         {
             if (!m_IsKinematic)
             {
-                linear += Change(force, mode);
+                addedLinear += Change(force, mode);
             }
         }
 
@@ -165,7 +179,7 @@ namespace UnityEngine
         {
             if (!m_IsKinematic)
             {
-                angular = Vector3.ClampMagnitude(angular + Change(torque, mode), maxAngular);
+                addedAngular += Change(torque, mode);
             }
         }
 
@@ -178,6 +192,247 @@ namespace UnityEngine
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - transform.TransformPoint(centerOfMass), force), mode);
+        }
+    }
+
+    // The body step (stand-in only): called by the player loop once per fixed step, before the collision messages.
+    internal static class Dynamics
+    {
+        internal const float ContactOffset = 0.01f;
+        private const float Slop = 0.005f, MaxDepenetration = 10f, Friction = 0.6f;
+
+        // Collider pairs that met this step: the moving body's collider, the other, the mover's velocity relative to the
+        // other before they met, the normal from the other toward the mover and the point where they met.
+        internal static readonly Dictionary<long, Impact> impacts = new Dictionary<long, Impact>();
+
+        internal struct Impact
+        {
+            public Collider mover, other;
+            public Vector3 relative, normal, point;
+        }
+
+        private sealed class Part
+        {
+            public Collider c;
+            public Rigidbody rb;
+            public Shape s;
+            public Vector3 min, max;
+
+            public void Refresh()
+            {
+                s = c.GetShape();
+                Bounds b = s.Aabb();
+                min = b.min;
+                max = b.max;
+            }
+        }
+
+        private static bool Live(Component c)
+        {
+            return !c.destroyed && c.gameObject != null && c.gameObject.InScene && c.gameObject.activeInHierarchy;
+        }
+
+        internal static void Step(float dt)
+        {
+            impacts.Clear();
+            List<Part> parts = new List<Part>();
+            foreach (Collider c in Physics.Live(new List<Collider>()))
+            {
+                if (!c.isTrigger)
+                {
+                    Part p = new Part { c = c, rb = c.attachedRigidbody };
+                    p.Refresh();
+                    parts.Add(p);
+                }
+            }
+            HashSet<Rigidbody> held = new HashSet<Rigidbody>();
+            Joint.all.RemoveAll(j => j.destroyed);
+            foreach (Joint j in Joint.all)
+            {
+                if (Live(j))
+                {
+                    held.Add(j.GetComponent<Rigidbody>());
+                    held.Add(j.connectedBody);
+                }
+            }
+            Rigidbody.all.RemoveAll(rb => rb.destroyed);
+            foreach (Rigidbody rb in Rigidbody.all.ToArray())
+            {
+                if (!Live(rb) || rb.isKinematic || held.Contains(rb))
+                {
+                    if (!rb.isKinematic && Live(rb))
+                    {
+                        rb.linear = rb.angular = Vector3.zero;
+                    }
+                    rb.addedLinear = rb.addedAngular = Vector3.zero;
+                    continue;
+                }
+                Move(rb, parts, dt);
+            }
+        }
+
+        private static void Move(Rigidbody rb, List<Part> parts, float dt)
+        {
+            Vector3 v = rb.linear + rb.addedLinear, w = rb.angular + rb.addedAngular;
+            rb.addedLinear = rb.addedAngular = Vector3.zero;
+            if (rb.useGravity)
+            {
+                v += Physics.gravity * dt;
+            }
+            v *= Math.Max(0f, 1f - rb.drag * dt);
+            w = Vector3.ClampMagnitude(w * Math.Max(0f, 1f - rb.angularDrag * dt), rb.maxAngularVelocity);
+            Transform t = rb.transform;
+            List<Part> own = parts.FindAll(p => ReferenceEquals(p.rb, rb));
+            List<Part> near = new List<Part>();
+            if (own.Count > 0)
+            {
+                float reach = (v.magnitude + w.magnitude) * dt * 2f + MaxDepenetration * dt + 1f;
+                Vector3 lo = own[0].min, hi = own[0].max;
+                foreach (Part p in own)
+                {
+                    lo = Vector3.Min(lo, p.min);
+                    hi = Vector3.Max(hi, p.max);
+                }
+                lo -= Vector3.one * reach;
+                hi += Vector3.one * reach;
+                near = parts.FindAll(p => !ReferenceEquals(p.rb, rb) && p.min.x <= hi.x && p.max.x >= lo.x && p.min.y <= hi.y
+                    && p.max.y >= lo.y && p.min.z <= hi.z && p.max.z >= lo.z);
+            }
+            if (w.sqrMagnitude > 1e-12f)
+            {
+                // Turning that would push the body deeper into a collider is refused, and the spin is lost.
+                Vector3 pos = t.position;
+                Quaternion rot = t.rotation;
+                float before = Deepest(own, near, out _, out _);
+                Quaternion q = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized);
+                Vector3 pivot = t.TransformPoint(rb.centerOfMass);
+                t.rotation = q * rot;
+                t.position = pivot + q * (pos - pivot);
+                Refresh(own);
+                if (Deepest(own, near, out _, out _) > Math.Max(before, Slop))
+                {
+                    t.rotation = rot;
+                    t.position = pos;
+                    Refresh(own);
+                    w = Vector3.zero;
+                }
+            }
+            float budget = MaxDepenetration * dt;
+            for (int k = 0; k < 4 && budget > 0f; k++)
+            {
+                float depth = Deepest(own, near, out Vector3 n, out Part other);
+                if (depth <= Slop)
+                {
+                    break;
+                }
+                t.position += n * Math.Min(depth, budget);
+                budget -= depth;
+                Refresh(own);
+                v = Blocked(v, n, other, out _);
+            }
+            Vector3 motion = v * dt;
+            for (int k = 0; k < 4 && motion.sqrMagnitude > 1e-14f; k++)
+            {
+                float first = 1f;
+                Vector3 normal = Vector3.zero;
+                Part mover = null, hit = null;
+                foreach (Part a in own)
+                {
+                    Vector3 lo = Vector3.Min(a.min, a.min + motion) - Vector3.one * ContactOffset;
+                    Vector3 hi = Vector3.Max(a.max, a.max + motion) + Vector3.one * ContactOffset;
+                    foreach (Part b in near)
+                    {
+                        if (b.min.x > hi.x || b.max.x < lo.x || b.min.y > hi.y || b.max.y < lo.y || b.min.z > hi.z || b.max.z < lo.z
+                            || Physics.IgnoresPair(a.c, b.c, a.c.gameObject.layer, b.c.gameObject.layer))
+                        {
+                            continue;
+                        }
+                        if (Shape.Sweep(a.s, motion, b.s, 0f, out float at, out Vector3 an, out float _) && Vector3.Dot(motion, an) < 0f
+                            && (hit == null || at < first))
+                        {
+                            first = at;
+                            normal = an;
+                            mover = a;
+                            hit = b;
+                        }
+                    }
+                }
+                t.position += motion * first;
+                Refresh(own);
+                if (hit == null)
+                {
+                    break;
+                }
+                long key = Physics.Key(mover.c, hit.c);
+                Vector3 vo = Velocity(hit);
+                v = Blocked(v, normal, hit, out Vector3 relative);
+                if (!impacts.ContainsKey(key))
+                {
+                    impacts[key] = new Impact { mover = mover.c, other = hit.c, relative = relative, normal = normal, point = hit.s.ClosestPoint(mover.s.c) };
+                }
+                // The rest of the step slides along the surface (the other body's own motion is its own to make).
+                motion = (v - vo) * dt * (1f - first);
+                float into = Vector3.Dot(motion, normal);
+                if (into < 0f)
+                {
+                    motion -= normal * into;
+                }
+            }
+            rb.linear = v;
+            rb.angular = w;
+        }
+
+        // The velocity left after meeting a surface with normal n: none into it, the rest slowed by friction.
+        private static Vector3 Velocity(Part other)
+        {
+            return other.rb != null && !other.rb.isKinematic ? other.rb.linear : Vector3.zero;
+        }
+
+        private static Vector3 Blocked(Vector3 v, Vector3 n, Part other, out Vector3 relative)
+        {
+            Vector3 vo = Velocity(other);
+            relative = v - vo;
+            float vn = Vector3.Dot(relative, n);
+            if (vn >= 0f)
+            {
+                return v;
+            }
+            Vector3 tangent = relative - n * vn;
+            float speed = tangent.magnitude;
+            return vo + (speed > 1e-9f ? tangent * (Math.Max(0f, speed + Friction * vn) / speed) : Vector3.zero);
+        }
+
+        private static float Deepest(List<Part> own, List<Part> near, out Vector3 normal, out Part other)
+        {
+            float deepest = 0f;
+            normal = Vector3.zero;
+            other = null;
+            foreach (Part a in own)
+            {
+                foreach (Part b in near)
+                {
+                    if (b.min.x >= a.max.x || b.max.x <= a.min.x || b.min.y >= a.max.y || b.max.y <= a.min.y || b.min.z >= a.max.z || b.max.z <= a.min.z
+                        || Physics.IgnoresPair(a.c, b.c, a.c.gameObject.layer, b.c.gameObject.layer))
+                    {
+                        continue;
+                    }
+                    if (Shape.Sweep(a.s, Vector3.zero, b.s, 0f, out _, out Vector3 n, out float depth) && depth > deepest)
+                    {
+                        deepest = depth;
+                        normal = n;
+                        other = b;
+                    }
+                }
+            }
+            return deepest;
+        }
+
+        private static void Refresh(List<Part> own)
+        {
+            foreach (Part p in own)
+            {
+                p.Refresh();
+            }
         }
     }
 
@@ -204,11 +459,18 @@ namespace UnityEngine
 
     public class Joint : Component
     {
+        [NonSerialized] internal static readonly List<Joint> all = new List<Joint>();
+
         [SerializeField] private Rigidbody m_ConnectedBody;
         [SerializeField] private Vector3 m_ConnectedAnchor;
         [SerializeField] private float m_BreakForce = float.PositiveInfinity;
         [SerializeField] private float m_BreakTorque = float.PositiveInfinity;
         [SerializeField] private float m_MassScale = 1f;
+
+        public Joint()
+        {
+            all.Add(this);
+        }
 
         public Rigidbody connectedBody
         {

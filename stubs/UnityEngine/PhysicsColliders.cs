@@ -55,6 +55,86 @@ namespace UnityEngine
             return c + ax * l.x + ay * l.y + az * l.z;
         }
 
+        // Half size along unit axis l (a sphere stands as its bounding cube in the body step).
+        private float Reach(Vector3 l)
+        {
+            if (sphere)
+            {
+                return r * (Math.Abs(l.x) + Math.Abs(l.y) + Math.Abs(l.z));
+            }
+            return Math.Abs(h.x * Vector3.Dot(ax, l)) + Math.Abs(h.y * Vector3.Dot(ay, l)) + Math.Abs(h.z * Vector3.Dot(az, l));
+        }
+
+        private Vector3 Axis(int i)
+        {
+            if (sphere)
+            {
+                return i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward;
+            }
+            return i == 0 ? ax : i == 1 ? ay : az;
+        }
+
+        // Separating axes: a moves by d against b (both grown by grow). True when they meet within the move: t is the
+        // fraction of d at first touch and n the normal from b toward a; when they already overlap, t is 0, n points the
+        // shortest way out and depth is how deep they overlap (0 when they meet later).
+        public static bool Sweep(Shape a, Vector3 d, Shape b, float grow, out float t, out Vector3 n, out float depth)
+        {
+            t = 0f;
+            n = Vector3.zero;
+            depth = float.PositiveInfinity;
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            Vector3 enterNormal = Vector3.zero, outNormal = Vector3.zero;
+            for (int k = 0; k < 15; k++)
+            {
+                Vector3 l = k < 3 ? a.Axis(k) : k < 6 ? b.Axis(k - 3) : Vector3.Cross(a.Axis((k - 6) / 3), b.Axis((k - 6) % 3));
+                if (l.sqrMagnitude < 1e-6f)
+                {
+                    continue;
+                }
+                l.Normalize();
+                float p = Vector3.Dot(a.c - b.c, l), reach = a.Reach(l) + b.Reach(l) + grow, dl = Vector3.Dot(d, l);
+                if (reach - Math.Abs(p) < depth)
+                {
+                    depth = reach - Math.Abs(p);
+                    outNormal = p > 0f || (p == 0f && dl < 0f) ? l : -l;
+                }
+                if (Math.Abs(dl) < 1e-9f)
+                {
+                    if (Math.Abs(p) >= reach)
+                    {
+                        return false;
+                    }
+                    continue;
+                }
+                float t0 = (-reach - p) / dl, t1 = (reach - p) / dl;
+                if (t0 > t1)
+                {
+                    float tmp = t0;
+                    t0 = t1;
+                    t1 = tmp;
+                }
+                if (t0 > enter)
+                {
+                    enter = t0;
+                    enterNormal = dl > 0f ? -l : l;
+                }
+                exit = Math.Min(exit, t1);
+                if (enter >= exit || exit <= 0f || enter > 1f)
+                {
+                    return false;
+                }
+            }
+            if (depth > 0f)
+            {
+                n = outNormal;
+                return true;
+            }
+            t = Math.Max(enter, 0f);
+            n = enterNormal;
+            depth = 0f;
+            return true;
+        }
+
         // Ray (dir normalized) against the shape grown by `grow`; a ray starting inside does not hit, as in Unity.
         public bool Cast(Vector3 o, Vector3 dir, float grow, float max, out float dist, out Vector3 normal)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Physics queries, RaycastHit and Collision (Unity engine, not rebuilt): answered from collider shapes, no dynamics.
+// Stand-in for UnityEngine's Physics queries, RaycastHit and Collision (Unity engine, not rebuilt): answered from collider shapes; bodies move in PhysicsBodies.cs.
 using System;
 using System.Collections.Generic;
 
@@ -84,7 +84,6 @@ namespace UnityEngine
             public Collider a, b;
             public bool trigger;
             public Vector3 point, normal, relative;
-            public float depth;
         }
 
         private struct Entry
@@ -95,14 +94,14 @@ namespace UnityEngine
             public bool body, dynamic;
         }
 
-        private static long Key(Collider a, Collider b)
+        internal static long Key(Collider a, Collider b)
         {
             long x = a.GetInstanceID(), y = b.GetInstanceID();
             return x < y ? (x << 32) | (uint)y : (y << 32) | (uint)x;
         }
 
         // Enabled colliders of active scene objects; destroyed ones leave the registry here.
-        private static List<Collider> Live(List<Collider> into)
+        internal static List<Collider> Live(List<Collider> into)
         {
             into.Clear();
             List<Collider> all = Collider.all;
@@ -259,8 +258,9 @@ namespace UnityEngine
             queriesHitTriggers = true;
         }
 
-        // Called by the player loop once per fixed step: trigger and collision messages from overlapping bounds (faces that
-        // only touch don't overlap).
+        // Called by the player loop once per fixed step, after the bodies moved: trigger messages while bounds overlap (faces
+        // that only touch don't), collision messages while a non-kinematic body's collider touches another non-trigger
+        // collider (within Unity's contact offset, so a body resting on the ground stays in contact).
         internal static void StepTriggers()
         {
             List<Entry> list = new List<Entry>();
@@ -272,36 +272,60 @@ namespace UnityEngine
             }
             list.Sort((x, y) => x.min.x.CompareTo(y.min.x));
             Dictionary<long, Contact> now = new Dictionary<long, Contact>();
+            const float near = Dynamics.ContactOffset;
             for (int i = 0; i < list.Count; i++)
             {
                 Entry a = list[i];
-                for (int j = i + 1; j < list.Count && list[j].min.x < a.max.x; j++)
+                for (int j = i + 1; j < list.Count && list[j].min.x < a.max.x + near; j++)
                 {
                     Entry b = list[j];
-                    if (!(a.body || b.body) || b.min.y >= a.max.y || b.max.y <= a.min.y || b.min.z >= a.max.z || b.max.z <= a.min.z)
+                    bool trigger = a.c.isTrigger || b.c.isTrigger;
+                    float grow = trigger ? 0f : near;
+                    if (!(a.body || b.body) || b.min.x >= a.max.x + grow || b.min.y >= a.max.y + grow || b.max.y <= a.min.y - grow
+                        || b.min.z >= a.max.z + grow || b.max.z <= a.min.z - grow)
                     {
                         continue;
                     }
-                    bool trigger = a.c.isTrigger || b.c.isTrigger;
                     if ((a.rb != null && ReferenceEquals(a.rb, b.rb)) || (!trigger && !(a.dynamic || b.dynamic))
                         || IgnoresPair(a.c, b.c, a.c.gameObject.layer, b.c.gameObject.layer))
                     {
                         continue;
                     }
-                    Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max), over = hi - lo;
-                    int axis = over.x <= over.y && over.x <= over.z ? 0 : over.y <= over.z ? 1 : 2;
                     Vector3 normal = Vector3.zero;
-                    normal[axis] = (a.min[axis] + a.max[axis]) >= (b.min[axis] + b.max[axis]) ? 1f : -1f;
-                    now[Key(a.c, b.c)] = new Contact
+                    if (!trigger && !Shape.Sweep(a.c.GetShape(), Vector3.zero, b.c.GetShape(), near, out _, out normal, out _))
+                    {
+                        continue;
+                    }
+                    Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max), over = hi - lo;
+                    if (trigger)
+                    {
+                        int axis = over.x <= over.y && over.x <= over.z ? 0 : over.y <= over.z ? 1 : 2;
+                        normal[axis] = (a.min[axis] + a.max[axis]) >= (b.min[axis] + b.max[axis]) ? 1f : -1f;
+                    }
+                    long key = Key(a.c, b.c);
+                    Vector3 relative = (a.rb != null ? a.rb.velocity : Vector3.zero) - (b.rb != null ? b.rb.velocity : Vector3.zero);
+                    if (Dynamics.impacts.TryGetValue(key, out Dynamics.Impact met))
+                    {
+                        relative = ReferenceEquals(met.mover, a.c) ? met.relative : -met.relative;
+                    }
+                    now[key] = new Contact
                     {
                         a = a.c,
                         b = b.c,
                         trigger = trigger,
                         point = (lo + hi) * 0.5f,
                         normal = normal,
-                        depth = over[axis],
-                        relative = (a.rb != null ? a.rb.velocity : Vector3.zero) - (b.rb != null ? b.rb.velocity : Vector3.zero)
+                        relative = relative
                     };
+                }
+            }
+            // A pair that met during the step is in contact even if the bodies came apart again by its end.
+            foreach (KeyValuePair<long, Dynamics.Impact> kv in Dynamics.impacts)
+            {
+                Dynamics.Impact met = kv.Value;
+                if (!now.ContainsKey(kv.Key) && met.mover.Live && met.other.Live)
+                {
+                    now[kv.Key] = new Contact { a = met.mover, b = met.other, point = met.point, normal = met.normal, relative = met.relative };
                 }
             }
             Dictionary<long, Contact> before = contacts;

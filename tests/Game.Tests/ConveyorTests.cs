@@ -87,12 +87,13 @@ namespace Game.Tests
             Assert.Single(DroppedNear(mergerDrop));
             Assert.False(merger.machIns[0].CanAcceptItems(Wood));
 
-            // The splitter starts on its right output, then alternates.
-            splitter.machIns[0].AddItem(Wood);
-            Frames(20);
+            // The splitter starts on its right output, then alternates (each item is seen as it drops; outputs throw them clear).
             splitter.machIns[0].AddItem(Wood);
             Frames(2);
             Assert.Single(DroppedNear(rightDrop));
+            Frames(18);
+            splitter.machIns[0].AddItem(Wood);
+            Frames(2);
             Assert.Single(DroppedNear(leftDrop));
         }
     }

@@ -110,12 +110,22 @@ namespace Game.Tests
             Assert.Equal("Wood", Inv.equippedItem.objectName);
             Assert.Equal(2, Inv.equippedItem.amount);
 
-            // Dropped at the player's feet, then picked up again from a step back, looking down at it.
+            // Dropped from head height, it is tossed ahead and comes to lie on the ground; the player walks up to it and
+            // picks it up again, looking at it.
             Input("key G");
             Assert.Equal(1, Inv.GetAmountOfObject(Wood));
             StorageUnit dropped = Assert.Single(Units());
             Assert.Equal("Wood", dropped.name);
-            Input("hold S 20", "look 0 -4", "look 0 0");
+            int still = 0;
+            WaitFor(() => (still = dropped.rb.velocity == Vector3.zero ? still + 1 : 0) >= 10, 300);
+            Assert.Equal(0.2f, dropped.transform.position.y, 3);
+            Transform me = PlayerControl.Instance.transform;
+            for (int i = 0; i < 100 && Vector3.Distance(me.position, dropped.transform.position) > 2.5f; i++)
+            {
+                Input("hold W 10");
+            }
+            Aiming.At(dropped.transform.position);
+            Input("wait 1");
             Assert.Equal(dropped.GetComponent<InteractableObject>(), InteractionManager.Instance.pHoveredInteractableObject);
             Input("key E", "wait 2");
             Assert.Empty(Units());

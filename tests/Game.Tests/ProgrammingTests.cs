@@ -254,14 +254,14 @@ namespace Game.Tests
         public void DistanceSensorMeasuresToTheNearestThingAheadOrReportsOutOfRange()
         {
             StartFastWorld();
-            DistanceSensor sensor = Place<DistanceSensor>("Objects/DistanceSensor/DistanceSensor", new Vector3(20f, 0f, 20f));
+            DistanceSensor sensor = Place<DistanceSensor>("Objects/DistanceSensor/DistanceSensor", new Vector3(20f, 0.1f, 20f));
             MVariable_Number dist = (MVariable_Number)sensor.variables[0];
             Frames(10);
             Assert.Equal(500d, dist.GetValue());
             Assert.Contains(dist.messages, m => m.messageText == "Maximum range exceeded");
             GameObject slab = new GameObject("Slab");
             slab.AddComponent<BoxCollider>().size = new Vector3(2f, 0.5f, 2f);
-            slab.transform.position = new Vector3(20f, 3.4f, 20f);
+            slab.transform.position = new Vector3(20f, 3.5f, 20f);
             Frames(10);
             Assert.Equal(3d, dist.GetValue(), 3);
             NoExceptions();

@@ -24,22 +24,8 @@ namespace Game.Tests
 
         private static Vector2 Flat(Component c) => new Vector2(c.transform.position.x, c.transform.position.z);
 
-        // The engine stand-in keeps what a body is given and moves nothing; for the robots' own hover and pull forces
-        // to show, each fixed step here moves their bodies by gravity, drag and velocity as Unity's solver would.
-        private static void Fly(int frames)
-        {
-            EngineLoop.FrameDelta = Time.fixedDeltaTime;
-            for (int i = 0; i < frames; i++)
-            {
-                Frames(1);
-                foreach (BotEntity bot in Bots.pBots)
-                {
-                    Rigidbody rb = bot.botRB;
-                    rb.velocity = (rb.velocity + Physics.gravity * Time.fixedDeltaTime) / (1f + rb.drag * Time.fixedDeltaTime);
-                    rb.transform.position += rb.velocity * Time.fixedDeltaTime;
-                }
-            }
-        }
+        // Out of drop mode and no longer falling: hovering over the ground, or resting on a robot it landed on.
+        private static bool Standing(Robot r) => !r.dropMode && r.transform.position.y < 2.5f && Mathf.Abs(r.botRB.velocity.y) < 0.1f;
 
         // Lets in-game time reach the next full hour from the minute before it.
         private static void PassHour(int hour)
@@ -58,8 +44,9 @@ namespace Game.Tests
             Dropship ship = Assert.Single(Bots.dropships);
             Assert.InRange(Vector2.Distance(Flat(ship), Flat(Factory)), 0f, 2f);
 
+            // The robots fall from the ship and come to stand on the ground at their hover height, then go for the player.
             EngineLoop.FrameDelta = 0.1f;
-            WaitFor(() => All<Robot>().Count >= 2 && Bots.dropships.Count == 0, 1500);
+            WaitFor(() => All<Robot>().Count >= 2 && All<Robot>().All(Standing), 1500);
             foreach (Robot robot in All<Robot>())
             {
                 Assert.InRange(Vector2.Distance(Flat(robot), Landing), 0f, 31f);
@@ -67,6 +54,9 @@ namespace Game.Tests
                 Assert.Same(me, robot.pTargetPlayer);
                 Assert.True(robot.sawDrawn);
             }
+            float health = PlayerHealth.Instance.currentHealth;
+            WaitFor(() => PlayerHealth.Instance.currentHealth < health, 900);
+            Assert.Contains(All<Robot>(), r => Vector2.Distance(Flat(r), Flat(me)) < 1.5f);
         }
 
         [Fact]
@@ -98,10 +88,13 @@ namespace Game.Tests
             EngineLoop.FrameDelta = 1f / 60f;
             Vector3 me = PlayerMovement.Instance.transform.position;
             float health = PlayerHealth.Instance.currentHealth;
-            Robot robot = Bots.CreateRobot(me + new Vector3(0f, 0f, 0.9f), Quaternion.identity, Factory, 100f, 100f, Robot.Behaviour.Attacking);
-            Frames(60);
+            Robot robot = Bots.CreateRobot(me + new Vector3(0f, 0f, 8f), Quaternion.identity, Factory, 100f, 100f, Robot.Behaviour.Attacking);
+            // It comes over to the player and saws at him: 20 health a second, at the difficulty's robot damage.
+            WaitFor(() => PlayerHealth.Instance.currentHealth < health, 300);
             Assert.True(robot.sawDrawn);
-            // 20 health a second, at the difficulty's robot damage.
+            Assert.InRange(Vector3.Distance(robot.transform.position, me), 0f, 1.5f);
+            health = PlayerHealth.Instance.currentHealth;
+            Frames(60);
             Assert.InRange(PlayerHealth.Instance.currentHealth, health - 25f * GameManager.Instance.robotDamage_Multiplier, health - 15f * GameManager.Instance.robotDamage_Multiplier);
 
             EngineLoop.FrameDelta = 0.1f;
@@ -119,9 +112,10 @@ namespace Game.Tests
         {
             StartNewGame();
             Robot robot = Bots.CreateRobot(new Vector3(150f, 3f, 0f), Quaternion.identity, Factory, 0f, 0f, Robot.Behaviour.Scouting);
-            Fly(150);
+            EngineLoop.FrameDelta = Time.fixedDeltaTime;
+            Frames(150);
             float height = robot.transform.position.y;
-            Fly(50);
+            Frames(50);
             // Lift P=150 against gravity 9.81 settles 9.81/150 below the 1 m hover height; the damping stops the bounce.
             Assert.Equal(1f - 9.81f / 150f, robot.transform.position.y, 2);
             Assert.Equal(height, robot.transform.position.y, 3);
@@ -133,17 +127,30 @@ namespace Game.Tests
         {
             StartNewGame();
             TimeManager.Instance.elapsedDays = 4;
-            PassHour(900);
-            PassHour(1100);
+            foreach (int hour in new[] { 900, 1100 })
+            {
+                PassHour(hour);
+                // Each new scout sets out from one of the factory's spawn points.
+                BotEntity newest = Bots.pBots[Bots.pBots.Count - 1];
+                Assert.Contains(Factory.pRobotSpawnPoints, p => Vector3.Distance(p.position, newest.transform.position) < 1f);
+            }
             PassHour(1300);
             Assert.Equal(2, Bots.GetMaxScoutingRobots());
             Assert.Equal(2, Bots.GetAmountOfScoutingRobots());
             List<Vector3> spots = Factory.GetAllScoutingLocations().Select(l => l.transform.position).ToList();
-            foreach (BotEntity scout in Bots.pBots)
+            Vector3 Destination(BotEntity scout) => scout is Robot r ? r.pRMotion.pCurrentDestination : ((Drone)scout).pCurrentDestination;
+            Assert.All(Bots.pBots, scout => Assert.Contains(Destination(scout), spots));
+
+            // Out of the player's way (far south), they go all the way to their scouting locations.
+            PlayerControl.Instance.transform.position = new Vector3(0f, 1f, -600f);
+            EngineLoop.FrameDelta = 0.1f;
+            Dictionary<BotEntity, Vector3> first = Bots.pBots.ToDictionary(b => b, Destination);
+            HashSet<BotEntity> arrived = new HashSet<BotEntity>();
+            WaitFor(() =>
             {
-                Assert.Contains(scout is Robot r ? r.pRMotion.pCurrentDestination : ((Drone)scout).pCurrentDestination, spots);
-                Assert.Contains(Factory.pRobotSpawnPoints, p => Vector3.Distance(p.position, scout.transform.position) < 1f);
-            }
+                arrived.UnionWith(first.Keys.Where(b => Vector2.Distance(Flat(b), new Vector2(first[b].x, first[b].z)) < 1.5f));
+                return arrived.Count == first.Count;
+            }, 1200);
         }
 
         [Fact]
@@ -153,9 +160,10 @@ namespace Game.Tests
             Drone drone = Bots.CreateDrone(Factory.pRobotSpawnPoints[0].position, Factory, 0f, 0f);
             Frames(2);
             drone.ChangeAggression(95f, false);
+            EngineLoop.FrameDelta = Time.fixedDeltaTime;
             for (int i = 0; i < 60 && drone != null; i++)
             {
-                Fly(10);
+                Frames(10);
             }
             Assert.Empty(Bots.pBots);
             Assert.Single(Bots.dropships);
@@ -173,19 +181,25 @@ namespace Game.Tests
             Frames(2);
             robot.Damage(25f);
             string guid = robot.GUID.ToString();
-            Vector3 at = robot.transform.position;
 
+            // The bots are written as they are in the frame the save begins (they move on while it runs).
             string folder = Path.Combine(dataPath, "GameSaves", "Bots");
             SaveManager.Instance.SaveAndExit();
+            WaitFor(() => SaveManager.Instance.isSaving, 60);
+            Vector3 at = robot.transform.position;
             WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
             Frames(90);
             Assert.Single(Directory.GetFiles(Path.Combine(folder, "Robots", "Joes")));
             SaveManager.Instance.LoadSave(folder, true, 0);
+            WaitFor(() => Object.FindObjectOfType<Robot>() != null);
+            Robot loaded = Object.FindObjectOfType<Robot>();
+            Assert.Equal(at, loaded.transform.position);
             WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
 
-            Robot loaded = Assert.Single(All<Robot>());
+            Assert.Same(loaded, Assert.Single(All<Robot>()));
             Assert.Equal(guid, loaded.GUID.ToString());
-            Assert.Equal(at, loaded.transform.position);
+            // The bots come back at the few metres a second they move at, not at a speed that grew while they hovered.
+            Assert.All(Bots.pBots, b => Assert.InRange(b.botRB.velocity.magnitude, 0f, 10f));
             Assert.Equal(75f, loaded.pCurrentHealth);
             Assert.Equal((30f, 40f), (loaded.aggressionDelta, loaded.awarenessDelta));
             Assert.Equal(Robot.Behaviour.Scouting, loaded.currentBehaviour);

@@ -206,7 +206,10 @@ namespace Game.Tests
                 Vector3.up, top, floor.GetComponent<PhotonView>().ViewID, string.Empty, new Vector3(0f, -1.5f, 0f));
             Inventory.Instance.DropObject("Components/Wood/Wood", false, 100f);
             Frames(2);
-            Vector3 logAt = UnityEngine.Object.FindObjectOfType<StorageUnit>().transform.position;
+            StorageUnit dropped = UnityEngine.Object.FindObjectOfType<StorageUnit>();
+            int still = 0;
+            WaitFor(() => (still = dropped.rb.velocity == Vector3.zero ? still + 1 : 0) >= 10, 300);
+            Vector3 logAt = dropped.transform.position;
             Vector3 wallAt = ObjectManager.Instance.objects.Find(o => o.pPrefabAssetPath == wall).transform.position;
             Pause();
             SaveFromPauseMenu();

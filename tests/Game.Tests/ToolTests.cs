@@ -56,9 +56,10 @@ namespace Game.Tests
         [Fact]
         public void RepairToolHealsTheObjectInSight()
         {
-            PlaceableObject bomb = Place<PlaceableObject>("Objects/EMPBomb/EMPBomb", Ahead(1.5f, 0.3f));
+            PlaceableObject bomb = Place<PlaceableObject>("Objects/EMPBomb/EMPBomb", Aiming.Ground(1.5f));
             bomb.ChangeHealth(-30f);
             Equip("Tools/RepairTool/RepairTool");
+            Aiming.At(bomb.transform.position + Vector3.up * 0.3f);
 
             // Twenty frames with the button held, at 50 health a second.
             Click(20);
@@ -72,6 +73,7 @@ namespace Game.Tests
         {
             Robot robot = SpawnRobot(Ahead(1.5f));
             Equip("Tools/BaseballBat/BaseballBat");
+            Aiming.At(robot.transform.position);
 
             Click(1);
             Frames(30);
@@ -95,6 +97,7 @@ namespace Game.Tests
         {
             Robot robot = SpawnRobot(Ahead(1.5f));
             Equip("Tools/ElectricBaseballBat/ElectricBaseballBat", 1, 1f);
+            Aiming.At(robot.transform.position);
 
             Click(1);
             Frames(30);
@@ -125,6 +128,7 @@ namespace Game.Tests
         {
             Robot robot = SpawnRobot(Ahead(0.9f));
             Equip("Tools/NailGun/NailGun", 1, 20f);
+            Aiming.At(robot.transform.position);
 
             Click(1);
             Frames(5);
@@ -150,11 +154,13 @@ namespace Game.Tests
         [Fact]
         public void ThrownKnifeHitsARobotAndLeavesTheRestOfTheStackEquipped()
         {
-            Robot robot = SpawnRobot(Ahead(0.9f));
+            // A robot some metres off comes for the player, who throws at it.
             Equip("Tools/ThrowingKnife/ThrowingKnife", 3);
+            Robot robot = SpawnRobot(Aiming.Ground(6f) + Vector3.up);
+            Aiming.At(robot.transform.position);
 
             Click(1);
-            Frames(40);
+            WaitFor(() => robot.pCurrentHealth < 100f, 120);
 
             Assert.Equal(50f, robot.pCurrentHealth);
             Assert.Equal(2, Inventory.Instance.equippedItem.amount);
@@ -164,9 +170,11 @@ namespace Game.Tests
         [Fact]
         public void EmpGrenadeStunsOnlyTheRobotsNearWhereItGoesOff()
         {
+            // One robot has come up to the player, another is still far off; the grenade is thrown down at the near one.
             Robot near = SpawnRobot(Ahead(4f));
-            Robot far = SpawnRobot(Ahead(12f));
+            Robot far = SpawnRobot(Aiming.Ground(40f) + Vector3.up);
             Equip("Tools/EMPGrenade/EMPGrenade", 2);
+            Aiming.At(Aiming.Ground(1f));
 
             Click(1);
             Frames(60);
@@ -194,9 +202,10 @@ namespace Game.Tests
         [Fact]
         public void JerryCanHeldOnAFuelTankFillsItAndLettingGoEarlyPoursNothing()
         {
-            PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Vector3.Scale(Ahead(3f), new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.6f, 0f));
+            PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Aiming.Ground(3f));
             Game.Manufacturing.NewFuelTank tank = burner.GetComponentInChildren<Game.Manufacturing.NewFuelTank>();
             Equip("Tools/JerryCan/JerryCan", 2);
+            WaitFor(() => !burner.GetComponent<Rigidbody>().isKinematic && burner.GetComponent<Rigidbody>().velocity == Vector3.zero);
             Aiming.At(tank.transform.position);
 
             // Let go of E half way through the pour: the tank stays empty and no can is used.
