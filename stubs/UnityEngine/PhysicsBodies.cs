@@ -232,6 +232,12 @@ namespace UnityEngine
             return !c.destroyed && c.gameObject != null && c.gameObject.InScene && c.gameObject.activeInHierarchy;
         }
 
+        // Destroyed, or part of a prefab template (which never comes into the scene): leaves the registry.
+        private static bool Gone(Component c)
+        {
+            return c.destroyed || (c.gameObject != null && c.gameObject.isTemplate);
+        }
+
         internal static void Step(float dt)
         {
             impacts.Clear();
@@ -246,7 +252,7 @@ namespace UnityEngine
                 }
             }
             HashSet<Rigidbody> held = new HashSet<Rigidbody>();
-            Joint.all.RemoveAll(j => j.destroyed);
+            Joint.all.RemoveAll(Gone);
             foreach (Joint j in Joint.all)
             {
                 if (Live(j))
@@ -255,7 +261,7 @@ namespace UnityEngine
                     held.Add(j.connectedBody);
                 }
             }
-            Rigidbody.all.RemoveAll(rb => rb.destroyed);
+            Rigidbody.all.RemoveAll(Gone);
             foreach (Rigidbody rb in Rigidbody.all.ToArray())
             {
                 if (!Live(rb) || rb.isKinematic || held.Contains(rb))
@@ -382,12 +388,12 @@ namespace UnityEngine
             rb.angular = w;
         }
 
-        // The velocity left after meeting a surface with normal n: none into it, the rest slowed by friction.
         private static Vector3 Velocity(Part other)
         {
             return other.rb != null && !other.rb.isKinematic ? other.rb.linear : Vector3.zero;
         }
 
+        // The velocity left after meeting a surface with normal n: none into it, the rest slowed by friction.
         private static Vector3 Blocked(Vector3 v, Vector3 n, Part other, out Vector3 relative)
         {
             Vector3 vo = Velocity(other);

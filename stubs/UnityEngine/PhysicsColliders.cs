@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's colliders and CharacterController (Unity engine, not rebuilt): world shapes from the transform, no simulation.
+// Stand-in for UnityEngine's colliders and CharacterController (Unity engine, not rebuilt): world shapes from the transform (rigidbodies move them in PhysicsBodies.cs).
 using System;
 using System.Collections.Generic;
 

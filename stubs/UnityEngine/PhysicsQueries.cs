@@ -100,7 +100,7 @@ namespace UnityEngine
             return x < y ? (x << 32) | (uint)y : (y << 32) | (uint)x;
         }
 
-        // Enabled colliders of active scene objects; destroyed ones leave the registry here.
+        // Enabled colliders of active scene objects; destroyed ones and those of prefab templates leave the registry here.
         internal static List<Collider> Live(List<Collider> into)
         {
             into.Clear();
@@ -108,7 +108,7 @@ namespace UnityEngine
             for (int i = all.Count - 1; i >= 0; i--)
             {
                 Collider c = all[i];
-                if (c.destroyed || ReferenceEquals(c.gameObject, null) || c.gameObject.destroyed)
+                if (c.destroyed || ReferenceEquals(c.gameObject, null) || c.gameObject.destroyed || c.gameObject.isTemplate)
                 {
                     all[i] = all[all.Count - 1];
                     all.RemoveAt(all.Count - 1);
