@@ -17,10 +17,10 @@ namespace Game.Tests
             Frames(5);
         }
 
-        protected static Vector3 Ahead(float distance, float drop = 0f)
+        protected static Vector3 Ahead(float distance)
         {
             Transform cam = PlayerCamera.Instance.transform;
-            return cam.position + cam.forward * distance - Vector3.up * drop;
+            return cam.position + cam.forward * distance;
         }
 
         // As a factory sends one out: the robots manager makes it with the world's factory as its owner.
@@ -170,7 +170,7 @@ namespace Game.Tests
         [Fact]
         public void EmpGrenadeStunsOnlyTheRobotsNearWhereItGoesOff()
         {
-            // One robot has come up to the player, another is still far off; the grenade is thrown down at the near one.
+            // One robot has come up to the player, another is still far off; the grenade is thrown down just ahead, by the near one.
             Robot near = SpawnRobot(Ahead(4f));
             Robot far = SpawnRobot(Aiming.Ground(40f) + Vector3.up);
             Equip("Tools/EMPGrenade/EMPGrenade", 2);
