@@ -254,7 +254,7 @@ namespace Game.Tests
         public void DistanceSensorMeasuresToTheNearestThingAheadOrReportsOutOfRange()
         {
             StartFastWorld();
-            DistanceSensor sensor = Place<DistanceSensor>("Objects/DistanceSensor/DistanceSensor", new Vector3(20f, 0f, 20f));
+            DistanceSensor sensor = Place<DistanceSensor>("Objects/DistanceSensor/DistanceSensor", new Vector3(20f, 0.1f, 20f));
             MVariable_Number dist = (MVariable_Number)sensor.variables[0];
             Frames(10);
             Assert.Equal(500d, dist.GetValue());
