@@ -228,8 +228,8 @@ namespace Game.Tests
             Frames(90);
             Assert.Single(Directory.GetFiles(Path.Combine(folder, "Robots", "Joes")));
             SaveManager.Instance.LoadSave(folder, true, 0);
-            WaitFor(() => Object.FindObjectOfType<Robot>() != null);
-            Robot loaded = Object.FindObjectOfType<Robot>();
+            WaitFor(() => UnityEngine.Object.FindObjectOfType<Robot>() != null);
+            Robot loaded = UnityEngine.Object.FindObjectOfType<Robot>();
             Assert.Equal(at, loaded.transform.position);
             WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
 

@@ -205,7 +205,6 @@ namespace Game.Tests
             PlaceableObject burner = Place<PlaceableObject>("Objects/NewIncinerator/NewIncinerator", Aiming.Ground(3f));
             Game.Manufacturing.NewFuelTank tank = burner.GetComponentInChildren<Game.Manufacturing.NewFuelTank>();
             Equip("Tools/JerryCan/JerryCan", 2);
-            WaitFor(() => !burner.GetComponent<Rigidbody>().isKinematic && burner.GetComponent<Rigidbody>().velocity == Vector3.zero);
             Aiming.At(tank.transform.position);
 
             // Let go of E half way through the pour: the tank stays empty and no can is used.
