@@ -2,7 +2,7 @@
 // Each fixed step (Dynamics.Step, from the player loop) a non-kinematic body takes the forces added since the last step (by
 // ForceMode), gravity where useGravity, drag and angular drag; it turns by its angular velocity (not into a collider) and moves
 // by its velocity, stopping at the surface of any non-trigger collider of another body or object that it would enter: the
-// velocity into that surface is lost and the rest slowed by the friction of Unity's default material (0.6), with no bounce.
+// velocity into that surface is lost and the rest kept, with no bounce and no friction model.
 // A body that starts inside such a collider is pushed out at up to 10 m/s (Unity's default). The pairs that met keep their
 // relative velocity for the collision messages (Physics.StepTriggers). There are no joint dynamics: a body with a joint, or
 // named by one as its connected body, is held where it is. No stacking solver: bodies move one after another.
@@ -199,7 +199,7 @@ namespace UnityEngine
     internal static class Dynamics
     {
         internal const float ContactOffset = 0.01f;
-        private const float Slop = 0.005f, MaxDepenetration = 10f, Friction = 0.6f;
+        private const float Slop = 0.005f, MaxDepenetration = 10f;
 
         // Collider pairs that met this step: the moving body's collider, the other, the mover's velocity relative to the
         // other before they met, the normal from the other toward the mover and the point where they met.
@@ -393,7 +393,7 @@ namespace UnityEngine
             return other.rb != null && !other.rb.isKinematic ? other.rb.linear : Vector3.zero;
         }
 
-        // The velocity left after meeting a surface with normal n: none into it, the rest slowed by friction.
+        // The velocity left after meeting a surface with normal n: none into it, the rest kept (no friction model).
         private static Vector3 Blocked(Vector3 v, Vector3 n, Part other, out Vector3 relative)
         {
             Vector3 vo = Velocity(other);
@@ -403,9 +403,7 @@ namespace UnityEngine
             {
                 return v;
             }
-            Vector3 tangent = relative - n * vn;
-            float speed = tangent.magnitude;
-            return vo + (speed > 1e-9f ? tangent * (Math.Max(0f, speed + Friction * vn) / speed) : Vector3.zero);
+            return v - n * vn;
         }
 
         private static float Deepest(List<Part> own, List<Part> near, out Vector3 normal, out Part other)

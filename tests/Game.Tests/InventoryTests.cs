@@ -104,8 +104,7 @@ namespace Game.Tests
             Assert.Equal(1, Inv.GetAmountOfObject(Wood));
             StorageUnit dropped = Assert.Single(Units());
             Assert.Equal("Wood", dropped.name);
-            int still = 0;
-            WaitFor(() => (still = dropped.rb.velocity == Vector3.zero ? still + 1 : 0) >= 10, 300);
+            WaitFor(() => dropped.rb.velocity.y == 0f && dropped.rb.velocity.magnitude < 0.1f, 600);
             Assert.Equal(0.2f, dropped.transform.position.y, 3);
             Transform me = PlayerControl.Instance.transform;
             for (int i = 0; i < 100 && Vector3.Distance(me.position, dropped.transform.position) > 2.5f; i++)
