@@ -20,5 +20,21 @@ namespace Game.Audio {
             // it.
             rb = GetComponent<Rigidbody> ();
         }
+
+        protected virtual void Update () {
+            timeSinceLastImpact += Time.deltaTime;
+        }
+
+        /// <summary>
+        /// An impact whose momentum (relative speed times this body's mass) reaches requiredImpactMomentum plays this
+        /// object's impact sound at the contact point, its pitch varied around basePitch. Impacts less than a tenth of a
+        /// second after the last one (a bounce, a second contact) play nothing.
+        /// </summary>
+        protected virtual void OnCollisionEnter (Collision collision) {
+            float momentum = collision.relativeVelocity.magnitude * (rb != null ? rb.mass : 1f);
+            if (momentum < requiredImpactMomentum || timeSinceLastImpact < 0.1f) return;
+            timeSinceLastImpact = 0f;
+            AudioManager.Instance.CreateImpactEffect (collision.GetContact (0).point, impactType, volumeMultiplier, basePitch + Random.Range (-maxPitchVariation, maxPitchVariation));
+        }
     }
 }

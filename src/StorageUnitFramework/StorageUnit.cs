@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using Game.Audio;
 using Game.EntityFramework;
 using Game.GUIDSystem;
 using Game.InventoryFramework;
@@ -104,6 +105,11 @@ namespace Game.StorageUnitFramework
             storedObjectName = item.pEntityName;
             storedObjectCanStack = item.pCanStackInInventory;
             gameObject.name = storedObjectName;
+
+            //The unit sounds like the item it holds when it hits something
+            ImpactEffectDesignator impact = prefab.GetComponent<ImpactEffectDesignator>();
+            if (impact != null)
+                JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(impact), GetComponent<ImpactEffectDesignator>() ?? gameObject.AddComponent<ImpactEffectDesignator>());
         }
 
         public void SetGUID(string _newGUID)

@@ -4,12 +4,12 @@ using UnityEngine;
 namespace Game.Tests
 {
     // Listens as Unity's audio does, once a frame after the scripts' updates and before end-of-frame coroutines: the
-    // volume of one source, and the clips of every source playing.
+    // volume of one source, and the clips of every source playing, each with its volume.
     internal class Ear : MonoBehaviour
     {
         internal AudioSource source;
         internal readonly List<float> volumes = new List<float>();
-        internal readonly HashSet<string> clips = new HashSet<string>();
+        internal readonly Dictionary<string, float> clips = new Dictionary<string, float>();
 
         private void LateUpdate()
         {
@@ -21,7 +21,7 @@ namespace Game.Tests
             {
                 if (playing.isPlaying && playing.clip != null)
                 {
-                    clips.Add(playing.clip.name);
+                    clips[playing.clip.name] = playing.volume;
                 }
             }
         }

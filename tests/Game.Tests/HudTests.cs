@@ -73,11 +73,15 @@ namespace Game.Tests
         [Fact]
         public void ImpactSoundsFollowTheEffectsVolumeAndUnknownKindsPlayNothing()
         {
+            // A wood item dropped from the hand sounds when it lands, at its volume (0.2) and the effects setting.
             StartNewGame();
-            AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Metal, 0.4f, 1f);
-            AudioSource metal = GameObject.Find("Metal").GetComponent<AudioSource>();
-            Assert.True(metal.isPlaying);
-            Assert.Equal(0.4f * SettingsManager.Instance.effectsVolume / 100f, metal.volume, 4);
+            Inventory.Instance.AddItemToInventory("Components/Wood/Wood", 1, false, true);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
+            Input("key Alpha1", "key G");
+            Game.StorageUnitFramework.StorageUnit log = Object.FindObjectOfType<Game.StorageUnitFramework.StorageUnit>();
+            WaitFor(() => ear.clips.Keys.Any(c => c.Contains("wood_impact")), 120);
+            Assert.Equal(0.2f, log.transform.position.y, 2);
+            Assert.Equal(0.2f * SettingsManager.Instance.effectsVolume / 100f, ear.clips.First(c => c.Key.Contains("wood_impact")).Value, 4);
             AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Concrete, 0.4f, 1f);
             Assert.Null(GameObject.Find("Concrete")?.GetComponent<AudioSource>()?.clip);
         }

@@ -133,7 +133,7 @@ namespace Game.Tests
                 Input("key G");
             }
             Assert.Equal(0, Inv.GetAmountOfObject(Wood));
-            Assert.Equal(3, ear.clips.Count(c => c.Contains("Drop")));
+            Assert.Equal(3, ear.clips.Keys.Count(c => c.Contains("Drop")));
         }
 
         [Fact]
