@@ -1,6 +1,6 @@
 // The world's natural resources (a tree, iron, copper, lithium and coal ore patches, a crystal, a bush, a potato plant,
-// sandy ground, an oil and a water source) in the natural resource manager's containers, and the research screen's
-// group boxes (what the scene file holds for them).
+// sandy ground, an oil and a water source) in the natural resource manager's containers, the ambient sounds, and the
+// research screen's group boxes (what the scene file holds for them).
 using System.Collections.Generic;
 using Game.NaturalResources;
 using Game.UI;
@@ -50,6 +50,10 @@ namespace Host
             GameObject sand = Wiring.Make("SandyGround", nature.transform, typeof(TerrainCollider));
             sand.transform.position = new Vector3(55f, 0.01f, 25f);
             Wiring.Set(sand.GetComponent<TerrainCollider>(), "m_Size", new Vector3(10f, 0f, 10f));
+            // The wasteland's sounds: a wind loop playing from the start (as its source plays on awake), its volume following
+            // the ambience setting, and the distant sounds now and then.
+            Place("World/Ambience", "Ambience", nature.transform, Vector3.zero).GetComponent<AudioSource>().Play();
+            Place("World/DistantSounds", "DistantSounds", nature.transform, Vector3.zero);
 
             // The research screen: its canvas with a raycaster, its panels and a box for each research group (in rows of six).
             ResearchInterface research = roots.Find(r => r.GetComponent<ResearchInterface>() != null).GetComponent<ResearchInterface>();

@@ -25,7 +25,7 @@ namespace Game.Tests
             StartNewGame();
             PlayerControl.Instance.transform.position = new Vector3(0f, 1f, -600f);
             EngineLoop.FrameDelta = 0.1f;
-            WaitFor(() => !LoadingScreen.Instance.loadingScreenShown && LoadingScreen.Instance.timeSinceLoadingDone > 3f && !DeathScreen.Instance.bootScreenActive, 200);
+            WaitFor(() => !LoadingScreen.Instance.loadingScreenShown && !DeathScreen.Instance.bootScreenActive && SettingsManager.Instance.deathScreenVolumeMultiplier == 1f, 200);
             EngineLoop.FrameDelta = 1f / 60f;
         }
 
@@ -74,16 +74,30 @@ namespace Game.Tests
         public void ImpactSoundsFollowTheEffectsVolumeAndUnknownKindsPlayNothing()
         {
             // A wood item dropped from the hand sounds when it lands, at its volume (0.2) and the effects setting.
-            StartNewGame();
+            StartBooted();
             Inventory.Instance.AddItemToInventory("Components/Wood/Wood", 1, false, true);
             Ear ear = new GameObject("Ear").AddComponent<Ear>();
             Input("key Alpha1", "key G");
             Game.StorageUnitFramework.StorageUnit log = Object.FindObjectOfType<Game.StorageUnitFramework.StorageUnit>();
             WaitFor(() => ear.clips.Keys.Any(c => c.Contains("wood_impact")), 120);
             Assert.Equal(0.2f, log.transform.position.y, 2);
-            Assert.Equal(0.2f * SettingsManager.Instance.effectsVolume / 100f, ear.clips.First(c => c.Key.Contains("wood_impact")).Value, 4);
+            Assert.Equal(0.2f * 1.5f, ear.clips.First(c => c.Key.Contains("wood_impact")).Value, 4);
             AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Concrete, 0.4f, 1f);
             Assert.Null(GameObject.Find("Concrete")?.GetComponent<AudioSource>()?.clip);
+        }
+
+        // The world's wind plays from the start at the ambience setting, which the options change; distant sounds wait their turn.
+        [Fact]
+        public void AmbienceFollowsItsVolumeSetting()
+        {
+            StartBooted();
+            Frames(1);
+            AudioSource wind = GameObject.Find("NaturalResources/Ambience").GetComponent<AudioSource>();
+            Assert.True(wind.isPlaying);
+            Assert.Equal(0.1f * 1.8f, wind.volume, 4);
+            Input("key Escape", "wait 5", "set OptionsMenu/ambienceVolumeSlider 40", "key Escape", "wait 5");
+            Assert.Equal(0.1f * 0.4f * 1.8f, wind.volume, 4);
+            Assert.NotNull(GameObject.Find("NaturalResources/DistantSounds").GetComponent<DistantSounds>());
         }
 
         [Fact]
