@@ -1,4 +1,4 @@
-// The world's natural resources (a tree, iron, copper, lithium and coal ore patches, a crystal, a bush, a potato plant,
+// The world's natural resources (a small and a large tree, iron, copper, lithium and coal ore patches, a crystal, a bush, a potato plant,
 // sandy ground, an oil and a water source) in the natural resource manager's containers, and the research screen's
 // group boxes (what the scene file holds for them).
 using System.Collections.Generic;
@@ -34,6 +34,8 @@ namespace Host
 
             // One of each along a row north of the spawn points, each 1.5 units north of a standing point (x, 1, 30).
             Place("World/Tree", "Tree_01", ores, new Vector3(10f, 0f, 31.5f)).transform.localScale = Vector3.one * 0.5f;
+            // West of the row, a tree large enough for the tutorial's 4 wood (its drop map has four pieces).
+            Place("World/Tree", "Tree_02", ores, new Vector3(0f, 0f, 31.5f)).transform.localScale = Vector3.one * 1.25f;
             NaturalResource ore = Place("World/IronOre", "IronOre_01", ores, new Vector3(20f, 0f, 31.5f)).GetComponent<NaturalResource>();
             ore.replicateNeighbours = true;
             ore.neighbourResources.Add(Place("World/IronOre", "IronOre_02", ores, new Vector3(20f, 0f, 33f)).GetComponent<NaturalResource>());

@@ -27,7 +27,7 @@ namespace Game.Tests
         }
 
         // Hovers the tab's boxes until the details show the item, as a player looks for it.
-        private static RectTransform FindBox(string tab, string itemName)
+        internal static RectTransform FindBox(string tab, string itemName)
         {
             Transform boxes = Menu.Find("content/" + tab + "/Content");
             for (int i = 0; i < boxes.childCount; i++)
