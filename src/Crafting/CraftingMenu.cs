@@ -203,6 +203,7 @@ namespace Game.Crafting
             OpenTab(tab_Power);
             OpenTab(tab_Machines);
             OpenTab(tab_Building);
+            OpenTab(tab_Barricades);
             OpenTab(tab_Structure);
             OpenTab(tab_Decoration);
             OpenTab(tab_Defense);

@@ -240,7 +240,13 @@ namespace UnityEngine
             get { return active; }
         }
 
+        // A prefab asset is in no scene, so it is never active in the hierarchy (as in Unity).
         public bool activeInHierarchy
+        {
+            get { return !isTemplate && ActiveChain; }
+        }
+
+        private bool ActiveChain
         {
             get
             {
@@ -387,7 +393,7 @@ namespace UnityEngine
 
         internal void Collect<T>(List<T> list, bool children, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
+            if (!includeInactive && !ActiveChain)
             {
                 return;
             }
