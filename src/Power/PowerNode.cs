@@ -146,6 +146,13 @@ namespace Game.Power
                 { if (powerLines[i].GetOtherNode(this) != null) { powerLines[i].GetOtherNode(this).powerObj.RefreshPowerNetwork(); } }
             }
         }
+        /// <summary>
+        /// The power switches' lever: flips whether this node passes power on.
+        /// </summary>
+        public void ToggleConductsPower()
+        {
+            SetConductsPower(!conductsPower);
+        }
         public void SetConductsPower_Networked(bool _conducts)
         {
             conductsPower = _conducts;
