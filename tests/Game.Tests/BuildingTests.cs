@@ -71,6 +71,40 @@ namespace Game.Tests
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject(Foundation));
         }
 
+        // Takes the item into the hotbar's first slot, equips it and places it where the player aims.
+        private static PlaceableObject PlaceFromHotbar(string assetPath, Vector3 spot)
+        {
+            Inventory.Instance.AddItemToInventory(assetPath, 1, false, true);
+            Input("key Alpha2", "key Alpha1");
+            WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Aiming.At(spot);
+            Input("wait 2", "mouse 0", "wait 2");
+            Assert.False(BuildingSystem.Instance.isBuilding);
+            return Assert.Single(Aiming.Placed(assetPath));
+        }
+
+        // An electric furnace, a steel wall and an advanced crusher are placed from the hotbar; the furnace's control panel
+        // switch and its screen each answer to the player looking at them.
+        [Fact]
+        public void SteelWallElectricFurnaceAndAdvancedCrusherArePlacedFromTheHotbar()
+        {
+            StartNewGame();
+            Frames(10);
+            Vector3 spot = Aiming.Ground(3f);
+            PlaceableObject furnace = PlaceFromHotbar("Objects/Electric/Furnace/ElectricFurnace", spot);
+            Assert.True(Vector3.Distance(furnace.transform.position, spot) < 0.05f, "placed at " + furnace.transform.position);
+            PlaceableObject wall = PlaceFromHotbar("Objects/NewBaseObjects/Steel/Wall/Wall_Steel", Aiming.Ground(2.5f, -3.5f));
+            Assert.Equal(1.5f, wall.transform.position.y, 2);
+            Assert.IsType<Game.ObjectScripts.AdvancedCrusher>(PlaceFromHotbar("Objects/AdvancedCrusher/AdvancedCrusher", Aiming.Ground(2.5f, 3f)));
+
+            Aiming.At(furnace.transform.Find("UCP/Switch").position);
+            Input("wait 2", "key E", "wait 2");
+            Assert.True(((Game.Programming.MVariable_Conditional)furnace.variables[0]).GetValue());
+            Aiming.At(furnace.transform.Find("UCP/Main").position);
+            Input("wait 2", "key E", "wait 2");
+            Assert.True(Game.UI.ObjectInventoryDisplay.Instance.isOpen);
+        }
+
         [Fact]
         public void FoundationIsRefusedWhereItOverlapsOrHangsInTheAir()
         {

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Game.Saving;
 using Xunit;
@@ -22,6 +23,30 @@ namespace Game.Tests
             Assert.Equal(2.5f, written.vitalsDrainRate);
             Assert.Equal(2.5f, GameManager.Instance.playerVitalityDrainRate_Multiplier);
             Assert.Equal(0.5f, GameManager.Instance.itemCraftCost_Multiplier);
+        }
+
+        // Every item the crafting menu lists has its prefab: the new game's log names no invalid asset path and no missing
+        // prefab, and nothing throws (the function library's blocks stay idle). The bed, Objects/Bed/Bed, is left to the
+        // sleeping job's work.
+        [Fact]
+        public void NewGameFindsThePrefabOfEveryItem()
+        {
+            TextWriter was = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                StartNewGame();
+                Frames(90);
+            }
+            finally
+            {
+                Console.SetOut(was);
+            }
+            string[] lines = log.ToString().Split('\n');
+            Assert.DoesNotContain(lines, l => l.Contains("Asset path invalid") && !l.Contains("Objects/Bed/Bed"));
+            Assert.DoesNotContain(lines, l => l.Contains("Prefab could not be found"));
+            Assert.Empty(UnityEngine.EngineLoop.Exceptions);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Game.EntityFramework;
 using Game.GUIDSystem;
 using Game.Interaction;
@@ -245,6 +246,49 @@ namespace Game.Tests
             Assert.Equal("18-01", face.text);
             Assert.True(night.GetValue());
             Assert.Equal("1801", screen.transform.Find("Canvas/Text").GetComponent<UnityEngine.UI.Text>().text);
+            NoExceptions();
+        }
+
+        // The function library offers every block class the game has. A computer, opened by looking at its screen, divides
+        // through a Divide block shown on a screen: 12 / 4 gives 3; 1 / 0 gives 0 and the block's divide-by-zero message.
+        [Fact]
+        public void DivideBlockShowsItsQuotientOnAScreenAndRefusesZero()
+        {
+            StartFastWorld();
+            string[] offered = FunctionLibrary.Instance.functionToModel.Keys.Select(v => v.GetType().Name).OrderBy(n => n).ToArray();
+            string[] written = typeof(Function_Divide).Assembly.GetTypes().Where(t => typeof(VirtualObject).IsAssignableFrom(t) && t.Name.StartsWith("Function_"))
+                .Select(t => t.Name).OrderBy(n => n).ToArray();
+            Assert.Equal(28, written.Length);
+            Assert.Equal(written, offered);
+            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", Aiming.Ground(2.5f));
+            Screen screen = Place<Screen>("Objects/Screen/Screen", Aiming.Ground(2.5f, 2f));
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Link(computer.computerport_outputs[0].outputPoint, screen.variables[0].inputPoint);
+            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Aiming.At(computer.transform.Find("Interact").position);
+            Input("wait 2", "key " + SettingsManager.Instance.pKey_Interact, "wait 2", "key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Assert.True(ProgrammingManager.Instance.editingComputer);
+            VirtualObject divide = AddBlock(computer, "Function_Divide", new Vector2(0f, 29f));
+            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(10f, 29f));
+            Link(divide.variables[2].outputPoint, convert.variables[0].inputPoint);
+            Link(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
+            Input("key " + SettingsManager.Instance.pKey_Interact, "key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Assert.False(ProgrammingManager.Instance.editingComputer);
+            Assert.Equal(3, LinkManager.Instance.linkCount);
+
+            MVariable_Number numerator = (MVariable_Number)divide.variables[0];
+            MVariable_Number denominator = (MVariable_Number)divide.variables[1];
+            UnityEngine.UI.Text shown = screen.transform.Find("Canvas/Text").GetComponent<UnityEngine.UI.Text>();
+            numerator.SetValue(12d);
+            denominator.SetValue(4d);
+            Frames(5);
+            Assert.Equal("3", shown.text);
+            Assert.Empty(denominator.messages);
+            numerator.SetValue(1d);
+            denominator.SetValue(0d);
+            Frames(5);
+            Assert.Equal("0", shown.text);
+            Assert.Contains(denominator.messages, m => m.messageText == "Can't divide by zero");
             NoExceptions();
         }
 
