@@ -133,6 +133,28 @@ namespace Game.Tests
             }
         }
 
+        // An electric furnace, a steel wall and an advanced crusher are placed from the hotbar; the furnace's control panel
+        // switch and its screen each answer to the player looking at them.
+        [Fact]
+        public void SteelWallElectricFurnaceAndAdvancedCrusherArePlacedFromTheHotbar()
+        {
+            StartNewGame();
+            Frames(10);
+            Vector3 spot = Aiming.Ground(3f);
+            PlaceableObject furnace = Place<PlaceableObject>("Objects/Electric/Furnace/ElectricFurnace", spot);
+            Assert.True(Vector3.Distance(furnace.transform.position, spot) < 0.05f, "placed at " + furnace.transform.position);
+            PlaceableObject wall = Place<PlaceableObject>("Objects/NewBaseObjects/Steel/Wall/Wall_Steel", Aiming.Ground(2.5f, -3.5f));
+            Assert.Equal(1.5f, wall.transform.position.y, 2);
+            Place<Game.ObjectScripts.AdvancedCrusher>("Objects/AdvancedCrusher/AdvancedCrusher", Aiming.Ground(2.5f, 3f));
+
+            Aiming.At(furnace.transform.Find("UCP/Switch").position);
+            Input("wait 2", "key E", "wait 2");
+            Assert.True(((Game.Programming.MVariable_Conditional)furnace.variables[0]).GetValue());
+            Aiming.At(furnace.transform.Find("UCP/Main").position);
+            Input("wait 2", "key E", "wait 2");
+            Assert.True(Game.UI.ObjectInventoryDisplay.Instance.isOpen);
+        }
+
         [Fact]
         public void FoundationIsRefusedWhereItOverlapsOrHangsInTheAir()
         {

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Game.Saving;
 using Xunit;
@@ -34,6 +35,29 @@ namespace Game.Tests
             Input("click NewGameButton", "wait 60", "click createGameButton", "wait 20");
             Assert.True(ear.volumes[0] > 0f);
             Assert.InRange(ear.volumes[ear.volumes.Count - 1], 0f, ear.volumes[0] * 0.9f);
+        }
+
+        // Every item the crafting menu lists has its prefab: the new game's log names no invalid asset path and no missing
+        // prefab, and nothing throws (the function library's blocks stay idle).
+        [Fact]
+        public void NewGameFindsThePrefabOfEveryItem()
+        {
+            TextWriter was = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                StartNewGame();
+                Frames(90);
+            }
+            finally
+            {
+                Console.SetOut(was);
+            }
+            string[] lines = log.ToString().Split('\n');
+            Assert.DoesNotContain(lines, l => l.Contains("Asset path invalid"));
+            Assert.DoesNotContain(lines, l => l.Contains("Prefab could not be found"));
+            Assert.Empty(UnityEngine.EngineLoop.Exceptions);
         }
 
         [Fact]
