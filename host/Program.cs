@@ -2,6 +2,7 @@
 // and feeds one frame's input a line (from standard input or --input FILE), printing the game's log.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -32,10 +33,10 @@ namespace Host
 
         // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5` (one frame's mouse
         // movement), `click Name` (a player's click on an active, interactable button or toggle), `type Name text`,
-        // `point Name` (the mouse onto a UI object), `drag From To` (`drag From To 1` with the right button: press on one
-        // UI object, release on another), `set Name 2.5` (a slider's value or a toggle's true/false), `wait 120`. A name
-        // may be a path (`NewGameMenu/speedSlider`, `/Root/Child` from a root object only); `Name#2` is the second of
-        // them in hierarchy order.
+        // `point Name` (the mouse onto a UI object, or onto a screen point `x,y`), `drag From To` (`drag From To 1` with
+        // the right button: press on one UI object or screen point, release on another), `set Name 2.5` (a slider's value
+        // or a toggle's true/false), `wait 120`. A name may be a path (`NewGameMenu/speedSlider`, `/Root/Child` from a root
+        // object only); `Name#2` is the second of them in hierarchy order.
         public static void Apply(string line)
         {
             string[] p = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -69,14 +70,14 @@ namespace Host
                     break;
                 case "drag":
                     string[] ends = p.Length > 2 ? p[2].Split(' ') : new string[0];
-                    GameObject from = Find(p[1]), to = ends.Length > 0 ? Find(ends[0]) : null;
+                    Vector3? from = Spot(p[1]), to = ends.Length > 0 ? Spot(ends[0]) : null;
                     if (from != null && to != null)
                     {
                         int button = ends.Length > 1 ? int.Parse(ends[1]) : 0;
-                        Input.SetMousePosition(from.transform.position);
+                        Input.SetMousePosition(from.Value);
                         Input.SetMouseButton(button, true);
                         Frames(1);
-                        Input.SetMousePosition(to.transform.position);
+                        Input.SetMousePosition(to.Value);
                         Frames(1);
                         Input.SetMouseButton(button, false);
                     }
@@ -94,10 +95,10 @@ namespace Host
                     }
                     break;
                 case "point":
-                    GameObject target = Find(p[1]);
+                    Vector3? target = Spot(p[1]);
                     if (target != null)
                     {
-                        Input.SetMousePosition(target.transform.position);
+                        Input.SetMousePosition(target.Value);
                     }
                     break;
                 case "set":
@@ -157,6 +158,18 @@ namespace Host
                     handler.OnPointerClick(data);
                 }
             }
+        }
+
+        // Where the mouse goes for a name: onto that UI object, or to a screen point given as `x,y` (pixels).
+        private static Vector3? Spot(string name)
+        {
+            string[] xy = name.Split(',');
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                return new Vector3(x, y, 0f);
+            }
+            return Find(name)?.transform.position;
         }
 
         // The first active object of that name or path in hierarchy order; `Name#n` picks the n-th of them.

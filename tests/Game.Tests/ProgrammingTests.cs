@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using Game.EntityFramework;
-using Game.GUIDSystem;
-using Game.Interaction;
 using Game.ObjectScripts;
+using Game.Player;
 using Game.Programming;
 using Game.Settings;
 using UnityEngine;
@@ -15,61 +13,129 @@ namespace Game.Tests
 {
     public class ProgrammingTests : MachineRun
     {
-        // Clicks a link point, as the player does in programming mode.
-        private static void Click(Component point)
+        private static string Toggle => "key " + SettingsManager.Instance.pKey_ToggleProgramming;
+
+        // Looks at a port in programming mode and clicks it: a link starts there, or the started one ends there.
+        private static void Click(Component port)
         {
-            point.GetComponent<InteractableObject>().StartInteract();
-            Frames(1);
+            Aiming.At(port.transform.position);
+            Input("wait 2", "mouse 0");
         }
 
-        private static void Link(OutputPoint from, InputPoint to)
+        // A device's value port asks "Set Value" (left) or "Get Value" (right): pressed on, the mouse moved right and let go,
+        // a link starts from the value.
+        private static void GetValue(MVariableBase variable)
         {
-            Click(from);
-            Click(to);
+            Aiming.At(variable.outputPoint.transform.position);
+            Input("wait 2", FormattableString.Invariant($"drag {UnityEngine.Screen.width / 2},{UnityEngine.Screen.height / 2} {UnityEngine.Screen.width / 2 + 100},{UnityEngine.Screen.height / 2}"));
+            Assert.True(LinkManager.Instance.isLinking);
         }
 
-        // Drops a block from the function library on the open computer's grid.
+        // Looks at a part of a device and presses the interact key, held for the given frames.
+        private static void Use(Component part, int frames = 1)
+        {
+            Aiming.At(part.transform.position);
+            Input("wait 2", "hold E " + frames);
+        }
+
+        // Opens a value in programming mode (interact on its port) and, with the panel open, runs the given input.
+        private static void Panel(Component port, params string[] lines)
+        {
+            Aiming.At(port.transform.position);
+            Input("wait 2", "key E");
+            Assert.True(Game.UI.VariableDisplay.Instance.isOpen);
+            Input(lines);
+            Input("key E");
+        }
+
+        // In a computer's view, moves the mouse until the cursor rests on the point (the view leans toward the cursor).
+        private static string Point(Vector3 world)
+        {
+            Vector2 at = UnityEngine.Input.mousePosition;
+            for (int i = 0; i < 12; i++)
+            {
+                Vector2 seen = PlayerCamera.Instance.pPlayerCam.WorldToScreenPoint(world);
+                if (i > 0 && Vector2.Distance(seen, at) < 0.5f)
+                {
+                    break;
+                }
+                at += (seen - at) * 0.7f;
+                Input(FormattableString.Invariant($"point {at.x:0.#},{at.y:0.#}"));
+            }
+            return FormattableString.Invariant($"{at.x:0.#},{at.y:0.#}");
+        }
+
+        // In programming mode, looks at the computer's screen (programming off, as only ports answer in it) and opens it.
+        private static void Open(Computer computer)
+        {
+            Input(Toggle);
+            Aiming.At(computer.transform.Find("Interact").position);
+            Input("wait 2", "key E", "wait 2", Toggle);
+            Assert.True(ProgrammingManager.Instance.editingComputer);
+        }
+
+        // Leaves the computer view (interact with the cursor on nothing) and programming mode.
+        private static void Close()
+        {
+            Input("point 0,0", "key E", Toggle);
+            Assert.False(ProgrammingManager.Instance.editingComputer);
+            Assert.False(ProgrammingManager.Instance.programmingMode);
+        }
+
+        // Shows the block's category in the library (interact on its button) and drags the block onto a grid cell.
         private static VirtualObject AddBlock(Computer computer, string block, Vector2 cell)
         {
             VirtualObject template = FunctionLibrary.Instance.GetVirtualObjectByName(block);
-            VirtualObject placed = ProgrammingManager.Instance.CreateVirtualObject(computer, template, cell, GUIDManager.Instance.GenerateUniqueGUID(), true);
-            Frames(1);
-            return placed;
+            Point(FunctionLibrary.Instance.GetComponentsInChildren<TMPro.TextMeshPro>().First(t => t.text == template.objectCategory).transform.parent.position);
+            Input("key E");
+            string to = Point(computer.GetGridPosition(cell)), from = Point(FunctionLibrary.Instance.functionToModel[template].transform.position);
+            Input("drag " + from + " " + to);
+            Assert.Equal(block, computer.virtualObjects.Last().GetType().Name);
+            return computer.virtualObjects.Last();
+        }
+
+        // In a computer's view, clicks one port and then another.
+        private static void Wire(Component from, Component to)
+        {
+            Point(from.transform.position);
+            Input("mouse 0");
+            Point(to.transform.position);
+            Input("mouse 0");
+        }
+
+        // In a computer's view, opens a number (interact on its port), clicks into the panel's field, types and clicks
+        // off the field (on the panel's title), which enters it; interact closes the panel.
+        private static void Enter(MVariableBase number, string value)
+        {
+            Point(number.inputPoint.transform.position);
+            string field = "ValueDisplay_Number(Clone)/InputField";
+            Input("key E", "point " + field, "mouse 0", "type " + field + " " + value, "point varNameText", "mouse 0", "key E");
         }
 
         // Places a computer, a button and a light and programs: button press → computer input 1 → value controller's
         // push, a Not block's output (true) → controller input, controller output → computer output 1 → light "Is on?".
         private static (Button, PointLight) BuildButtonLightProgram()
         {
-            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
-            Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
-            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", Aiming.Ground(2.5f));
+            Button button = Place<Button>("Objects/Button/Button", Aiming.Ground(2.5f, 1f));
+            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", Aiming.Ground(2.5f, 2f));
+            Input(Toggle);
             Assert.True(ProgrammingManager.Instance.programmingMode);
 
-            Link(button.events[0].outputPoint, computer.computerport_inputs[0].inputPoint);
-            Link(computer.computerport_outputs[0].outputPoint, light.variables[0].inputPoint);
+            Click(button.events[0].outputPoint);
+            Click(computer.computerport_inputs[0].inputPoint);
+            Click(computer.computerport_outputs[0].outputPoint);
+            Click(light.variables[0].inputPoint);
 
-            Interact(computer, "Interact");
-            Assert.True(ProgrammingManager.Instance.editingComputer);
-            Function_ValueController controller = (Function_ValueController)AddBlock(computer, "Function_ValueController", new Vector2(0f, 29f));
-            VirtualObject not = AddBlock(computer, "Function_Not", new Vector2(10f, 29f));
-            Link(computer.computerport_inputs[0].outputPoint, controller.functions[0].inputPoint);
-            Link(not.variables[1].outputPoint, controller.input.inputPoint);
-            Link(controller.output.outputPoint, computer.computerport_outputs[0].inputPoint);
-            Input("key " + SettingsManager.Instance.pKey_Interact);
-            Assert.False(ProgrammingManager.Instance.editingComputer);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Open(computer);
+            Function_ValueController controller = (Function_ValueController)AddBlock(computer, "Function_ValueController", new Vector2(2f, 27f));
+            VirtualObject not = AddBlock(computer, "Function_Not", new Vector2(10f, 27f));
+            Wire(computer.computerport_inputs[0].outputPoint, controller.functions[0].inputPoint);
+            Wire(not.variables[1].outputPoint, controller.input.inputPoint);
+            Wire(controller.output.outputPoint, computer.computerport_outputs[0].inputPoint);
+            Close();
             Assert.Equal(5, LinkManager.Instance.linkCount);
             return (button, light);
-        }
-
-        private static void Press(Button button)
-        {
-            InteractableObject push = button.GetComponent<InteractableObject>();
-            push.StartInteract();
-            Frames(2);
-            push.EndInteract();
         }
 
         [Fact]
@@ -80,7 +146,7 @@ namespace Game.Tests
             MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
             Frames(10);
             Assert.False(lightOn.GetValue());
-            Press(button);
+            Use(button, 2);
             WaitFor(() => lightOn.GetValue(), 60);
             Frames(2);
             Assert.True(light.transform.Find("Light").GetComponent<Light>().enabled);
@@ -107,23 +173,9 @@ namespace Game.Tests
             PointLight light = Assert.Single(UnityEngine.Object.FindObjectsOfType<PointLight>());
             MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
             Assert.False(lightOn.GetValue());
-            Press(Assert.Single(UnityEngine.Object.FindObjectsOfType<Button>()));
+            Use(Assert.Single(UnityEngine.Object.FindObjectsOfType<Button>()), 2);
             WaitFor(() => lightOn.GetValue(), 60);
             NoExceptions();
-        }
-
-        // Starts a link from a device's combined variable port: the radial menu opens, the mouse moves right to
-        // "Get Value" and is released.
-        private static void GetValue(MVariableBase variable)
-        {
-            UnityEngine.Input.SetMouseButton(0, true);
-            Click(variable.outputPoint);
-            Assert.True(Game.UI.RadialMenu.Instance.isOpen);
-            UnityEngine.Input.SetMousePosition(new Vector3(UnityEngine.Screen.width / 2f + 50f, UnityEngine.Screen.height / 2f, 0f));
-            Frames(1);
-            UnityEngine.Input.SetMouseButton(0, false);
-            Frames(1);
-            Assert.True(LinkManager.Instance.isLinking);
         }
 
         // A button's held state linked straight to a light: the light follows the button while it is held.
@@ -131,21 +183,20 @@ namespace Game.Tests
         public void HeldButtonValueDrivesALightThroughAVariableLink()
         {
             StartFastWorld();
-            Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
-            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
+            Button button = Place<Button>("Objects/Button/Button", Aiming.Ground(2.5f, 1f));
+            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", Aiming.Ground(2.5f, 2f));
             MVariable_Conditional lightOn = (MVariable_Conditional)light.variables[0];
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
             GetValue(button.variables[0]);
             Click(lightOn.inputPoint);
             Assert.Equal(1, LinkManager.Instance.linkCount);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
 
-            InteractableObject push = button.GetComponent<InteractableObject>();
-            push.StartInteract();
+            bool litWhileHeld = false;
+            lightOn.onValueChanged += () => litWhileHeld |= lightOn.GetValue() && UnityEngine.Input.GetKey(SettingsManager.Instance.pKey_Interact);
+            Use(button, 5);
             Frames(5);
-            Assert.True(lightOn.GetValue());
-            push.EndInteract();
-            Frames(5);
+            Assert.True(litWhileHeld);
             Assert.False(lightOn.GetValue());
             Assert.False(light.transform.Find("Light").GetComponent<Light>().enabled);
             NoExceptions();
@@ -156,9 +207,9 @@ namespace Game.Tests
         public void LinksAreRefusedBetweenMismatchedOrReadOnlyPoints()
         {
             StartFastWorld();
-            Button button = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 3f));
-            Button other = Place<Button>("Objects/Button/Button", new Vector3(1f, 0f, 4f));
-            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", new Vector3(2f, 0f, 3f));
+            Button button = Place<Button>("Objects/Button/Button", Aiming.Ground(2.5f, 1f));
+            Button other = Place<Button>("Objects/Button/Button", Aiming.Ground(3.5f, 1f));
+            PointLight light = Place<PointLight>("Objects/PointLight/PointLight", Aiming.Ground(2.5f, 2f));
             MVariableBase held = button.variables[0];
             MVariableBase lightOn = light.variables[0];
             MVariableBase lightColor = light.variables[1];
@@ -169,7 +220,7 @@ namespace Game.Tests
             Assert.False(links.IsLinkValid(lightOn.outputPoint, other.variables[0].inputPoint));
             Assert.True(links.IsLinkValid(held.outputPoint, lightOn.inputPoint));
 
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
             GetValue(held);
             Click(lightOn.inputPoint);
             Assert.Equal(1, links.linkCount);
@@ -184,32 +235,33 @@ namespace Game.Tests
         public void SwitchLinkedToADoorOpensAndClosesIt()
         {
             StartFastWorld();
-            Switch lever = Place<Switch>("Objects/Switch/Switch", new Vector3(1f, 0f, 3f));
-            Door door = Place<Door>("Objects/Door/Door", new Vector3(3f, 0f, 3f));
+            Switch lever = Place<Switch>("Objects/Switch/Switch", Aiming.Ground(2.5f, -1f));
+            Door door = Place<Door>("Objects/Door/Door", Aiming.Ground(2.5f, 0.5f));
             MVariable_Conditional isOpen = (MVariable_Conditional)door.variables[0];
             HingeJoint hinge = door.GetComponent<HingeJoint>();
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
             GetValue(lever.variables[0]);
             Click(isOpen.inputPoint);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
 
-            InteractableObject toggle = lever.GetComponent<InteractableObject>();
-            toggle.StartInteract();
+            Game.Interaction.InteractableObject toggle = lever.GetComponent<Game.Interaction.InteractableObject>();
+            Use(lever);
             Frames(5);
             Assert.True(isOpen.GetValue());
             Assert.Equal(90f, hinge.spring.targetPosition);
             Assert.Equal("switch off", toggle.pActionTitle);
-            toggle.StartInteract();
+            Use(lever);
             Frames(5);
             Assert.False(isOpen.GetValue());
             Assert.Equal(0f, hinge.spring.targetPosition);
 
-            Door other = Place<Door>("Objects/Door/Door", new Vector3(5f, 0f, 3f));
-            Interact(other, "HandleBack");
+            Door other = Place<Door>("Objects/Door/Door", Aiming.Ground(2.5f, -2.5f));
+            Use(other.transform.Find("HandleBack"));
             Frames(2);
             Assert.True(((MVariable_Conditional)other.variables[0]).GetValue());
             Assert.Equal(-90f, other.GetComponent<HingeJoint>().spring.targetPosition);
-            Interact(other, "HandleFront");
+            Teleport(other.transform.position + new Vector3(0.8f, 1f, 2.5f));
+            Use(other.transform.Find("HandleFront"));
             Frames(2);
             Assert.False(((MVariable_Conditional)other.variables[0]).GetValue());
             Assert.Equal(0f, other.GetComponent<HingeJoint>().spring.targetPosition);
@@ -223,23 +275,25 @@ namespace Game.Tests
         {
             StartFastWorld();
             Game.TimeManagement.TimeManager.Instance.SetTime(1758);
-            DigitalClock clock = Place<DigitalClock>("Objects/DigitalClock/DigitalClock", new Vector3(1f, 0f, 3f));
+            DigitalClock clock = Place<DigitalClock>("Objects/DigitalClock/DigitalClock", Aiming.Ground(2.5f, 1f));
             UnityEngine.UI.Text face = clock.transform.Find("Canvas/Time").GetComponent<UnityEngine.UI.Text>();
             Assert.Equal("17-58", face.text);
-            Screen screen = Place<Screen>("Objects/Screen/Screen", new Vector3(2f, 0f, 3f));
-            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", new Vector3(0f, 0f, 3f));
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Screen screen = Place<Screen>("Objects/Screen/Screen", Aiming.Ground(2.5f, 2f));
+            Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", Aiming.Ground(2.5f));
+            Input(Toggle);
             GetValue(clock.variables[0]);
             Click(computer.computerport_inputs[0].inputPoint);
-            Link(computer.computerport_outputs[0].outputPoint, screen.variables[0].inputPoint);
-            Interact(computer, "Interact");
-            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(0f, 29f));
-            Link(computer.computerport_inputs[0].outputPoint, convert.variables[0].inputPoint);
-            Link(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
-            Input("key " + SettingsManager.Instance.pKey_Interact);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Click(computer.computerport_outputs[0].outputPoint);
+            Click(screen.variables[0].inputPoint);
+            Open(computer);
+            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(2f, 27f));
+            Wire(computer.computerport_inputs[0].outputPoint, convert.variables[0].inputPoint);
+            Wire(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
+            Close();
             Assert.Equal(4, LinkManager.Instance.linkCount);
 
+            // Programming took a few in-game minutes: the clock is set back.
+            Game.TimeManagement.TimeManager.Instance.SetTime(1758);
             MVariable_Conditional night = (MVariable_Conditional)clock.variables[1];
             WaitFor(() => Game.TimeManagement.TimeManager.Instance.time == 1801, 2000);
             Frames(5);
@@ -250,7 +304,8 @@ namespace Game.Tests
         }
 
         // The function library offers every block class the game has. A computer, opened by looking at its screen, divides
-        // through a Divide block shown on a screen: 12 / 4 gives 3; 1 / 0 gives 0 and the block's divide-by-zero message.
+        // through a Divide block shown on a screen, its numbers typed in the value panel: 12 / 4 gives 3; 1 / 0 gives 0 and
+        // the block's divide-by-zero message.
         [Fact]
         public void DivideBlockShowsItsQuotientOnAScreenAndRefusesZero()
         {
@@ -262,33 +317,30 @@ namespace Game.Tests
             Assert.Equal(written, offered);
             Computer computer = Place<Computer>("Objects/Computers/2x2/Computer_2x2", Aiming.Ground(2.5f));
             Screen screen = Place<Screen>("Objects/Screen/Screen", Aiming.Ground(2.5f, 2f));
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
-            Link(computer.computerport_outputs[0].outputPoint, screen.variables[0].inputPoint);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
-            Aiming.At(computer.transform.Find("Interact").position);
-            Input("wait 2", "key " + SettingsManager.Instance.pKey_Interact, "wait 2", "key " + SettingsManager.Instance.pKey_ToggleProgramming);
-            Assert.True(ProgrammingManager.Instance.editingComputer);
-            VirtualObject divide = AddBlock(computer, "Function_Divide", new Vector2(0f, 29f));
-            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(10f, 29f));
-            Link(divide.variables[2].outputPoint, convert.variables[0].inputPoint);
-            Link(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
-            Input("key " + SettingsManager.Instance.pKey_Interact, "key " + SettingsManager.Instance.pKey_ToggleProgramming);
-            Assert.False(ProgrammingManager.Instance.editingComputer);
+            Input(Toggle);
+            Click(computer.computerport_outputs[0].outputPoint);
+            Click(screen.variables[0].inputPoint);
+            Open(computer);
+            VirtualObject divide = AddBlock(computer, "Function_Divide", new Vector2(2f, 27f));
+            VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(10f, 27f));
+            Wire(divide.variables[2].outputPoint, convert.variables[0].inputPoint);
+            Wire(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
             Assert.Equal(3, LinkManager.Instance.linkCount);
 
             MVariable_Number numerator = (MVariable_Number)divide.variables[0];
             MVariable_Number denominator = (MVariable_Number)divide.variables[1];
             UnityEngine.UI.Text shown = screen.transform.Find("Canvas/Text").GetComponent<UnityEngine.UI.Text>();
-            numerator.SetValue(12d);
-            denominator.SetValue(4d);
+            Enter(numerator, "12");
+            Enter(denominator, "4");
             Frames(5);
             Assert.Equal("3", shown.text);
             Assert.Empty(denominator.messages);
-            numerator.SetValue(1d);
-            denominator.SetValue(0d);
+            Enter(numerator, "1");
+            Enter(denominator, "0");
             Frames(5);
             Assert.Equal("0", shown.text);
             Assert.Contains(denominator.messages, m => m.messageText == "Can't divide by zero");
+            Close();
             NoExceptions();
         }
 
@@ -336,26 +388,25 @@ namespace Game.Tests
         public void SwitchThroughAVariableBlockRollsAGarageDoorUpAndDown()
         {
             StartFastWorld();
-            Switch lever = Place<Switch>("Objects/Switch/Switch", new Vector3(1f, 0f, 3f));
-            VariableBlockObject block = Place<VariableBlockObject>("Objects/VariableBlock/VariableBlock", new Vector3(2f, 0f, 3f));
-            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", new Vector3(5f, 0f, 3f));
+            Switch lever = Place<Switch>("Objects/Switch/Switch", Aiming.Ground(2.5f, -1f));
+            VariableBlockObject block = Place<VariableBlockObject>("Objects/VariableBlock/VariableBlock", Aiming.Ground(2.5f, -0.5f));
+            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", Aiming.Ground(2.5f, 1.5f));
             MVariable_Conditional isOpen = (MVariable_Conditional)garage.variables[0];
             Transform panel = garage.transform.Find("Door");
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
             GetValue(lever.variables[0]);
             Click(block.variables[0].inputPoint);
             GetValue(block.variables[0]);
             Click(isOpen.inputPoint);
             Assert.Equal(2, LinkManager.Instance.linkCount);
-            Input("key " + SettingsManager.Instance.pKey_ToggleProgramming);
+            Input(Toggle);
 
-            InteractableObject toggle = lever.GetComponent<InteractableObject>();
-            toggle.StartInteract();
+            Use(lever);
             Frames(5);
             Assert.True(isOpen.GetValue());
             Assert.False(garage.GetComponent<Pathfinding.NavmeshCut>().enabled);
             WaitFor(() => panel.localScale.z == 0.04f, 60);
-            toggle.StartInteract();
+            Use(lever);
             Frames(5);
             Assert.False(isOpen.GetValue());
             Assert.True(garage.GetComponent<Pathfinding.NavmeshCut>().enabled);
@@ -363,13 +414,17 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // An open garage door is saved open: after loading it is open, without its navmesh cut, and stands rolled up.
+        // An open garage door (its "Is open?" switched on in the value panel) is saved open: after loading it is open,
+        // without its navmesh cut, and stands rolled up.
         [Fact]
         public void OpenGarageDoorIsLoadedOpen()
         {
             StartFastWorld();
-            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", new Vector3(5f, 0f, 3f));
-            ((MVariable_Conditional)garage.variables[0]).SetValue(true);
+            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", Aiming.Ground(2.5f));
+            Input(Toggle);
+            Panel(garage.variables[0].inputPoint, "click ValueDisplay_Conditional(Clone)/Button");
+            Input(Toggle);
+            Assert.True(((MVariable_Conditional)garage.variables[0]).GetValue());
             Frames(30);
             Time.timeScale = 1f;
             Game.Saving.SaveManager.Instance.SaveAndExit();
@@ -385,24 +440,26 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // A spot light's brightness sets its range and intensity (at least 5 %, at most 100 % of its maxima).
+        // A spot light switched on and its brightness slid in the value panel: the brightness sets its range and intensity
+        // (at least 5 %, at most 100 % of its maxima).
         [Fact]
         public void SpotLightBrightnessSetsItsRangeWithinItsLimits()
         {
             StartFastWorld();
-            Game.ObjectScripts.SpotLight spot = Place<Game.ObjectScripts.SpotLight>("Objects/SpotLight/SpotLight", new Vector3(2f, 0f, 3f));
+            Game.ObjectScripts.SpotLight spot = Place<Game.ObjectScripts.SpotLight>("Objects/SpotLight/SpotLight", Aiming.Ground(2.5f));
             Light light = spot.transform.Find("Light").GetComponent<Light>();
-            ((MVariable_Conditional)spot.variables[0]).SetValue(true);
-            MVariable_Percentage brightness = (MVariable_Percentage)spot.variables[2];
-            brightness.SetValue(50f);
+            string slider = "set ValueDisplay_Percentage(Clone)/Slider ";
+            Input(Toggle);
+            Panel(spot.variables[0].inputPoint, "click ValueDisplay_Conditional(Clone)/Button");
+            Panel(spot.variables[2].inputPoint, slider + "50");
             Frames(2);
             Assert.True(light.enabled);
             Assert.Equal(10f, light.range, 3);
-            brightness.SetValue(0f);
+            Panel(spot.variables[2].inputPoint, slider + "0");
             Frames(2);
             Assert.Equal(1f, light.range, 3);
             Assert.Equal(0.09f, light.intensity, 3);
-            brightness.SetValue(150f);
+            Panel(spot.variables[2].inputPoint, slider + "150");
             Frames(2);
             Assert.Equal(20f, light.range, 3);
             NoExceptions();
