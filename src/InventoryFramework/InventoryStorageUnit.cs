@@ -201,7 +201,7 @@ namespace Game.InventoryFramework
         public void Save()
         {
             string buildingDir = Path.Combine(SaveManager.Instance.inventoryStorageUnitsSavePath, "InventoryStorageUnit_" + GUID.ToString().Substring(0, 6));
-            string unitSaveFile = Path.Combine(buildingDir, "inventorystoragedata" + SaveManager.Instance.pSaveFileExtension);
+            string unitSaveFile = Path.Combine(buildingDir, "inventorystorageunitdata" + SaveManager.Instance.pSaveFileExtension);
             string storedItemsDir = Path.Combine(buildingDir, "StoredItems");
 
             SaveManager.Instance.validPaths.Add(buildingDir);

@@ -100,6 +100,7 @@ namespace Game.Player
             BuildingSystem.Instance.SetRotation(save.objectRotationDelta);
 
             PlayerHealth.Instance.LoadVitalities(save);
+            TutorialSystem.Instance.SetStage(save.tutorialStage);
 
             // An empty GUID means no bed was recorded. new Guid would throw on it, so the lookup
             // is skipped.

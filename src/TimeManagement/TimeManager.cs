@@ -66,6 +66,13 @@ namespace Game.TimeManagement
                     player.photonView.RPC("SLEEP", RpcTarget.All);
                     player.SetReadyToSleep(false);
                 }
+                //Sleeping from before midnight passes it, which counts the day as the clock's midnight does
+                if (time >= 1800)
+                {
+                    elapsedDays++;
+                    daysSurvived++;
+                    onNewDay?.Invoke();
+                }
                 SetTime(600);
             }
         }

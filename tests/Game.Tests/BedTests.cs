@@ -28,8 +28,10 @@ namespace Game.Tests
         {
             StartNewGame();
             Bed bed = BedAhead(2300);
+            int days = TimeManager.Instance.daysSurvived;
             Input("hold E 80");
             Assert.InRange(TimeManager.Instance.time, 600, 601);
+            Assert.Equal(days + 1, TimeManager.Instance.daysSurvived);
             Assert.False(PlayerControl.Instance.pNetworkedPlayer.pReadyToSleep);
             Assert.Equal(bed, PlayerHealth.Instance.respawnBed);
 

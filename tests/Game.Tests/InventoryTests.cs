@@ -73,7 +73,8 @@ namespace Game.Tests
         internal static string BoxSlot(int index) => "StorageWindow/Viewport/Content/Slots/Slot_" + index;
     }
 
-    // Inventory and hotbar (job 7): items picked up from the world, moved, stacked, sorted, equipped, dropped, death bag.
+    // Inventory and hotbar (job 7): items picked up from the world, moved, stacked, sorted, equipped, dropped (the death bag
+    // in SaveTests).
     public class InventoryTests : ItemRun
     {
         [Fact]
@@ -209,29 +210,6 @@ namespace Game.Tests
             Assert.Equal(10, InSlot(2).amount);
             Assert.Equal(Steel, InSlot(3).objectAssetPath);
             Assert.Null(InSlot(4));
-        }
-
-        [Fact]
-        public void DeathLeavesABagThatGivesItsOwnerTheItemsBack()
-        {
-            StartInWorld("Death", true);
-            WaitFor(() => LoadingScreen.Instance.timeSinceLoadingDone >= 3f, 300);
-            Inv.AddItemToInventory(Wood, 12, false);
-            Inv.AddItemToInventory(Steel, 3, false, true);
-            PlayerHealth.Instance.ChangeHealth(-1000f);
-            Frames(2);
-            Assert.Equal(0, Inv.GetAmountOfObject(Wood) + Inv.GetAmountOfObject(Steel));
-            InventoryStorageUnit bag = Object.FindObjectOfType<InventoryStorageUnit>();
-            Assert.NotNull(bag);
-            Assert.True(bag.GetComponent<InteractableObject>().interactable);
-
-            Input("click deathButton");
-            WaitFor(() => !PlayerHealth.Instance.isDead);
-            bag.GetComponent<InteractableObject>().StartInteract();
-            Frames(2);
-            Assert.Equal(12, Inv.GetAmountOfObject(Wood));
-            Assert.Equal(3, Inv.GetAmountOfObject(Steel));
-            Assert.Null(Object.FindObjectOfType<InventoryStorageUnit>());
         }
     }
 }

@@ -5,6 +5,7 @@ using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Manufacturing;
+using Game.ObjectScripts;
 using Game.Player;
 using Game.StorageUnitFramework;
 using Game.Saving;
@@ -335,6 +336,61 @@ namespace Game.Tests
             Pause();
             SaveFromPauseMenu();
             Assert.Empty(Directory.GetDirectories(objects));
+        }
+
+        // Death bag (job 7): a player who dies on a placed rake trap leaves his items in a bag, which is saved with the
+        // world; after Save & Quit and a load from the list he gets them back with E.
+        [Fact]
+        public void DeathBagIsSavedAndGivesItsItemsBackAfterALoad()
+        {
+            StartNewGame("Death Bag");
+            WaitFor(() => LoadingScreen.Instance.timeSinceLoadingDone >= 3f && !DeathScreen.Instance.bootScreenActive);
+            Inventory.Instance.AddItemToInventory("Components/Wood/Wood", 12, false);
+            Inventory.Instance.AddItemToInventory("Components/SteelIngot/SteelIngot", 3, false, true);
+            PlayerHealth.Instance.ChangeHealth(-70f);
+            Transform player = PlayerControl.Instance.transform;
+            Place<RakeTrap>("Objects/RakeTrap/RakeTrap", player.position - Vector3.up - player.forward * 1.5f);
+            WaitFor(() => PlayerHealth.Instance.isDead, 60);
+            Vector3 bagAt = UnityEngine.Object.FindObjectOfType<InventoryStorageUnit>().transform.position;
+            Input("wait 30", "click deathButton");
+            WaitFor(() => !PlayerHealth.Instance.isDead);
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject("Components/Wood/Wood"));
+            Pause();
+            SaveAndQuit();
+
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            InventoryStorageUnit bag = UnityEngine.Object.FindObjectOfType<InventoryStorageUnit>();
+            Assert.True(Vector3.Distance(bagAt, bag.transform.position) < 0.5f);
+            Teleport(bag.transform.position + player.forward * 2.5f + Vector3.up);
+            Aiming.At(bag.transform.position);
+            Input("key E", "wait 2");
+            Assert.Equal(12, Inventory.Instance.GetAmountOfObject("Components/Wood/Wood"));
+            Assert.Equal(3, Inventory.Instance.GetAmountOfObject("Components/SteelIngot/SteelIngot"));
+            Assert.Null(UnityEngine.Object.FindObjectOfType<InventoryStorageUnit>());
+        }
+
+        // The tutorial's stage is saved with the player: stage 5 loads at stage 5, a finished tutorial loads hidden.
+        [Fact]
+        public void TutorialStageIsKeptOverSaveAndLoad()
+        {
+            StartNewGame("Tutorial");
+            foreach (int stage in new[] { 5, 16 })
+            {
+                WaitFor(() => !SaveManager.Instance.isLoading);
+                TutorialSystem.Instance.SetStage(stage);
+                Transform tutorial = TutorialSystem.Instance.transform;
+                string text = tutorial.Find("mainText").GetComponent<Text>().text;
+                Pause();
+                SaveAndQuit();
+                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+                Frames(10);
+                Assert.Equal(stage, TutorialSystem.Instance.pCurrentStage);
+                tutorial = TutorialSystem.Instance.transform;
+                Assert.Equal(stage < 16, tutorial.Find("tutorialBox").gameObject.activeSelf);
+                Assert.Equal(stage < 16 ? text : "", tutorial.Find("mainText").GetComponent<Text>().text);
+            }
         }
 
         // Sleeping in a bed saves the world when "save on sleep" is on, and not when it is off.
