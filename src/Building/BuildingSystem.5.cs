@@ -249,8 +249,8 @@ namespace Game.Building {
             WeldingSystem.Instance.CreateAnchorWeld(
                     ret,
                     weldObject.gameObject,
-                    hitPointToWeld,
-                    hitNormalToWeld
+                    weldObject.InverseTransformPoint(hitPointToWeld),
+                    weldObject.InverseTransformDirection(hitNormalToWeld)
                     );
             #endregion
         }
@@ -314,8 +314,8 @@ namespace Game.Building {
                     WeldingSystem.Instance.CreateAnchorWeld(
                             placedObject,
                             weldObject.gameObject,
-                            hitPointToWeld,
-                            hitNormalToWeld
+                            weldObject.InverseTransformPoint(hitPointToWeld),
+                            weldObject.InverseTransformDirection(hitNormalToWeld)
                             );
                 }
                 //1. WELD TO SNAP POINT IF PLACED ON SNAPPED OBJECT
@@ -446,8 +446,8 @@ namespace Game.Building {
             WeldingSystem.Instance.CreateAnchorWeld(
                     ret,
                     ret.gameObject,
-                    ret.transform.position,
-                    ret.transform.eulerAngles
+                    ret.transform.InverseTransformPoint(ret.transform.position),
+                    ret.transform.InverseTransformDirection(ret.transform.up)
                     );
             #endregion
 

@@ -368,6 +368,7 @@ namespace Game.Crafting
             AddObjectToCraftingMenu("Tools/Flashlight/Flashlight", CraftingCategory.Tools);
             AddObjectToCraftingMenu("Tools/LiquidExtractor/LiquidExtractor", CraftingCategory.Tools);
             AddObjectToCraftingMenu("Tools/RepairTool/RepairTool", CraftingCategory.Tools);
+            AddObjectToCraftingMenu("Tools/WeldTool/WeldTool", CraftingCategory.Tools);
             AddObjectToCraftingMenu("Tools/CreationTool/CreationTool", CraftingCategory.Tools);
             AddObjectToCraftingMenu("Tools/BaseballBat/BaseballBat", CraftingCategory.Tools);
             AddObjectToCraftingMenu("Tools/SpikedBaseballBat/SpikedBaseballBat", CraftingCategory.Tools);

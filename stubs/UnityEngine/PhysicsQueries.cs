@@ -259,8 +259,8 @@ namespace UnityEngine
         }
 
         // Called by the player loop once per fixed step, after the bodies moved: trigger messages while bounds overlap (faces
-        // that only touch don't), collision messages while a non-kinematic body's collider touches another non-trigger
-        // collider (within Unity's contact offset, so a body resting on the ground stays in contact).
+        // that only touch, within float rounding, don't), collision messages while a non-kinematic body's collider touches
+        // another non-trigger collider (within Unity's contact offset, so a body resting on the ground stays in contact).
         internal static void StepTriggers()
         {
             List<Entry> list = new List<Entry>();
@@ -272,7 +272,7 @@ namespace UnityEngine
             }
             list.Sort((x, y) => x.min.x.CompareTo(y.min.x));
             Dictionary<long, Contact> now = new Dictionary<long, Contact>();
-            const float near = Dynamics.ContactOffset;
+            const float near = Dynamics.ContactOffset, touch = 1e-4f;
             for (int i = 0; i < list.Count; i++)
             {
                 Entry a = list[i];
@@ -280,7 +280,7 @@ namespace UnityEngine
                 {
                     Entry b = list[j];
                     bool trigger = a.c.isTrigger || b.c.isTrigger;
-                    float grow = trigger ? 0f : near;
+                    float grow = trigger ? -touch : near;
                     if (!(a.body || b.body) || b.min.x >= a.max.x + grow || b.min.y >= a.max.y + grow || b.max.y <= a.min.y - grow
                         || b.min.z >= a.max.z + grow || b.max.z <= a.min.z - grow)
                     {
