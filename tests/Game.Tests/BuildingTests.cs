@@ -86,6 +86,10 @@ namespace Game.Tests
             Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Foundation));
             Assert.False(BuildingSystem.Instance.isBuilding);
 
+            // A storage box aimed onto the snapped one's top stands on it.
+            StorageBox box = Place<StorageBox>("Objects/StorageBox/StorageBox", second.transform.position + new Vector3(0f, 0.2f, 0f));
+            Assert.Equal(second.transform.position.y + 0.2f, box.transform.position.y, 2);
+
             // Holding right click on a placed object takes it down and gives it back.
             Aiming.At(first.transform.position + new Vector3(0f, 0.2f, 0f));
             Input("hold Mouse1 40", "wait 2");
