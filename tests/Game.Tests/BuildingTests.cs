@@ -159,6 +159,27 @@ namespace Game.Tests
             Assert.True(Game.UI.ObjectInventoryDisplay.Instance.isOpen);
         }
 
+        // The build point key turns a wall in hand to its next build point, the one on its east end: aimed at the ground, the
+        // wall is placed standing on that end.
+        [Fact]
+        public void BuildPointKeySwitchesAWallsBuildPointAndTheWallIsPlacedByIt()
+        {
+            const string Wall = "Objects/NewBaseObjects/Wood/Wall/Wall_Wood";
+            StartNewGame();
+            Inventory.Instance.AddItemToInventory(Wall, 1, false, true);
+            Input("key Alpha2", "key Alpha1");
+            WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Vector3 spot = Aiming.Ground(3.5f);
+            Aiming.At(spot);
+            Input("wait 2", "key B", "wait 2");
+            Aiming.At(spot);
+            Input("wait 2", "mouse 0", "wait 2");
+            PlaceableObject wall = Assert.Single(Aiming.Placed(Wall));
+            Assert.Equal("BuildPoint_East", wall.buildPoints[1].name);
+            Assert.True(Vector3.Distance(wall.buildPoints[1].transform.position, spot) < 0.05f, "east end at " + wall.buildPoints[1].transform.position);
+            Assert.True(Vector3.Angle(wall.transform.right, Vector3.down) < 1f, "wall's east towards " + wall.transform.right);
+        }
+
         [Fact]
         public void FoundationIsRefusedWhereItOverlapsOrHangsInTheAir()
         {
