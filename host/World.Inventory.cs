@@ -70,6 +70,9 @@ namespace Host
             Wiring.Set(units, "inventoryStorageUnitContainer", Wiring.Make("InventoryStorageUnits", units.transform).transform);
             Wiring.Set(units, "storageUnitPrefab", Resources.Load<GameObject>("StorageUnits/StorageUnit"));
             Wiring.Set(units, "inventoryStorageUnit", Resources.Load<GameObject>("StorageUnits/DeathStorageUnit"));
+
+            // The machine inventory display, whose slots the inventory hovers beside the hotbar (World.MachineDisplay.cs).
+            AddMachineDisplay(roots);
         }
 
         private static RectTransform InvPanel(Inventory inventory, Transform canvas, string path, string field, float width, float height, Vector2 at)

@@ -630,16 +630,16 @@ namespace Game.Manufacturing
             {
                 if (slotSaveData.slotIndex < outputSlots.Count)
                 {
-                    if (!decrementItemQuantities)
-                    {
-                        outputSlots[slotSaveData.slotIndex].storedItem = new MachineInventoryItem(slotSaveData.storedItemAssetPath, slotSaveData.storedItemAmount,
-                            slotSaveData.storedItemDurability, this, outputSlots[slotSaveData.slotIndex]);
-                    }
                     ObjectInventoryOutputSlot_Save displayData = JsonUtility.FromJson<ObjectInventoryOutputSlot_Save>(saveFile);
 
                     if (displayData.selectedItemAssetPath != string.Empty)
                     {
                         outputSlots[slotSaveData.slotIndex].SetSelectedRecipeAssetPath(displayData.selectedItemAssetPath, false);
+                    }
+                    if (!decrementItemQuantities)
+                    {
+                        outputSlots[slotSaveData.slotIndex].storedItem = new MachineInventoryItem(slotSaveData.storedItemAssetPath, slotSaveData.storedItemAmount,
+                            slotSaveData.storedItemDurability, this, outputSlots[slotSaveData.slotIndex]);
                     }
                 }
                 else

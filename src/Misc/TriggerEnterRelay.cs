@@ -4,7 +4,7 @@ using UnityEngine.Events;
 namespace Game.Misc
 {
     /// <summary>
-    /// Hands each collider entering (or staying in) this object's trigger, and each collision with it, to the methods
+    /// Hands each collider entering (staying in, or leaving) this object's trigger, and each collision with it, to the methods
     /// wired in the prefab, such as a trap's TriggerEnter, KillTriggerEnter or ColEnter on its root.
     /// </summary>
     public class TriggerEnterRelay : MonoBehaviour
@@ -16,6 +16,7 @@ namespace Game.Misc
 
         public ColliderEvent onTriggerEnter = new ColliderEvent();
         public ColliderEvent onTriggerStay = new ColliderEvent();
+        public ColliderEvent onTriggerExit = new ColliderEvent();
 
         [System.Serializable]
         public class CollisionEvent : UnityEvent<Collision>
@@ -32,6 +33,11 @@ namespace Game.Misc
         protected virtual void OnTriggerStay(Collider other)
         {
             onTriggerStay.Invoke(other);
+        }
+
+        protected virtual void OnTriggerExit(Collider other)
+        {
+            onTriggerExit.Invoke(other);
         }
 
         protected virtual void OnCollisionEnter(Collision other)

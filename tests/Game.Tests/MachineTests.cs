@@ -1,17 +1,25 @@
 using System.Linq;
 using Game.EntityFramework;
 using Game.Interaction;
+using Game.InventoryFramework;
 using Game.Manufacturing;
 using Game.ObjectScripts;
+using Game.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
 {
-    // Helpers of the machine, extractor and programming tests: a settled world at four times speed, placing and using machines.
+    // Helpers of the machine, extractor and programming tests: a settled world at four times speed, placing and using
+    // machines as the player does (looking at a part and pressing E; Ctrl-click between the hotbar and a machine's slots).
     public abstract class MachineRun : GameRun
     {
+        internal const string Coal = "Components/Coal/Coal";
+        // The input line's names of a machine's first input and output slot in its open inventory display.
+        internal const string InputSlot = "inputsContainer/MachineSlot(Clone)";
+        internal const string OutputSlot = "outputsContainer/MachineSlot(Clone)";
+
         internal static void Interact(Component owner, string child)
         {
             owner.transform.Find(child).GetComponent<InteractableObject>().StartInteract();
@@ -36,6 +44,44 @@ namespace Game.Tests
         {
             Assert.True(EngineLoop.Exceptions.Count == 0, string.Join("\n", EngineLoop.Exceptions.Select(e => e.ToString())));
         }
+
+        // The player looks at the part of the object and presses E.
+        internal static void Use(Component owner, string part)
+        {
+            Aiming.At(owner.transform.Find(part).position);
+            Input("wait 2", "key E", "wait 2");
+        }
+
+        // E on the machine's control panel opens its inventory display.
+        internal static ObjectInventory Open(Component machine)
+        {
+            Use(machine, "UCP/Main");
+            Assert.True(ObjectInventoryDisplay.Instance.isOpen);
+            return machine.GetComponent<ObjectInventory>();
+        }
+
+        // Items given into the hotbar (setup).
+        internal static void Give(string assetPath, int amount)
+        {
+            Inventory.Instance.AddItemToInventory(assetPath, amount, false, true);
+        }
+
+        // The input line's name of the hotbar slot holding the item.
+        internal static string Hotbar(string assetPath)
+        {
+            return "Hotbar/Container/Slots/Slot_" + Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == assetPath));
+        }
+
+        internal static int InHotbar(string assetPath)
+        {
+            return Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().Where(i => i.objectAssetPath == assetPath).Sum(i => i.amount);
+        }
+
+        // Ctrl-click on a slot: a hotbar stack goes into the open machine, a machine slot's items into the hotbar.
+        internal static void CtrlClick(string slot)
+        {
+            Input("point " + slot, "key LeftControl+Mouse0");
+        }
     }
 
     public class MachineTests : MachineRun
@@ -44,20 +90,26 @@ namespace Game.Tests
         private const string IronOre = "Components/IronOre/IronOre";
         private const string SteelIngot = "Components/SteelIngot/SteelIngot";
 
+        // Coal and ore Ctrl-clicked from the hotbar into the switched-on furnace's open display become steel ingots, which
+        // the player Ctrl-clicks out into the hotbar.
         [Fact]
-        public void FurnaceSmeltsOreIntoIngotsBurningCoal()
+        public void CoalFurnaceSmeltsOreIntoIngotsTakenIntoTheHotbar()
         {
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
-            inv.InsertItem(IronOre, 2);
-            inv.InsertFuel(1);
-            Interact(furnace, "UCP/Switch");
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
+            Give(Coal, 1);
+            Give(IronOre, 2);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(IronOre));
+            Assert.Equal(0, InHotbar(Coal) + InHotbar(IronOre));
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
-            Assert.Equal(SteelIngot, inv.pOutputSlots[0].storedItem.objectAssetPath);
             Assert.Equal(0, Amount(inv.pInputSlots[0]));
-            Assert.Equal(0, inv.GetFuelItemCount());
             Assert.Equal(50f, inv.activeFuelRemaining);
+            CtrlClick(OutputSlot);
+            Assert.Equal(2, InHotbar(SteelIngot));
+            Assert.Equal(0, Amount(inv.pOutputSlots[0]));
             NoExceptions();
         }
 
