@@ -48,7 +48,7 @@ namespace Game.Tests
         // The player looks at the part of the object and presses E.
         internal static void Use(Component owner, string part)
         {
-            Aiming.At(owner.transform.Find(part).position);
+            Aiming.At(part == null ? owner.transform.position : owner.transform.Find(part).position);
             Input("wait 2", "key E", "wait 2");
         }
 
@@ -77,6 +77,12 @@ namespace Game.Tests
             return Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().Where(i => i.objectAssetPath == assetPath).Sum(i => i.amount);
         }
 
+        // The output slot's button shows the recipes (in the machine's order); the player clicks the one wanted.
+        internal static void ChooseRecipe(ObjectInventory inv, string assetPath)
+        {
+            Input("click ChangeOutputButton", "click OutputOption(Clone)#" + (inv.outputOptionAssetPaths.IndexOf(assetPath) + 1));
+        }
+
         // Ctrl-click on a slot: a hotbar stack goes into the open machine, a machine slot's items into the hotbar.
         internal static void CtrlClick(string slot)
         {
@@ -87,8 +93,10 @@ namespace Game.Tests
     public class MachineTests : MachineRun
     {
         private const string Furnace = "Objects/Coal/Furnace/CoalFurnace";
+        private const string Autocrafter = "Objects/Coal/Autocrafter/CoalAutocrafter";
         private const string IronOre = "Components/IronOre/IronOre";
         private const string SteelIngot = "Components/SteelIngot/SteelIngot";
+        private const string Gear = "Components/Gear/Gear";
 
         // Coal and ore Ctrl-clicked from the hotbar into the switched-on furnace's open display become steel ingots, which
         // the player Ctrl-clicks out into the hotbar.
@@ -118,14 +126,16 @@ namespace Game.Tests
         public void FurnaceStopsWhenItsCoalIsBurntAndShowsNoCoal()
         {
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
-            Interact(furnace, "UCP/Switch");
-            inv.InsertItem(IronOre, 6);
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
+            Give(IronOre, 6);
+            Give(Coal, 1);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(IronOre));
             Frames(30);
             Assert.Equal(6, Amount(inv.pInputSlots[0]));
             Time.timeScale = 8f;
-            inv.InsertFuel(1);
+            CtrlClick(Hotbar(Coal));
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 4, 200);
             Frames(60);
             Assert.Equal(4, Amount(inv.pOutputSlots[0]));
@@ -135,26 +145,32 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // An item with no smelted product is refused on the screen and kept; so is one whose product can't go out.
+        // An item with no smelted product is refused on the screen and kept until the player takes it back; one whose
+        // product can't go out is kept too.
         [Fact]
         public void FurnaceRefusesUnsmeltableItemsAndAFullOutput()
         {
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
             Text error = furnace.transform.Find("UCP/Screen/Error").GetComponent<Text>();
-            inv.InsertFuel(2);
-            Interact(furnace, "UCP/Switch");
-            inv.InsertItem("Components/Wood/Wood", 1);
+            Give(Coal, 2);
+            Give(ItemRun.Wood, 1);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(ItemRun.Wood));
             Frames(30);
             Assert.Equal("ITEM IS NOT SMELTABLE", error.text);
             Assert.True(error.enabled);
             Assert.Equal(1, Amount(inv.pInputSlots[0]));
 
-            inv.RemoveAmountOfItem("Components/Wood/Wood", 1);
-            inv.InsertItem(IronOre, 1);
+            CtrlClick(InputSlot);
+            Assert.Equal(1, InHotbar(ItemRun.Wood));
+            Give(IronOre, 1);
+            CtrlClick(Hotbar(IronOre));
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
-            inv.InsertItem("Components/Sand/Sand", 1);
+            Give("Components/Sand/Sand", 1);
+            CtrlClick(Hotbar("Components/Sand/Sand"));
             Frames(30);
             Assert.Equal("OUTPUT FULL", error.text);
             Assert.Equal(1, Amount(inv.pInputSlots[0]));
@@ -162,133 +178,203 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // A recipe counts each listed input (crystal, crystal, ingot = 2 + 1); with no recipe chosen the screen says so,
-        // and when the inputs run short the crafter waits showing "no materials".
+        // Batteries put into the electric furnace's port power it; copper ore becomes copper ingots.
         [Fact]
-        public void AutocrafterCraftsTheChosenRecipeFromCountedInputs()
+        public void ElectricFurnaceWithBatteriesSmeltsCopperOre()
         {
-            const string Crystal = "Components/ResearchCrystal/ResearchCrystal";
-            const string Token = "Components/ScienceToken/ScienceToken_Orange";
+            const string CopperOre = "Components/CopperOre/CopperOre";
             StartFastWorld();
-            NewAutocrafter crafter = Place<NewAutocrafter>("Objects/Coal/Autocrafter/CoalAutocrafter", new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = crafter.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            Interact(crafter, "UCP/Switch");
+            NewFurnace furnace = Place<NewFurnace>("Objects/Electric/Furnace/ElectricFurnace", Aiming.Ground(3f));
+            Give("Components/Battery/Battery", 2);
+            Give(CopperOre, 2);
+            Use(furnace, "Port/Slot0");
+            Use(furnace, "Port/Slot1");
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(CopperOre));
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
+            CtrlClick(OutputSlot);
+            Assert.Equal(2, InHotbar("Components/CopperIngot/CopperIngot"));
+            NoExceptions();
+        }
+
+        // With no recipe chosen the crafter says so; Gear chosen through the output slot's button and its option, it
+        // takes three of the four steel ingots for a gear and then waits showing "no materials".
+        [Fact]
+        public void AutocrafterSetToGearThroughItsButtonMakesAGearFromSteel()
+        {
+            StartFastWorld();
+            NewAutocrafter crafter = Place<NewAutocrafter>(Autocrafter, Aiming.Ground(3f));
+            Give(Coal, 1);
+            Give(SteelIngot, 4);
+            Use(crafter, "UCP/Switch");
+            ObjectInventory inv = Open(crafter);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(SteelIngot));
             Frames(5);
             Text error = crafter.transform.Find("UCP/Screen/Error").GetComponent<Text>();
             Assert.True(error.enabled);
             Assert.Equal("NO RECIPE SELECTED", error.text);
 
-            inv.InsertItem(Crystal, 3);
-            inv.InsertItem(SteelIngot, 1);
-            inv.pOutputSlots[0].SetSelectedRecipeAssetPath(Token, true);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            ChooseRecipe(inv, Gear);
+            Assert.Equal(Gear, inv.pOutputSlots[0].selectedRecipeAssetPath);
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 300);
             Frames(60);
-            Assert.Equal(Token, inv.pOutputSlots[0].storedItem.objectAssetPath);
-            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
-            Assert.Equal(1, inv.GetItemAmountInInputs(Crystal));
-            Assert.Equal(0, inv.GetItemAmountInInputs(SteelIngot));
+            Assert.Equal(Gear, inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(1, inv.GetItemAmountInInputs(SteelIngot));
             Assert.False(error.enabled);
             Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
+            CtrlClick(OutputSlot);
+            Assert.Equal(1, InHotbar(Gear));
             NoExceptions();
         }
 
-        // A smelt under way when the world is saved is picked up again after loading at its saved progress and
-        // finishes, its ore already taken.
+        // After Save & Quit and a load from the list, the autocrafter's gear and the furnace's ingot are still in their
+        // output slots, and the furnace's smelt under way goes on from its saved progress, its ore already taken.
         [Fact]
-        public void FurnaceResumesAnUnfinishedSmeltAfterSaveAndLoad()
+        public void ProductsAndAnUnfinishedSmeltAreKeptThroughSaveAndQuitAndLoad()
         {
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
-            inv.InsertItem(IronOre, 3);
-            inv.InsertFuel(1);
-            Interact(furnace, "UCP/Switch");
-            WaitFor(() => inv.progress > 10f, 100);
+            NewAutocrafter crafter = Place<NewAutocrafter>(Autocrafter, Aiming.Ground(3f, -2f));
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f, 2f));
+            Give(Coal, 1);
+            Give(SteelIngot, 3);
+            Use(crafter, "UCP/Switch");
+            ObjectInventory crafterInv = Open(crafter);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(SteelIngot));
+            ChooseRecipe(crafterInv, Gear);
+            WaitFor(() => Amount(crafterInv.pOutputSlots[0]) == 1, 300);
+            Input("key Escape");
+            Give(Coal, 1);
+            Give(IronOre, 3);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory furnaceInv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(IronOre));
+            WaitFor(() => Amount(furnaceInv.pOutputSlots[0]) == 1 && furnaceInv.progress > 10f, 300);
             Time.timeScale = 1f;
-            Game.Saving.SaveManager.Instance.SaveAndExit();
+            Input("key Escape", "wait 2", "key Escape", "wait 2", "click saveAndQuitButton");
             WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
-            Frames(30);
-            Game.Saving.SaveManager.Instance.LoadSave(System.IO.Path.Combine(dataPath, "GameSaves", "Test World"), true, 0);
+            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
             WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
             Frames(2);
 
+            ObjectInventory loadedCrafter = Assert.Single(Object.FindObjectsOfType<NewAutocrafter>()).GetComponent<ObjectInventory>();
+            Assert.Equal(Gear, loadedCrafter.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Equal(1, Amount(loadedCrafter.pOutputSlots[0]));
             ObjectInventory loaded = Assert.Single(Object.FindObjectsOfType<NewFurnace>()).GetComponent<ObjectInventory>();
-            Assert.Equal(2, Amount(loaded.pInputSlots[0]));
-            Assert.Equal(0, Amount(loaded.pOutputSlots[0]));
+            Assert.Equal(1, Amount(loaded.pInputSlots[0]));
+            Assert.Equal(1, Amount(loaded.pOutputSlots[0]));
             Assert.InRange(loaded.progress, 15f, 90f);
-            WaitFor(() => Amount(loaded.pOutputSlots[0]) == 1, 240);
+            WaitFor(() => Amount(loaded.pOutputSlots[0]) == 2, 240);
             Assert.Equal(SteelIngot, loaded.pOutputSlots[0].storedItem.objectAssetPath);
             NoExceptions();
         }
 
-        // The incinerator burns one item every four seconds from petrol in its fuel tank, 0.2 L an item.
+        // The incinerator burns one item every four seconds from petrol in its fuel tank, 0.2 L an item; the player pours a
+        // jerry can into the tank.
         [Fact]
-        public void IncineratorBurnsItemsOnPetrolFromItsFuelTank()
+        public void IncineratorFuelledFromAJerryCanBurnsTheItemsPutIntoIt()
         {
             StartFastWorld();
-            NewIncinerator incinerator = Place<NewIncinerator>("Objects/NewIncinerator/NewIncinerator", new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = incinerator.GetComponent<ObjectInventory>();
-            inv.InsertItem("Components/Wood/Wood", 2);
-            Interact(incinerator, "UCP/Switch");
+            NewIncinerator incinerator = Place<NewIncinerator>("Objects/NewIncinerator/NewIncinerator", Aiming.Ground(3f));
+            Give(ItemRun.Wood, 2);
+            Use(incinerator, "UCP/Switch");
+            ObjectInventory inv = Open(incinerator);
+            CtrlClick(Hotbar(ItemRun.Wood));
             Frames(10);
             Assert.Equal(2, Amount(inv.pInputSlots[0]));
             Assert.True(incinerator.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
 
-            inv.pFuelTank.ChangeAmount(10f);
+            Input("key Escape");
+            Give("Tools/JerryCan/JerryCan", 1);
+            Input("key Alpha" + (Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == "Tools/JerryCan/JerryCan")) + 1), "wait 60");
+            Aiming.At(inv.pFuelTank.transform.position);
+            Input("wait 2", "hold E 100");
             WaitFor(() => Amount(inv.pInputSlots[0]) == 0, 200);
-            Assert.InRange(inv.pFuelTank.pCurrentFill, 9.59f, 9.61f);
+            Assert.InRange(inv.pFuelTank.pCurrentFill, NewFuelTank.maxFill - 0.41f, NewFuelTank.maxFill - 0.39f);
             NoExceptions();
         }
 
-        // Ore dropped into an unlit campfire waits; once lit (through its interactable) it becomes an ingot after the
-        // smelt time, wood beside it is ignored, and the fire shows its remaining life.
+        // Ore dropped into an unlit campfire waits; once the player lights it, it becomes an ingot after the smelt time,
+        // wood beside it is ignored, and the fire shows its remaining life.
         [Fact]
         public void CampfireSmeltsOreDroppedIntoItOnlyWhileLit()
         {
             StartFastWorld();
-            Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", new Vector3(4f, 0f, 4f));
+            Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", Aiming.Ground(3f));
             Vector3 pit = fire.transform.Find("Cook").position;
             Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, pit, Quaternion.identity);
-            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit("Components/Wood/Wood", 100f, pit, Quaternion.identity);
+            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(ItemRun.Wood, 100f, pit, Quaternion.identity);
             Frames(200);
             Assert.Empty(Units(SteelIngot));
 
-            Interact(fire, "Light");
+            Use(fire, "Light");
             Assert.False(fire.transform.Find("Light").gameObject.activeSelf);
             WaitFor(() => Units(SteelIngot).Length == 1, 200);
             Assert.Empty(Units(IronOre));
-            Assert.Single(Units("Components/Wood/Wood"));
-            Game.Interaction.MessageDisplayer msg = fire.GetComponent<Game.Interaction.MessageDisplayer>();
+            Assert.Single(Units(ItemRun.Wood));
+            MessageDisplayer msg = fire.GetComponent<MessageDisplayer>();
             Assert.True(msg.msgActive);
             Assert.StartsWith("Remaining life: 29", msg.pMessage);
+            NoExceptions();
+        }
+
+        // Ore the player drags out of the lit fire before it is done (looking at it, holding the mouse button and turning
+        // away) leaves the cook trigger and loses its progress: it is never smelted where it lies.
+        [Fact]
+        public void OreDraggedOutOfTheCampfireIsNotSmelted()
+        {
+            StartFastWorld();
+            Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", Aiming.Ground(3f));
+            Use(fire, "Light");
+            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, fire.transform.Find("Cook").position, Quaternion.identity);
+            Game.StorageUnitFramework.StorageUnit ore = Assert.Single(Units(IronOre));
+            Frames(20);
+            Aiming.At(ore.transform.position);
+            Input("wait 1");
+            UnityEngine.Input.SetKey(KeyCode.Mouse0, true);
+            for (int i = 0; i < 8; i++)
+            {
+                Input("look 2 0", "wait 3");
+            }
+            UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
+            Assert.True(Vector3.Distance(ore.transform.position, fire.transform.Find("Cook").position) > 1.5f, "ore at " + ore.transform.position);
+            Frames(300);
+            Assert.Empty(Units(SteelIngot));
+            Assert.Single(Units(IronOre));
             NoExceptions();
         }
 
         // The chemical crafter takes the whole recipe (oil + water → plastic) and its fuel for the item when a craft
         // starts, and delivers the product after the craft time.
         [Fact]
-        public void ChemicalCrafterTakesInputsAndFuelAtStartThenDeliversTheProduct()
+        public void ChemicalCrafterMakesPlasticFromOilAndWater()
         {
             const string Plastic = "Components/Plastic/Plastic";
             StartFastWorld();
-            NewChemicalCrafter crafter = Place<NewChemicalCrafter>("Objects/Coal/ChemicalCrafter/CoalChemicalCrafter", new Vector3(3f, 0f, 3f));
-            ObjectInventory inv = crafter.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            inv.InsertItem("Components/Oil/Oil", 1);
-            inv.InsertItem("Components/Water/Water", 2);
-            inv.pOutputSlots[0].SetSelectedRecipeAssetPath(Plastic, true);
-            Interact(crafter, "UCP/Switch");
+            NewChemicalCrafter crafter = Place<NewChemicalCrafter>("Objects/Coal/ChemicalCrafter/CoalChemicalCrafter", Aiming.Ground(3f));
+            Give(Coal, 1);
+            Give("Components/Oil/Oil", 1);
+            Give("Components/Water/Water", 2);
+            Use(crafter, "UCP/Switch");
+            ObjectInventory inv = Open(crafter);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar("Components/Oil/Oil"));
+            CtrlClick(Hotbar("Components/Water/Water"));
+            ChooseRecipe(inv, Plastic);
             Frames(5);
             Assert.Equal(0, inv.GetItemAmountInInputs("Components/Oil/Oil"));
             Assert.Equal(1, inv.GetItemAmountInInputs("Components/Water/Water"));
             Assert.Equal(80f, inv.activeFuelRemaining);
             Assert.Equal(0, Amount(inv.pOutputSlots[0]));
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
-            Assert.Equal(Plastic, inv.pOutputSlots[0].storedItem.objectAssetPath);
             Frames(30);
             Assert.Equal(80f, inv.activeFuelRemaining);
             Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
+            CtrlClick(OutputSlot);
+            Assert.Equal(1, InHotbar(Plastic));
             NoExceptions();
         }
 
@@ -297,27 +383,23 @@ namespace Game.Tests
             return Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>().Where(u => !u.destroyed && u.storedObjectAssetPath == path).ToArray();
         }
 
-        // The furnace's coal hopper takes coal from the player's inventory: one on the press, one more every 0.2 s while
-        // held, until the player has none; its display shows the coal in the fuel slot.
+        // The furnace's coal hopper takes coal from the player's inventory while E is held on it: one on the press, one
+        // more every 0.2 s, until the player has none; its display shows the coal in the fuel slot.
         [Fact]
         public void CoalHopperFeedsThePlayersCoalIntoTheFurnaceWhileHeld()
         {
-            const string Coal = "Components/Coal/Coal";
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, new Vector3(3f, 0f, 3f));
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
             ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
-            Game.InventoryFramework.Inventory.Instance.AddItemToInventory(Coal, 3, false);
-            InteractableObject hopper = furnace.transform.Find("Hopper").GetComponent<InteractableObject>();
-            hopper.StartInteract();
-            Frames(1);
+            Inventory.Instance.AddItemToInventory(Coal, 3, false);
+            Aiming.At(furnace.transform.Find("Hopper").position);
+            Input("wait 2", "key E");
             Assert.Equal(1, inv.GetFuelItemCount());
-            Frames(30);
-            hopper.EndInteract();
+            Input("hold E 30", "wait 2");
             Assert.Equal(3, inv.GetFuelItemCount());
-            Assert.Equal(0, Game.InventoryFramework.Inventory.Instance.GetAmountOfObject(Coal));
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Coal));
             Assert.Equal("3/" + inv.pFuelSlot.stackLimit, furnace.transform.Find("Hopper/Amount").GetComponent<Text>().text);
-            hopper.onHovered.Invoke();
-            Assert.Equal("No coal in inventory", hopper.pActionTitle);
+            Assert.Equal("No coal in inventory", furnace.transform.Find("Hopper").GetComponent<InteractableObject>().pActionTitle);
             NoExceptions();
         }
 
@@ -326,18 +408,16 @@ namespace Game.Tests
         public void TorchIsLitAndPutOutByUsingIt()
         {
             StartFastWorld();
-            Torch torch = Place<Torch>("Objects/Torch/Torch", new Vector3(3f, 0f, 3f));
+            Torch torch = Place<Torch>("Objects/Torch/Torch", Aiming.Ground(3f));
             InteractableObject use = torch.GetComponent<InteractableObject>();
             Light light = torch.transform.Find("Light").GetComponent<Light>();
             ParticleSystem fire = torch.transform.Find("Fire").GetComponent<ParticleSystem>();
             Assert.False(light.enabled);
-            use.StartInteract();
-            Frames(2);
+            Use(torch, null);
             Assert.True(light.enabled);
             Assert.True(fire.isEmitting);
             Assert.Equal("extinguish torch", use.pActionTitle);
-            use.StartInteract();
-            Frames(2);
+            Use(torch, null);
             Assert.False(light.enabled);
             Assert.False(fire.isEmitting);
             Assert.Equal("light torch", use.pActionTitle);
@@ -350,16 +430,15 @@ namespace Game.Tests
         public void OutdoorLampLightsOnlyWhenSwitchedOnAndPowered()
         {
             StartFastWorld();
-            OutdoorLamp lamp = Place<OutdoorLamp>("Objects/OutdoorLamp/OutdoorLamp", new Vector3(3f, 0f, 3f));
+            OutdoorLamp lamp = Place<OutdoorLamp>("Objects/OutdoorLamp/OutdoorLamp", Aiming.Ground(3f));
             Light light = lamp.transform.Find("Light").GetComponent<Light>();
             Game.Programming.MVariable_Conditional hasPower = (Game.Programming.MVariable_Conditional)lamp.variables[1];
-            Interact(lamp, "Button");
-            Frames(2);
+            Use(lamp, "Button");
             Assert.True(((Game.Programming.MVariable_Conditional)lamp.variables[0]).GetValue());
             Assert.False(hasPower.GetValue());
             Assert.False(light.enabled);
-            Game.InventoryFramework.Inventory.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
-            Interact(lamp, "Port/Slot0");
+            Inventory.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
+            Use(lamp, "Port/Slot0");
             Frames(5);
             Assert.True(hasPower.GetValue());
             Assert.True(light.enabled);
@@ -373,8 +452,7 @@ namespace Game.Tests
             WaitFor(() => clock.time == 1004, 2000);
             Frames(2);
             Assert.Equal(charge - 3f, port.pSlotCharge[0], 3);
-            Interact(lamp, "Button");
-            Frames(2);
+            Use(lamp, "Button");
             Assert.False(light.enabled);
             charge = port.pSlotCharge[0];
             int start = clock.time;
