@@ -10,10 +10,29 @@ namespace Game.Tests
     public class ExtractorTests : MachineRun
     {
         private const string Autominer = "Objects/Coal/Autominer/CoalAutominer";
+        private const string Barrel = "Components/EmptyBarrel/EmptyBarrel";
 
         private NaturalResource Ore(string name)
         {
             return GameObject.Find("NaturalResources/Ores/" + name).GetComponent<NaturalResource>();
+        }
+
+        // The player goes (by the host's teleport command) to stand south of the spot, before the control panels.
+        private static void StandBefore(Vector3 spot)
+        {
+            Teleport(new Vector3(spot.x, 1f, spot.z - 3.5f));
+        }
+
+        // The player switches the machine on, opens its display and Ctrl-clicks the hotbar's stacks of these items into it.
+        private static ObjectInventory SwitchOnAndFill(Component machine, params string[] items)
+        {
+            Use(machine, "UCP/Switch");
+            ObjectInventory inv = Open(machine);
+            foreach (string item in items)
+            {
+                CtrlClick(Hotbar(item));
+            }
+            return inv;
         }
 
         [Fact]
@@ -23,15 +42,16 @@ namespace Game.Tests
             NaturalResource patch = Ore("IronOre_01");
             NaturalResource neighbour = patch.neighbourResources[0];
             int full = patch.amount;
+            StandBefore(patch.transform.position);
             NewAutominer miner = Place<NewAutominer>(Autominer, patch.transform.position);
-            ObjectInventory inv = miner.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            Interact(miner, "UCP/Switch");
+            Give(Coal, 1);
+            ObjectInventory inv = SwitchOnAndFill(miner, Coal);
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 300);
-            Assert.Equal("Components/IronOre/IronOre", inv.pOutputSlots[0].storedItem.objectAssetPath);
             // Each cycle takes from the fullest of the patch and its neighbours.
             Assert.Equal(full - 1, patch.amount);
             Assert.Equal(full - 1, neighbour.amount);
+            CtrlClick(OutputSlot);
+            Assert.Equal(2, InHotbar("Components/IronOre/IronOre"));
             NoExceptions();
         }
 
@@ -40,10 +60,9 @@ namespace Game.Tests
         public void AutominerAwayFromOreReportsNoResource()
         {
             StartFastWorld();
-            NewAutominer miner = Place<NewAutominer>(Autominer, new Vector3(-10f, 0f, -10f));
-            ObjectInventory inv = miner.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            Interact(miner, "UCP/Switch");
+            NewAutominer miner = Place<NewAutominer>(Autominer, Aiming.Ground(3f));
+            Give(Coal, 1);
+            ObjectInventory inv = SwitchOnAndFill(miner, Coal);
             Frames(140);
             Assert.Equal(0, Amount(inv.pOutputSlots[0]));
             Assert.Equal(0, inv.GetFuelItemCount());
@@ -60,18 +79,20 @@ namespace Game.Tests
             StartFastWorld();
             Time.timeScale = 16f;
             GameObject deposit = GameObject.Find("NaturalResources/OilSource");
+            StandBefore(deposit.transform.position);
             NewPumpjack pump = Place<NewPumpjack>("Objects/Coal/Pumpjack/CoalPumpjack", deposit.transform.position);
-            ObjectInventory inv = pump.GetComponent<ObjectInventory>();
             Text error = pump.transform.Find("UCP/Screen/Error").GetComponent<Text>();
-            inv.InsertFuel(2);
-            inv.InsertItem("Components/EmptyBarrel/EmptyBarrel", 1);
-            Interact(pump, "UCP/Switch");
+            Give(Coal, 2);
+            Give(Barrel, 1);
+            ObjectInventory inv = SwitchOnAndFill(pump, Coal, Barrel);
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
             Assert.Equal("Components/Oil/Oil", inv.pOutputSlots[0].storedItem.objectAssetPath);
-            Assert.Equal(0, inv.GetItemAmountInInputs("Components/EmptyBarrel/EmptyBarrel"));
+            Assert.Equal(0, inv.GetItemAmountInInputs(Barrel));
             WaitFor(() => error.enabled, 200);
             Assert.Equal("INSERT EMPTY BARREL", error.text);
             Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+            CtrlClick(OutputSlot);
+            Assert.Equal(1, InHotbar("Components/Oil/Oil"));
 
             deposit.SetActive(false);
             Frames(10);
@@ -80,25 +101,29 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // The autodigger digs only where its wheel meets the sandy ground's terrain (its corner at the position), one sand per 30 s dig; on a
-        // built floor it reports an error instead.
+        // The autodigger digs only where its wheel meets the sandy ground's terrain (its corner at the position), one sand
+        // per 30 s dig; on a built floor it reports an error instead.
         [Fact]
         public void AutodiggerDigsSandFromSandyGroundOnly()
         {
+            const string Digger = "Objects/Coal/Autodigger/CoalAutodigger";
             StartFastWorld();
             Time.timeScale = 16f;
-            NewAutodigger digger = Place<NewAutodigger>("Objects/Coal/Autodigger/CoalAutodigger", GameObject.Find("NaturalResources/SandyGround").transform.position + new Vector3(5f, 0f, 5f));
-            ObjectInventory inv = digger.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            Interact(digger, "UCP/Switch");
+            Vector3 sandy = GameObject.Find("NaturalResources/SandyGround").transform.position + new Vector3(5f, 0f, 5f);
+            StandBefore(sandy);
+            NewAutodigger digger = Place<NewAutodigger>(Digger, sandy);
+            Give(Coal, 1);
+            ObjectInventory inv = SwitchOnAndFill(digger, Coal);
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
-            Assert.Equal("Components/Sand/Sand", inv.pOutputSlots[0].storedItem.objectAssetPath);
             Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
+            CtrlClick(OutputSlot);
+            Assert.Equal(1, InHotbar("Components/Sand/Sand"));
 
-            NewAutodigger onFloor = Place<NewAutodigger>("Objects/Coal/Autodigger/CoalAutodigger", new Vector3(-20f, 0f, -20f));
-            ObjectInventory floorInv = onFloor.GetComponent<ObjectInventory>();
-            floorInv.InsertFuel(1);
-            Interact(onFloor, "UCP/Switch");
+            Input("key Escape");
+            StandBefore(new Vector3(-20f, 0f, -20f));
+            NewAutodigger onFloor = Place<NewAutodigger>(Digger, new Vector3(-20f, 0f, -20f));
+            Give(Coal, 1);
+            ObjectInventory floorInv = SwitchOnAndFill(onFloor, Coal);
             Frames(20);
             Assert.Equal(0f, floorInv.progress);
             Text error = onFloor.transform.Find("UCP/Screen/Error").GetComponent<Text>();
@@ -114,15 +139,16 @@ namespace Game.Tests
             StartFastWorld();
             Time.timeScale = 16f;
             GameObject pond = GameObject.Find("NaturalResources/WaterSource");
+            StandBefore(pond.transform.position);
             NewWaterPump pump = Place<NewWaterPump>("Objects/Coal/WaterPump/CoalWaterPump", pond.transform.position);
-            ObjectInventory inv = pump.GetComponent<ObjectInventory>();
-            inv.InsertFuel(1);
-            inv.InsertItem("Components/EmptyBarrel/EmptyBarrel", 1);
-            Interact(pump, "UCP/Switch");
+            Give(Coal, 1);
+            Give(Barrel, 1);
+            ObjectInventory inv = SwitchOnAndFill(pump, Coal, Barrel);
             WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
-            Assert.Equal("Components/Water/Water", inv.pOutputSlots[0].storedItem.objectAssetPath);
-            Assert.Equal(0, inv.GetItemAmountInInputs("Components/EmptyBarrel/EmptyBarrel"));
+            Assert.Equal(0, inv.GetItemAmountInInputs(Barrel));
             Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
+            CtrlClick(OutputSlot);
+            Assert.Equal(1, InHotbar("Components/Water/Water"));
 
             pond.SetActive(false);
             Frames(40);
@@ -139,24 +165,27 @@ namespace Game.Tests
         {
             const string Steel = "Components/SteelIngot/SteelIngot";
             StartFastWorld();
-            NewVacuum vacuum = Place<NewVacuum>("Objects/Vacuum/Vacuum", new Vector3(10f, 0f, 10f));
-            ObjectInventory inv = vacuum.GetComponent<ObjectInventory>();
+            Vector3 at = new Vector3(10f, 0f, 10f);
+            StandBefore(at);
+            NewVacuum vacuum = Place<NewVacuum>("Objects/Vacuum/Vacuum", at);
             Game.StorageUnitFramework.StorageUnitManager units = Game.StorageUnitFramework.StorageUnitManager.Instance;
-            units.CreateStorageUnit(Steel, 80f, new Vector3(10f, 0.5f, 14f), Quaternion.identity);
-            units.CreateStorageUnit(Steel, 80f, new Vector3(10f, 0.5f, 7f), Quaternion.identity);
+            units.CreateStorageUnit(Steel, 80f, at + new Vector3(0f, 0.5f, 4f), Quaternion.identity);
+            units.CreateStorageUnit(Steel, 80f, at + new Vector3(2f, 0.5f, -2f), Quaternion.identity);
             Game.StorageUnitFramework.StorageUnit[] dropped = Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>();
-            Rigidbody ahead = System.Array.Find(dropped, u => u.transform.position.z > 10f).GetComponent<Rigidbody>();
-            Rigidbody behind = System.Array.Find(dropped, u => u.transform.position.z < 10f).GetComponent<Rigidbody>();
-            Interact(vacuum, "UCP/Switch");
+            Rigidbody ahead = System.Array.Find(dropped, u => u.transform.position.z > at.z).GetComponent<Rigidbody>();
+            Rigidbody behind = System.Array.Find(dropped, u => u.transform.position.z < at.z).GetComponent<Rigidbody>();
+            Give(Coal, 1);
+            Use(vacuum, "UCP/Switch");
             Frames(5);
             Assert.Equal(0f, ahead.velocity.z);
 
-            inv.InsertFuel(1);
+            Open(vacuum);
+            CtrlClick(Hotbar(Coal));
             Frames(5);
             Assert.True(ahead.velocity.z < -1f);
             Assert.Equal(0f, behind.velocity.z);
-            ahead.transform.position = vacuum.transform.Find("Rotor/Sucker/CheckOrigin").position;
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 30);
+            ObjectInventory inv = vacuum.GetComponent<ObjectInventory>();
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 300);
             Assert.Equal(80f, inv.pOutputSlots[0].storedItem.durability);
             Assert.True(ahead == null);
             NoExceptions();

@@ -47,6 +47,32 @@ namespace Game.Tests
             Input("mouse 0");
         }
 
+        // Drags a dropped item to a point and lets it fall there: standing between them, his eyes as far from the item as
+        // from the point, the player holds the left button on the item and turns round to the point in small steps.
+        private static void DragOnto(StorageUnit unit, Vector3 point)
+        {
+            WaitFor(() => unit.rb.velocity.magnitude < 0.05f, 600);
+            Vector3 item = unit.transform.position, flat = new Vector3(point.x - item.x, 0f, point.z - item.z);
+            float above = 1.7f - item.y, abovePoint = 1.7f - point.y, l = flat.magnitude;
+            Vector3 stand = item + flat * ((l * l + abovePoint * abovePoint - above * above) / (2f * l * l));
+            Teleport(new Vector3(stand.x, 1f, stand.z));
+            Aiming.At(item);
+            Input("wait 2");
+            UnityEngine.Input.SetKey(KeyCode.Mouse0, true);
+            Vector3 eyes = Game.Player.PlayerCamera.Instance.pCameraTransform.position;
+            Vector3 u = new Vector3(item.x - eyes.x, 0f, item.z - eyes.z).normalized, w = Vector3.Cross(Vector3.up, u);
+            float from = System.MathF.Atan2(item.y - eyes.y, new Vector2(item.x - eyes.x, item.z - eyes.z).magnitude);
+            float to = System.MathF.Atan2(point.y - eyes.y, new Vector2(point.x - eyes.x, point.z - eyes.z).magnitude);
+            for (int i = 1; i <= 18; i++)
+            {
+                float turn = System.MathF.PI * i / 18f, pitch = Mathf.Lerp(from, to, i / 18f);
+                Aiming.At(eyes + ((u * Mathf.Cos(turn) + w * Mathf.Sin(turn)) * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch)) * 5f);
+                Input("wait 2");
+            }
+            Input("wait 20");
+            UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
+        }
+
         [Fact]
         public void ANewGamesTutorialIsPlayedToItsLastStage()
         {
@@ -87,13 +113,16 @@ namespace Game.Tests
             Assert.Equal(11, Stage);
 
             // Lit from before it; the ore is thrown from half a metre to its right (leaving the player's body it is pushed
-            // left) and smelts into an ingot.
+            // left) onto the fire. With no friction here it slides off beyond it (out of its cook trigger), so the player
+            // drags it back over the fire and lets it fall in, where it smelts into an ingot.
             Face(fire.transform.Find("Light").position);
             Input("key E", "key Tab");
             Equip(IronOre);
-            Face(fire.transform.Find("Cook").position + new Vector3(0.6f, 0f, 0f));
+            Vector3 cook = fire.transform.Find("Cook").position;
+            Face(cook + new Vector3(0.6f, 0f, 0f));
             Input("key G");
             Assert.Equal(12, Stage);
+            DragOnto(Units().Single(u => u.storedObjectAssetPath == IronOre), cook + new Vector3(0f, 0.4f, 0f));
             WaitFor(() => Units().Any(u => u.storedObjectAssetPath == Steel), 1200);
             Frames(100);
             PickUp(Steel);
