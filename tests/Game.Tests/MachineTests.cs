@@ -66,10 +66,15 @@ namespace Game.Tests
             Inventory.Instance.AddItemToInventory(assetPath, amount, false, true);
         }
 
+        internal static int HotbarIndex(string assetPath)
+        {
+            return Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == assetPath));
+        }
+
         // The input line's name of the hotbar slot holding the item.
         internal static string Hotbar(string assetPath)
         {
-            return "Hotbar/Container/Slots/Slot_" + Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == assetPath));
+            return "Hotbar/Container/Slots/Slot_" + HotbarIndex(assetPath);
         }
 
         internal static int InHotbar(string assetPath)
@@ -289,7 +294,7 @@ namespace Game.Tests
 
             Input("key Escape");
             Give("Tools/JerryCan/JerryCan", 1);
-            Input("key Alpha" + (Inventory.Instance.GetHotbarItemIndex(Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().First(i => i.objectAssetPath == "Tools/JerryCan/JerryCan")) + 1), "wait 60");
+            Input("key Alpha" + (HotbarIndex("Tools/JerryCan/JerryCan") + 1), "wait 60");
             Aiming.At(inv.pFuelTank.transform.position);
             Input("wait 2", "hold E 100");
             WaitFor(() => Amount(inv.pInputSlots[0]) == 0, 200);
