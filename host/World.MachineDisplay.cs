@@ -1,6 +1,7 @@
 // The machine inventory display (what the scene file holds for ObjectInventoryDisplay): its canvas, hidden until a
 // machine's inventory is opened, with the panel holding the title, the input, fuel and output groups and the progress
 // bar; the fuel group's coal header, liquid fuel gauge and battery readouts; the slot prefab and the gauge's colours.
+// (Its output option button, UI/outputOptionButtonPrefab, is linked by the field's name as other UI prefabs are.)
 using System.Collections.Generic;
 using Game.UI;
 using UnityEngine;
