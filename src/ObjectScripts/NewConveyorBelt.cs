@@ -606,7 +606,7 @@ namespace Game.ObjectScripts
                 {
                     Debug.LogWarning("Error saving text file: System.IO.IOException");
                 }
-                Singleton<SaveManager>.Instance.validPaths.Add(filePath);
+                Singleton<SaveManager>.Instance.validPaths.Add(filePath + Singleton<SaveManager>.Instance.pSaveFileExtension);
             }
             
         }
