@@ -1,11 +1,15 @@
 using System.Collections.Generic;
+using System.Linq;
 using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Manufacturing;
 using Game.ObjectScripts;
+using Game.Player;
+using Game.Saving;
 using Game.StorageUnitFramework;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -13,81 +17,113 @@ namespace Game.Tests
     public class ConveyorTests : GameRun
     {
         private const string Belt = "Objects/ConveyorBelt/ConveyorBelt";
-        private const string Wood = "Components/Wood/Wood";
+        private const string IronOre = "Components/IronOre/IronOre";
+        private const string Ingot = "Components/SteelIngot/SteelIngot";
 
-        private static List<StorageUnit> DroppedNear(Vector3 point)
+        private NewAutominer miner;
+        private NewFurnace furnace;
+        private ItemMerger merger;
+        private ItemSplitter splitter;
+        private readonly List<NewConveyorBelt> belts = new List<NewConveyorBelt>();
+
+        // Ingots dropped beside the splitter, on its left (north, side 1) or right (south, side -1).
+        private int DroppedBeside(int side)
         {
-            List<StorageUnit> near = new List<StorageUnit>();
-            foreach (StorageUnit unit in Object.FindObjectsOfType<StorageUnit>())
-            {
-                if (unit.storedObjectAssetPath == Wood && unit.GetComponentInParent<ConveyorItem>() == null && Vector3.Distance(unit.transform.position, point) < 1f)
-                {
-                    near.Add(unit);
-                }
-            }
-            return near;
+            return Object.FindObjectsOfType<StorageUnit>().Count(u => u.storedObjectAssetPath == Ingot && u.GetComponentInParent<ConveyorItem>() == null
+                && Mathf.Abs(u.transform.position.x - splitter.transform.position.x) < 2f && (u.transform.position.z - splitter.transform.position.z) * side > 0.5f);
         }
 
-        [Fact]
-        public void BeltLaidFromAMergerToASplitterCarriesAnItemIntoTheSplitter()
+        private static List<string> ItemsOn(NewConveyorBelt belt)
+        {
+            return belt.GetComponentsInChildren<ConveyorItem>().Select(i => i.storedItemAssetPath).ToList();
+        }
+
+        // As a player lays a belt: a click on the free port where it starts, the view turned onto the port where it ends, a click.
+        private void Lay(Component from, Component to)
+        {
+            Aiming.At(from.transform.position);
+            Input("wait 2", "mouse 0", "wait 2");
+            Aiming.At(to.transform.position);
+            Input("wait 5", "mouse 0", "wait 2");
+            NewConveyorBelt belt = (NewConveyorBelt)Assert.Single(Aiming.Placed(Belt), b => !belts.Contains(b));
+            belts.Add(belt);
+        }
+
+        // A coal autominer on the iron ore, a coal furnace, a merger and a splitter in a row eastwards, joined by belts laid
+        // from the hotbar; miner and furnace get a coal each and are switched on at their control panels.
+        private void BuildLine()
         {
             StartNewGame();
             Frames(10);
-            ItemMerger merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -2f));
-            ItemSplitter splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 2f));
-            Inventory.Instance.AddItemToInventory(Belt, 1, false, true);
+            Vector3 ore = GameObject.Find("NaturalResources/Ores/IronOre_01").transform.position;
+            Teleport(ore + new Vector3(4f, 1f, -6f));
+            miner = Place<NewAutominer>("Objects/Coal/Autominer/CoalAutominer", ore);
+            furnace = Place<NewFurnace>("Objects/Coal/Furnace/CoalFurnace", ore + new Vector3(3f, 0f, 0f));
+            merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", ore + new Vector3(6f, 0f, 0f));
+            splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", ore + new Vector3(8.5f, 0f, 0f));
+            Inventory.Instance.AddItemToInventory(Belt, 3, false, true);
             Input("key Alpha2", "key Alpha1");
             WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Lay(miner.machOuts[0], furnace.machIns[0]);
+            Lay(furnace.machOuts[0], merger.machIns[1]);
+            Lay(merger.machOuts[0], splitter.machIns[0]);
+            Assert.Same(belts[0].pInputTransferPoint, miner.machOuts[0].linkedInput);
+            Assert.Same(belts[0].pOutputTransferPoint, furnace.machIns[0].linkedOutput);
+            Assert.Same(belts[2].pOutputTransferPoint, splitter.machIns[0].linkedOutput);
 
-            // Click the merger's output, then the splitter's input: one belt joins them.
-            Aiming.At(merger.machOuts[0].transform.position);
-            Input("wait 2", "mouse 0", "wait 2");
-            Aiming.At(splitter.machIns[0].transform.position);
-            Input("wait 5", "mouse 0", "wait 2");
-            NewConveyorBelt belt = (NewConveyorBelt)Assert.Single(Aiming.Placed(Belt));
-            Assert.Same(belt.pInputTransferPoint, merger.machOuts[0].linkedInput);
-            Assert.Same(belt.pOutputTransferPoint, splitter.machIns[0].linkedOutput);
-            Assert.False(BuildingSystem.Instance.isBuilding);
-            float length = belt.GetConveyorLength();
-            Assert.InRange(length, 2f, 4f);
-
-            // An item put into the merger rides the belt at its speed and leaves through the splitter's output.
-            merger.machIns[0].AddItem(Wood);
-            Input("wait 30");
-            Assert.Single(belt.GetComponentsInChildren<ConveyorItem>());
-            Vector3 drop = splitter.machOuts[1].transform.position + new Vector3(0f, 0f, -0.4f);
-            Assert.Empty(DroppedNear(drop));
-            WaitFor(() => DroppedNear(drop).Count == 1, (int)(length / belt.pItemSpeed * 60f) + 30);
-            Assert.Empty(belt.GetComponentsInChildren<ConveyorItem>());
+            miner.GetComponent<ObjectInventory>().InsertFuel(1);
+            furnace.GetComponent<ObjectInventory>().InsertFuel(1);
+            foreach (PlaceableObject machine in new PlaceableObject[] { miner, furnace })
+            {
+                Teleport(machine.transform.position + new Vector3(0f, 1f, -2.5f));
+                Aiming.At(machine.transform.Find("UCP/Switch").position);
+                Input("wait 2", "key E", "wait 2");
+            }
+            Time.timeScale = 4f;
         }
 
+        // The ore the miner drills rides the belt into the furnace, which smelts it; the ingots ride on through the merger
+        // to the splitter, which starts on its right output and then alternates.
         [Fact]
-        public void SplitterTakesTurnsBetweenItsOutputsAndMergerPassesItemsOn()
+        public void MachinesFeedBeltsThroughAFurnaceMergerAndSplitter()
         {
-            StartNewGame();
-            Frames(10);
-            ItemMerger merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", Aiming.Ground(4f, -3f));
-            ItemSplitter splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", Aiming.Ground(4f, 3f));
-            Frames(20);
-            Vector3 mergerDrop = merger.machOuts[0].transform.position + new Vector3(0.4f, 0f, 0f);
-            Vector3 rightDrop = splitter.machOuts[1].transform.position + new Vector3(0f, 0f, -0.4f);
-            Vector3 leftDrop = splitter.machOuts[0].transform.position + new Vector3(0f, 0f, 0.4f);
+            BuildLine();
+            ObjectInventory smelter = furnace.GetComponent<ObjectInventory>();
+            WaitFor(() => ItemsOn(belts[0]).Contains(IronOre), 600);
+            WaitFor(() => smelter.progress > 0f, 300);
+            Assert.Empty(ItemsOn(belts[0]));
+            WaitFor(() => ItemsOn(belts[1]).Contains(Ingot), 300);
+            WaitFor(() => ItemsOn(belts[2]).Contains(Ingot), 300);
 
-            // Either merger input hands the item to its one output, which drops it when nothing is linked.
-            Assert.True(merger.machIns[1].CanAcceptItems(Wood));
-            merger.machIns[1].AddItem(Wood);
-            Frames(2);
-            Assert.Single(DroppedNear(mergerDrop));
-            Assert.False(merger.machIns[0].CanAcceptItems(Wood));
+            WaitFor(() => DroppedBeside(-1) == 1, 300);
+            Assert.Equal(0, DroppedBeside(1));
+            WaitFor(() => DroppedBeside(1) == 1, 900);
+            Assert.Equal(1, DroppedBeside(-1));
+            Assert.Empty(EngineLoop.Exceptions);
+        }
 
-            // The splitter starts on its right output, then alternates (each item is seen as it drops; outputs throw them clear).
-            splitter.machIns[0].AddItem(Wood);
-            Frames(2);
-            Assert.Single(DroppedNear(rightDrop));
-            Frames(18);
-            splitter.machIns[0].AddItem(Wood);
-            Frames(2);
-            Assert.Single(DroppedNear(leftDrop));
+        // Saved and quit while items ride the belts, the world loaded from the list has each belt carrying the same items.
+        [Fact]
+        public void ItemsOnBeltsAreKeptThroughSaveAndQuitAndLoad()
+        {
+            BuildLine();
+            WaitFor(() => belts.Count(b => ItemsOn(b).Count > 0) >= 2, 2400);
+            Input("key Escape", "wait 2");
+            Dictionary<string, List<string>> riding = belts.ToDictionary(b => b.GUID.ToString(), ItemsOn);
+            Input("click saveAndQuitButton");
+            WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
+            Frames(30);
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+
+            // Seen as soon as the belts are back, before their items move on.
+            WaitFor(() => Object.FindObjectsOfType<NewConveyorBelt>().Length == 3);
+            NewConveyorBelt[] loaded = Object.FindObjectsOfType<NewConveyorBelt>();
+            Assert.Equal(riding.Keys.OrderBy(k => k), loaded.Select(b => b.GUID.ToString()).OrderBy(k => k));
+            foreach (NewConveyorBelt belt in loaded)
+            {
+                Assert.Equal(riding[belt.GUID.ToString()], ItemsOn(belt));
+            }
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }
