@@ -631,7 +631,9 @@ namespace Game.ObjectScripts
                 string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(pathToObjectFolder, "Items"));
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string path = System.IO.Path.Combine(System.IO.Path.Combine(pathToObjectFolder, "Items"), files[i]);
+                    // By index, as Save names them: an item's place is worked out from those before it, and the folder
+                    // lists its files in no set order.
+                    string path = System.IO.Path.Combine(System.IO.Path.Combine(pathToObjectFolder, "Items"), "Item_" + i + Singleton<SaveManager>.Instance.pSaveFileExtension);
                     if (System.IO.File.Exists(path))
                     {
                         string loadedItemString = System.IO.File.ReadAllText(path);
