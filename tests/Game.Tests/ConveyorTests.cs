@@ -14,9 +14,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class ConveyorTests : GameRun
+    public class ConveyorTests : MachineRun
     {
-        private const string Belt = "Objects/ConveyorBelt/ConveyorBelt";
         private const string IronOre = "Components/IronOre/IronOre";
         private const string Ingot = "Components/SteelIngot/SteelIngot";
 
@@ -38,17 +37,6 @@ namespace Game.Tests
             return belt.GetComponentsInChildren<ConveyorItem>().Select(i => i.storedItemAssetPath).ToList();
         }
 
-        // As a player lays a belt: a click on the free port where it starts, the view turned onto the port where it ends, a click.
-        private void Lay(Component from, Component to)
-        {
-            Aiming.At(from.transform.position);
-            Input("wait 2", "mouse 0", "wait 2");
-            Aiming.At(to.transform.position);
-            Input("wait 5", "mouse 0", "wait 2");
-            NewConveyorBelt belt = (NewConveyorBelt)Assert.Single(Aiming.Placed(Belt), b => !belts.Contains(b));
-            belts.Add(belt);
-        }
-
         // A coal autominer on the iron ore, a coal furnace, a merger and a splitter in a row eastwards, joined by belts laid
         // from the hotbar; miner and furnace get a coal each and are switched on at their control panels.
         private void BuildLine()
@@ -64,9 +52,9 @@ namespace Game.Tests
             Inventory.Instance.AddItemToInventory(Belt, 3, false, true);
             Input("key Alpha2", "key Alpha1");
             WaitFor(() => BuildingSystem.Instance.isBuilding);
-            Lay(miner.machOuts[0], furnace.machIns[0]);
-            Lay(furnace.machOuts[0], merger.machIns[1]);
-            Lay(merger.machOuts[0], splitter.machIns[0]);
+            belts.Add(Lay(miner.machOuts[0], furnace.machIns[0]));
+            belts.Add(Lay(furnace.machOuts[0], merger.machIns[1]));
+            belts.Add(Lay(merger.machOuts[0], splitter.machIns[0]));
             Assert.Same(belts[0].pInputTransferPoint, miner.machOuts[0].linkedInput);
             Assert.Same(belts[0].pOutputTransferPoint, furnace.machIns[0].linkedOutput);
             Assert.Same(belts[2].pOutputTransferPoint, splitter.machIns[0].linkedOutput);

@@ -1,3 +1,4 @@
+using System.Linq;
 using Game.Manufacturing;
 using Game.NaturalResources;
 using Game.ObjectScripts;
@@ -11,6 +12,7 @@ namespace Game.Tests
     {
         private const string Autominer = "Objects/Coal/Autominer/CoalAutominer";
         private const string Barrel = "Components/EmptyBarrel/EmptyBarrel";
+        private const string IronOre = "Components/IronOre/IronOre";
 
         private NaturalResource Ore(string name)
         {
@@ -46,12 +48,13 @@ namespace Game.Tests
             NewAutominer miner = Place<NewAutominer>(Autominer, patch.transform.position);
             Give(Coal, 1);
             ObjectInventory inv = SwitchOnAndFill(miner, Coal);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 300);
+            WaitFor(() => Dropped(IronOre).Length == 2, 300);
             // Each cycle takes from the fullest of the patch and its neighbours.
             Assert.Equal(full - 1, patch.amount);
             Assert.Equal(full - 1, neighbour.amount);
-            CtrlClick(OutputSlot);
-            Assert.Equal(2, InHotbar("Components/IronOre/IronOre"));
+            Input("key Escape");
+            PickUp(IronOre);
+            Assert.Equal(2, Held(IronOre));
             NoExceptions();
         }
 
@@ -64,7 +67,7 @@ namespace Game.Tests
             Give(Coal, 1);
             ObjectInventory inv = SwitchOnAndFill(miner, Coal);
             Frames(140);
-            Assert.Equal(0, Amount(inv.pOutputSlots[0]));
+            Assert.Empty(Dropped(IronOre));
             Assert.Equal(0, inv.GetFuelItemCount());
             Text error = miner.transform.Find("UCP/Screen/Error").GetComponent<Text>();
             Assert.True(error.enabled);
@@ -85,14 +88,13 @@ namespace Game.Tests
             Give(Coal, 2);
             Give(Barrel, 1);
             ObjectInventory inv = SwitchOnAndFill(pump, Coal, Barrel);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
-            Assert.Equal("Components/Oil/Oil", inv.pOutputSlots[0].storedItem.objectAssetPath);
+            WaitFor(() => Dropped("Components/Oil/Oil").Length == 1, 200);
             Assert.Equal(0, inv.GetItemAmountInInputs(Barrel));
             WaitFor(() => error.enabled, 200);
             Assert.Equal("INSERT EMPTY BARREL", error.text);
-            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
-            CtrlClick(OutputSlot);
-            Assert.Equal(1, InHotbar("Components/Oil/Oil"));
+            Input("key Escape");
+            PickUp("Components/Oil/Oil");
+            Assert.Equal(1, Held("Components/Oil/Oil"));
 
             deposit.SetActive(false);
             Frames(10);
@@ -114,12 +116,12 @@ namespace Game.Tests
             NewAutodigger digger = Place<NewAutodigger>(Digger, sandy);
             Give(Coal, 1);
             ObjectInventory inv = SwitchOnAndFill(digger, Coal);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            WaitFor(() => Dropped("Components/Sand/Sand").Length == 1, 200);
             Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
-            CtrlClick(OutputSlot);
-            Assert.Equal(1, InHotbar("Components/Sand/Sand"));
-
             Input("key Escape");
+            PickUp("Components/Sand/Sand");
+            Assert.Equal(1, Held("Components/Sand/Sand"));
+
             StandBefore(new Vector3(-20f, 0f, -20f));
             NewAutodigger onFloor = Place<NewAutodigger>(Digger, new Vector3(-20f, 0f, -20f));
             Give(Coal, 1);
@@ -144,11 +146,12 @@ namespace Game.Tests
             Give(Coal, 1);
             Give(Barrel, 1);
             ObjectInventory inv = SwitchOnAndFill(pump, Coal, Barrel);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            WaitFor(() => Dropped("Components/Water/Water").Length == 1, 200);
             Assert.Equal(0, inv.GetItemAmountInInputs(Barrel));
             Assert.InRange(inv.activeFuelRemaining, 45f, 55f);
-            CtrlClick(OutputSlot);
-            Assert.Equal(1, InHotbar("Components/Water/Water"));
+            Input("key Escape");
+            PickUp("Components/Water/Water");
+            Assert.Equal(1, Held("Components/Water/Water"));
 
             pond.SetActive(false);
             Frames(40);
@@ -159,7 +162,7 @@ namespace Game.Tests
         }
 
         // The switched-on, fuelled vacuum pulls dropped items in the cone ahead of its nozzle (not one behind it) and
-        // stores, durability kept, the one that reaches the nozzle.
+        // stores the one that reaches the nozzle; its output port drops it, durability kept, for the player to pick up.
         [Fact]
         public void VacuumPullsItemsAheadOfItsNozzleAndStoresThem()
         {
@@ -170,10 +173,9 @@ namespace Game.Tests
             NewVacuum vacuum = Place<NewVacuum>("Objects/Vacuum/Vacuum", at);
             Game.StorageUnitFramework.StorageUnitManager units = Game.StorageUnitFramework.StorageUnitManager.Instance;
             units.CreateStorageUnit(Steel, 80f, at + new Vector3(0f, 0.5f, 4f), Quaternion.identity);
-            units.CreateStorageUnit(Steel, 80f, at + new Vector3(2f, 0.5f, -2f), Quaternion.identity);
-            Game.StorageUnitFramework.StorageUnit[] dropped = Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>();
-            Rigidbody ahead = System.Array.Find(dropped, u => u.transform.position.z > at.z).GetComponent<Rigidbody>();
-            Rigidbody behind = System.Array.Find(dropped, u => u.transform.position.z < at.z).GetComponent<Rigidbody>();
+            units.CreateStorageUnit(ItemRun.Wood, 80f, at + new Vector3(2f, 0.5f, -2f), Quaternion.identity);
+            Rigidbody ahead = Assert.Single(Dropped(Steel)).GetComponent<Rigidbody>();
+            Rigidbody behind = Assert.Single(Dropped(ItemRun.Wood)).GetComponent<Rigidbody>();
             Give(Coal, 1);
             Use(vacuum, "UCP/Switch");
             Frames(5);
@@ -184,10 +186,12 @@ namespace Game.Tests
             Frames(5);
             Assert.True(ahead.velocity.z < -1f);
             Assert.Equal(0f, behind.velocity.z);
-            ObjectInventory inv = vacuum.GetComponent<ObjectInventory>();
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 300);
-            Assert.Equal(80f, inv.pOutputSlots[0].storedItem.durability);
-            Assert.True(ahead == null);
+            WaitFor(() => ahead == null, 300);
+            WaitFor(() => Dropped(Steel).Length == 1, 300);
+            Input("key Escape");
+            PickUp(Steel);
+            Assert.Equal(1, Held(Steel));
+            Assert.Equal(80f, Game.InventoryFramework.Inventory.Instance.itemRectToClass.Values.First(i => i.objectAssetPath == Steel).durability);
             NoExceptions();
         }
     }

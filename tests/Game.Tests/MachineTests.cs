@@ -1,9 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
+using Game.Building;
 using Game.EntityFramework;
 using Game.Interaction;
 using Game.InventoryFramework;
 using Game.Manufacturing;
 using Game.ObjectScripts;
+using Game.Player;
+using Game.StorageUnitFramework;
 using Game.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,11 +15,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Helpers of the machine, extractor and programming tests: a settled world at four times speed, placing and using
-    // machines as the player does (looking at a part and pressing E; Ctrl-click between the hotbar and a machine's slots).
+    // Helpers of the machine, extractor, conveyor and programming tests: a settled world at four times speed, placing and
+    // using machines as the player does (looking at a part and pressing E; Ctrl-click between the hotbar and a machine's
+    // slots; picking up with E the products a machine's output port drops; laying a belt between two ports).
     public abstract class MachineRun : GameRun
     {
         internal const string Coal = "Components/Coal/Coal";
+        internal const string Belt = "Objects/ConveyorBelt/ConveyorBelt";
         // The input line's names of a machine's first input and output slot in its open inventory display.
         internal const string InputSlot = "inputsContainer/MachineSlot(Clone)";
         internal const string OutputSlot = "outputsContainer/MachineSlot(Clone)";
@@ -77,9 +83,10 @@ namespace Game.Tests
             return "Hotbar/Container/Slots/Slot_" + HotbarIndex(assetPath);
         }
 
-        internal static int InHotbar(string assetPath)
+        // How many of the item the player has, hotbar and inventory.
+        internal static int Held(string assetPath)
         {
-            return Inventory.Instance.itemRectToClass.Values.OfType<HotbarItem>().Where(i => i.objectAssetPath == assetPath).Sum(i => i.amount);
+            return Inventory.Instance.GetAmountOfObject(assetPath);
         }
 
         // The output slot's button shows the recipes (in the machine's order); the player clicks the one wanted.
@@ -93,6 +100,44 @@ namespace Game.Tests
         {
             Input("point " + slot, "key LeftControl+Mouse0");
         }
+
+        // Items of the kind lying in the world (not riding a belt), such as the products a machine's output port drops.
+        internal static StorageUnit[] Dropped(string assetPath)
+        {
+            return Object.FindObjectsOfType<StorageUnit>().Where(u => !u.destroyed && u.storedObjectAssetPath == assetPath && u.GetComponentInParent<ConveyorItem>() == null).ToArray();
+        }
+
+        // The player goes (by the host's teleport command) up to each item of the kind lying in the world once it has come
+        // to rest, looks at it and presses E; then he goes back to where he stood, looking the way he did.
+        internal static void PickUp(string assetPath)
+        {
+            Vector3 back = PlayerControl.Instance.transform.position;
+            Transform cam = PlayerCamera.Instance.pCameraTransform;
+            Vector3 look = cam.position + cam.forward * 10f;
+            for (int i = 0; i < 10 && Dropped(assetPath).Length > 0; i++)
+            {
+                StorageUnit unit = Dropped(assetPath)[0];
+                WaitFor(() => unit.rb.velocity.magnitude < 0.05f, 300);
+                Teleport(unit.transform.position + new Vector3(0f, 0.8f, -2f));
+                Aiming.At(unit.transform.position);
+                Input("wait 1", "key E", "wait 2");
+            }
+            Assert.Empty(Dropped(assetPath));
+            Teleport(back);
+            Aiming.At(look);
+        }
+
+        // As a player lays a belt (in hand): a click on the free port where it starts, the view turned onto the port where it
+        // ends, a click.
+        internal static NewConveyorBelt Lay(Component from, Component to)
+        {
+            List<PlaceableObject> before = Aiming.Placed(Belt);
+            Aiming.At(from.transform.position);
+            Input("wait 2", "mouse 0", "wait 2");
+            Aiming.At(to.transform.position);
+            Input("wait 5", "mouse 0", "wait 2");
+            return (NewConveyorBelt)Assert.Single(Aiming.Placed(Belt), b => !before.Contains(b));
+        }
     }
 
     public class MachineTests : MachineRun
@@ -104,9 +149,9 @@ namespace Game.Tests
         private const string Gear = "Components/Gear/Gear";
 
         // Coal and ore Ctrl-clicked from the hotbar into the switched-on furnace's open display become steel ingots, which
-        // the player Ctrl-clicks out into the hotbar.
+        // its output port drops on the ground and the player picks up.
         [Fact]
-        public void CoalFurnaceSmeltsOreIntoIngotsTakenIntoTheHotbar()
+        public void CoalFurnaceSmeltsOreIntoIngotsThatThePlayerPicksUp()
         {
             StartFastWorld();
             NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
@@ -116,17 +161,18 @@ namespace Game.Tests
             ObjectInventory inv = Open(furnace);
             CtrlClick(Hotbar(Coal));
             CtrlClick(Hotbar(IronOre));
-            Assert.Equal(0, InHotbar(Coal) + InHotbar(IronOre));
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
+            Assert.Equal(0, Held(Coal) + Held(IronOre));
+            WaitFor(() => Dropped(SteelIngot).Length == 2, 400);
             Assert.Equal(0, Amount(inv.pInputSlots[0]));
             Assert.Equal(50f, inv.activeFuelRemaining);
-            CtrlClick(OutputSlot);
-            Assert.Equal(2, InHotbar(SteelIngot));
-            Assert.Equal(0, Amount(inv.pOutputSlots[0]));
+            Input("key Escape");
+            PickUp(SteelIngot);
+            Assert.Equal(2, Held(SteelIngot));
             NoExceptions();
         }
 
-        // One coal burns for four smelts (25 fuel each); then the furnace reports no fuel and leaves the rest.
+        // One coal burns for four smelts (25 fuel each), four ingots out of the port; then the furnace reports no fuel and
+        // leaves the rest.
         [Fact]
         public void FurnaceStopsWhenItsCoalIsBurntAndShowsNoCoal()
         {
@@ -141,46 +187,70 @@ namespace Game.Tests
             Assert.Equal(6, Amount(inv.pInputSlots[0]));
             Time.timeScale = 8f;
             CtrlClick(Hotbar(Coal));
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 4, 200);
+            WaitFor(() => Dropped(SteelIngot).Length == 4, 200);
             Frames(60);
-            Assert.Equal(4, Amount(inv.pOutputSlots[0]));
+            Assert.Equal(4, Dropped(SteelIngot).Length);
             Assert.Equal(2, Amount(inv.pInputSlots[0]));
             Assert.True(furnace.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
             Assert.Equal(UniversalLight.Color.Red, furnace.GetComponentInChildren<UniversalLight>().color);
             NoExceptions();
         }
 
-        // An item with no smelted product is refused on the screen and kept until the player takes it back; one whose
-        // product can't go out is kept too.
+        // An item with no smelted product is refused on the screen and kept until the player takes it back. While it
+        // stands in the next furnace's input, the ingots a belt carries there from this furnace's output stop; once the belt
+        // is full the last ingot stays in the output, and sand, whose glass can't go out, is kept with "OUTPUT FULL".
         [Fact]
         public void FurnaceRefusesUnsmeltableItemsAndAFullOutput()
         {
             StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
-            Text error = furnace.transform.Find("UCP/Screen/Error").GetComponent<Text>();
-            Give(Coal, 2);
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f, -1.5f));
+            NewFurnace next = Place<NewFurnace>(Furnace, Aiming.Ground(3f, 1.5f));
+            LayBelt(furnace.machOuts[0], next.machIns[0]);
+            Give(Coal, 1);
             Give(ItemRun.Wood, 1);
-            Use(furnace, "UCP/Switch");
-            ObjectInventory inv = Open(furnace);
+            Use(next, "UCP/Switch");
+            ObjectInventory nextInv = Open(next);
             CtrlClick(Hotbar(Coal));
             CtrlClick(Hotbar(ItemRun.Wood));
             Frames(30);
-            Assert.Equal("ITEM IS NOT SMELTABLE", error.text);
-            Assert.True(error.enabled);
-            Assert.Equal(1, Amount(inv.pInputSlots[0]));
+            Text nextError = next.transform.Find("UCP/Screen/Error").GetComponent<Text>();
+            Assert.Equal("ITEM IS NOT SMELTABLE", nextError.text);
+            Assert.True(nextError.enabled);
+            Assert.Equal(1, Amount(nextInv.pInputSlots[0]));
 
-            CtrlClick(InputSlot);
-            Assert.Equal(1, InHotbar(ItemRun.Wood));
-            Give(IronOre, 1);
+            Input("key Escape");
+            Give(Coal, 2);
+            Give(IronOre, 6);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
             CtrlClick(Hotbar(IronOre));
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            WaitFor(() => Amount(inv.pInputSlots[0]) == 0 && Amount(inv.pOutputSlots[0]) > 0, 600);
+            Frames(30);
+            int held = Amount(inv.pOutputSlots[0]);
             Give("Components/Sand/Sand", 1);
             CtrlClick(Hotbar("Components/Sand/Sand"));
             Frames(30);
+            Text error = furnace.transform.Find("UCP/Screen/Error").GetComponent<Text>();
             Assert.Equal("OUTPUT FULL", error.text);
             Assert.Equal(1, Amount(inv.pInputSlots[0]));
-            Assert.Equal(1, Amount(inv.pOutputSlots[0]));
+            Assert.Equal(held, Amount(inv.pOutputSlots[0]));
+            Assert.Empty(Dropped(SteelIngot));
+
+            Input("key Escape");
+            Open(next);
+            CtrlClick(InputSlot);
+            Assert.Equal(1, Held(ItemRun.Wood));
             NoExceptions();
+        }
+
+        // A belt, given into the hotbar, taken in hand and laid from one port to another.
+        private static void LayBelt(Component from, Component to)
+        {
+            Give(Belt, 1);
+            Input("key Alpha" + (HotbarIndex(Belt) + 1));
+            WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Lay(from, to);
         }
 
         // Batteries put into the electric furnace's port power it; copper ore becomes copper ingots.
@@ -197,9 +267,10 @@ namespace Game.Tests
             Use(furnace, "UCP/Switch");
             ObjectInventory inv = Open(furnace);
             CtrlClick(Hotbar(CopperOre));
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
-            CtrlClick(OutputSlot);
-            Assert.Equal(2, InHotbar("Components/CopperIngot/CopperIngot"));
+            WaitFor(() => Dropped("Components/CopperIngot/CopperIngot").Length == 2, 400);
+            Input("key Escape");
+            PickUp("Components/CopperIngot/CopperIngot");
+            Assert.Equal(2, Held("Components/CopperIngot/CopperIngot"));
             NoExceptions();
         }
 
@@ -223,57 +294,70 @@ namespace Game.Tests
 
             ChooseRecipe(inv, Gear);
             Assert.Equal(Gear, inv.pOutputSlots[0].selectedRecipeAssetPath);
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 300);
+            WaitFor(() => Dropped(Gear).Length == 1, 300);
             Frames(60);
-            Assert.Equal(Gear, inv.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Single(Dropped(Gear));
             Assert.Equal(1, inv.GetItemAmountInInputs(SteelIngot));
             Assert.False(error.enabled);
             Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
-            CtrlClick(OutputSlot);
-            Assert.Equal(1, InHotbar(Gear));
+            Input("key Escape");
+            PickUp(Gear);
+            Assert.Equal(1, Held(Gear));
             NoExceptions();
         }
 
-        // After Save & Quit and a load from the list, the autocrafter's gear and the furnace's ingot are still in their
-        // output slots, and the furnace's smelt under way goes on from its saved progress, its ore already taken.
+        // The autocrafter's gears ride a belt to the furnace's input, which its ore keeps from taking them; once the belt is
+        // full, the last gears stay in the crafter's output. After Save & Quit and a load from the list, they are still in
+        // the output for the player to take, the furnace's ingot still lies on the ground, and its smelt under way goes on
+        // from its saved progress, its ore already taken; the player picks up the three ingots.
         [Fact]
         public void ProductsAndAnUnfinishedSmeltAreKeptThroughSaveAndQuitAndLoad()
         {
             StartFastWorld();
-            NewAutocrafter crafter = Place<NewAutocrafter>(Autocrafter, Aiming.Ground(3f, -2f));
-            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f, 2f));
+            NewAutocrafter crafter = Place<NewAutocrafter>(Autocrafter, Aiming.Ground(3f, -1.5f));
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f, 1.5f));
+            LayBelt(crafter.machOuts[0], furnace.machIns[0]);
             Give(Coal, 1);
-            Give(SteelIngot, 3);
+            Give(IronOre, 3);
+            ObjectInventory furnaceInv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(IronOre));
+            Input("key Escape");
+            Give(Coal, 2);
+            Give(SteelIngot, 18);
             Use(crafter, "UCP/Switch");
             ObjectInventory crafterInv = Open(crafter);
             CtrlClick(Hotbar(Coal));
             CtrlClick(Hotbar(SteelIngot));
             ChooseRecipe(crafterInv, Gear);
-            WaitFor(() => Amount(crafterInv.pOutputSlots[0]) == 1, 300);
             Input("key Escape");
-            Give(Coal, 1);
-            Give(IronOre, 3);
+            WaitFor(() => crafterInv.GetItemAmountInInputs(SteelIngot) == 0 && Amount(crafterInv.pOutputSlots[0]) > 0, 900);
+            Frames(30);
+            int gears = Amount(crafterInv.pOutputSlots[0]);
             Use(furnace, "UCP/Switch");
-            ObjectInventory furnaceInv = Open(furnace);
-            CtrlClick(Hotbar(Coal));
-            CtrlClick(Hotbar(IronOre));
-            WaitFor(() => Amount(furnaceInv.pOutputSlots[0]) == 1 && furnaceInv.progress > 10f, 300);
+            WaitFor(() => Dropped(SteelIngot).Length == 1 && furnaceInv.progress > 10f, 300);
             Time.timeScale = 1f;
-            Input("key Escape", "wait 2", "key Escape", "wait 2", "click saveAndQuitButton");
+            Input("key Escape", "wait 2", "click saveAndQuitButton");
             WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
             Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => Game.Player.PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            WaitFor(() => PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
             Frames(2);
 
             ObjectInventory loadedCrafter = Assert.Single(Object.FindObjectsOfType<NewAutocrafter>()).GetComponent<ObjectInventory>();
             Assert.Equal(Gear, loadedCrafter.pOutputSlots[0].storedItem.objectAssetPath);
-            Assert.Equal(1, Amount(loadedCrafter.pOutputSlots[0]));
+            Assert.Equal(gears, Amount(loadedCrafter.pOutputSlots[0]));
             ObjectInventory loaded = Assert.Single(Object.FindObjectsOfType<NewFurnace>()).GetComponent<ObjectInventory>();
             Assert.Equal(1, Amount(loaded.pInputSlots[0]));
-            Assert.Equal(1, Amount(loaded.pOutputSlots[0]));
             Assert.InRange(loaded.progress, 15f, 90f);
-            WaitFor(() => Amount(loaded.pOutputSlots[0]) == 2, 240);
-            Assert.Equal(SteelIngot, loaded.pOutputSlots[0].storedItem.objectAssetPath);
+            Assert.Single(Dropped(SteelIngot));
+            Open(loadedCrafter);
+            CtrlClick(OutputSlot);
+            Assert.Equal(gears, Held(Gear));
+            Input("key Escape");
+            WaitFor(() => Dropped(SteelIngot).Length == 2, 240);
+            WaitFor(() => Dropped(SteelIngot).Length == 3, 300);
+            PickUp(SteelIngot);
+            Assert.Equal(3, Held(SteelIngot));
             NoExceptions();
         }
 
@@ -310,16 +394,16 @@ namespace Game.Tests
             StartFastWorld();
             Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", Aiming.Ground(3f));
             Vector3 pit = fire.transform.Find("Cook").position;
-            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, pit, Quaternion.identity);
-            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(ItemRun.Wood, 100f, pit, Quaternion.identity);
+            StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, pit, Quaternion.identity);
+            StorageUnitManager.Instance.CreateStorageUnit(ItemRun.Wood, 100f, pit, Quaternion.identity);
             Frames(200);
-            Assert.Empty(Units(SteelIngot));
+            Assert.Empty(Dropped(SteelIngot));
 
             Use(fire, "Light");
             Assert.False(fire.transform.Find("Light").gameObject.activeSelf);
-            WaitFor(() => Units(SteelIngot).Length == 1, 200);
-            Assert.Empty(Units(IronOre));
-            Assert.Single(Units(ItemRun.Wood));
+            WaitFor(() => Dropped(SteelIngot).Length == 1, 200);
+            Assert.Empty(Dropped(IronOre));
+            Assert.Single(Dropped(ItemRun.Wood));
             MessageDisplayer msg = fire.GetComponent<MessageDisplayer>();
             Assert.True(msg.msgActive);
             Assert.StartsWith("Remaining life: 29", msg.pMessage);
@@ -334,8 +418,8 @@ namespace Game.Tests
             StartFastWorld();
             Campfire fire = Place<Campfire>("Objects/Campfire/Campfire", Aiming.Ground(3f));
             Use(fire, "Light");
-            Game.StorageUnitFramework.StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, fire.transform.Find("Cook").position, Quaternion.identity);
-            Game.StorageUnitFramework.StorageUnit ore = Assert.Single(Units(IronOre));
+            StorageUnitManager.Instance.CreateStorageUnit(IronOre, 100f, fire.transform.Find("Cook").position, Quaternion.identity);
+            StorageUnit ore = Assert.Single(Dropped(IronOre));
             Frames(20);
             Aiming.At(ore.transform.position);
             Input("wait 1");
@@ -347,13 +431,13 @@ namespace Game.Tests
             UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
             Assert.True(Vector3.Distance(ore.transform.position, fire.transform.Find("Cook").position) > 1.5f, "ore at " + ore.transform.position);
             Frames(300);
-            Assert.Empty(Units(SteelIngot));
-            Assert.Single(Units(IronOre));
+            Assert.Empty(Dropped(SteelIngot));
+            Assert.Single(Dropped(IronOre));
             NoExceptions();
         }
 
         // The chemical crafter takes the whole recipe (oil + water → plastic) and its fuel for the item when a craft
-        // starts, and delivers the product after the craft time.
+        // starts, and delivers the product out of its port after the craft time.
         [Fact]
         public void ChemicalCrafterMakesPlasticFromOilAndWater()
         {
@@ -374,18 +458,14 @@ namespace Game.Tests
             Assert.Equal(1, inv.GetItemAmountInInputs("Components/Water/Water"));
             Assert.Equal(80f, inv.activeFuelRemaining);
             Assert.Equal(0, Amount(inv.pOutputSlots[0]));
-            WaitFor(() => Amount(inv.pOutputSlots[0]) == 1, 200);
+            WaitFor(() => Dropped(Plastic).Length == 1, 200);
             Frames(30);
             Assert.Equal(80f, inv.activeFuelRemaining);
             Assert.True(crafter.transform.Find("UCP/Screen/Craft/NoMats").GetComponent<Text>().enabled);
-            CtrlClick(OutputSlot);
-            Assert.Equal(1, InHotbar(Plastic));
+            Input("key Escape");
+            PickUp(Plastic);
+            Assert.Equal(1, Held(Plastic));
             NoExceptions();
-        }
-
-        private static Game.StorageUnitFramework.StorageUnit[] Units(string path)
-        {
-            return Object.FindObjectsOfType<Game.StorageUnitFramework.StorageUnit>().Where(u => !u.destroyed && u.storedObjectAssetPath == path).ToArray();
         }
 
         // The furnace's coal hopper takes coal from the player's inventory while E is held on it: one on the press, one
