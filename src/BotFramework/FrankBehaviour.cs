@@ -6,7 +6,7 @@ namespace Game.BotFramework
     public enum FrankBehaviour
     {
         Attack,
-        Chase,
-        ReturnToFactory
+        Chase = Attack,
+        ReturnToFactory = 2
     }
 }

@@ -61,7 +61,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FrankComesByDropshipFromTheSecondWeekAndHuntsThePlayer()
+        public void FrankComesByDropshipFromTheSecondWeekAndCutsThePlayer()
         {
             StartNewGame();
             GameManager.Instance.robotWaveFrequencyMultiplier = 4;
@@ -76,6 +76,22 @@ namespace Game.Tests
             Assert.Same(PlayerControl.Instance.pNetworkedPlayer, frank.pTargetPlayer);
             Assert.True(frank.dropMode);
             Assert.InRange(Vector2.Distance(Flat(frank), Landing), 0f, 31f);
+
+            // He lands by the landing zone (his laser stays off until he fires it), comes to the player and cuts him with
+            // his blade: 35 health at the difficulty's robot damage.
+            WaitFor(() => !frank.dropMode, 600);
+            Assert.InRange(Vector2.Distance(Flat(frank), Landing), 0f, 31f);
+            GameManager.Instance.playerVitalityDrainRate_Multiplier = 0f;
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
+            float health = 0f;
+            WaitFor(() =>
+            {
+                bool cut = ear.clips.ContainsKey("Bayonet_Stab_09");
+                health = cut ? health : PlayerHealth.Instance.currentHealth;
+                return cut;
+            }, 3000);
+            Assert.InRange(Vector2.Distance(Flat(frank), Flat(PlayerControl.Instance)), 0f, 3f);
+            Assert.Equal(35f * GameManager.Instance.robotDamage_Multiplier, health - PlayerHealth.Instance.currentHealth, 1);
         }
 
         [Fact]
