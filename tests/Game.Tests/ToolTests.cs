@@ -126,9 +126,11 @@ namespace Game.Tests
         [Fact]
         public void NailGunShotHitsARobotAndAnEmptyGunReloadsWithScrews()
         {
-            Robot robot = SpawnRobot(Ahead(0.9f));
+            // The nail leaves the barrel below and right of the view: aimed above and left of the robot's neck, it strikes
+            // where head and body meet, and hits once.
+            Robot robot = SpawnRobot(Aiming.Ground(2f) + Vector3.up);
             Equip("Tools/NailGun/NailGun", 1, 20f);
-            Aiming.At(robot.transform.position);
+            Aiming.At(robot.transform.position + new Vector3(-0.22f, 0.55f, 0f));
 
             Click(1);
             Frames(5);
@@ -136,6 +138,7 @@ namespace Game.Tests
             Assert.Equal(10f, Inventory.Instance.equippedItem.durability);
 
             Frames(20);
+            Aiming.At(robot.transform.position);
             Click(1);
             Frames(20);
             Assert.Equal(0f, Inventory.Instance.equippedItem.durability);
