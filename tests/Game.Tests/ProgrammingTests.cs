@@ -65,12 +65,11 @@ namespace Game.Tests
             return FormattableString.Invariant($"{at.x:0.#},{at.y:0.#}");
         }
 
-        // In programming mode, looks at the computer's screen (programming off, as only ports answer in it) and opens it.
+        // In programming mode, looks at the computer's screen and opens it.
         private static void Open(Computer computer)
         {
-            Input(Toggle);
             Aiming.At(computer.transform.Find("Interact").position);
-            Input("wait 2", "key E", "wait 2", Toggle);
+            Input("wait 2", "key E", "wait 2");
             Assert.True(ProgrammingManager.Instance.editingComputer);
         }
 
@@ -303,9 +302,10 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // The function library offers every block class the game has. A computer, opened by looking at its screen, divides
-        // through a Divide block shown on a screen, its numbers typed in the value panel: 12 / 4 gives 3; 1 / 0 gives 0 and
-        // the block's divide-by-zero message.
+        // The function library offers every block class the game has. A computer, opened in programming mode by looking at
+        // its screen, divides through a Divide block shown on a screen, its numbers typed in the value panel, the numerator
+        // an Add block's sum (the Add low on the grid, seen steeply): (8 + 4) / 4 gives 3; (8 - 7) / 0 gives 0 and the
+        // block's divide-by-zero message.
         [Fact]
         public void DivideBlockShowsItsQuotientOnAScreenAndRefusesZero()
         {
@@ -323,19 +323,22 @@ namespace Game.Tests
             Open(computer);
             VirtualObject divide = AddBlock(computer, "Function_Divide", new Vector2(2f, 27f));
             VirtualObject convert = AddBlock(computer, "Function_ConvertToText", new Vector2(10f, 27f));
+            VirtualObject add = AddBlock(computer, "Function_Add", new Vector2(2f, 5f));
             Wire(divide.variables[2].outputPoint, convert.variables[0].inputPoint);
             Wire(convert.variables[1].outputPoint, computer.computerport_outputs[0].inputPoint);
-            Assert.Equal(3, LinkManager.Instance.linkCount);
+            Wire(add.variables[2].outputPoint, divide.variables[0].inputPoint);
+            Assert.Equal(4, LinkManager.Instance.linkCount);
 
-            MVariable_Number numerator = (MVariable_Number)divide.variables[0];
+            MVariable_Number second = (MVariable_Number)add.variables[1];
             MVariable_Number denominator = (MVariable_Number)divide.variables[1];
             UnityEngine.UI.Text shown = screen.transform.Find("Canvas/Text").GetComponent<UnityEngine.UI.Text>();
-            Enter(numerator, "12");
+            Enter(add.variables[0], "8");
+            Enter(second, "4");
             Enter(denominator, "4");
             Frames(5);
             Assert.Equal("3", shown.text);
             Assert.Empty(denominator.messages);
-            Enter(numerator, "1");
+            Enter(second, "-7");
             Enter(denominator, "0");
             Frames(5);
             Assert.Equal("0", shown.text);
