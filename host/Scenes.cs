@@ -78,7 +78,13 @@ namespace Host
                 "Metal_Pipe_05", "diglift", "digstart", "glossy_click_10", "tree_fall", "tree_impact", "wood_snap_large_01",
                 "metal_heavy_1", "metal_heavy_2", "metal_heavy_3", "metal_light_1", "metal_light_2", "metal_light_3",
                 "wood_heavy_1", "wood_heavy_2", "wood_light_1", "wood_light_2", "wood_light_3",
-                "PunchWhoosh", "MetalImpact", "WoodImpact", "OreImpact", "GlassImpact" })
+                "PunchWhoosh", "MetalImpact", "WoodImpact", "OreImpact", "GlassImpact", "WoodImpact1", "WoodImpact2", "OreImpact1", "OreImpact2",
+                "GlassImpact1", "GlassImpact2", "BatImpact1", "BatImpact2", "Zap1", "EMPExplosion", "Electricity", "RobotShutdown", "RobotStartup",
+                "RobotDestroy", "BladeImpact", "BladeCut", "BladePlayerImpact", "DroneDestroy", "DroneShutdown", "DroneStartup", "DroneCamera",
+                "FrankHurt", "FrankStartup", "FrankDeathGrowl", "FrankDeathExplosion", "FrankMetalHit", "FrankWoodHit", "Mine1", "Mine2", "Smelt",
+                "CoalInsert", "CropHarvest", "BushHarvest", "CrystalBreak", "BatteryEngage", "BatteryFail", "BatteryInsert", "SentryShoot",
+                "SentryDestroyed", "LaserSentryShoot", "KnifeThrowerReady", "Footstep", "FootstepSand", "FootstepConcrete",
+                "High_Voltage_Spark_Light_01", "Electrical_Wall_Outlet_Plug_In_Two_Prong_Cord_Into_Outlet_Medium_01" })
             {
                 library.Add(clip(name));
             }

@@ -134,7 +134,7 @@ namespace Game.Tests
         }
 
         // An electric furnace, a steel wall and an advanced crusher are placed from the hotbar; the furnace's control panel
-        // switch and its screen each answer to the player looking at them.
+        // switch (with its click) and its screen each answer to the player looking at them.
         [Fact]
         public void SteelWallElectricFurnaceAndAdvancedCrusherArePlacedFromTheHotbar()
         {
@@ -147,9 +147,11 @@ namespace Game.Tests
             Assert.Equal(1.5f, wall.transform.position.y, 2);
             Place<Game.ObjectScripts.AdvancedCrusher>("Objects/AdvancedCrusher/AdvancedCrusher", Aiming.Ground(2.5f, 3f));
 
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
             Aiming.At(furnace.transform.Find("UCP/Switch").position);
             Input("wait 2", "key E", "wait 2");
             Assert.True(((Game.Programming.MVariable_Conditional)furnace.variables[0]).GetValue());
+            Assert.True(ear.clips.ContainsKey("PanelOn"));
             Aiming.At(furnace.transform.Find("UCP/Main").position);
             Input("wait 2", "key E", "wait 2");
             Assert.True(Game.UI.ObjectInventoryDisplay.Instance.isOpen);

@@ -59,14 +59,17 @@ namespace Game.Tests
         [Fact]
         public void AnAxeFellsATreeForWoodAndItRegrowsHoursLater()
         {
+            using Log log = new Log();
             NewGame();
             StandAt(10f, "Tools/Axe/Axe");
             Tree tree = GameObject.Find("Tree_01").GetComponent<Tree>();
             GameObject model = tree.transform.Find("Model").gameObject;
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
-            // A half-size tree takes five axe hits; the felled trunk turns into two wood pieces.
+            // A half-size tree takes five axe hits, each with a wood impact sound; the felled trunk turns into two wood pieces.
             Swing(4 * 44);
             Assert.Equal((0, 0.8f), (tree.pTimeDead_Hours, Mathf.Round(tree.hitProgress * 10f) / 10f));
+            Assert.True(ear.clips.ContainsKey("WoodImpact1") || ear.clips.ContainsKey("WoodImpact2"));
             Swing(44);
             Assert.Equal(1, tree.pTimeDead_Hours);
             WaitFor(() => !model.activeSelf, 400);
@@ -79,18 +82,24 @@ namespace Game.Tests
             PassHours(40);
             Assert.True(model.activeSelf);
             Assert.Equal((0, 0f), (tree.pTimeDead_Hours, tree.hitProgress));
+            Assert.DoesNotContain("not found", log.ToString());
         }
 
         [Fact]
         public void APickaxeMinesAnOrePatchPieceByPieceAndTheFullestFirst()
         {
+            using Log log = new Log();
             NewGame();
             StandAt(20f, "Tools/Pickaxe/Pickaxe");
             NaturalResource near = GameObject.Find("IronOre_01").GetComponent<NaturalResource>();
             NaturalResource far = GameObject.Find("IronOre_02").GetComponent<NaturalResource>();
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
-            // Four hits of 25 give one piece of ore from the hit piece; then the fuller neighbour takes the hits.
+            // Four hits of 25, each with an ore impact sound, give one piece of ore from the hit piece; then the fuller
+            // neighbour takes the hits.
             Swing(4 * 43);
+            Assert.True(ear.clips.ContainsKey("OreImpact1") || ear.clips.ContainsKey("OreImpact2"));
+            Assert.DoesNotContain("not found", log.ToString());
             Assert.Equal(1, Dropped("Components/IronOre/IronOre"));
             Assert.Equal((99, 100), (near.amount, far.amount));
             Swing(43);

@@ -63,6 +63,7 @@ namespace Game.Tests
         [Fact]
         public void FrankComesByDropshipFromTheSecondWeekAndCutsThePlayer()
         {
+            using Log log = new Log();
             StartNewGame();
             GameManager.Instance.robotWaveFrequencyMultiplier = 4;
             TimeManager.Instance.daysSurvived = 7;
@@ -92,6 +93,7 @@ namespace Game.Tests
             }, 3000);
             Assert.InRange(Vector2.Distance(Flat(frank), Flat(PlayerControl.Instance)), 0f, 3f);
             Assert.Equal(35f * GameManager.Instance.robotDamage_Multiplier, health - PlayerHealth.Instance.currentHealth, 1);
+            Assert.DoesNotContain("not found", log.ToString());
         }
 
         [Fact]

@@ -71,13 +71,17 @@ namespace Game.Tests
         [Fact]
         public void BatSwingsHurtARobotAndAHeavySwingCostsStamina()
         {
+            using Log log = new Log();
             Robot robot = SpawnRobot(Ahead(1.5f));
             Equip("Tools/BaseballBat/BaseballBat");
             Aiming.At(robot.transform.position);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
             Click(1);
             Frames(30);
             Assert.Equal(100f - 12.5f, robot.pCurrentHealth);
+            Assert.True(ear.clips.ContainsKey("BatImpact1") || ear.clips.ContainsKey("BatImpact2"));
+            Assert.DoesNotContain("not found", log.ToString());
             Assert.InRange(robot.aggressionDelta, 95f, 100f);
             Assert.NotNull(robot.pTargetPlayer);
 
@@ -195,9 +199,11 @@ namespace Game.Tests
         {
             Equip("Tools/Flashlight/Flashlight");
             Light beam = PlayerControl.Instance.pWristContainer.GetComponentInChildren<Flashlight>().transform.Find("Beam").GetComponent<Light>();
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
             Click(1);
             Assert.True(beam.enabled);
+            Assert.True(ear.clips.ContainsKey("FlashlightClick"));
             Input("mouse 1");
             Assert.False(beam.enabled);
         }
