@@ -71,13 +71,17 @@ namespace Game.Tests
         [Fact]
         public void BatSwingsHurtARobotAndAHeavySwingCostsStamina()
         {
+            using Log log = new Log();
             Robot robot = SpawnRobot(Ahead(1.5f));
             Equip("Tools/BaseballBat/BaseballBat");
             Aiming.At(robot.transform.position);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
             Click(1);
             Frames(30);
             Assert.Equal(100f - 12.5f, robot.pCurrentHealth);
+            Assert.True(ear.clips.ContainsKey("BatImpact1") || ear.clips.ContainsKey("BatImpact2"));
+            Assert.DoesNotContain("not found", log.ToString());
             Assert.InRange(robot.aggressionDelta, 95f, 100f);
             Assert.NotNull(robot.pTargetPlayer);
 
@@ -126,9 +130,11 @@ namespace Game.Tests
         [Fact]
         public void NailGunShotHitsARobotAndAnEmptyGunReloadsWithScrews()
         {
-            Robot robot = SpawnRobot(Ahead(0.9f));
+            // The nail leaves the barrel below and right of the view: aimed above and left of the robot's neck, it strikes
+            // where head and body meet, and hits once.
+            Robot robot = SpawnRobot(Aiming.Ground(2f) + Vector3.up);
             Equip("Tools/NailGun/NailGun", 1, 20f);
-            Aiming.At(robot.transform.position);
+            Aiming.At(robot.transform.position + new Vector3(-0.22f, 0.55f, 0f));
 
             Click(1);
             Frames(5);
@@ -136,6 +142,7 @@ namespace Game.Tests
             Assert.Equal(10f, Inventory.Instance.equippedItem.durability);
 
             Frames(20);
+            Aiming.At(robot.transform.position);
             Click(1);
             Frames(20);
             Assert.Equal(0f, Inventory.Instance.equippedItem.durability);
@@ -192,9 +199,11 @@ namespace Game.Tests
         {
             Equip("Tools/Flashlight/Flashlight");
             Light beam = PlayerControl.Instance.pWristContainer.GetComponentInChildren<Flashlight>().transform.Find("Beam").GetComponent<Light>();
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
             Click(1);
             Assert.True(beam.enabled);
+            Assert.True(ear.clips.ContainsKey("FlashlightClick"));
             Input("mouse 1");
             Assert.False(beam.enabled);
         }
