@@ -75,11 +75,11 @@ namespace Host
             AddMachineDisplay(roots);
         }
 
-        private static RectTransform InvPanel(Inventory inventory, Transform canvas, string path, string field, float width, float height, Vector2 at)
+        private static RectTransform InvPanel(Component owner, Transform canvas, string path, string field, float width, float height, Vector2 at)
         {
             GameObject panel = Wiring.Ui(canvas, path, typeof(Image));
             InvSize(panel.transform, width, height, at);
-            Wiring.Set(inventory, field, panel.GetComponent<RectTransform>());
+            Wiring.Set(owner, field, panel.GetComponent<RectTransform>());
             return panel.GetComponent<RectTransform>();
         }
 

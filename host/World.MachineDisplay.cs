@@ -18,8 +18,7 @@ namespace Host
             InvSize(canvas.transform, 1920f, 1080f, Vector2.zero);
             Wiring.Set(display, "canvas", canvas.GetComponent<Canvas>());
             display.raycaster = canvas.GetComponent<GraphicRaycaster>();
-            display.mainRect = Wiring.Ui(canvas.transform, "MachinePanel", typeof(Image)).GetComponent<RectTransform>();
-            InvSize(display.mainRect, 900f, 400f, new Vector2(0f, 100f));
+            InvPanel(display, canvas.transform, "MachinePanel", "mainRect", 900f, 400f, new Vector2(0f, 100f));
             Wiring.Set(display, "titleText", Wiring.Ui(display.mainRect, "Title", typeof(Text)).GetComponent<Text>());
             RectTransform content = Wiring.Ui(display.mainRect, "content").GetComponent<RectTransform>();
             InvSize(content, 370f, 300f, new Vector2(0f, -30f));

@@ -443,11 +443,12 @@ namespace Game.Building {
             #endregion
 
             #region AUTOWELD
+            // Local values, as the weld takes them: the belt's own origin, along its up.
             WeldingSystem.Instance.CreateAnchorWeld(
                     ret,
                     ret.gameObject,
-                    ret.transform.InverseTransformPoint(ret.transform.position),
-                    ret.transform.InverseTransformDirection(ret.transform.up)
+                    Vector3.zero,
+                    Vector3.up
                     );
             #endregion
 
