@@ -146,6 +146,10 @@ namespace Host
             confirm.SetActive(false);
             Wiring.Set(load, "deleteConfirmDisplay", confirm.GetComponent<RectTransform>());
             Wiring.Fill(roots);
+            // The menu's own sounds hold their placeholder clips, as the scene's sources do.
+            ((AudioSource)Wiring.Get(main, "menuEnterSound")).clip = Resources.Load<AudioClip>("Audio/UI/MenuEnter");
+            ((AudioSource)Wiring.Get(main, "menuExitSound")).clip = Resources.Load<AudioClip>("Audio/UI/MenuExit");
+            ((AudioSource)Wiring.Get(roots.Find(r => r.name == "MainMenuFadeIn").GetComponent<MainMenuFadeIn>(), "menuMusic")).clip = Resources.Load<AudioClip>("Audio/Music/MenuMusic");
             foreach (DifficultySettingsScreen screen in new[] { roots.Find(r => r.name == "NewGameMenu"), roots.Find(r => r.name == "LoadGameMenu") }.Select(r => r.GetComponent<DifficultySettingsScreen>()))
             {
                 DifficultyRanges(screen);
@@ -409,6 +413,7 @@ namespace Host
             Wiring.Set(roots.Find(r => r.name == "ObjectHealthDisplay").GetComponent<ObjectHealthDisplay>(), "healthNodeColorGradient",
                 new Gradient { colorKeys = new[] { new GradientColorKey(Color.red, 0f), new GradientColorKey(Color.green, 1f) } });
             Wiring.Fill(roots);
+            ((AudioSource)Wiring.Get(roots.Find(r => r.name == "PowerManager").GetComponent<PowerManager>(), "sparksAudio")).clip = Resources.Load<AudioClip>("Audio/Power/Sparks");
             OptionRows(roots.Find(r => r.name == "OptionsMenu").GetComponent<OptionsMenu>());
             Wiring.OnClick((Button)Wiring.Get(pause, "saveAndQuitButton"), pause, "QuitButtonClicked");
             Wiring.OnClick(Wiring.Ui(((RectTransform)Wiring.Get(pause, "menu")).transform, "ResumeButton", typeof(Button)).GetComponent<Button>(), pause, "ResumeButtonClicked");

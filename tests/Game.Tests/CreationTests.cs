@@ -43,8 +43,10 @@ namespace Game.Tests
             Vector3 at = PlayerControl.Instance.transform.position + new Vector3(0f, -1f, 4f);
             PlaceableObject floor = Place<PlaceableObject>(Foundation, at);
             Inventory.Instance.AddItemToInventory("Tools/CreationTool/CreationTool", 1, false, true);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
             Input("key Alpha2", "key Alpha1", "wait 2", "key E");
             Assert.True(CreationMenu.Instance.isOpen);
+            Assert.True(ear.clips.ContainsKey("CreationToolEquip1") && ear.clips.ContainsKey("CreationToolEquip2"));
 
             Input("click button_Create/Button", "click AddObjectsButton");
             AimAt(floor.transform.position);

@@ -25,7 +25,8 @@ namespace Game.Tests
             Assert.Equal(0.5f, GameManager.Instance.itemCraftCost_Multiplier);
         }
 
-        // The menu music fades out once Create is clicked, while the world loads: heard each frame after the menu's update.
+        // The new game menu comes in with its sound; the menu music fades out once Create is clicked, while the world
+        // loads: heard each frame after the menu's update.
         [Fact]
         public void MenuMusicFadesOutOnCreate()
         {
@@ -33,6 +34,7 @@ namespace Game.Tests
             Ear ear = new UnityEngine.GameObject("Ear").AddComponent<Ear>();
             ear.source = (UnityEngine.AudioSource)Host.Wiring.Get(UnityEngine.Object.FindObjectOfType<UI.NewGameMenu>(), "music");
             Input("click NewGameButton", "wait 60", "click createGameButton", "wait 20");
+            Assert.True(ear.clips.ContainsKey("MenuEnter"));
             Assert.True(ear.volumes[0] > 0f);
             Assert.InRange(ear.volumes[ear.volumes.Count - 1], 0f, ear.volumes[0] * 0.9f);
         }

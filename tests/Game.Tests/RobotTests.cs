@@ -41,11 +41,13 @@ namespace Game.Tests
         {
             StartNewGame();
             NetworkedPlayer me = PlayerControl.Instance.pNetworkedPlayer;
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
             PassHour(1800);
             Dropship ship = Assert.Single(Bots.dropships);
             Assert.InRange(Vector2.Distance(Flat(ship), Flat(Factory)), 0f, 2f);
 
-            // The robots fall from the ship and come to stand on the ground at their hover height, then go for the player.
+            // The robots fall from the ship and come to stand on the ground at their hover height, then go for the player
+            // (their thrusters and saws heard).
             EngineLoop.FrameDelta = 0.1f;
             WaitFor(() => All<Robot>().Count >= 2 && All<Robot>().All(Standing), 1500);
             foreach (Robot robot in All<Robot>())
@@ -58,6 +60,7 @@ namespace Game.Tests
             float health = PlayerHealth.Instance.currentHealth;
             WaitFor(() => PlayerHealth.Instance.currentHealth < health, 900);
             Assert.Contains(All<Robot>(), r => Vector2.Distance(Flat(r), Flat(me)) < 1.5f);
+            Assert.All(new[] { "RobotThrust", "RobotSawBladeStartup", "RobotSawBlade", "RobotSawImpact" }, clip => Assert.True(ear.clips.ContainsKey(clip), clip));
         }
 
         [Fact]

@@ -215,14 +215,16 @@ namespace Game.Tests
             Game.Manufacturing.NewFuelTank tank = burner.GetComponentInChildren<Game.Manufacturing.NewFuelTank>();
             Equip("Tools/JerryCan/JerryCan", 2);
             Aiming.At(tank.transform.position);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
 
             // Let go of E half way through the pour: the tank stays empty and no can is used.
             Input("wait 2", "hold E 40", "wait 20");
             Assert.Equal(0f, tank.pCurrentFill);
             Assert.Equal(2, Inventory.Instance.GetAmountOfObject("Tools/JerryCan/JerryCan"));
 
-            // Held through the whole pour, one can fills the tank.
+            // Held through the whole pour (heard), one can fills the tank.
             Input("hold E 100", "wait 20");
+            Assert.True(ear.clips.ContainsKey("JerryCanPour"));
             Assert.Equal(Game.Manufacturing.NewFuelTank.maxFill, tank.pCurrentFill);
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject("Tools/JerryCan/JerryCan"));
         }
