@@ -186,6 +186,8 @@ namespace Game.Manufacturing
             // 0.5.
             string _saveString = JsonUtility.ToJson(new FuelTank_Save(currentFill / maxFill), true);
 
+            Singleton<SaveManager>.Instance.validPaths.Add(Path.Combine(parentPath, "fueldata" + Singleton<SaveManager>.Instance.pSaveFileExtension));
+
             //. Compare to the recently loaded file and overwrite if different
             //. If the file doesn't exist, force the save anyway
             if (_saveString != originalSaveString || File.Exists(Path.Combine(parentPath, "fueldata" + Singleton<SaveManager>.Instance.pSaveFileExtension)) == false)
@@ -193,9 +195,6 @@ namespace Game.Manufacturing
                 originalSaveString = _saveString;
 
                 Singleton<SaveManager>.Instance.WriteFile(Path.Combine(parentPath, "fueldata" + Singleton<SaveManager>.Instance.pSaveFileExtension), _saveString);
-                // The path is registered as valid only when written; an unchanged file is not
-                // added on this pass.
-                Singleton<SaveManager>.Instance.validPaths.Add(Path.Combine(parentPath, "fueldata" + Singleton<SaveManager>.Instance.pSaveFileExtension));
             }
         }
 

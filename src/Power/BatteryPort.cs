@@ -275,6 +275,8 @@ namespace Game.Power
             // Generate save file
             string saveString = JsonUtility.ToJson(new BatteryPort_Save(slotCharge), true);
 
+            Singleton<SaveManager>.Instance.validPaths.Add(System.IO.Path.Combine(parentPath, "batterydata") + Singleton<SaveManager>.Instance.pSaveFileExtension);
+
             // Save it if changed
             if (saveString != originalSaveString)
             {
@@ -282,10 +284,6 @@ namespace Game.Power
 
                 Singleton<SaveManager>.Instance.WriteFile(System.IO.Path.Combine(parentPath, "batterydata") + Singleton<SaveManager>.Instance.pSaveFileExtension,
                     saveString);
-
-                // The path is marked valid only when the file is written. An unchanged port does
-                // not add it in this call.
-                Singleton<SaveManager>.Instance.validPaths.Add(System.IO.Path.Combine(parentPath, "batterydata") + Singleton<SaveManager>.Instance.pSaveFileExtension);
             }
         }
 

@@ -318,6 +318,33 @@ namespace Game.Tests
             Assert.Equal(Token, loadedInv.pOutputSlots[0].storedItem.objectAssetPath);
         }
 
+        // An incinerator's petrol and an electric furnace's battery, unchanged since the load, are kept by the next save:
+        // Save & Quit, a load, Save & Quit again and another load give back the same petrol and charge.
+        [Fact]
+        public void PetrolAndBatteryChargeAreKeptBySavesAfterALoad()
+        {
+            StartNewGame("Fuel World");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            NewIncinerator incinerator = Place<NewIncinerator>("Objects/NewIncinerator/NewIncinerator", Aiming.Ground(3f, -1.5f));
+            NewFurnace furnace = Place<NewFurnace>("Objects/Electric/Furnace/ElectricFurnace", Aiming.Ground(3f, 1.5f));
+            incinerator.GetComponent<ObjectInventory>().pFuelTank.ChangeAmount(7f);
+            Inventory.Instance.AddItemToInventory("Components/Battery/Battery", 1, false);
+            MachineRun.Use(furnace, "Port/Slot0");
+            float petrol = incinerator.GetComponent<ObjectInventory>().pFuelTank.pCurrentFill;
+            float[] charge = furnace.GetComponentInChildren<Game.Power.BatteryPort>().pSlotCharge.ToArray();
+            Assert.True(petrol > 0f && charge[0] > 0f);
+            for (int i = 0; i < 2; i++)
+            {
+                Pause();
+                SaveAndQuit();
+                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            }
+            Assert.Equal(petrol, UnityEngine.Object.FindObjectOfType<NewIncinerator>().GetComponent<ObjectInventory>().pFuelTank.pCurrentFill);
+            Assert.Equal(charge, UnityEngine.Object.FindObjectOfType<NewFurnace>().GetComponentInChildren<Game.Power.BatteryPort>().pSlotCharge.ToArray());
+            MachineRun.NoExceptions();
+        }
+
         // A later save drops the files of an object that was removed since the last one.
         [Fact]
         public void SaveRemovesFilesOfObjectRemovedSinceLastSave()
