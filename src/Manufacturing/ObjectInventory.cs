@@ -374,7 +374,7 @@ namespace Game.Manufacturing
             {
                 if (hasFuelSlot)
                 {
-                    if (!TryGetMoreFuel()) return;
+                    if (!TryGetMoreFuel()) { onPowerDepleted?.Invoke(); return; }
                 }
                 else
                 {

@@ -127,6 +127,16 @@ namespace Game.Tests
             Aiming.At(look);
         }
 
+        // Pause menu → Save & Quit, then Load Game → the save's entry, until the world is loaded again.
+        internal static void SaveQuitAndLoad()
+        {
+            Input("key Escape", "wait 2", "click saveAndQuitButton");
+            WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
+            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            Frames(2);
+        }
+
         // As a player lays a belt (in hand): a click on the free port where it starts, the view turned onto the port where it
         // ends, a click.
         internal static NewConveyorBelt Lay(Component from, Component to)
@@ -193,6 +203,30 @@ namespace Game.Tests
             Assert.Equal(2, Amount(inv.pInputSlots[0]));
             Assert.True(furnace.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
             Assert.Equal(UniversalLight.Color.Red, furnace.GetComponentInChildren<UniversalLight>().color);
+            NoExceptions();
+        }
+
+        // Saved and loaded during its third smelt (the burning coal is not saved), the furnace finishes the third and the
+        // fourth and then stops for want of fuel: four ingots from the one coal, as without the load.
+        [Fact]
+        public void FurnaceLoadedWhileSmeltingStopsAfterItsCoalsFourIngots()
+        {
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
+            Give(IronOre, 6);
+            Give(Coal, 1);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(IronOre));
+            CtrlClick(Hotbar(Coal));
+            Input("key Escape");
+            WaitFor(() => Dropped(SteelIngot).Length == 2 && inv.progress > 10f, 600);
+            SaveQuitAndLoad();
+            Time.timeScale = 4f;
+            WaitFor(() => Dropped(SteelIngot).Length == 4, 600);
+            Frames(300);
+            Assert.Equal(4, Dropped(SteelIngot).Length);
+            Assert.Equal(2, Amount(Object.FindObjectOfType<NewFurnace>().GetComponent<ObjectInventory>().pInputSlots[0]));
             NoExceptions();
         }
 
@@ -337,11 +371,7 @@ namespace Game.Tests
             Use(furnace, "UCP/Switch");
             WaitFor(() => Dropped(SteelIngot).Length == 1 && furnaceInv.progress > 10f, 300);
             Time.timeScale = 1f;
-            Input("key Escape", "wait 2", "click saveAndQuitButton");
-            WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
-            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
-            Frames(2);
+            SaveQuitAndLoad();
 
             ObjectInventory loadedCrafter = Assert.Single(Object.FindObjectsOfType<NewAutocrafter>()).GetComponent<ObjectInventory>();
             Assert.Equal(Gear, loadedCrafter.pOutputSlots[0].storedItem.objectAssetPath);
