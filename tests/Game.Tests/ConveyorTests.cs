@@ -37,21 +37,44 @@ namespace Game.Tests
             return belt.GetComponentsInChildren<ConveyorItem>().Select(i => i.storedItemAssetPath).ToList();
         }
 
-        // A coal autominer on the iron ore, a coal furnace, a merger and a splitter in a row eastwards, joined by belts laid
-        // from the hotbar; miner and furnace get a coal each and are switched on at their control panels.
-        private void BuildLine()
+        // A coal autominer on the iron ore and a furnace of the kind 3 m east of it.
+        private void PlaceMinerAndFurnace(string furnacePath)
         {
             StartNewGame();
             Frames(10);
             Vector3 ore = GameObject.Find("NaturalResources/Ores/IronOre_01").transform.position;
             Teleport(ore + new Vector3(4f, 1f, -6f));
             miner = Place<NewAutominer>("Objects/Coal/Autominer/CoalAutominer", ore);
-            furnace = Place<NewFurnace>("Objects/Coal/Furnace/CoalFurnace", ore + new Vector3(3f, 0f, 0f));
-            merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", ore + new Vector3(6f, 0f, 0f));
-            splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", ore + new Vector3(8.5f, 0f, 0f));
-            Inventory.Instance.AddItemToInventory(Belt, 3, false, true);
+            furnace = Place<NewFurnace>(furnacePath, ore + new Vector3(3f, 0f, 0f));
+        }
+
+        // Belts given into the hotbar and taken in hand.
+        private static void TakeBelts(int count)
+        {
+            Inventory.Instance.AddItemToInventory(Belt, count, false, true);
             Input("key Alpha2", "key Alpha1");
             WaitFor(() => BuildingSystem.Instance.isBuilding);
+        }
+
+        // Each machine switched on at its control panel, the player standing before it.
+        private static void SwitchOn(params PlaceableObject[] machines)
+        {
+            foreach (PlaceableObject machine in machines)
+            {
+                Teleport(machine.transform.position + new Vector3(0f, 1f, -2.5f));
+                Aiming.At(machine.transform.Find("UCP/Switch").position);
+                Input("wait 2", "key E", "wait 2");
+            }
+        }
+
+        // A coal autominer on the iron ore, a coal furnace, a merger and a splitter in a row eastwards, joined by belts laid
+        // from the hotbar; miner and furnace get a coal each and are switched on at their control panels.
+        private void BuildLine()
+        {
+            PlaceMinerAndFurnace("Objects/Coal/Furnace/CoalFurnace");
+            merger = Place<ItemMerger>("Objects/ItemMerger/ItemMerger", miner.transform.position + new Vector3(6f, 0f, 0f));
+            splitter = Place<ItemSplitter>("Objects/ItemSplitter/ItemSplitter", miner.transform.position + new Vector3(8.5f, 0f, 0f));
+            TakeBelts(3);
             belts.Add(Lay(miner.machOuts[0], furnace.machIns[0]));
             belts.Add(Lay(furnace.machOuts[0], merger.machIns[1]));
             belts.Add(Lay(merger.machOuts[0], splitter.machIns[0]));
@@ -61,12 +84,7 @@ namespace Game.Tests
 
             miner.GetComponent<ObjectInventory>().InsertFuel(1);
             furnace.GetComponent<ObjectInventory>().InsertFuel(1);
-            foreach (PlaceableObject machine in new PlaceableObject[] { miner, furnace })
-            {
-                Teleport(machine.transform.position + new Vector3(0f, 1f, -2.5f));
-                Aiming.At(machine.transform.Find("UCP/Switch").position);
-                Input("wait 2", "key E", "wait 2");
-            }
+            SwitchOn(miner, furnace);
             Time.timeScale = 4f;
         }
 
@@ -88,6 +106,27 @@ namespace Game.Tests
             WaitFor(() => DroppedBeside(1) == 1, 900);
             Assert.Equal(1, DroppedBeside(-1));
             Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        // A belt laid from the coal autominer to an electric furnace carries the ore in, and the furnace, given two batteries
+        // into its port, smelts it.
+        [Fact]
+        public void BeltFromACoalMinerFeedsAnElectricFurnaceOnBatteries()
+        {
+            PlaceMinerAndFurnace("Objects/Electric/Furnace/ElectricFurnace");
+            TakeBelts(1);
+            NewConveyorBelt belt = Lay(miner.machOuts[0], furnace.machIns[0]);
+            Assert.Same(belt.pOutputTransferPoint, furnace.machIns[0].linkedOutput);
+            Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Belt));
+            miner.GetComponent<ObjectInventory>().InsertFuel(1);
+            SwitchOn(miner, furnace);
+            Give("Components/Battery/Battery", 2);
+            Use(furnace, "Port/Slot0");
+            Use(furnace, "Port/Slot1");
+            Time.timeScale = 4f;
+            WaitFor(() => ItemsOn(belt).Contains(IronOre), 600);
+            WaitFor(() => Dropped(Ingot).Length > 0, 600);
+            NoExceptions();
         }
 
         // Saved and quit while items ride the belts, the world loaded from the list has each belt carrying the same items.
