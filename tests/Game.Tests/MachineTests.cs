@@ -391,6 +391,41 @@ namespace Game.Tests
             NoExceptions();
         }
 
+        // An item blocker crafted from the Machines tab (right click: into the hotbar) and placed by looking at the face of the
+        // furnace's output port keeps the ingots in the furnace's output slot, from where the player takes them.
+        [Fact]
+        public void ItemBlockerOnTheOutputPortKeepsTheIngotsInTheFurnace()
+        {
+            const string Blocker = "Objects/ItemBlocker/ItemBlocker";
+            StartFastWorld();
+            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
+            Give(SteelIngot, 1);
+            Input("key Tab", "click CraftingButton", "click button_Machines/Button");
+            Assert.NotNull(CraftingTests.FindBox("tab_Machines", "Item Blocker"));
+            Input("mouse 1", "key Tab", "wait 2");
+            Input("key Alpha" + (HotbarIndex(Blocker) + 1));
+            Vector3 back = PlayerControl.Instance.transform.position;
+            Vector3 face = furnace.machOuts[0].transform.TransformPoint(0.15f, 0f, 0f);
+            Teleport(face + new Vector3(2.5f, 0f, 0f));
+            Aiming.At(face);
+            Input("wait 5", "mouse 0", "wait 2");
+            Teleport(back);
+            PlaceableObject blocker = Assert.Single(Aiming.Placed(Blocker));
+            Assert.Same(blocker.machIns[0], furnace.machOuts[0].linkedInput);
+
+            Give(Coal, 1);
+            Give(IronOre, 2);
+            Use(furnace, "UCP/Switch");
+            ObjectInventory inv = Open(furnace);
+            CtrlClick(Hotbar(Coal));
+            CtrlClick(Hotbar(IronOre));
+            WaitFor(() => Amount(inv.pOutputSlots[0]) == 2, 400);
+            Assert.Empty(Dropped(SteelIngot));
+            CtrlClick(OutputSlot);
+            Assert.Equal(2, Held(SteelIngot));
+            NoExceptions();
+        }
+
         // The incinerator burns one item every four seconds from petrol in its fuel tank, 0.2 L an item; the player pours a
         // jerry can into the tank.
         [Fact]
