@@ -258,7 +258,7 @@ namespace UnityEngine
             queriesHitTriggers = true;
         }
 
-        // Called by the player loop once per fixed step, after the bodies moved: trigger messages while bounds overlap (faces
+        // Called by the player loop once per fixed step, after the bodies moved: trigger messages while shapes overlap (faces
         // that only touch, within float rounding, don't), collision messages while a non-kinematic body's collider touches
         // another non-trigger collider (within Unity's contact offset, so a body resting on the ground stays in contact).
         internal static void StepTriggers()
@@ -291,17 +291,11 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    Vector3 normal = Vector3.zero;
-                    if (!trigger && !Shape.Sweep(a.c.GetShape(), Vector3.zero, b.c.GetShape(), near, out _, out normal, out _))
+                    if (!Shape.Sweep(a.c.GetShape(), Vector3.zero, b.c.GetShape(), grow, out _, out Vector3 normal, out _))
                     {
                         continue;
                     }
-                    Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max), over = hi - lo;
-                    if (trigger)
-                    {
-                        int axis = over.x <= over.y && over.x <= over.z ? 0 : over.y <= over.z ? 1 : 2;
-                        normal[axis] = (a.min[axis] + a.max[axis]) >= (b.min[axis] + b.max[axis]) ? 1f : -1f;
-                    }
+                    Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max);
                     long key = Key(a.c, b.c);
                     Vector3 relative = (a.rb != null ? a.rb.velocity : Vector3.zero) - (b.rb != null ? b.rb.velocity : Vector3.zero);
                     if (Dynamics.impacts.TryGetValue(key, out Dynamics.Impact met))

@@ -182,6 +182,33 @@ namespace Game.Tests
             Assert.True(Vector3.Angle(wall.transform.right, Vector3.down) < 1f, "wall's east towards " + wall.transform.right);
         }
 
+        // A foundation turned with the turn key, then two more each aimed past the east edge of the one before: each snaps
+        // level and flush beside it, turned as it is.
+        [Fact]
+        public void FoundationsSnapLevelAndFlushBesideATurnedOne()
+        {
+            StartNewGame();
+            Inventory.Instance.AddItemToInventory(Foundation, 3, false, true);
+            Input("key Alpha2", "key Alpha1");
+            WaitFor(() => BuildingSystem.Instance.isBuilding);
+            Input("hold E 30", "wait 60");
+            Aiming.At(Aiming.Ground(4f));
+            Input("wait 2", "mouse 0", "wait 2");
+            PlaceableObject last = Assert.Single(Aiming.Placed(Foundation));
+            Assert.InRange(Vector3.Angle(last.transform.right, Vector3.right), 10f, 80f);
+            for (int n = 2; n <= 3; n++)
+            {
+                Aiming.At(last.transform.position + last.transform.right * 3.2f - last.transform.up * 0.2f);
+                Input("wait 2", "mouse 0", "wait 2");
+                List<PlaceableObject> placed = Aiming.Placed(Foundation);
+                Assert.Equal(n, placed.Count);
+                PlaceableObject next = placed[n - 1];
+                Assert.True(Vector3.Distance(next.transform.position, last.transform.position + last.transform.right * 3f) < 0.01f, "snapped at " + next.transform.position);
+                Assert.True(Quaternion.Angle(next.transform.rotation, last.transform.rotation) < 0.1f, "turned " + next.transform.eulerAngles);
+                last = next;
+            }
+        }
+
         [Fact]
         public void FoundationIsRefusedWhereItOverlapsOrHangsInTheAir()
         {
