@@ -1,8 +1,9 @@
 // Stand-in for UnityEngine's Rigidbody and joints (Unity engine, not rebuilt): bodies move by their velocity each fixed step.
 // Each fixed step (Dynamics.Step, from the player loop) a non-kinematic body takes the forces added since the last step (by
-// ForceMode), gravity where useGravity, drag and angular drag; it turns by its angular velocity (not into a collider) and moves
-// by its velocity, stopping at the surface of any non-trigger collider of another body or object that it would enter: the
-// velocity into that surface is lost and the rest kept, with no bounce and no friction model.
+// ForceMode), gravity where useGravity, drag and angular drag; it turns by its angular velocity (not into a static or kinematic
+// collider; a dynamic body in the way is pushed aside) and moves by its velocity, stopping at the surface of any non-trigger
+// collider of another body or object that it would enter: the velocity into that surface is lost and the rest kept, with no
+// bounce and no friction model.
 // A body that starts inside such a collider is pushed out at up to 10 m/s (Unity's default). The pairs that met keep their
 // relative velocity for the collision messages (Physics.StepTriggers). There are no joint dynamics: a body with a joint, or
 // named by one as its connected body, is held where it is. No stacking solver: bodies move one after another.
@@ -306,21 +307,38 @@ namespace UnityEngine
             }
             if (w.sqrMagnitude > 1e-12f)
             {
-                // Turning that would push the body deeper into a collider is refused, and the spin is lost.
+                // Turning that would push the body deeper into a static or kinematic collider is refused, and the spin is
+                // lost; a dynamic body in the way is pushed aside, out of the turned body and at least as fast as its surface.
+                List<Part> solid = near.FindAll(p => p.rb == null || p.rb.isKinematic), loose = near.FindAll(p => !solid.Contains(p));
                 Vector3 pos = t.position;
                 Quaternion rot = t.rotation;
-                float before = Deepest(own, near, out _, out _);
+                float before = Deepest(own, solid, out _, out _);
                 Quaternion q = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized);
                 Vector3 pivot = t.TransformPoint(rb.centerOfMass);
                 t.rotation = q * rot;
                 t.position = pivot + q * (pos - pivot);
                 Refresh(own);
-                if (Deepest(own, near, out _, out _) > Math.Max(before, Slop))
+                if (Deepest(own, solid, out _, out _) > Math.Max(before, Slop))
                 {
                     t.rotation = rot;
                     t.position = pos;
                     Refresh(own);
                     w = Vector3.zero;
+                }
+                for (int k = 0; k < 4 && w != Vector3.zero; k++)
+                {
+                    float depth = Deepest(own, loose, out Vector3 n, out Part other);
+                    if (depth <= Slop)
+                    {
+                        break;
+                    }
+                    other.rb.transform.position -= n * depth;
+                    float push = Vector3.Dot(Vector3.Cross(w, pivot - other.s.c), n) - Vector3.Dot(other.rb.linear, -n);
+                    if (push > 0f)
+                    {
+                        other.rb.linear -= n * push;
+                    }
+                    Refresh(parts.FindAll(p => ReferenceEquals(p.rb, other.rb)));
                 }
             }
             float budget = MaxDepenetration * dt;
