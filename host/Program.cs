@@ -32,7 +32,8 @@ namespace Host
         }
 
         // One line: `key E`, `hold W 30` (`hold LeftShift+W 30` holds both), `mouse 0`, `look 15 -5` (one frame's mouse
-        // movement), `click Name` (a player's click on an active, interactable button or toggle), `type Name text`,
+        // movement; `look 15 -5 Mouse0` with the keys held that frame: held on through the look lines that follow and a
+        // `hold` of them), `click Name` (a player's click on an active, interactable button or toggle), `type Name text`,
         // `point Name` (the mouse onto a UI object, or onto a screen point `x,y`), `drag From To` (`drag From To 1` with
         // the right button: press on one UI object or screen point, release on another), `set Name 2.5` (a slider's value
         // or a toggle's true/false), `wait 120`. A name may be a path (`NewGameMenu/speedSlider`, `/Root/Child` from a root
@@ -59,11 +60,15 @@ namespace Host
                     Input.SetMouseButton(int.Parse(p[1]), false);
                     break;
                 case "look":
+                    string[] moved = p[2].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    KeyCode[] held = moved.Length > 1 ? Array.ConvertAll(moved[1].Split('+'), k => Enum.Parse<KeyCode>(k, true)) : new KeyCode[0];
+                    Array.ForEach(held, k => Input.SetKey(k, true));
                     Input.SetAxis("Mouse X", float.Parse(p[1]));
-                    Input.SetAxis("Mouse Y", float.Parse(p[2]));
+                    Input.SetAxis("Mouse Y", float.Parse(moved[0]));
                     Frames(1);
                     Input.SetAxis("Mouse X", 0f);
                     Input.SetAxis("Mouse Y", 0f);
+                    Array.ForEach(held, k => Input.SetKey(k, false));
                     return;
                 case "click":
                     Click(Find(p[1]));

@@ -15,8 +15,8 @@ namespace Game.Tests
     internal static class Aiming
     {
         // Once the player can look, turns him (yaw) and his camera (pitch) by mouse movement until the view ray passes
-        // through the target.
-        public static void At(Vector3 target)
+        // through the target; with keys given (" Mouse0"), they are held while he turns.
+        public static void At(Vector3 target, string held = "")
         {
             float unit = Mathf.Pow(Game.Settings.SettingsManager.Instance.mouseSensitivity, 1.15f) / 30f;
             for (int i = 0; i < 1200 && !PlayerCamera.Instance.canLook; i++)
@@ -33,7 +33,7 @@ namespace Game.Tests
                 {
                     return;
                 }
-                Host.Program.Apply("look " + yaw / unit + " " + -pitch / unit);
+                Host.Program.Apply("look " + yaw / unit + " " + -pitch / unit + held);
             }
         }
 

@@ -423,12 +423,7 @@ namespace Game.Tests
             Frames(20);
             Aiming.At(ore.transform.position);
             Input("wait 1");
-            UnityEngine.Input.SetKey(KeyCode.Mouse0, true);
-            for (int i = 0; i < 8; i++)
-            {
-                Input("look 2 0", "wait 3");
-            }
-            UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
+            Input(Enumerable.Repeat("look 0.5 0 Mouse0", 32).ToArray());
             Assert.True(Vector3.Distance(ore.transform.position, fire.transform.Find("Cook").position) > 1.5f, "ore at " + ore.transform.position);
             Frames(300);
             Assert.Empty(Dropped(SteelIngot));

@@ -58,7 +58,6 @@ namespace Game.Tests
             Teleport(new Vector3(stand.x, 1f, stand.z));
             Aiming.At(item);
             Input("wait 2");
-            UnityEngine.Input.SetKey(KeyCode.Mouse0, true);
             Vector3 eyes = Game.Player.PlayerCamera.Instance.pCameraTransform.position;
             Vector3 u = new Vector3(item.x - eyes.x, 0f, item.z - eyes.z).normalized, w = Vector3.Cross(Vector3.up, u);
             float from = System.MathF.Atan2(item.y - eyes.y, new Vector2(item.x - eyes.x, item.z - eyes.z).magnitude);
@@ -66,11 +65,10 @@ namespace Game.Tests
             for (int i = 1; i <= 18; i++)
             {
                 float turn = System.MathF.PI * i / 18f, pitch = Mathf.Lerp(from, to, i / 18f);
-                Aiming.At(eyes + ((u * Mathf.Cos(turn) + w * Mathf.Sin(turn)) * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch)) * 5f);
-                Input("wait 2");
+                Aiming.At(eyes + ((u * Mathf.Cos(turn) + w * Mathf.Sin(turn)) * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch)) * 5f, " Mouse0");
+                Input("look 0 0 Mouse0", "look 0 0 Mouse0");
             }
-            Input("wait 20");
-            UnityEngine.Input.SetKey(KeyCode.Mouse0, false);
+            Input("hold Mouse0 20");
         }
 
         [Fact]
