@@ -101,7 +101,7 @@ namespace Game.UI
         /// </summary>
         public void LoadComplete()
         {
-            if (PhotonNetwork.IsMasterClient && GameManager.Instance.openToMultiplayer && !PhotonNetwork.OfflineMode && PhotonNetwork.IsConnected && SteamManager.Initialized && SteamUser.BLoggedOn())
+            if (PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode && PhotonNetwork.IsConnected && SteamManager.Initialized && SteamUser.BLoggedOn())
             {
                 SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, Lobby.maxPlayers);
             }

@@ -63,6 +63,8 @@ namespace Game.Tests
             return ((System.Collections.Generic.List<RectTransform>)Host.Wiring.Get(Lobby.Instance, "playerSlots"))[slot].Find("Content/RemoveButton").GetComponent<Button>();
         }
 
+        // The host, alone in the room, invites again from the pause menu: the dialog opens for the lobby made when the world
+        // loaded, which names his room.
         [Fact]
         public void HostInvitesFromMenuAndTakesLobbyIntoItsNewGameRoom()
         {
@@ -81,6 +83,11 @@ namespace Game.Tests
             Assert.Equal("showloadscreen", LobbyMessage(lobby, 0));
             Assert.Equal("joinroom:" + PhotonNetwork.CloudRegion + ":" + PhotonNetwork.CurrentRoom.Name, LobbyMessage(lobby, 1));
             Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby)));
+
+            Assert.Equal(1, PhotonNetwork.CurrentRoom.PlayerCount);
+            log = Log(() => Input("key Escape", "click inviteButton"));
+            ulong invited = ulong.Parse(System.Text.RegularExpressions.Regex.Match(log, "invite dialog for lobby (\\d+)").Groups[1].Value);
+            Assert.Equal(PhotonNetwork.CurrentRoom.Name, SteamMatchmaking.GetLobbyData(new CSteamID(invited), "autojoin_room_name"));
         }
 
         [Fact]
