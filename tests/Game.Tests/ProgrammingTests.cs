@@ -177,6 +177,36 @@ namespace Game.Tests
             NoExceptions();
         }
 
+        // Every port of a 2x2 and a 4x4 computer takes a link clicked at its centre (with no link being drawn, so the screen's
+        // interact box is there): from each input to a button's press, from each output to the other computer's first input.
+        [Fact]
+        public void EachPortOfA2x2AndA4x4ComputerTakesALinkClickedAtItsCentre()
+        {
+            StartFastWorld();
+            Computer small = Place<Computer>("Objects/Computers/2x2/Computer_2x2", Aiming.Ground(2.5f));
+            Computer large = Place<Computer>("Objects/Computers/4x4/Computer_4x4", Aiming.Ground(2.5f, 1.8f));
+            Button button = Place<Button>("Objects/Button/Button", Aiming.Ground(2.5f, -1.5f));
+            Input(Toggle);
+            int links = 0;
+            foreach (MComputerPort_Input port in small.computerport_inputs.Concat(large.computerport_inputs))
+            {
+                Click(port.inputPoint);
+                Click(button.events[0].outputPoint);
+                Assert.Equal(++links, LinkManager.Instance.linkCount);
+            }
+            foreach ((Computer from, Computer to) in new[] { (small, large), (large, small) })
+            {
+                foreach (MComputerPort_Output port in from.computerport_outputs)
+                {
+                    Click(port.outputPoint);
+                    Click(to.computerport_inputs[0].inputPoint);
+                    Assert.Equal(++links, LinkManager.Instance.linkCount);
+                }
+            }
+            Open(small);
+            NoExceptions();
+        }
+
         // A button's held state linked straight to a light: the light follows the button while it is held.
         [Fact]
         public void HeldButtonValueDrivesALightThroughAVariableLink()
