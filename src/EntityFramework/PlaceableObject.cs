@@ -976,6 +976,7 @@ namespace Game.EntityFramework
 			{
 				ObjectInventorySlot_Save saveFile = new ObjectInventorySlot_Save(0, (int)ObjectInventory.ObjectInfoSlotType.Fuel,
 							inventory.pFuelSlot.storedItem.objectAssetPath, inventory.pFuelSlot.storedItem.amount, inventory.pFuelSlot.storedItem.durability);
+				saveFile.activeFuelRemaining = inventory.activeFuelRemaining;
 
 				string slotC_S = JsonUtility.ToJson(saveFile, true);
 				try

@@ -622,6 +622,7 @@ namespace Game.Manufacturing
             {
                 if (fuelSlot != null)
                 {
+                    activeFuelRemaining_Internal = slotSaveData.activeFuelRemaining;
                     fuelSlot.storedItem = new MachineInventoryItem(slotSaveData.storedItemAssetPath, slotSaveData.storedItemAmount,
                         slotSaveData.storedItemDurability, this, fuelSlot);
                 }

@@ -557,6 +557,8 @@ namespace Game.Saving
         public string storedItemAssetPath;
         public int storedItemAmount;
         public float storedItemDurability;
+        // The fuel slot's file also keeps what is left of the fuel item being burnt.
+        public float activeFuelRemaining;
         public ObjectInventorySlot_Save(int _slotIndex, int _slotType, string _storedItemAssetPath, int _storedItemAmount, float _storedItemDurability)
         {
             slotIndex = _slotIndex;

@@ -206,8 +206,8 @@ namespace Game.Tests
             NoExceptions();
         }
 
-        // Saved and loaded during its third smelt (the burning coal is not saved), the furnace finishes the third and the
-        // fourth and then stops for want of fuel: four ingots from the one coal, as without the load.
+        // Saved and loaded during its first smelt, the furnace keeps the coal it is burning and stops for want of fuel once
+        // it is burnt: four ingots from the one coal, as without the load.
         [Fact]
         public void FurnaceLoadedWhileSmeltingStopsAfterItsCoalsFourIngots()
         {
@@ -220,7 +220,7 @@ namespace Game.Tests
             CtrlClick(Hotbar(IronOre));
             CtrlClick(Hotbar(Coal));
             Input("key Escape");
-            WaitFor(() => Dropped(SteelIngot).Length == 2 && inv.progress > 10f, 600);
+            WaitFor(() => inv.progress > 10f, 600);
             SaveQuitAndLoad();
             Time.timeScale = 4f;
             WaitFor(() => Dropped(SteelIngot).Length == 4, 600);
