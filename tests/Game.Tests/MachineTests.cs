@@ -182,9 +182,11 @@ namespace Game.Tests
         }
 
         // One coal burns for four smelts (25 fuel each), four ingots out of the port; then the furnace reports no fuel and
-        // leaves the rest.
-        [Fact]
-        public void FurnaceStopsWhenItsCoalIsBurntAndShowsNoCoal()
+        // leaves the rest. Saved and loaded during its first smelt, it keeps the coal it is burning: four ingots still.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FurnaceStopsWhenItsCoalIsBurntAndShowsNoCoal(bool savedWhileSmelting)
         {
             StartFastWorld();
             NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
@@ -195,38 +197,22 @@ namespace Game.Tests
             CtrlClick(Hotbar(IronOre));
             Frames(30);
             Assert.Equal(6, Amount(inv.pInputSlots[0]));
-            Time.timeScale = 8f;
             CtrlClick(Hotbar(Coal));
-            WaitFor(() => Dropped(SteelIngot).Length == 4, 200);
+            if (savedWhileSmelting)
+            {
+                Input("key Escape");
+                WaitFor(() => inv.progress > 10f, 600);
+                SaveQuitAndLoad();
+                furnace = Object.FindObjectOfType<NewFurnace>();
+                inv = furnace.GetComponent<ObjectInventory>();
+            }
+            Time.timeScale = 8f;
+            WaitFor(() => Dropped(SteelIngot).Length == 4, 300);
             Frames(60);
             Assert.Equal(4, Dropped(SteelIngot).Length);
             Assert.Equal(2, Amount(inv.pInputSlots[0]));
             Assert.True(furnace.transform.Find("UCP/Screen/NoPower").GetComponent<Text>().enabled);
             Assert.Equal(UniversalLight.Color.Red, furnace.GetComponentInChildren<UniversalLight>().color);
-            NoExceptions();
-        }
-
-        // Saved and loaded during its first smelt, the furnace keeps the coal it is burning and stops for want of fuel once
-        // it is burnt: four ingots from the one coal, as without the load.
-        [Fact]
-        public void FurnaceLoadedWhileSmeltingStopsAfterItsCoalsFourIngots()
-        {
-            StartFastWorld();
-            NewFurnace furnace = Place<NewFurnace>(Furnace, Aiming.Ground(3f));
-            Give(IronOre, 6);
-            Give(Coal, 1);
-            Use(furnace, "UCP/Switch");
-            ObjectInventory inv = Open(furnace);
-            CtrlClick(Hotbar(IronOre));
-            CtrlClick(Hotbar(Coal));
-            Input("key Escape");
-            WaitFor(() => inv.progress > 10f, 600);
-            SaveQuitAndLoad();
-            Time.timeScale = 4f;
-            WaitFor(() => Dropped(SteelIngot).Length == 4, 600);
-            Frames(300);
-            Assert.Equal(4, Dropped(SteelIngot).Length);
-            Assert.Equal(2, Amount(Object.FindObjectOfType<NewFurnace>().GetComponent<ObjectInventory>().pInputSlots[0]));
             NoExceptions();
         }
 
