@@ -60,8 +60,12 @@ namespace Game.Tests
             Assert.Contains(All<Robot>(), r => Vector2.Distance(Flat(r), Flat(me)) < 1.5f);
         }
 
-        [Fact]
-        public void FrankComesByDropshipFromTheSecondWeekAndCutsThePlayer()
+        [Theory]
+        [InlineData(0f, 15f)]
+        [InlineData(0f, -15f)]
+        [InlineData(15f, 0f)]
+        [InlineData(-15f, 0f)]
+        public void FrankComesByDropshipFromTheSecondWeekAndCutsThePlayer(float east, float north)
         {
             using Log log = new Log();
             StartNewGame();
@@ -77,9 +81,11 @@ namespace Game.Tests
             Assert.Same(PlayerControl.Instance.pNetworkedPlayer, frank.pTargetPlayer);
             Assert.True(frank.dropMode);
             Assert.InRange(Vector2.Distance(Flat(frank), Landing), 0f, 31f);
+            Teleport(new Vector3(frank.transform.position.x + east, 1f, frank.transform.position.z + north));
 
-            // He lands by the landing zone (his laser stays off until he fires it), comes to the player and cuts him with
-            // his blade: 35 health at the difficulty's robot damage.
+            // He lands by the landing zone (his laser stays off until he fires it), comes to the player waiting 15 m away
+            // on any side (his laser's recoil kicks him back a little, not up over the player) and cuts him with his
+            // blade: 35 health at the difficulty's robot damage.
             WaitFor(() => !frank.dropMode, 600);
             Assert.InRange(Vector2.Distance(Flat(frank), Landing), 0f, 31f);
             GameManager.Instance.playerVitalityDrainRate_Multiplier = 0f;
@@ -90,7 +96,7 @@ namespace Game.Tests
                 bool cut = ear.clips.ContainsKey("Bayonet_Stab_09");
                 health = cut ? health : PlayerHealth.Instance.currentHealth;
                 return cut;
-            }, 3000);
+            }, 300);
             Assert.InRange(Vector2.Distance(Flat(frank), Flat(PlayerControl.Instance)), 0f, 3f);
             Assert.Equal(35f * GameManager.Instance.robotDamage_Multiplier, health - PlayerHealth.Instance.currentHealth, 1);
             Assert.DoesNotContain("not found", log.ToString());
