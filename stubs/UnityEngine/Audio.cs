@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's AudioSource, AudioClip and AudioListener (Unity engine, not rebuilt): plain holders, no sound is made.
+// Stand-in for UnityEngine's AudioSource, AudioClip and AudioListener (Unity engine, not rebuilt): plain holders, no sound is made
+// (a source's Play is logged with its clip).
 using System;
 
 namespace UnityEngine
@@ -15,7 +16,7 @@ namespace UnityEngine
         public static float volume = 1f;
     }
 
-    // Play sets isPlaying; it clears on Stop, or once a clip of known length has played through without loop.
+    // Play sets isPlaying and logs; it clears on Stop, or once a clip of known length has played through without loop.
     public class AudioSource : Behaviour
     {
         [SerializeField] private AudioClip m_Clip;
@@ -99,6 +100,8 @@ namespace UnityEngine
             }
             playing = true;
             startedAt = Time.unscaledTime;
+            // What a player would hear, in the log (no sound is made).
+            Debug.Log("Audio: " + name + " plays " + (m_Clip != null ? m_Clip.name : "no clip"));
         }
 
         public void Stop()
