@@ -94,6 +94,13 @@ namespace Game.Tests
             Frames(30);
         }
 
+        // Load Game → the save's entry in the list, until the world is loaded again.
+        protected static void LoadFromList()
+        {
+            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
+            WaitFor(() => PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+        }
+
         // Main menu → New Game → name → Create, until the player stands in the world.
         protected void StartNewGame(string saveName = "Test World")
         {

@@ -218,8 +218,8 @@ namespace Game.Tests
             Input("key E");
             Input("key Escape", "wait 2", "click saveAndQuitButton");
             WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
-            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            Input("wait 90");
+            LoadFromList();
             WaitFor(() => Time.timeScale > 0f);
 
             NaturalResource near = GameObject.Find("IronOre_01").GetComponent<NaturalResource>();

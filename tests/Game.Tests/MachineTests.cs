@@ -132,8 +132,8 @@ namespace Game.Tests
         {
             Input("key Escape", "wait 2", "click saveAndQuitButton");
             WaitFor(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && !Game.Saving.SaveManager.Instance.isSaving, 600);
-            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && Game.Saving.SaveManager.Instance.gameLoaded && !Game.Saving.SaveManager.Instance.isLoading);
+            Input("wait 90");
+            LoadFromList();
             Frames(2);
         }
 

@@ -145,8 +145,8 @@ namespace Game.Tests
             Input("key E", "wait 130", "key E", "wait 10");
             Input("key Escape", "wait 2", "click saveAndQuitButton");
             WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
-            Input("wait 90", "click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            Input("wait 90");
+            LoadFromList();
             WaitFor(() => Time.timeScale > 0f);
 
             Assert.Equal(("Steel Building Materials", 2), (Manager.pActiveResearchGroup.groupName, Manager.pBlueAmount));

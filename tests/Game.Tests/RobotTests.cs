@@ -214,8 +214,7 @@ namespace Game.Tests
             WaitFor(() => SceneManager.GetActiveScene().name == "Menu" && !SaveManager.Instance.isSaving, 600);
             Frames(90);
             Assert.True(File.Exists(Path.Combine(dataPath, "GameSaves", "Scouted", "Factories", "CustomScoutPoints", "p0.json")));
-            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            LoadFromList();
             Assert.Equal(point, Assert.Single(Bots.customScoutPoints).transform.position);
 
             BotEntity[] scouts = { Bots.CreateRobot(new Vector3(-150f, 1f, 150f), Quaternion.identity, Factory, 0f, 0f, Robot.Behaviour.Scouting), Bots.CreateDrone(new Vector3(-150f, 3f, 150f), Factory, 0f, 0f) };

@@ -124,8 +124,7 @@ namespace Game.Tests
                 int wood = Inventory.Instance.GetAmountOfObject("Components/Wood/Wood");
                 Pause();
                 SaveAndQuit();
-                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+                LoadFromList();
                 Frames(10);
                 Assert.Equal(items, Inventory.Instance.itemRectToClass.Count);
                 Assert.Equal(wood, Inventory.Instance.GetAmountOfObject("Components/Wood/Wood"));
@@ -265,8 +264,7 @@ namespace Game.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(SaveFolder("Weld World"), "Welding", "AnchorWelds")));
             SaveAndQuit();
 
-            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            LoadFromList();
             PlaceableObject loadedWall = ObjectManager.Instance.objects.Find(o => o.pPrefabAssetPath == wall);
             PlaceableObject loadedFloor = ObjectManager.Instance.objects.Find(o => o.pPrefabAssetPath == foundation);
             Assert.True(Vector3.Distance(wallAt, loadedWall.transform.position) < 0.01f);
@@ -302,8 +300,7 @@ namespace Game.Tests
             Pause();
             SaveAndQuit();
 
-            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            LoadFromList();
             Frames(2);
             ObjectScripts.BearTrap loadedTrap = UnityEngine.Object.FindObjectOfType<ObjectScripts.BearTrap>();
             Robot robot = Assert.IsType<Robot>(Assert.Single(RobotsManager.Instance.pBots));
@@ -337,8 +334,7 @@ namespace Game.Tests
             {
                 Pause();
                 SaveAndQuit();
-                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+                LoadFromList();
             }
             Assert.Equal(petrol, UnityEngine.Object.FindObjectOfType<NewIncinerator>().GetComponent<ObjectInventory>().pFuelTank.pCurrentFill);
             Assert.Equal(charge, UnityEngine.Object.FindObjectOfType<NewFurnace>().GetComponentInChildren<Game.Power.BatteryPort>().pSlotCharge.ToArray());
@@ -385,8 +381,7 @@ namespace Game.Tests
             Pause();
             SaveAndQuit();
 
-            Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-            WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+            LoadFromList();
             InventoryStorageUnit bag = UnityEngine.Object.FindObjectOfType<InventoryStorageUnit>();
             Assert.True(Vector3.Distance(bagAt, bag.transform.position) < 0.5f);
             Teleport(bag.transform.position + player.forward * 2.5f + Vector3.up);
@@ -410,8 +405,7 @@ namespace Game.Tests
                 string text = tutorial.Find("mainText").GetComponent<Text>().text;
                 Pause();
                 SaveAndQuit();
-                Input("click LoadGameButton", "wait 30", "click SaveEntry(Clone)");
-                WaitFor(() => PlayerControl.InstanceExists && SaveManager.Instance.gameLoaded && !SaveManager.Instance.isLoading);
+                LoadFromList();
                 Frames(10);
                 Assert.Equal(stage, TutorialSystem.Instance.pCurrentStage);
                 tutorial = TutorialSystem.Instance.transform;
