@@ -515,7 +515,7 @@ namespace Game.Tests
         }
 
         // The furnace's coal hopper takes coal from the player's inventory while E is held on it: one on the press, one
-        // more every 0.2 s, until the player has none; its display shows the coal in the fuel slot.
+        // more every 0.2 s, until the player has none; a tap takes one only. Its display shows the coal in the fuel slot.
         [Fact]
         public void CoalHopperFeedsThePlayersCoalIntoTheFurnaceWhileHeld()
         {
@@ -524,8 +524,9 @@ namespace Game.Tests
             ObjectInventory inv = furnace.GetComponent<ObjectInventory>();
             Inventory.Instance.AddItemToInventory(Coal, 3, false);
             Aiming.At(furnace.transform.Find("Hopper").position);
-            Input("wait 2", "key E");
+            Input("wait 2", "key E", "wait 60");
             Assert.Equal(1, inv.GetFuelItemCount());
+            Assert.Equal(2, Inventory.Instance.GetAmountOfObject(Coal));
             Input("hold E 30", "wait 2");
             Assert.Equal(3, inv.GetFuelItemCount());
             Assert.Equal(0, Inventory.Instance.GetAmountOfObject(Coal));
