@@ -95,7 +95,7 @@ namespace Game.Audio
             source.playOnAwake = false;
 
             AudioClip clipToPlay = null;
-            // Only Metal and Wood are handled; Concrete logs a warning and plays nothing.
+            // Metal, Wood and Concrete are handled; any other type logs a warning and plays nothing.
             if (type == ImpactType.Metal)
             {
                 clipToPlay = metalImpacts[Random.Range(0, metalImpacts.Length)];
@@ -105,9 +105,14 @@ namespace Game.Audio
             {
                 clipToPlay = woodImpacts[Random.Range(0, woodImpacts.Length)];
             }
+            else if (type == ImpactType.Concrete)
+            {
+                clipToPlay = concreteImpacts[Random.Range(0, concreteImpacts.Length)];
+            }
             else
             {
                 Debug.LogWarning("Impact type not accounted for.");
+                Destroy(soundObj);
                 return;
             }
 

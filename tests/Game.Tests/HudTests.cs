@@ -71,7 +71,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ImpactSoundsFollowTheEffectsVolumeAndUnknownKindsPlayNothing()
+        public void ImpactSoundsFollowTheEffectsVolumeAndConcreteHasItsOwnClips()
         {
             // A wood item dropped from the hand sounds when it lands, at its volume (0.2) and the effects setting.
             StartBooted();
@@ -83,7 +83,7 @@ namespace Game.Tests
             Assert.Equal(0.2f, log.transform.position.y, 2);
             Assert.Equal(0.2f * 1.5f, ear.clips.First(c => c.Key.Contains("wood_impact")).Value, 4);
             AudioManager.Instance.CreateImpactEffect(Vector3.one, AudioManager.ImpactType.Concrete, 0.4f, 1f);
-            Assert.Null(GameObject.Find("Concrete")?.GetComponent<AudioSource>()?.clip);
+            Assert.StartsWith("concrete_impact", GameObject.Find("Concrete").GetComponent<AudioSource>().clip.name);
         }
 
         // The world's wind plays from the start at the ambience setting, which the options change; distant sounds wait their turn.
