@@ -41,7 +41,7 @@ namespace Game.Audio
         public void SetVolume(float normalizedVolume, float fadeTime = 1f)
         {
             // lastLerpTarget starts at 0, so a first call asking for silence does nothing.
-            if (normalizedVolume == lastLerpTarget || normalizedVolume * fullVolume == audioSource.volume)
+            if (normalizedVolume == lastLerpTarget || normalizedVolume * fullVolume == vol)
                 return;
 
             // vol is left wherever the interrupted fade reached, and the new fade starts from
