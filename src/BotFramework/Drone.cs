@@ -260,7 +260,8 @@ namespace Game.BotFramework
                     RobotsManager.Instance.DeregisterRobot(this);
                     ownerFactory.SendTheBoys();
 
-                    Destroy(gameObject);
+                    Destroy(guidanceTransform.gameObject);
+                    PhotonNetwork.Destroy(photonView);
                 }
 
                 if (!aiAgent.hasPath)
