@@ -149,9 +149,9 @@ namespace Game.BotFramework
 					UpdateReturnToFactory();
 				}
 
-				// After 300 seconds the ship is sent home whatever cargo is left. This runs every
-				// frame afterwards and keeps resetting startPosition to the current position.
-				if (timeInWorld > 300f)
+				// After 300 seconds the ship is sent home whatever cargo is left. The target is set
+				// only once, so startPosition is not reset to the current position every frame.
+				if (timeInWorld > 300f && targetPosition != new Vector2(ownerFactory.transform.position.x, ownerFactory.transform.position.z))
 				{
 					SetTargetPosition(new Vector2(ownerFactory.transform.position.x, ownerFactory.transform.position.z));
 				}
@@ -245,7 +245,7 @@ namespace Game.BotFramework
 			float normalizedSpeed = Mathf.Abs(normalizedVelocity_Z);
 			electricityAudioSource.volume = (.5f + .2f * normalizedSpeed) * Singleton<Settings.SettingsManager>.Instance.effectsVolume / 100f;
 			engineAudioSource.volume = (.3f + .1f * normalizedSpeed) * Singleton<Settings.SettingsManager>.Instance.effectsVolume / 100f;
-			engineAudioSource.pitch = (1f + .2f * normalizedSpeed) * Singleton<Settings.SettingsManager>.Instance.effectsVolume / 100f;
+			engineAudioSource.pitch = 1f + .2f * normalizedSpeed;
 		}	
 		protected void AnimateFans()
 		{
