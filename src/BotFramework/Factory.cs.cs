@@ -218,9 +218,10 @@ namespace Game.BotFramework
             {
 				// The drone is sent to a random location and then redirected to scouting location
 				// 51, so scoutingLocations needs at least 52 entries on that factory.
-				CreateDrone(scoutingLocations[Random.Range(0, scoutingLocations.Length)],
+				Drone firstDrone = CreateDrone(scoutingLocations[Random.Range(0, scoutingLocations.Length)],
 					Mathf.Clamp(aggressionDelta, 0f, 99f),
-					awarenessDelta).SetScoutingLocation(scoutingLocations[51]);
+					awarenessDelta);
+				if (firstDrone != null) firstDrone.SetScoutingLocation(scoutingLocations[51]);
 			}
 
 			// Scout check
@@ -431,8 +432,7 @@ namespace Game.BotFramework
 			{
 				if (checkCycles >= robotSpawnPoints.Length)
 				{
-					// Callers must handle null here; the hourly drone send-offs call
-					// SetScoutingLocation or use the result without checking.
+					// Callers must handle null here; some callers ignore the result.
 					return null;
 				}
 
