@@ -101,6 +101,8 @@ namespace Game.BotFramework
         public bool drawingOrConcealingGun { get; protected set; }
         public bool firingGun { get; protected set; }
         protected NetworkedPlayer laserBeamTarget;
+        protected Coroutine fireGunRoutine;
+        protected Coroutine powerUpFadeRoutine;
         protected Quaternion rot_R;
         protected Quaternion rot_L;
 
@@ -653,7 +655,7 @@ namespace Game.BotFramework
             // firingGun is true from the start of the 3 s power-up, so aiming and StopFiringGun
             // work before the beam appears.
             firingGun = true;
-            StartCoroutine(FireGun_Process());
+            fireGunRoutine = StartCoroutine(FireGun_Process());
         }
 
         protected IEnumerator FireGun_Process()
@@ -662,7 +664,7 @@ namespace Game.BotFramework
             gunPowerUpSound.volume = (0.2f * SettingsManager.Instance.effectsVolume)/100f;
             gunPowerUpSound.Play();
             powerUpEffects.Play();
-            StartCoroutine(FadeInPowerUpBall());
+            powerUpFadeRoutine = StartCoroutine(FadeInPowerUpBall());
 
             // The wait matches fadeTime in FadeInPowerUpBall, so the beam fires just as the glow
             // peaks.
@@ -726,6 +728,8 @@ namespace Game.BotFramework
         protected void StopFiringGun_Networked()
         {
             firingGun = false;
+            if (fireGunRoutine != null) StopCoroutine(fireGunRoutine);
+            if (powerUpFadeRoutine != null) StopCoroutine(powerUpFadeRoutine);
             StartCoroutine(StopFiringGun_Process());
         }
 
