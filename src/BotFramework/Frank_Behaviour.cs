@@ -66,6 +66,8 @@ namespace Game.BotFramework
 
         protected int meleeAttackCount = 0;
 
+        private bool returnFinalizeSent = false;
+
         protected override void Awake()
         {
             base.Awake();
@@ -206,8 +208,9 @@ namespace Game.BotFramework
             }
 
             // If we are no longer in attack mode & we are close to our factory - destroy the agent
-            if (currentBehaviour == FrankBehaviour.ReturnToFactory && Vector3.Distance(transform.position, ownerFactory.pRobotSpawnPoints[0].transform.position) < 3f)
+            if (PhotonNetwork.IsMasterClient && !returnFinalizeSent && currentBehaviour == FrankBehaviour.ReturnToFactory && Vector3.Distance(transform.position, ownerFactory.pRobotSpawnPoints[0].transform.position) < 3f)
             {
+                returnFinalizeSent = true;
                 pView.RPC("FinalizeReturnToFactory", RpcTarget.All);
             }
 
@@ -242,7 +245,10 @@ namespace Game.BotFramework
             Singleton<GUIDManager>.Instance.DeregisterObject(this);
 
             // First: Destroy the guidance agent
-            fMotion.DestroyGuidanceAgent();
+            if (fMotion != null)
+            {
+                fMotion.DestroyGuidanceAgent();
+            }
 
             Destroy(gameObject);
         }
