@@ -940,7 +940,7 @@ namespace Game.BotFramework
                 {
                     if (!playersBeingDamaged.Contains(other.GetComponentInParent<PlayerHealth>()))
                     {
-                        playersBeingDamaged.Add(other.GetComponent<PlayerHealth>());
+                        playersBeingDamaged.Add(other.GetComponentInParent<PlayerHealth>());
 
                         sawImpactAudioSource.volume = 0.1f * SettingsManager.Instance.effectsVolume / 100f;
                         sawImpactAudioSource.Play();
@@ -1017,11 +1017,11 @@ namespace Game.BotFramework
 
         protected virtual void OnTriggerExit(Collider other)
         {
-            if (other.GetComponent<PlayerMovement>())
+            if (other.GetComponentInParent<PlayerMovement>())
             {
-                if (playersBeingDamaged.Contains(other.GetComponent<PlayerHealth>()))
+                if (playersBeingDamaged.Contains(other.GetComponentInParent<PlayerHealth>()))
                 {
-                    playersBeingDamaged.Remove(other.GetComponent<PlayerHealth>());
+                    playersBeingDamaged.Remove(other.GetComponentInParent<PlayerHealth>());
 
                     sawImpactAudioSource.Stop();
                 }
