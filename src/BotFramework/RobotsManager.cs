@@ -356,9 +356,16 @@ namespace Game.BotFramework
 
             for (var i = 0; i < botsToSave.Count; i++)
             {
-                // Unlike the dropship loop below, an exception here is not caught and ends the
-                // coroutine, so robotsSaved is never set.
-                botsToSave[i].Save();
+                // As in the dropship loop below, a failure on one bot is logged and the rest still
+                // save.
+                try
+                {
+                    botsToSave[i].Save();
+                }
+                catch
+                {
+                    Debug.LogWarning("Failed saving a bot");
+                }
 
                 yield return new WaitForEndOfFrame();
             }
@@ -391,8 +398,8 @@ namespace Game.BotFramework
             }
 
             Debug.Log("Robots saved");
-            // Signals SaveManager that the robot save is finished; it is only reached if no bot
-            // save threw an exception.
+            // Signals SaveManager that the robot save is finished; per-bot failures are caught
+            // and logged above.
             SaveManager.Instance.robotsSaved = true;
         }
         /// <summary>
