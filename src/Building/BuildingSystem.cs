@@ -425,7 +425,7 @@ namespace Game.Building
 
         public void StartBuilding(string objectAssetPath)
         {
-            if (isBuilding)
+            if (isBuilding || isBuildingCreation)
             {
                 StopBuilding();
             }
