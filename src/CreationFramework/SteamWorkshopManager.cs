@@ -201,21 +201,21 @@ namespace Game.CreationFramework
         }
 
         // Called by callback when creation of an item completes
-        private void ItemCreated(CreateItemResult_t m_eResult, bool m_bUserNeedsToAcceptWorkshopLegalAgreement)
+        private void ItemCreated(CreateItemResult_t m_eResult, bool bIOFailure)
         {
             Debug.Log("Item created");
 
             // Workshop file couldn't be created
-            if (m_eResult.m_eResult != EResult.k_EResultOK)
+            if (bIOFailure || m_eResult.m_eResult != EResult.k_EResultOK)
             {
                 // The Steam result name becomes the shown failure reason.
-                uploadFailReason = m_eResult.m_eResult.ToString();
+                uploadFailReason = bIOFailure ? "IOFailure" : m_eResult.m_eResult.ToString();
                 if (itemCreated_Fail != null) itemCreated_Fail();
                 return;
             }
 
             // If the user has to accept the legal agreement...
-            if (m_bUserNeedsToAcceptWorkshopLegalAgreement)
+            if (m_eResult.m_bUserNeedsToAcceptWorkshopLegalAgreement)
             {
                 if (userHasToAcceptToS != null) userHasToAcceptToS();
                 return;
@@ -260,14 +260,14 @@ namespace Game.CreationFramework
         /// <summary>
         /// Called by callback when submission of an item completes
         /// </summary>
-        private void ItemSubmitted(SubmitItemUpdateResult_t m_eResult, bool m_bUserNeedsToAcceptWorkshopLegalAgreement)
+        private void ItemSubmitted(SubmitItemUpdateResult_t m_eResult, bool bIOFailure)
         {
             Debug.Log("Item submitted: " + m_eResult.m_eResult);
 
             // Workshop file submission failed
-            if (m_eResult.m_eResult != EResult.k_EResultOK)
+            if (bIOFailure || m_eResult.m_eResult != EResult.k_EResultOK)
             {
-                uploadFailReason = m_eResult.m_eResult.ToString();
+                uploadFailReason = bIOFailure ? "IOFailure" : m_eResult.m_eResult.ToString();
                 if (itemSubmitted_Fail != null) itemSubmitted_Fail();
             }
             else

@@ -161,6 +161,7 @@ namespace Steamworks
     {
         public EResult m_eResult;
         public PublishedFileId_t m_nPublishedFileId;
+        public bool m_bUserNeedsToAcceptWorkshopLegalAgreement;
     }
 
     public struct SubmitItemUpdateResult_t
