@@ -100,7 +100,7 @@ namespace Game.Equipping {
             base.Update();
 
             //Flashlight toggle
-            if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1)) {
+            if (isEquipped && (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1))) {
                 // Clicks are ignored while pause, inventory or other panels are open so UI clicks
                 // do not toggle the light.
                 if (Singleton<PauseMenu>.Instance.pIsPaused == false && Singleton<Inventory>.Instance.isOpen == false && Singleton<ResearchInterface>.Instance.isOpen == false && Singleton<ObjectInventoryDisplay>.Instance.isOpen == false) {
