@@ -150,6 +150,8 @@ namespace Game.Equipping
             while (i < 0.15f)
             {
                 CheckEndConditions(ft);
+                if (!isPouring)
+                    yield break;
                 yield return new WaitForEndOfFrame();
                 i += Time.deltaTime;
             }
@@ -167,6 +169,8 @@ namespace Game.Equipping
             while (i < fillTime - 0.3f)
             {
                 CheckEndConditions(ft);
+                if (!isPouring)
+                    yield break;
                 ft.SetTempExtraAmount(i / (fillTime - 0.3f) * fillAmount);
                 yield return new WaitForEndOfFrame();
                 i += Time.deltaTime;
@@ -232,15 +236,19 @@ namespace Game.Equipping
         {
             // Doubles as the guard against a second cancel, since currentFuelTank is cleared
             // below.
-            if (currentFuelTank == null)
+            if (ReferenceEquals(currentFuelTank, null))
                 return;
 
             // Negative speed plays the pour animation backwards at double speed to lower the can.
             Singleton<AnimationFramework.ArmController>.Instance.pAnimations["Jerrycan_Pour"].speed = -2f;
             pourSound.Stop();
-            StopCoroutine(pourCoroutine);
-            currentFuelTank.SetCapOpen(false);
-            currentFuelTank.SetTempExtraAmount(0f);
+            if (pourCoroutine != null)
+                StopCoroutine(pourCoroutine);
+            if (currentFuelTank != null)
+            {
+                currentFuelTank.SetCapOpen(false);
+                currentFuelTank.SetTempExtraAmount(0f);
+            }
             pourCoroutine = null;
             currentFuelTank = null;
             isPouring = false;
