@@ -173,6 +173,9 @@ namespace Game.Equipping
             Singleton<AnimationFramework.ArmController>.Instance.onArmAnimEvent -= ProcessAnimEvent;
             Singleton<AnimationFramework.ArmController>.Instance.HideArms();
 
+            if (reloading)
+                Singleton<UI.HUDSystem>.Instance.pRadialIndicator.enabled = false;
+
             Destroy(gameObject);
         }
 
