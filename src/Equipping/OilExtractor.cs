@@ -143,8 +143,8 @@ namespace Game.Equipping
 
 		protected override void Update()
 		{
-			// Calls the base Awake, not the base Update, on every frame.
-			base.Awake();
+			// Runs the base per-frame update.
+			base.Update();
 			UpdateScreen();
 
 			//Audio
