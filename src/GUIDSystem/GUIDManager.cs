@@ -47,7 +47,7 @@ namespace Game.GUIDSystem
 		/// <summary>
 		/// Redirects take priority over a direct registration of the same id. Only one hop is
 		/// followed, so a chain A to B to C resolves A to B's object. A redirect whose target is
-		/// not registered throws KeyNotFoundException.
+		/// not registered returns default(T).
 		/// </summary>
 		public T GetObject<T>(Guid guid)
 		{
@@ -62,7 +62,11 @@ namespace Game.GUIDSystem
 			if (redirects.ContainsKey(guid))
 			{
 				Debug.Log("Rerouting " + guid + " to " + redirects[guid]);
-				obj = guidToObject[redirects[guid]];
+				if (!guidToObject.TryGetValue(redirects[guid], out obj))
+				{
+					Debug.LogWarning("GetObject called and passed GUID whose redirect target is not registered. Returning default(T)");
+					return default(T);
+				}
 			}
 			else
 			{
@@ -93,7 +97,11 @@ namespace Game.GUIDSystem
 			if (redirects.ContainsKey(guid))
 			{
 				Debug.Log("Rerouting " + guid + " to " + redirects[guid]);
-				obj = guidToObject[redirects[guid]];
+				if (!guidToObject.TryGetValue(redirects[guid], out obj))
+				{
+					Debug.LogWarning("GetObjectType called and passed GUID whose redirect target is not registered. Returning null");
+					return null;
+				}
 			}
 			else
 			{
@@ -133,9 +141,9 @@ namespace Game.GUIDSystem
 		{
 			if (guid == null) return false;
 			if (guid == string.Empty) return false;
-			// The Guid constructor throws FormatException on text that is not a valid id, rather
-			// than returning false.
-			if (new Guid(guid) == Guid.Empty) return false;
+			// Text that is not a valid id returns false.
+			Guid parsed;
+			if (!Guid.TryParse(guid, out parsed) || parsed == Guid.Empty) return false;
 			return true;
 		}
 
