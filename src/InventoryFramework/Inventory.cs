@@ -2617,6 +2617,12 @@ namespace Game.InventoryFramework
 		{
 			if(!storageScreenOpen) return;
 
+			// End dragging
+			if(draggedItem != null)
+			{
+				EndItemDrag();
+			}
+
 			storageScreenOpen = false;
 			isOpen = false;
 			DetailMenu.Instance.CloseMenu();
