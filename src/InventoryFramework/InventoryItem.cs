@@ -53,7 +53,7 @@ namespace Game.InventoryFramework
 
             objectAssetPath = _objectAssetPath;
             amount = _amount;
-            isInfinite = false;
+            isInfinite = _isInfinite;
             durability = _durability;
             slot = _slot;
             isDestroyed = false;
