@@ -160,8 +160,11 @@ namespace Game.Manufacturing
 
 			AudioManager.Instance.PlayEffectSound(this.transform.position, coalInsertClip.name, 0.025f, UnityEngine.Random.Range(0.8f, 1.1f), 1.0f, 50, Photon.Pun.RpcTarget.All);
 
-			Inventory.Instance.RemoveAmountOfObject("Components/Coal/Coal", 1);
-			InsertFuel(1);
+			if (CanFuelBeInserted(1))
+			{
+				Inventory.Instance.RemoveAmountOfObject("Components/Coal/Coal", 1);
+				InsertFuel(1);
+			}
 			UpdateDisplay();
 		}
 
