@@ -667,6 +667,7 @@ namespace Game.Manufacturing
                 Debug.LogWarning("ItemSlot index out of range");
                 return 0;
             }
+            if (inputSlots[slotIndex].storedItem == null) { return 0; }
             return inputSlots[slotIndex].storedItem.amount;
         }
         // Local player only
