@@ -148,8 +148,9 @@ namespace Game.Manufacturing
         protected void SetOutputItemButtonActive(bool active)
         {
             slotRect.Find("ChangeOutputButton").gameObject.SetActive(active);
-            // A listener is added every time this is called, so repeated calls stack handlers on
-            // the same button.
+            // Any earlier listener from this slot is removed before adding, so the button holds
+            // only one handler.
+            slotRect.Find("ChangeOutputButton").GetComponent<Button>().onClick.RemoveListener(ChangeOutputItemClicked);
             slotRect.Find("ChangeOutputButton").GetComponent<Button>().onClick.AddListener(ChangeOutputItemClicked);
             UpdateChangeOutputButton();
         }
