@@ -10,7 +10,7 @@ namespace Game.Misc
     {
         void Update()
         {
-            GetComponent<Rigidbody>().MoveRotation(Quaternion.Euler(transform.TransformDirection(0, -90, transform.localEulerAngles.z)));
+            GetComponent<Rigidbody>().MoveRotation(Quaternion.Euler(0, -90, transform.localEulerAngles.z));
         }
     }
 }
