@@ -70,9 +70,9 @@ namespace Game.NaturalResources
 
         public virtual void Hit(Vector3 hitPosition, Vector3 hitNormal, float hitDamage)
         {
-            // Every 100 points of damage gives one piece and resets progress; the piece is spawned
-            // by the client that calls Hit.
-            hitProgress += hitDamage;
+            // Every 100 points of damage gives one piece and resets progress; an empty patch keeps
+            // no progress. The piece is spawned by the client that calls Hit.
+            hitProgress = amount > 0 ? hitProgress + hitDamage : 0f;
 
             if(hitProgress >= 100f)
             {
@@ -156,7 +156,7 @@ namespace Game.NaturalResources
 
         protected virtual void Replenish()
         {
-            if(amount == maxAmount)
+            if(!PhotonNetwork.IsMasterClient || amount == maxAmount)
             {
                 return;
             }
