@@ -371,6 +371,8 @@ namespace Game.NaturalResources
                     yield return new WaitForEndOfFrame();
                 }
 
+                try
+                {
                 string resourceFilePath = System.IO.Path.Combine(SaveManager.Instance.harvestableResourceSavePath, hrResourceFiles[i]);
 
                 if (System.IO.File.Exists(resourceFilePath) == false)
@@ -412,6 +414,12 @@ namespace Game.NaturalResources
                             }
                         }
                     }
+                }
+                }
+                catch
+                {
+                    Debug.LogWarning("Harvestable resource load failed");
+                    continue;
                 }
             }
 
