@@ -137,8 +137,9 @@ namespace Game.NaturalResources
             {
                 Singleton<AudioManager>.Instance.PlayEffectSound(transform.position, "tree_fall", 0.05f * transform.localScale.x, UnityEngine.Random.Range(0.8f, 1.2f), 2, 70);
                 // Force pushes against the hit normal so the tree falls away from the chopper.
+                rb.isKinematic = false;
                 rb.AddForce(-hitNormal * 2, ForceMode.Impulse);
-                Singleton<NaturalResourceManager>.Instance.pPhotonView.RPC("SetTreeFall", Photon.Pun.RpcTarget.All, gameObject.name, rb.velocity, rb.angularVelocity);
+                Singleton<NaturalResourceManager>.Instance.pPhotonView.RPC("SetTreeFall", Photon.Pun.RpcTarget.All, gameObject.name, rb.velocity - hitNormal * 2 / rb.mass, rb.angularVelocity);
             }
         }
 
