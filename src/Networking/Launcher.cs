@@ -102,7 +102,7 @@ namespace Game.Networking
 					roomName = _roomName;
 				} else
                 {
-					PhotonNetwork.ConnectUsingSettings(new AppSettings { AppVersion = Application.version, FixedRegion = _regionName });
+					PhotonNetwork.ConnectUsingSettings(new AppSettings { AppIdRealtime = PhotonNetwork.PhotonServerSettings.AppSettings.AppIdRealtime, AppVersion = Application.version, FixedRegion = _regionName });
 					PhotonNetwork.GameVersion = Application.version;
 					PhotonNetwork.OfflineMode = false;
 					joinOnMasterConnect_RoomName = _roomName;

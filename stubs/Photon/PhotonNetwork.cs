@@ -101,6 +101,8 @@ namespace Photon.Pun
 
         public static int GetPing() => 0;
 
+        public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
+
         public static bool ConnectUsingSettings() => Connect(null);
 
         public static bool ConnectUsingSettings(AppSettings _settings) => Connect(_settings == null ? null : _settings.FixedRegion);

@@ -49,8 +49,14 @@ namespace Photon.Realtime
 
     public class AppSettings
     {
+        public string AppIdRealtime;
         public string AppVersion;
         public string FixedRegion;
+    }
+
+    public class ServerSettings
+    {
+        public AppSettings AppSettings = new AppSettings();
     }
 
     public class AuthenticationValues
