@@ -92,6 +92,8 @@ namespace Game.Networking
                 Debug.LogWarning("Error loading third-person equippable model.");
                 return;
             }
+            if (thirdPersonModel != null)
+                Destroy(thirdPersonModel);
             thirdPersonModel = Instantiate(((IEquippable)t).thirdPersonModel, wristContainer);
 
             if (photonView.IsMine)
