@@ -644,8 +644,11 @@ namespace Game.Networking
             photonView.RPC("KickFromGame_Networked", photonView.Owner, new object[] { reason });
         }
         [PunRPC]
-        protected void KickFromGame_Networked(string reason)
+        protected void KickFromGame_Networked(string reason, PhotonMessageInfo info)
         {
+            if (info.Sender == null || !info.Sender.IsMasterClient)
+                return;
+
             PlayerControl.Instance.pNetworkedPlayer.RequestPlayerSave();
             SaveManager.Instance.Exit_NoSave(reason, true);
         }

@@ -14,6 +14,8 @@ namespace Photon.Realtime
         public int ActorNumber { get; internal set; }
         public string NickName { get; set; } = string.Empty;
         public string UserId { get; internal set; }
+        // Only the local player is ever master here.
+        public bool IsMasterClient => this == Photon.Pun.PhotonNetwork.LocalPlayer && Photon.Pun.PhotonNetwork.IsMasterClient;
     }
 
     public class RoomOptions

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Photon.Realtime;
@@ -12,6 +13,11 @@ namespace Photon.Pun
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute
     {
+    }
+
+    public struct PhotonMessageInfo
+    {
+        public Player Sender;
     }
 
     public enum RpcTarget
@@ -132,7 +138,8 @@ namespace Photon.Pun
                 object result;
                 try
                 {
-                    result = method.Invoke(behaviour, args);
+                    // As in PUN, a method whose last parameter is PhotonMessageInfo is told the sender.
+                    result = method.Invoke(behaviour, method.GetParameters().Length > args.Length ? args.Append(new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer }).ToArray() : args);
                 }
                 catch (TargetInvocationException e)
                 {
@@ -171,12 +178,13 @@ namespace Photon.Pun
             foreach (MethodInfo method in methods)
             {
                 ParameterInfo[] parameters = method.GetParameters();
-                if (parameters.Length != _args.Length)
+                int count = parameters.Length > 0 && parameters[parameters.Length - 1].ParameterType == typeof(PhotonMessageInfo) ? parameters.Length - 1 : parameters.Length;
+                if (count != _args.Length)
                 {
                     continue;
                 }
                 bool fits = true;
-                for (int i = 0; i < parameters.Length && fits; i++)
+                for (int i = 0; i < count && fits; i++)
                 {
                     Type p = parameters[i].ParameterType;
                     fits = _args[i] == null ? !p.IsValueType || Nullable.GetUnderlyingType(p) != null : p.IsInstanceOfType(_args[i]);
