@@ -117,9 +117,10 @@ namespace Game.ObjectScripts
                     CreateErrorMessage("Not armed");
                     return;
                 }
-                // Runs only on the client that executes this, not through an RPC, and never calls
-                // FunctionDone.
+                // Runs on every client, as the function itself is executed on all of them through an
+                // RPC.
                 trap.Trigger_Networked_Test();
+                FunctionDone();
             }
         }
         protected override void SetupFunctionality()
