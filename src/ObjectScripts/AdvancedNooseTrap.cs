@@ -216,9 +216,16 @@ namespace Game.ObjectScripts
 			if (caughtBot == null && !botCleanedUp)
 			{
 				botCleanedUp = true;
-				// Reads connectedBody after the bot is gone, so this relies on the joint still
-				// holding a body at that point.
-				ActivatePhysicsLoop(sj.connectedBody.transform.TransformPoint(sj.connectedAnchor), sj.connectedBody.transform.rotation, false);
+				// Reads connectedBody after the bot is gone when the joint still holds a body;
+				// otherwise the loop is dropped where the static loop sits.
+				if (sj.connectedBody != null)
+				{
+					ActivatePhysicsLoop(sj.connectedBody.transform.TransformPoint(sj.connectedAnchor), sj.connectedBody.transform.rotation, false);
+				}
+				else
+				{
+					ActivatePhysicsLoop(staticLoop.transform.position, staticLoop.transform.rotation, false);
+				}
 			}
 		}
 
