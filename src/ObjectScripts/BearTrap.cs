@@ -537,8 +537,15 @@ namespace Game.ObjectScripts
 
             suppressTriggerEvents = true;
             trigger.SetActive(true);
+            isArmed.SetValue(true, false);
             intObj.interactable = false;
             armedLight.enabled = true;
+
+            if(latchedPlayer != null)
+            {
+                latchedPlayer.SetMovementConstricted(false);
+                latchedPlayer = null;
+            }
 
             // The bot joint exists only on the master client, so only it releases the bot here.
             if(PhotonNetwork.IsMasterClient)
