@@ -48,9 +48,9 @@ namespace Game.ObjectScripts
             }
 
             buttonAnimation.Play("Push");
-            // Unlike the trap, this volume is not divided by 100, so the effects setting is
-            // applied as read.
-            clickStartSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume;
+            // Like the trap, this volume is divided by 100, so the effects setting is
+            // scaled from its 0 to 100 range.
+            clickStartSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
             clickStartSource.pitch = Random.Range(0.85f, 1.1f);
             clickStartSource.Play();
 
@@ -68,7 +68,7 @@ namespace Game.ObjectScripts
             }
 
             buttonAnimation.Play("Push");
-            clickStartSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume;
+            clickStartSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
             clickStartSource.pitch = Random.Range(0.85f, 1.1f);
             clickStartSource.Play();
         }
@@ -104,7 +104,7 @@ namespace Game.ObjectScripts
             }
 
             buttonAnimation.Play("Release");
-            clickEndSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume;
+            clickEndSource.volume = 0.06f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
             clickEndSource.Play();
             pushCoroutine = null;
         }
