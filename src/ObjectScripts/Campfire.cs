@@ -230,7 +230,7 @@ namespace Game.ObjectScripts
                 this.unitsToMelt.Remove(su);
                 this.meltTime.Remove(su);
             }
-            else if(this.readyItems.Contains(su)) { this.readyItems.Add(su); }
+            else if(this.readyItems.Contains(su)) { this.readyItems.Remove(su); }
         }
 
         public override void GenerateSaveFiles()
