@@ -101,8 +101,12 @@ namespace Game.ObjectScripts
         // Lerps step arms between starting position and ending position (used for folding steps)
         protected IEnumerator LerpStepArms(float angle, float scale)
         { 
-            // All arms start from the first arm's pose, so at least one step must exist before
-            // folding or unfolding.
+            // All arms start from the first arm's pose, so this waits until at least one step
+            // exists before folding or unfolding.
+            while (stepArms.Count == 0)
+            {
+                yield return null;
+            }
             float startScale = stepArms[0].localScale.y;
             Quaternion startRot = stepArms[0].localRotation; 
             Quaternion endRot = Quaternion.Euler(angle, 0, 0);
