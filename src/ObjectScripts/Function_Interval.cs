@@ -83,6 +83,7 @@ public class Function_Interval : VirtualObject{
 				
 				// Reset before invoking so a save made during the event records a fresh interval.
 				waitedTime = 0;
+				startTime = 0;
 				done.InvokeEvent(false);
 			}else{
 				timeToWait.CreateErrorMessage("Interval can't be less than 0.02");
