@@ -195,6 +195,7 @@ namespace Game.ObjectScripts
                 base.Execute_Internal();
 
                 owner_Func.SetSelectedVar(branchToSet);
+                owner_Func.resultVal.SetValue(owner_Func.selectedVar == 0 ? owner_Func.val1.GetValue() : owner_Func.val2.GetValue(), false);
                 // Pushes downstream right away so connected blocks see the switched value before
                 // FunctionDone continues the chain.
                 owner_Func.resultVal.PushValueDownstream();
