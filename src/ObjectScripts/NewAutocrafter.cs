@@ -585,10 +585,11 @@ namespace Game.ObjectScripts
 
 			// The wait is split into 2s, craftTime-3 and 1s phases, with cool particles during the
 			// middle one. Each phase either waits out what remains or removes its length from
-			// startTime; with craftTime 8 and startTime 4 the waits are 0, 1 and 1 seconds.
+			// startTime; with craftTime 8 and startTime 4 the waits are 0, 3 and 1 seconds.
 			if(startTime < 2f)
 			{
 				yield return new WaitForSeconds(2f - startTime);
+				startTime = 0f;
 			}
 			else
 			{
@@ -600,6 +601,7 @@ namespace Game.ObjectScripts
 			if(startTime < coolParticleTime)
 			{
 				yield return new WaitForSeconds(coolParticleTime - startTime);
+				startTime = 0f;
 			}
 			else
 			{
