@@ -16,8 +16,8 @@ namespace Game.ObjectScripts
 {
     /// <summary>
     /// Smelts one input item at a time into its product. The master client starts each smelt and
-    /// takes the item; the other clients replay the same timed smelt through a buffered RPC so the
-    /// progress bar and visuals stay matched.
+    /// takes the item; the other clients replay the same timed smelt through an RPC, or through
+    /// ReceiveObjectData when they join later, so the progress bar and visuals stay matched.
     /// </summary>
     public class NewFurnace : PlaceableObject
     {
@@ -399,10 +399,10 @@ namespace Game.ObjectScripts
             isSmelting = true;
             StartCoroutine(Smelt(smeltedItemAssetPath, startTime));
 
-            // OthersBuffered lets players who join later receive the start as well. The replicated
-            // copy passes false so it is not sent again.
+            // Others reaches the players already in the room; players who join later pick up the
+            // smelt through ReceiveObjectData. The replicated copy passes false so it is not sent again.
             if (replicate == true)
-                pView.RPC("StartSmelting", RpcTarget.OthersBuffered, smeltedItemAssetPath, startTime, false);
+                pView.RPC("StartSmelting", RpcTarget.Others, smeltedItemAssetPath, startTime, false);
         }
 
         /// <summary>
