@@ -250,7 +250,7 @@ namespace Game.ObjectScripts
                     {
                         ucp.HideScreenError();
 
-                        if(PhotonNetwork.IsMasterClient)
+                        if(PhotonNetwork.IsMasterClient && pumpProgress.GetValue() < 100)
                         {
                             float oldVal = pumpProgress.GetValue();
                             
@@ -284,8 +284,11 @@ namespace Game.ObjectScripts
                                     // The barrel is removed before the RPC so the master cannot
                                     // start a second fill next frame; isFilling is only set when
                                     // the RPC arrives.
-                                    objInv.RemoveAmountOfItem("Components/EmptyBarrel/EmptyBarrel", 1);
-                                    pView.RPC("CompleteFilling", RpcTarget.All);
+                                    if(PhotonNetwork.IsMasterClient)
+                                    {
+                                        objInv.RemoveAmountOfItem("Components/EmptyBarrel/EmptyBarrel", 1);
+                                        pView.RPC("CompleteFilling", RpcTarget.All);
+                                    }
                                 }
                                 else
                                 {
