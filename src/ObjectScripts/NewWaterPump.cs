@@ -188,7 +188,9 @@ namespace Game.ObjectScripts
 
                                 // Fuel is drained in proportion to progress, so one full pump uses
                                 // exactly powerUsagePerItem.
-                                objInv.DrainFuel ((powerUsagePerItem / pumpTime) * Time.deltaTime, true);
+                                if (lastPumpProgress < 100f) {
+                                    objInv.DrainFuel ((powerUsagePerItem / pumpTime) * Time.deltaTime, true);
+                                }
 
                                 // The event fires once, on the frame progress crosses 99.9.
                                 // Checking the previous value stops it repeating while progress
@@ -204,14 +206,16 @@ namespace Game.ObjectScripts
                                 if (objInv.GetItemAmountInInputs ("Components/EmptyBarrel/EmptyBarrel") > 0) {
                                     if (objInv.Output_CanItemBeInserted ("Components/Water/Water")) {
                                         ucp.HideScreenError ();
-                                        // The barrel is removed before the RPC, and isFilling is
-                                        // then set on every client. This keeps later frames from
-                                        // consuming a second barrel while the fill animation
-                                        // plays.
-                                        objInv.RemoveAmountOfItem ("Components/EmptyBarrel/EmptyBarrel", 1, true);
-                                        // The fill animation runs on all clients, but only the
-                                        // master inserts the water item.
-                                        pView.RPC ("CompleteFilling", RpcTarget.All);
+                                        if (PhotonNetwork.IsMasterClient) {
+                                            // The barrel is removed before the RPC, and isFilling is
+                                            // then set on every client. This keeps later frames from
+                                            // consuming a second barrel while the fill animation
+                                            // plays.
+                                            objInv.RemoveAmountOfItem ("Components/EmptyBarrel/EmptyBarrel", 1, true);
+                                            // The fill animation runs on all clients, but only the
+                                            // master inserts the water item.
+                                            pView.RPC ("CompleteFilling", RpcTarget.All);
+                                        }
                                     }
                                     else {
                                         ucp.SetProgressBarOff ();
