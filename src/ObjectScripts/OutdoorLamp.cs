@@ -81,6 +81,7 @@ namespace Game.ObjectScripts
         }
         protected void UpdateVisuals ()
         {
+            if (isOn == null || hasPower == null) { return; }
             //flip lights if on and powered
             if (isOn.GetValue () && hasPower.GetValue ()) {
                 light.enabled = true;
