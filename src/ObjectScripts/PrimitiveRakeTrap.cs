@@ -123,11 +123,10 @@ namespace Game.ObjectScripts
 
         protected IEnumerator Swing()
         {
-            // yield return null only waits one frame, and the swing then carries on anyway, so
-            // this check does not stop a second swing.
+            // A trap that is already disarmed ends here, so a second swing does not run.
             if (!isArmed)
             {
-                yield return null;
+                yield break;
             }
 
             isArmed = false;
