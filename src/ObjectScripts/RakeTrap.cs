@@ -157,10 +157,10 @@ namespace Game.ObjectScripts
 
 		protected IEnumerator Swing()
         {
-			// yield return null only waits a frame and does not stop the swing.
+			// A swing already under way is not started a second time.
 			if (!isReady)
 			{
-				yield return null;
+				yield break;
 			}
 
             isReady = false;
