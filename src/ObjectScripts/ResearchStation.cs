@@ -853,7 +853,7 @@ namespace Game.ObjectScripts
             if (anim == anim_Blue)
             {
                 // Enable the interaction again
-                if (Singleton<ResearchManager>.Instance.pBlueAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.blueAmount)
+                if (Singleton<ResearchManager>.Instance.pActiveResearchGroup != null && Singleton<ResearchManager>.Instance.pBlueAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.blueAmount)
                 {
                     intObj_Blue.interactable = true;
                 }
@@ -863,7 +863,7 @@ namespace Game.ObjectScripts
             else if (anim == anim_Orange)
             {
                 // Enable the interaction again
-                if (Singleton<ResearchManager>.Instance.pOrangeAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.orangeAmount)
+                if (Singleton<ResearchManager>.Instance.pActiveResearchGroup != null && Singleton<ResearchManager>.Instance.pOrangeAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.orangeAmount)
                 {
                     intObj_Orange.interactable = true;
                 }
@@ -873,7 +873,7 @@ namespace Game.ObjectScripts
             else if (anim == anim_Purple)
             {
                 // Enable the interaction again
-                if (Singleton<ResearchManager>.Instance.pPurpleAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.purpleAmount)
+                if (Singleton<ResearchManager>.Instance.pActiveResearchGroup != null && Singleton<ResearchManager>.Instance.pPurpleAmount < Singleton<ResearchManager>.Instance.pActiveResearchGroup.purpleAmount)
                 {
                     intObj_Purple.interactable = true;
                 }
