@@ -359,8 +359,7 @@ namespace Game.ObjectScripts
                                 //Start firing
                                 pView.RPC("SetTargetBot", RpcTarget.All, robot.pView.ViewID);
                                 // Setting isAttacking here stops further scans until the attack
-                                // ends. It is only set on the master client; others follow the
-                                // replicated target.
+                                // ends. Other clients set it when the replicated target arrives.
                                 isAttacking = true;
                                 lightRend.material = lightRedMat;
                                 pView.RPC("PlayAttackingSound_Networked", RpcTarget.All);
@@ -426,6 +425,16 @@ namespace Game.ObjectScripts
                 // Assumes the found view has a BotEntity; otherwise the target becomes null and
                 // the attack ends on the next Update.
                 targetRobot = PhotonView.Find(photonID).GetComponent<BotEntity>();
+                if (targetRobot != null && !PhotonNetwork.IsMasterClient)
+                {
+                    if (returnToIdle != null)
+                    {
+                        StopCoroutine(returnToIdle);
+                        returnToIdle = null;
+                    }
+                    isAttacking = true;
+                    lightRend.material = lightRedMat;
+                }
             }
             else //Else clear target
             {
