@@ -447,7 +447,7 @@ namespace Game.ObjectScripts
             int total = 0;
             for (int i = 0; i < storedItems.Length; i++)
             {
-                if (storedItems[i].storedItem == null || storedItems[i].storedItem.amount == 0)
+                if (storedItems[i].storedItem == null)
                 {
                     total++;
                 }
