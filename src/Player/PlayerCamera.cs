@@ -374,6 +374,7 @@ namespace Game.Player
             // With reference to the aim origin, test if the tempCam is visible by firing rays towards it.
             // If it is, position the camera there.
             RaycastHit[] hitInfo = Physics.RaycastAll(aimOrigin, tempCamera.transform.position - aimOrigin, Vector3.Distance(aimOrigin, tempCamera.transform.position) + 0.2f, vehicleCameraBlockingMask, QueryTriggerInteraction.Ignore);
+            System.Array.Sort(hitInfo, (a, b) => a.distance.CompareTo(b.distance));
 
             bool visibilityFound = false;
 
