@@ -321,12 +321,13 @@ namespace Game.Player
 		/// </summary>
 		protected IEnumerator Move_Process(Vector3 movement, float moveTime)
 		{
-			// Applies the full vector each frame instead of scaling it by delta time, so distance
-			// depends on frame rate; the time counts up after each end-of-frame wait.
+			// Applies a share of the vector each frame scaled by delta time, so the total distance
+			// matches the given vector; the time counts up after each end-of-frame wait.
 			float i = 0;
 			while (i < moveTime)
 			{
-				controller.Move(movement);
+				float step = Mathf.Min(Time.deltaTime, moveTime - i);
+				controller.Move(movement * (step / moveTime));
 				yield return new WaitForEndOfFrame();
 				i += Time.deltaTime;
 			}
