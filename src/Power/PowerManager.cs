@@ -137,6 +137,7 @@ namespace Game.Power
                     && Singleton<InteractionManager>.Instance.pHoveredInteractableObject != null
                     && tempLineValid && Singleton<InteractionManager>.Instance.pHoveredInteractableObject.gameObject.GetComponentInParent<PowerNode>() != null
                     && Singleton<InteractionManager>.Instance.pHoveredInteractableObject.gameObject.GetComponentInParent<PowerNode>() != startPowerNode
+                    && CanNodesBeLinked(startPowerNode, Singleton<InteractionManager>.Instance.pHoveredInteractableObject.gameObject.GetComponentInParent<PowerNode>())
                     && tempLineValid)
                 {
                     FinishPowerLine(Singleton<InteractionManager>.Instance.pHoveredInteractableObject.gameObject.GetComponentInParent<PowerNode>());
