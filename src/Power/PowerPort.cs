@@ -78,9 +78,13 @@ namespace Game.Power
         [PunRPC]
         public void SetIsOn(bool on, bool replicate = true)
         {
-            // As a local call with replicate true, the method returns without changing anything.
-            // Only calls with replicate false, such as a received RPC, apply the state.
-            if (replicate) { return; }
+            // As a local call with replicate true, the state is sent to others and applied here.
+            // Calls with replicate false, such as a received RPC, only apply the state.
+            if (replicate)
+            {
+                PhotonView _pv = GetComponent<PhotonView>();
+                if (_pv != null) { _pv.RPC(nameof(SetIsOn), RpcTarget.Others, on, false); }
+            }
 
             isOn = on;
 
