@@ -670,6 +670,11 @@ namespace Game.Programming
         {
             if (isLinking == true)
             {
+                if (startOutput == null)
+                {
+                    CancelLinking();
+                    return;
+                }
                 // When a link is finished on an input, the link started from an output, and the
                 // anchors are already in output-to-input order.
                 CreateLink(startOutput, inputPoint, tempLinkAnchors, true, true);
@@ -690,6 +695,11 @@ namespace Game.Programming
         {
             if (isLinking == true)
             {
+                if (startInput == null)
+                {
+                    CancelLinking();
+                    return;
+                }
                 List<LinkAnchorPoint> backwardsAnchorList = new List<LinkAnchorPoint>();
                 // Anchors are placed in order starting from the input end. Links are built from
                 // output to input, so the list is reversed before it is passed on.
@@ -945,12 +955,12 @@ namespace Game.Programming
 
             // The point the local player started from is also resolved. This can be a different
             // object from the two ends of the link being created.
-            if (startOutput != null && startOutput.owner_variable != null && startOutput.owner_variable is MVariable_Dynamic)
+            if (network == true && startOutput != null && startOutput.owner_variable != null && startOutput.owner_variable is MVariable_Dynamic)
             {
                 ((MVariable_Dynamic)startOutput.owner_variable).SetSpecifiedType(variableType);
             }
 
-            if (startInput != null && startInput.owner_variable != null && startInput.owner_variable is MVariable_Dynamic)
+            if (network == true && startInput != null && startInput.owner_variable != null && startInput.owner_variable is MVariable_Dynamic)
             {
                 ((MVariable_Dynamic)startInput.owner_variable).SetSpecifiedType(variableType);
             }
@@ -983,9 +993,12 @@ namespace Game.Programming
                 pView.RPC("CreateLink", RpcTarget.Others, outputPoint.GetOwnerGUID().ToString(), inputPoint.GetOwnerGUID().ToString(), linkPointOffsets.ToArray(), linkPointHasObject.ToArray(), linkPointObjectGUIDs.ToArray(), (int)ioType, ProgrammingManager.Instance.VariableTypeToInt(variableType), guid, isFresh);
             }
 
-            // Creating a link always ends any linking in progress on this client, including when
-            // the link arrives over the network.
-            CancelLinking(false);
+            // Creating a link locally ends any linking in progress on this client. A link that
+            // arrives over the network or from loading leaves it as it is.
+            if (network == true)
+            {
+                CancelLinking(false);
+            }
 
             return newLink;
         }
