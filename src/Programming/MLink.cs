@@ -573,11 +573,11 @@ namespace Game.Programming
             }
 
             //Fetch from the downstream owner.
-            if (downstream.owner_function != null)
+            if (downstream.owner_function != null && downstream.owner_function.ownerVirtualObject != null)
             {
                 return downstream.owner_function.ownerVirtualObject.ownerComputer;
             }
-            else if (downstream.owner_variable != null)
+            else if (downstream.owner_variable != null && downstream.owner_variable.ownerVirtualObject != null)
             {
                 return downstream.owner_variable.ownerVirtualObject.ownerComputer;
             }
