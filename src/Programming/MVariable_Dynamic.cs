@@ -332,7 +332,10 @@ namespace Game.Programming
                 {
                     if (specifiedVariable == null)
                     {
-                        UpdateVisuals(true, Singleton<LinkManager>.Instance.pStartOutput.ioType, Singleton<LinkManager>.Instance.pStartOutput.variableType);
+                        if (Singleton<LinkManager>.Instance.IsLinkValid(Singleton<LinkManager>.Instance.pStartOutput, inputPoint))
+                            UpdateVisuals(true, Singleton<LinkManager>.Instance.pStartOutput.ioType, Singleton<LinkManager>.Instance.pStartOutput.variableType);
+                        else
+                            UpdateVisuals(true, Singleton<LinkManager>.Instance.pStartInput.ioType, Singleton<LinkManager>.Instance.pStartInput.variableType);
                     }
                 }
             }
