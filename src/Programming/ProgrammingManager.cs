@@ -618,6 +618,11 @@ namespace Game.Programming
         }
         public void CloseComputer()
         {
+            // A block still being dragged is put down while the computer reference is valid.
+            if (isDragging)
+            {
+                EndDrag();
+            }
             // Edit end is reported and the view state saved before computer is cleared, since both
             // need the reference.
             computer.OnComputerEditEnd();
