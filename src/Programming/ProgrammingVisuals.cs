@@ -177,7 +177,9 @@ namespace Game.Programming {
                 else {
                     worldPos = validMessages[i].ownerVar.pVariableModel.transform.position + new Vector3(0f, messageVerticalShift * shiftModifier * (messageDisplayTime - validMessages[i].remainingLife) / messageDisplayTime);
                 }
-                messageToRect[validMessages[i]].position = PlayerCamera.Instance.pPlayerCam.WorldToScreenPoint(worldPos);
+                Vector3 screenPos = PlayerCamera.Instance.pPlayerCam.WorldToScreenPoint(worldPos);
+                messageToRect[validMessages[i]].position = screenPos;
+                messageToRect[validMessages[i]].gameObject.SetActive(screenPos.z > 0f);
 
                 // Scale is inversely proportional to distance, so at 2 units the text is half size
                 // and at 0.5 units it is double. A zero distance would give infinity.
