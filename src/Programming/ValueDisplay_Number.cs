@@ -63,8 +63,12 @@ namespace Game.Programming
             if (var.IsControlledByLink() && var.linkHasPriority)
                 return;
 
-            // double.Parse throws on text that is not a number, such as an empty field.
-            double newVal = double.Parse(inputField.text);
+            // Text that is not a number, such as an empty field, restores the shown value instead.
+            if (!double.TryParse(inputField.text, out double newVal))
+            {
+                RefreshDisplayedValue();
+                return;
+            }
             var.SetValue(newVal);
             var.ReplicateValue();
         }
