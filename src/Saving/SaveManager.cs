@@ -423,10 +423,10 @@ namespace Game.Saving
             signalsSaved = false;
 
             validPermanentPaths.Add(CaptureThumbnail(savePath));
-            try { SaveNaturalResources_ASync(); } catch { Debug.LogWarning("Failed saving natural resources"); }
-            try { SaveRobots_ASync(); } catch { Debug.LogWarning("Failed saving robots"); }
+            try { SaveNaturalResources_ASync(); } catch { Debug.LogWarning("Failed saving natural resources"); naturalResourcesSaved = true; }
+            try { SaveRobots_ASync(); } catch { Debug.LogWarning("Failed saving robots"); robotsSaved = true; }
             try { SaveFactories(); } catch { Debug.LogWarning("Failed saving factories"); }
-            try { SaveStorageUnits_ASync(); } catch { Debug.LogWarning("Failed saving storage units"); }
+            try { SaveStorageUnits_ASync(); } catch { Debug.LogWarning("Failed saving storage units"); storageUnitsSaved = true; }
             try { SaveInventoryStorageUnits(); } catch { Debug.LogWarning("Failed saving inventory storage units"); }
             try
             {
@@ -437,11 +437,11 @@ namespace Game.Saving
 
                 Singleton<PlayerControl>.Instance.pNetworkedPlayer.photonView.RPC("RequestPlayerSave", RpcTarget.All);
             }
-            catch { Debug.LogWarning("Failed saving player"); }
-            try { SaveAllObjects(); } catch { Debug.LogWarning("Failed saving objects"); }
-            try { StartCoroutine(SaveWelds_ASync()); } catch { Debug.LogWarning("Failed saving welds"); }
-            try { SavePowerLines_ASync(); } catch { Debug.LogWarning("Failed saving power lines"); }
-            try { StartCoroutine(Singleton<LinkManager>.Instance.SaveLinks()); } catch { Debug.LogWarning("Failed saving links"); }
+            catch { Debug.LogWarning("Failed saving player"); savedPlayerCount = targetSavedPlayerCount; }
+            try { SaveAllObjects(); } catch { Debug.LogWarning("Failed saving objects"); objectsSaved = true; }
+            try { StartCoroutine(SaveWelds_ASync()); } catch { Debug.LogWarning("Failed saving welds"); weldsSaved = true; }
+            try { SavePowerLines_ASync(); } catch { Debug.LogWarning("Failed saving power lines"); powerLinesSaved = true; }
+            try { StartCoroutine(Singleton<LinkManager>.Instance.SaveLinks()); } catch { Debug.LogWarning("Failed saving links"); linksSaved = true; }
 
             Singleton<ResearchManager>.Instance.SaveResearch();
 
