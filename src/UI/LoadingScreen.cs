@@ -85,6 +85,8 @@ namespace Game.UI
         /// </summary>
         public AsyncOperation operation;
         protected float additionalElapsedTime = 0f;
+        private Coroutine fadeOutRoutine;
+        private Coroutine spinRoutine;
         #endregion
 
         /// <summary>
@@ -169,9 +171,10 @@ namespace Game.UI
             timeSinceLoadingDone = 0f;
             if (!dontStart)
             {
+                StopFadeOut();
                 StartCoroutine(FadeMenuIn());
                 StartCoroutine(AnimateLoadText());
-                StartCoroutine(SpinLogo());
+                spinRoutine = StartCoroutine(SpinLogo());
             }
         }
 
@@ -189,9 +192,10 @@ namespace Game.UI
             canvas.scaleFactor = SettingsManager.Instance.canvasScale;
             isLoading = true;
             loadingScreenShown = true;
+            StopFadeOut();
             StartCoroutine(FadeMenuIn());
             StartCoroutine(AnimateLoadText());
-            StartCoroutine(SpinLogo());
+            spinRoutine = StartCoroutine(SpinLogo());
         }
 
         /// <summary>
@@ -207,7 +211,18 @@ namespace Game.UI
             additionalElapsedTime = 0f;
             isLoading = false;
             loadingScreenShown = false;
-            StartCoroutine(FadeMenuOut());
+            fadeOutRoutine = StartCoroutine(FadeMenuOut());
+        }
+
+        private void StopFadeOut()
+        {
+            if (fadeOutRoutine == null)
+                return;
+            StopCoroutine(fadeOutRoutine);
+            fadeOutRoutine = null;
+            if (spinRoutine != null)
+                StopCoroutine(spinRoutine);
+            spinRoutine = null;
         }
 
         /// <summary>
@@ -249,9 +264,8 @@ namespace Game.UI
             Vector3 startScale = container.localScale;
             Vector3 endScale = new Vector3(1.25f, 1.25f, 1.25f);
             float timeToFade = 0.2f;
-            // Uses scaled deltaTime, unlike the fade-in. At a zero time scale this loop never
-            // finishes and the canvas stays enabled.
-            for (float i = 0f; i < timeToFade; i += Time.deltaTime)
+            // Unscaled time, so the fade-out finishes even at a zero time scale.
+            for (float i = 0f; i < timeToFade; i += Time.unscaledDeltaTime)
             {
                 canvasGroup.alpha = Mathf.Lerp(1f, 0f, (i / timeToFade));
                 container.localScale = Vector3.Lerp(startScale, endScale, Mathf.PingPong((i / timeToFade), 1));
