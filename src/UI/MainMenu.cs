@@ -217,7 +217,7 @@ namespace Game.UI
                 else if (currentClosedEdge == Edge.Left)
                 {
                     Vector2 newPos = new Vector2(
-                        -Screen.width / 2f / SettingsManager.Instance.canvasScale,
+                        -Screen.width / 2f / SettingsManager.Instance.canvasScale - menuContent.rect.width / 2f,
                         0);
                     menuContent.anchoredPosition = newPos;
                 }
@@ -398,7 +398,7 @@ namespace Game.UI
             else if (edge == Edge.Left)
             {
                 // This target lies a full screen width out, while UpdateCanvasScale parks a
-                // left-closed panel at half a screen width, so a resolution change while closed
+                // left-closed panel just past the screen edge, so a resolution change while closed
                 // moves it.
                 Vector2 pos = new Vector2(
                     -Screen.width / SettingsManager.Instance.canvasScale,
