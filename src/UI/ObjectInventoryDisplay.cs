@@ -301,6 +301,7 @@ namespace Game.UI
                 fuelWidth = Inventory.Instance.slotWidth;
 
                 batteryContainer.gameObject.SetActive(true);
+                fuelContainer.gameObject.SetActive(true);
 
                 fuelHeaderText.text = "Batteries";
 
