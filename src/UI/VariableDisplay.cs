@@ -162,11 +162,11 @@ namespace Game.UI {
         }
 
         /// <summary>
-        /// Replaces any previous secondary editor. Types not listed here, including dynamic, leave
-        /// the old reference destroyed and the next lines would touch it.
+        /// Replaces any previous secondary editor. Types not listed here, including dynamic, get
+        /// no secondary editor.
         /// </summary>
         public void InitializeSecondaryValueDisplay(Programming.MVariableBase specifiedVariable) {
-            if (secondaryValueDisplay != null) { Destroy(secondaryValueDisplay); }
+            if (secondaryValueDisplay != null) { Destroy(secondaryValueDisplay); secondaryValueDisplay = null; }
 
             float toAdd = 0;
             if (specifiedVariable is Programming.MVariable_Conditional) {
@@ -201,6 +201,7 @@ namespace Game.UI {
                 toAdd += secondaryValueDisplay.GetComponent<Programming.ValueDisplay_Color>().displayHeight;
             }
 
+            if (secondaryValueDisplay == null) { return; }
             secondaryValueDisplay.GetComponent<RectTransform>().anchoredPosition = new Vector2(0, -30);
             // Height is computed from baseHeight, which must already be set by a SetDisplayHeight
             // call with isBase true. Example: base 200 and a display height of 80 give 180.
