@@ -81,6 +81,16 @@ namespace Game.Welding
                 object1.GetComponent<PlaceableObject>().welds.Remove(this);
 
             if (object1 != null)
+            {
+                var objColliders = object1.GetComponentsInChildren<Collider>();
+                for (int i = 0; i < objColliders.Length; i++)
+                {
+                    for (int j = 0; j < Singleton<WeldingSystem>.Instance.anchorWeldColliderIgnoreList.Count; j++)
+                        Physics.IgnoreCollision(objColliders[i], Singleton<WeldingSystem>.Instance.anchorWeldColliderIgnoreList[j], false);
+                }
+            }
+
+            if (object1 != null)
                 Singleton<WeldingSystem>.Instance.UpdateWeldGroup(object1, false);
         }
 
