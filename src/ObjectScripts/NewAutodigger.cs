@@ -226,14 +226,14 @@ namespace Game.ObjectScripts
                     if (isOnSand)
                     {
                         ucp.HideScreenError();
-                        if (PhotonNetwork.IsMasterClient)
+                        if (PhotonNetwork.IsMasterClient && (float)digProgress.GetValue() < 100f)
                         {
                             // Adds 100/digTime percent per second, so a full cycle takes digTime
                             // seconds; with 30 s that is about 3.33% per second.
                             digProgress.SetValue((float)digProgress.GetValue() + (100 / digTime) * Time.deltaTime, true);
                             // Fuel drains in proportion to progress, so a full dig uses
-                            // powerPerDig in total. It also keeps draining while the output is
-                            // full and progress sits at the cap.
+                            // powerPerDig in total. None drains while the output is full and
+                            // progress sits at the cap.
                             objInv.DrainFuel(powerPerDig / digTime * Time.deltaTime);
                         }
 
