@@ -115,7 +115,8 @@ namespace Game.ObjectScripts
             if (hasPower != null)
                 hasPower.SetValue(false);
 
-            UpdateEffects();
+            if (isOn != null)
+                UpdateEffects();
         }
 
         /// <summary>
