@@ -161,10 +161,9 @@ namespace Game.Equipping {
 
 
         protected override void Update() {
-            // This calls base.Awake rather than base.Update, so Awake logic runs every frame. The
-            // indicators are updated before the pause check so they still track welds while the
+            // The indicators are updated before the pause check so they still track welds while the
             // game is paused.
-            base.Awake();
+            base.Update();
             UpdateWeldIndicators();
 
             if (PauseMenu.Instance.pIsPaused) { return; }
