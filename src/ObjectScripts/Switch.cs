@@ -62,7 +62,7 @@ namespace Game.ObjectScripts
                 switchAnimation.Stop();
                 switchAnimation.Play("TurnOn");
 
-                clickStartSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume;
+                clickStartSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
                 clickStartSource.pitch = Random.Range(1.0f, 1.15f);
                 clickStartSource.Play();
 
@@ -73,7 +73,7 @@ namespace Game.ObjectScripts
                 switchAnimation.Stop();
                 switchAnimation.Play("TurnOff");
 
-                clickEndSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume;
+                clickEndSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
                 clickEndSource.pitch = Random.Range(0.85f, 1.0f);
                 clickEndSource.Play();
 
@@ -93,7 +93,7 @@ namespace Game.ObjectScripts
                 switchAnimation.Stop();
                 switchAnimation.Play("TurnOn");
 
-                clickStartSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume;
+                clickStartSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
                 clickStartSource.pitch = Random.Range(1.0f, 1.15f);
                 clickStartSource.Play();
 
@@ -104,7 +104,7 @@ namespace Game.ObjectScripts
                 switchAnimation.Stop();
                 switchAnimation.Play("TurnOff");
 
-                clickEndSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume;
+                clickEndSource.volume = 0.05f * Singleton<SettingsManager>.Instance.effectsVolume / 100f;
                 clickEndSource.pitch = Random.Range(0.85f, 1.0f);
                 clickEndSource.Play();
 
