@@ -103,7 +103,7 @@ namespace Game.CreationFramework
         /// <summary>
         /// Callback to detect when a new item is subscribed to
         /// </summary>
-        protected void NewSubscription(RemoteStoragePublishedFileSubscribed_t pCallback, bool suckMyAss)
+        protected void NewSubscription(RemoteStoragePublishedFileSubscribed_t pCallback, bool bIOFailure)
         {
             Debug.Log("New subscription detected. Downloading workshop item");
             SteamUGC.DownloadItem(pCallback.m_nPublishedFileId, false);
@@ -194,7 +194,7 @@ namespace Game.CreationFramework
             Debug.Log(SteamUtils.GetAppID()); 
             // The unique number assigned to the game on Steam
             // Signals our overall game as the place to upload the workshop item
-            SteamAPICall_t handle = SteamUGC.CreateItem(SteamUtils.GetAppID(), (EWorkshopFileType)EWorkshopFileType.k_EWorkshopFileTypeCommunity);
+            SteamAPICall_t handle = SteamUGC.CreateItem(SteamUtils.GetAppID(), EWorkshopFileType.k_EWorkshopFileTypeCommunity);
             // The handle is attached to the CallResult created in Start, so Start must have run
             // before any upload.
             CreateItemResult.Set(handle);
