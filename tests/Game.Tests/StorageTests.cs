@@ -52,6 +52,24 @@ namespace Game.Tests
             Assert.Equal(3, box.GetStoredItems());
         }
 
+        // W pressed while an inventory stack is being dragged closes the box's screen; the drag ends there and the stack
+        // goes back to its slot instead of staying held out of every slot.
+        [Fact]
+        public void ClosingTheBoxMidDragPutsTheStackBack()
+        {
+            StartInWorld("BoxDrag", true);
+            Inv.AddItemToInventory(Wood, 20, false);
+            PlaceBox();
+            Input("look 0 -10", "look 0 0", "key E");
+            Assert.True(Inv.storageScreenOpen);
+
+            Input("point " + InvSlot(Inv.GetInventoryItemIndex(Item(Wood))), "look 0 0 Mouse0", "look 0 0 Mouse0+W", "wait 2");
+            Assert.False(Inv.storageScreenOpen);
+            Assert.Equal(20, Inv.GetAmountOfObject(Wood));
+            Assert.Equal(20, Item(Wood).amount);
+            Assert.NotNull(Item(Wood).pItemRect);
+        }
+
         [Fact]
         public void FullBoxTakesOnlyMoreOfAStackItHolds()
         {
