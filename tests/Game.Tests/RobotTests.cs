@@ -105,6 +105,30 @@ namespace Game.Tests
             Assert.DoesNotContain("not found", log.ToString());
         }
 
+        // Frank powering up his laser at the player stops when the player dies: 3 s on, no beam or laser loops start.
+        [Fact]
+        public void FrankPoweringUpHisLaserStopsForGoodWhenThePlayerDies()
+        {
+            StartNewGame();
+            EngineLoop.FrameDelta = 0.1f;
+            WaitFor(() => DeathScreen.Instance.bootScreenActive, 100);
+            WaitFor(() => !DeathScreen.Instance.bootScreenActive, 200);
+            Frank_Behaviour frank = Bots.CreateFrank(PlayerMovement.Instance.transform.position + new Vector3(0f, 1f, 40f), Quaternion.identity, Factory, 0f, 0f);
+            Frank_ArmController arms = frank.GetComponent<Frank_ArmController>();
+            ParticleSystem laser = frank.transform.Find("Effects/Laser").GetComponent<ParticleSystem>();
+            WaitFor(() => arms.firingGun, 300);
+            Assert.False(laser.isPlaying);
+            Ear ear = new GameObject("Ear").AddComponent<Ear>();
+
+            // He turns for home within his half-second attack loop and the power-up is dropped.
+            PlayerHealth.Instance.ChangeHealth(-1000f);
+            WaitFor(() => frank.currentBehaviour == FrankBehaviour.ReturnToFactory && !arms.firingGun, 10);
+            Frames(40);
+            Assert.False(laser.isPlaying);
+            Assert.DoesNotContain("FrankLaserFireLoop", ear.clips.Keys);
+            Assert.DoesNotContain("FrankLaserRumbleLoop", ear.clips.Keys);
+        }
+
         [Fact]
         public void AttackingRobotSawsThePlayerDownThenHeadsHomeLeavingAScoutPoint()
         {
