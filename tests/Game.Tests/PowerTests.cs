@@ -106,6 +106,25 @@ namespace Game.Tests
             Assert.Equal(0f, store.pProvidedConsumption);
         }
 
+        // E held on the hopper of a generator one short of its 50 coal puts in one and keeps the rest in the hotbar.
+        [Fact]
+        public void CoalHopperHeldWhenFullKeepsThePlayersCoal()
+        {
+            StartNewGame();
+            Frames(10);
+            Generator generator = Place<Generator>("Objects/CoalGenerator/CoalGenerator", Aiming.Ground(3f, -3f));
+            Game.Manufacturing.CoalHopper_Independent hopper = generator.GetComponentInChildren<Game.Manufacturing.CoalHopper_Independent>();
+            hopper.InsertFuel(49);
+            Inventory.Instance.AddItemToInventory("Components/Coal/Coal", 5, false, true);
+            Frames(2);
+
+            // Set to the left, the hopper faces the player. Held over a second, E offers it coal every 0.2 s after the first.
+            Aiming.At(hopper.transform.position);
+            Input("wait 2", "hold E 70", "wait 2");
+            Assert.Equal(50, hopper.GetFuelItemCount());
+            Assert.Equal(4, Inventory.Instance.GetAmountOfObject("Components/Coal/Coal"));
+        }
+
         [Fact]
         public void PowerPortTakesABatteryFromTheInventoryAndEngagesItUntilDrained()
         {
