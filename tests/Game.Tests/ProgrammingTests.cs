@@ -447,6 +447,26 @@ namespace Game.Tests
             NoExceptions();
         }
 
+        // A link started from a garage door's "Set Value" side (its input: pressed on, the mouse moved left) ends on an
+        // untyped variable block's port, which previews the door's type while hovered: the block's value feeds the door.
+        [Fact]
+        public void LinkStartedFromAGarageDoorsSetValueEndsOnAVariableBlock()
+        {
+            StartFastWorld();
+            VariableBlockObject block = Place<VariableBlockObject>("Objects/VariableBlock/VariableBlock", Aiming.Ground(2.5f, -0.5f));
+            GarageDoor garage = Place<GarageDoor>("Objects/GarageDoor/GarageDoor", Aiming.Ground(2.5f, 1.5f));
+            InputPoint isOpen = garage.variables[0].inputPoint;
+            Input(Toggle);
+            Aiming.At(isOpen.transform.position);
+            int x = UnityEngine.Screen.width / 2, y = UnityEngine.Screen.height / 2;
+            Input("wait 2", FormattableString.Invariant($"drag {x},{y} {x - 100},{y}"));
+            Assert.Same(isOpen, LinkManager.Instance.pStartInput);
+            Click(block.variables[0].inputPoint);
+            Assert.Equal(1, LinkManager.Instance.linkCount);
+            Assert.Same(block.variables[0].outputPoint, Assert.Single(isOpen.connectedLinks).pUpstream);
+            NoExceptions();
+        }
+
         // An open garage door (its "Is open?" switched on in the value panel) is saved open: after loading it is open,
         // without its navmesh cut, and stands rolled up.
         [Fact]
