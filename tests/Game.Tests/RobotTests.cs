@@ -28,6 +28,15 @@ namespace Game.Tests
         // Out of drop mode and no longer falling: hovering over the ground, or resting on a robot it landed on.
         private static bool Standing(Robot r) => !r.dropMode && r.transform.position.y < 2.5f && Mathf.Abs(r.botRB.velocity.y) < 0.1f;
 
+        // A new game run at 0.1 s frames until the player's boot screen, shown after loading, is over: damage is ignored till then.
+        private void StartNewGamePastBootScreen()
+        {
+            StartNewGame();
+            EngineLoop.FrameDelta = 0.1f;
+            WaitFor(() => DeathScreen.Instance.bootScreenActive, 100);
+            WaitFor(() => !DeathScreen.Instance.bootScreenActive, 200);
+        }
+
         // Lets in-game time reach the next full hour from the minute before it.
         private static void PassHour(int hour)
         {
@@ -109,10 +118,7 @@ namespace Game.Tests
         [Fact]
         public void FrankPoweringUpHisLaserStopsForGoodWhenThePlayerDies()
         {
-            StartNewGame();
-            EngineLoop.FrameDelta = 0.1f;
-            WaitFor(() => DeathScreen.Instance.bootScreenActive, 100);
-            WaitFor(() => !DeathScreen.Instance.bootScreenActive, 200);
+            StartNewGamePastBootScreen();
             Frank_Behaviour frank = Bots.CreateFrank(PlayerMovement.Instance.transform.position + new Vector3(0f, 1f, 40f), Quaternion.identity, Factory, 0f, 0f);
             Frank_ArmController arms = frank.GetComponent<Frank_ArmController>();
             ParticleSystem laser = frank.transform.Find("Effects/Laser").GetComponent<ParticleSystem>();
@@ -132,11 +138,7 @@ namespace Game.Tests
         [Fact]
         public void AttackingRobotSawsThePlayerDownThenHeadsHomeLeavingAScoutPoint()
         {
-            StartNewGame();
-            // Damage is ignored until the player's boot screen, shown after loading, is over.
-            EngineLoop.FrameDelta = 0.1f;
-            WaitFor(() => DeathScreen.Instance.bootScreenActive, 100);
-            WaitFor(() => !DeathScreen.Instance.bootScreenActive, 200);
+            StartNewGamePastBootScreen();
             EngineLoop.FrameDelta = 1f / 60f;
             Vector3 me = PlayerMovement.Instance.transform.position;
             float health = PlayerHealth.Instance.currentHealth;
