@@ -254,10 +254,12 @@ namespace Game.Power
                     float powerUsed = Mathf.Min(powerSupply, staticConsumersHighPriority[i].pConsumption);
 
                     // A static consumer is powered in full or not at all. One that can't be fully
-                    // met is skipped, and its provided power is not updated. Cheaper consumers
-                    // after it may still be served.
+                    // met gets none and is skipped. Cheaper consumers after it may still be served.
                     if (powerUsed < staticConsumersHighPriority[i].pConsumption)
+                    {
+                        staticConsumersHighPriority[i].SetProvidedPower(0f);
                         continue;
+                    }
 
                     staticConsumersHighPriority[i].SetProvidedPower(powerUsed);
 
@@ -275,7 +277,10 @@ namespace Game.Power
                     float powerUsed = Mathf.Min(powerSupply, staticConsumersNormalPriority[i].pConsumption);
 
                     if (powerUsed < staticConsumersNormalPriority[i].pConsumption)
+                    {
+                        staticConsumersNormalPriority[i].SetProvidedPower(0f);
                         continue;
+                    }
 
                     staticConsumersNormalPriority[i].SetProvidedPower(powerUsed);
 
@@ -293,7 +298,10 @@ namespace Game.Power
                     float powerUsed = Mathf.Min(powerSupply, staticConsumersLowPriority[i].pConsumption);
 
                     if (powerUsed < staticConsumersLowPriority[i].pConsumption)
+                    {
+                        staticConsumersLowPriority[i].SetProvidedPower(0f);
                         continue;
+                    }
 
                     staticConsumersLowPriority[i].SetProvidedPower(powerUsed);
 
