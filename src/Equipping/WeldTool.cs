@@ -490,9 +490,9 @@ namespace Game.Equipping {
         public void RemoveExternalJoints(GameObject obj) {
             Joint[] existingJoints = obj.GetComponentsInChildren<Joint>();
             for (int i = 0; i < existingJoints.Length; i++) {
-                // A joint is removed only when its connected body lies outside obj. This assumes
-                // connectedBody is set; a joint anchored to the world has a null body.
-                if (!existingJoints[i].connectedBody.transform.IsChildOf(obj.transform)) {
+                // A joint is removed when its connected body lies outside obj, or when it is
+                // anchored to the world (a null body).
+                if (existingJoints[i].connectedBody == null || !existingJoints[i].connectedBody.transform.IsChildOf(obj.transform)) {
                     Destroy(existingJoints[i]);
                 }
             }
@@ -540,9 +540,7 @@ namespace Game.Equipping {
 
         protected void UpdateWelding() {
             if (!isWelding) { return; }
-            // CancelWeld does not return here, so the rest of this method still runs after
-            // cancelling.
-            if (targetObject == null) { CancelWeld(); }
+            if (targetObject == null) { CancelWeld(); return; }
 
             RaycastHit hit;
             if (BuildingSystem.Instance.Raycast_SurfaceAlignment(out hit, true)) {
@@ -752,6 +750,7 @@ namespace Game.Equipping {
 
             for (int i = 0; i < weldsToMaintain.Count; i++) {
                 if (weldsToMaintain[i].joint == null) { continue; }
+                if (weldsToMaintain[i].joint.gameObject.GetComponent<OnJointBreakHandler>()) { weldsToMaintain[i].joint.gameObject.GetComponent<OnJointBreakHandler>().enabled = true; }
                 weldsToMaintain[i].joint.breakForce = currentForces[weldsToMaintain[i]];
                 weldsToMaintain[i].joint.breakTorque = currentTorques[weldsToMaintain[i]];
             }
