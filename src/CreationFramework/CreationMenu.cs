@@ -359,7 +359,7 @@ namespace Game.CreationFramework
                 SetOpen(!isOpen);
             }
 
-            if (Input.GetKeyDown(KeyCode.Escape))
+            if (Input.GetKeyDown(KeyCode.Escape) && isOpen)
             {
                 SetOpen(false);
                 // Flags the pause menu so the same Escape press doesn't also open it.
@@ -686,7 +686,7 @@ namespace Game.CreationFramework
             {
                 if (obj.welds[i] is Welding.ObjectWeld && !foundObjs.Contains(((Welding.ObjectWeld)obj.welds[i]).GetOtherObject(obj)))
                 {
-                    foundObjs.AddRange(GetWeldedObjects(((Welding.ObjectWeld)obj.welds[i]).GetOtherObject(obj), foundObjs));
+                    GetWeldedObjects(((Welding.ObjectWeld)obj.welds[i]).GetOtherObject(obj), foundObjs);
                 }
             }
             return foundObjs;
@@ -1858,7 +1858,7 @@ namespace Game.CreationFramework
                 powerLines[i].Save_Creation(powerLinesDirectory.FullName);
             }
 
-            List<Programming.MLink> links = GetLinks();
+            List<Programming.MLink> links = includeLinks.isOn ? GetLinks() : new List<Programming.MLink>();
             for (int i = 0; i < links.Count; i++)
             {
                 links[i].GenerateSaveFiles();
