@@ -359,8 +359,10 @@ namespace Game.Settings
             // through SaveManager.
             SetAndApplyAutosaveInterval(PlayerPrefs.GetInt("Autosave"));
             SetAndApplySaveOnSleep(PlayerPrefs.GetInt("SaveOnSleep") != 0);
-            SetAndApplyResolution(PlayerPrefs.GetInt("ResIndex"));
+            // The fullscreen mode goes first: the screen takes the last request of a frame, and
+            // the resolution request reads the mode.
             SetAndApplyFullscreen(PlayerPrefs.GetInt("Fullscreen"));
+            SetAndApplyResolution(PlayerPrefs.GetInt("ResIndex"));
             SetAndApplyVSync(PlayerPrefs.GetInt("VSync") != 0);
             SetAndApplyFOV(PlayerPrefs.GetFloat("FOV"));
             SetAndApplyShadowQuality(PlayerPrefs.GetInt("ShadowQuality"));
