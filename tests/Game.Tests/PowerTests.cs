@@ -80,6 +80,34 @@ namespace Game.Tests
             Assert.Equal(1, Inventory.Instance.GetAmountOfObject(Wire));
         }
 
+        // Right click held on one of two panels' lines leaves 25 for the 40 furnace: it gets none, not its old 40, and has no power.
+        [Fact]
+        public void StaticConsumerLeftShortByARemovedLineGetsNoPower()
+        {
+            StartNewGame();
+            Frames(10);
+            SolarPanel left = Place<SolarPanel>("Objects/SolarPanel/SolarPanel", Aiming.Ground(3.5f, -2.5f));
+            SolarPanel right = Place<SolarPanel>("Objects/SolarPanel/SolarPanel", Aiming.Ground(3.5f, 2.5f));
+            NewFurnace furnace = Place<NewFurnace>("Objects/Electric/Furnace/ElectricFurnace", Aiming.Ground(3f));
+            Frames(2);
+            foreach (SolarPanel panel in new[] { left, right })
+            {
+                PowerManager.Instance.pPhotonView.RPC("CreatePowerLine_Networked", Photon.Pun.RpcTarget.All, panel.pView.ViewID, 0, furnace.pView.ViewID, 0, System.Guid.NewGuid().ToString());
+            }
+            Game.Programming.MVariable_Conditional hasPower = (Game.Programming.MVariable_Conditional)furnace.variables[2];
+            ((Game.Programming.MVariable_Conditional)furnace.variables[0]).SetValue(true, false);
+            Frames(2);
+            PowerObject heater = furnace.GetComponent<PowerObject>();
+            Assert.Equal(40f, heater.pProvidedConsumption);
+            Assert.True(hasPower.GetValue());
+
+            Aiming.At(right.pPowerNodes[0].powerLines[0].transform.GetChild(PowerManager.minSegmentCount / 2).position);
+            Input("wait 2", "hold Mouse1 40", "wait 2");
+            Assert.Single(PowerManager.Instance.powerLines);
+            Assert.Equal(0f, heater.pProvidedConsumption);
+            Assert.False(hasPower.GetValue());
+        }
+
         [Fact]
         public void CoalGeneratorPowersItsNetworkOnlyWhileSwitchedOnAndFuelled()
         {
