@@ -1,4 +1,6 @@
+using System.Reflection;
 using Game.Building;
+using Game.Equipping;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Welding;
@@ -92,6 +94,30 @@ namespace Game.Tests
             Assert.DoesNotContain(right.welds, w => w is AnchorWeld);
             ObjectWeld kept = Assert.IsType<ObjectWeld>(Assert.Single(left.welds));
             Assert.Same(right, kept.GetOtherObject(left));
+        }
+
+        // The player takes a wall with the weld tool and it is destroyed under him (as a robot's blows destroy it): the weld
+        // stops, its ghost copies are gone, and the frames and the click that follow throw nothing.
+        [Fact]
+        public void AWeldWhoseObjectIsDestroyedStopsWithoutErrors()
+        {
+            StartNewGame();
+            Frames(10);
+            PlaceableObject wall = Place<PlaceableObject>(Wall, Aiming.Ground(4f, -2f));
+            Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2");
+            WeldTool tool = Object.FindObjectOfType<WeldTool>();
+            FieldInfo welding = typeof(WeldTool).GetField("isWelding", BindingFlags.Instance | BindingFlags.NonPublic); // no public accessor
+            Aiming.At(wall.transform.position - new Vector3(0f, 0.5f, 0.15f));
+            Input("wait 2", "mouse 0", "wait 2");
+            Assert.True((bool)welding.GetValue(tool));
+            Assert.NotNull(GameObject.Find("TemplateObjectsContainer"));
+
+            wall.DestroyObject();
+            Input("wait 5", "mouse 0", "wait 2");
+            Assert.False((bool)welding.GetValue(tool));
+            Assert.Null(GameObject.Find("TemplateObjectsContainer"));
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }
