@@ -6,7 +6,9 @@ using Game.Building;
 using Game.EntityFramework;
 using Game.InventoryFramework;
 using Game.Player;
+using Game.Programming;
 using Game.Saving;
+using Game.Welding;
 using Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -87,6 +89,66 @@ namespace Game.Tests
             Assert.Empty(CreationMenu.Instance.localCreationDatas);
             Assert.False(Directory.Exists(item));
             Assert.False(Directory.Exists(folder));
+        }
+
+        private static string Shown(string name) => Array.Find(CreationMenu.Instance.GetComponentsInChildren<Text>(true), t => t.name == name).text;
+
+        private static void EquipCreationTool()
+        {
+            Inventory.Instance.AddItemToInventory("Tools/CreationTool/CreationTool", 1, false, true);
+            Input("key Alpha2", "key Alpha1", "wait 2");
+        }
+
+        // In the add-objects mode, a shift-click on the first of 22 foundations welded in a chain selects all 22 at once (in well under 2 s).
+        [Fact]
+        public void ShiftClickSelectsAWholeWeldedChain()
+        {
+            StartNewGame("Chain");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            PlaceableObject first = Place<PlaceableObject>(Foundation, PlayerControl.Instance.transform.position + new Vector3(0f, -1f, 4f));
+            PlaceableObject last = first;
+            for (int i = 1; i < 22; i++)
+            {
+                PlaceableObject next = ObjectManager.Instance.CreateNonFunctionalObject(Foundation);
+                next.transform.position = first.transform.position + new Vector3(3f * i, 0f, 0f);
+                WeldingSystem.Instance.CreateObjectWeld(last, last.gameObject, next, next.gameObject, new Vector3(1.5f, 0f, 0f), new Vector3(-1.5f, 0f, 0f), Vector3.right);
+                last = next;
+            }
+            EquipCreationTool();
+            Input("key E", "click button_Create/Button", "click AddObjectsButton");
+            AimAt(first.transform.position);
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            Input("hold LeftShift+Mouse0 1", "key E");
+            Assert.True(watch.Elapsed.TotalSeconds < 2, "shift-click took " + watch.Elapsed);
+            Assert.Equal("22 objects", Shown("objectsCount"));
+        }
+
+        // A button and a light linked in programming are selected; with "include links" turned off the creation has no links.
+        [Fact]
+        public void CreationLeavesLinksOutWithIncludeLinksOff()
+        {
+            StartNewGame("Links");
+            WaitFor(() => !SaveManager.Instance.isLoading);
+            ObjectScripts.Button button = Place<ObjectScripts.Button>("Objects/Button/Button", Aiming.Ground(2.5f, 1f));
+            ObjectScripts.PointLight light = Place<ObjectScripts.PointLight>("Objects/PointLight/PointLight", Aiming.Ground(2.5f, 2f));
+            InputPoint lightOn = light.variables[0].inputPoint;
+            Assert.NotNull(LinkManager.Instance.CreateLink(button.variables[0].GUID.ToString(), light.variables[0].GUID.ToString(), new Vector3[0], new bool[0],
+                new string[0], (int)lightOn.ioType, ProgrammingManager.Instance.VariableTypeToInt(lightOn.variableType), Guid.NewGuid().ToString(), true));
+            EquipCreationTool();
+            Input("key E", "click button_Create/Button", "click AddObjectsButton");
+            AimAt(button.transform.position);
+            Input("mouse 0");
+            AimAt(light.transform.position);
+            Input("mouse 0", "key E", "click SetBuildPointButton");
+            AimAt(button.buildPoints[0].transform.position);
+            Input("mouse 0");
+            // The host's toggle starts off; turned on, the menu reopened by the thumbnail's capture counts the link.
+            Input("set includeLinks true", "click CaptureThumbnailButton", "wait 2", "mouse 0");
+            Assert.Equal("1 programming link", Shown("linksCount"));
+            Input("set includeLinks false", "type creationNameField Lamp", "click createButton");
+            string lamp = Path.Combine(SaveManager.Instance.localCreationsSavePath, "Lamp");
+            Assert.Equal(2, Directory.GetDirectories(Path.Combine(lamp, "Objects")).Length);
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(lamp, "Links")));
         }
 
         private string WorkshopRoot => Path.Combine(dataPath, "SteamWorkshopStandIn");
