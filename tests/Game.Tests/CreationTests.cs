@@ -91,7 +91,7 @@ namespace Game.Tests
             Assert.False(Directory.Exists(folder));
         }
 
-        private static string Shown(string name) => Array.Find(CreationMenu.Instance.GetComponentsInChildren<Text>(true), t => t.name == name).text;
+        private static string Shown(string field) => ((Text)Wiring.Get(CreationMenu.Instance, field)).text;
 
         private static void EquipCreationTool()
         {

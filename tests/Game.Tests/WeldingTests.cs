@@ -1,4 +1,3 @@
-using System.Reflection;
 using Game.Building;
 using Game.Equipping;
 using Game.EntityFramework;
@@ -107,15 +106,14 @@ namespace Game.Tests
             Inventory.Instance.AddItemToInventory("Tools/WeldTool/WeldTool", 1, false, true);
             Input("key Alpha2", "key Alpha1", "wait 2");
             WeldTool tool = Object.FindObjectOfType<WeldTool>();
-            FieldInfo welding = typeof(WeldTool).GetField("isWelding", BindingFlags.Instance | BindingFlags.NonPublic); // no public accessor
             Aiming.At(wall.transform.position - new Vector3(0f, 0.5f, 0.15f));
             Input("wait 2", "mouse 0", "wait 2");
-            Assert.True((bool)welding.GetValue(tool));
+            Assert.True((bool)Host.Wiring.Get(tool, "isWelding"));
             Assert.NotNull(GameObject.Find("TemplateObjectsContainer"));
 
             wall.DestroyObject();
             Input("wait 5", "mouse 0", "wait 2");
-            Assert.False((bool)welding.GetValue(tool));
+            Assert.False((bool)Host.Wiring.Get(tool, "isWelding"));
             Assert.Null(GameObject.Find("TemplateObjectsContainer"));
             Assert.Empty(EngineLoop.Exceptions);
         }
